@@ -1,0 +1,6 @@
+using System;
+
+namespace LORVOLIA.Audio.Alsa;
+
+/// <summary>A sound card that exposes ALSA devices.</summary>
+public sealed record AlsaCard(int Index, string Id, string Name);

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace LORVOLIA.Core.Audio;
+
+public enum AudioStreamStatus
+{
+    Available,
+    NotConfigured,
+    BackendUnavailable,
+    DeviceOpenFailed,
+    DeviceNotPresent,
+    /// <summary>The device is held by another client at open time.</summary>
+    AlreadyInUse,
+    /// <summary>The device's rate conflicts with another active endpoint of the same direction.</summary>
+    RateConflict,
+    ShuttingDown
+}
+
+public enum AudioDeviceOpenFailure
+{
+    Unspecified,
+    Busy,
+    AccessDenied,
+    FormatRefused
+}
+
+public enum AudioDeviceState
+{
+    Active,
+    Disabled,
+    NotPresent,
+    Unplugged
+}
+
+public abstract record AudioFormat(
+    int SampleRateHz,
+    int Channels,
+    AudioSampleFormat SampleFormat);
+
+/// <summary>
+/// Frames equals the sample count, so with more than one interleaved channel it counts samples, not
+/// channel frames.
+/// </summary>
+public record AudioBuffer(ReadOnlyMemory<float> Samples, int FirstFrameIndex = 0)
+{
+    public int Frames => Samples.Length;
+}
+
+/// <summary>
+/// Outcome of one endpoint-recovery attempt.
+/// </summary>
+public enum AudioEndpointRecoveryOutcome
+{
+    NotConfigured,
+    SavedEndpointUsable,
+    SavedEndpointHardwareMismatch,
+    RecoveredSameLocation,
+    RecoveredDifferentLocation,
+    RefusedDifferentLocation,
+    RefusedAmbiguous,
+    RefusedNoCandidate
+}
+
+/// <summary>
+/// The Bound fields record the radio or group the endpoint is assigned to; they are null when it is
+/// unassigned.
+/// </summary>
+public record AudioDeviceDescriptor(
+    string Id,
+    string DisplayName,
+    AudioDeviceDirection Direction,
+    bool IsDefault,
+    bool IsAvailable,
+    AudioDeviceState State = AudioDeviceState.Active,
+    string? HardwareIdentityKey = null,
+    string? ContainerId = null,
+    string? BoundRadioId = null,
+    string? BoundGroupId = null,
+    string? BoundRadioDisplayName = null);
+
+public enum AudioDeviceDirection
+{
+    Capture,
+    Render
+}
+
+public interface IAudioDeviceEnumerator
+{
+    Task<IReadOnlyList<AudioDeviceDescriptor>> EnumerateCaptureDevicesAsync(CancellationToken ct);
+    Task<IReadOnlyList<AudioDeviceDescriptor>> EnumerateRenderDevicesAsync(CancellationToken ct);
+
+    IAudioSource OpenSource(
+        string deviceId,
+        int? requestedSampleRateHz = null);
+
+    IAudioSink OpenSink(
+        string deviceId,
+        int? requestedSampleRateHz = null);
+}
+
+public enum AudioSampleFormat
+{
+    Float32,
+    Int16
+}
+
+public interface IAudioDrainable
+{
+    /// <summary>
+    /// The returned TimeSpan reports how long the drain took, which is at most maxWait.
+    /// </summary>
+    Task<TimeSpan> DrainAsync(TimeSpan maxWait, CancellationToken ct);
+}
+
+public interface IAudioSessionSourceProvider
+{
+    int SessionCaptureSampleRateHz { get; }
+
+    IAudioSource OpenSessionCaptureSource();
+}
+
+public interface IAudioSessionSinkProvider
+{
+    int SessionTransmitSampleRateHz { get; }
+
+    IAudioSink OpenSessionTransmitSink();
+
+    /// <summary>
+    /// This switches transmit audio onto the session path; TransmitAudioStalled reports a stall
+    /// together with a message.
+    /// </summary>
+    void EnableTransmitOverSession(bool enabled);
+
+    event Action<string>? TransmitAudioStalled;
+}
+
+public interface IAudioSink : IAsyncDisposable
+{
+    AudioFormat Format { get; }
+    event Action<Exception>? Faulted;
+    Task StartAsync(CancellationToken ct);
+    Task RenderAsync(AudioBuffer buffer, CancellationToken ct);
+    Task StopAsync();
+}
+
+public interface IAudioSource : IAsyncDisposable
+{
+    AudioFormat Format { get; }
+    event Action<AudioBuffer>? AudioCaptured;
+    event Action<Exception>? Faulted;
+    Task StartAsync(CancellationToken ct);
+    Task StopAsync();
+}
+
+public interface ISerialPortContainerResolver
+{
+    /// <summary>
+    /// Returns null when the port cannot be matched to a hardware container.
+    /// </summary>
+    string? TryGetContainerId(string portName);
+}

@@ -1,0 +1,17 @@
+namespace LORVOLIA.Core.Audio;
+
+/// <summary>Typed result for setup and failover attempts to restore radio audio endpoints.</summary>
+public readonly record struct AudioEndpointRecoveryResult(
+    string DeviceId,
+    AudioEndpointRecoveryOutcome Outcome,
+    string Detail,
+    AudioDeviceDescriptor? Adopted = null)
+{
+    /// <summary>True when the result carries a device id.</summary>
+    public bool Resolved => !string.IsNullOrWhiteSpace(DeviceId);
+    /// <summary>
+    /// Only Repaired and Rediscovered count as recovered; a result can be Resolved with a device id
+    /// yet not Recovered.
+    /// </summary>
+    public bool Recovered => Outcome is AudioEndpointRecoveryOutcome.Repaired or AudioEndpointRecoveryOutcome.Rediscovered;
+}

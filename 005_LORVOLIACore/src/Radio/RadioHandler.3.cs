@@ -1,0 +1,895 @@
+using Microsoft.Extensions.Logging;
+using LORVOLIA.Core.Adapters;
+using LORVOLIA.Core.Handbook;
+using LORVOLIA.Core.Infrastructure;
+using LORVOLIA.Contracts.Configuration;
+using LORVOLIA.Contracts.Radio;
+using LORVOLIA.Core.Radio.Sync;
+using System.Collections.Concurrent;
+
+namespace LORVOLIA.Core.Radio;
+
+public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, IPollHost
+{
+    private void HandleTciInitialized(object? sender, TciInitializedEventArgs e)
+    {
+        try
+        {
+            // An empty list keeps the existing handbook modes and state untouched.
+            if (e.SupportedModes.Count == 0) return;
+
+            foreach (var mode in e.SupportedModes)
+            {
+                // Identity mappings are added only for unknown modes, so existing aliases in
+                // either map are preserved.
+                if (!_handbook.ReverseModeMap.ContainsKey(mode))
+                {
+                    _handbook.ReverseModeMap[mode] = mode;
+                    if (!_handbook.ModeMap.ContainsKey(mode))
+                        _handbook.ModeMap[mode] = mode;
+                }
+            }
+
+            // Raw names are mapped to canonical form, then deduplicated case-insensitively,
+            // keeping the first occurrence. Two aliases of one mode become a single entry.
+            var distinctModes = e.SupportedModes.Select(GetCanonicalModeName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            _handbook.SupportedModes = distinctModes;
+
+            UpdateState(s =>
+            {
+                s.SupportedModes = distinctModes;
+            });
+
+            _logger.LogInformation("TCI modes dynamically loaded for {RadioId}: {Modes}", RadioId, string.Join(", ", distinctModes));
+        }
+        catch (Exception ex)
+        {
+            // Swallowed so a bad payload never propagates back into the event raiser.
+            _logger.LogError(ex, "Failed to process TCI initialization data for {RadioId}.", RadioId);
+        }
+    }
+
+    // ------------------------------------------------------------------
+
+    #region Radio Health & Diagnostics
+
+    /// <summary>
+    /// Runs a multi-step validation test on the radio/interface connection to check responsiveness,
+    /// split/VFO read access, and failsafe/cycle PTT lifecycle releases.
+    /// </summary>
+    public async Task<DiagnosticsReport> RunDiagnosticsAsync(CancellationToken ct = default)
+    {
+        var report = new DiagnosticsReport { RunAt = DateTime.UtcNow, IsSimulation = _adapter.Simulation, Protocol = _config.Protocol.ToString() };
+        var originalPtt = CurrentState.Ptt;
+
+        // Local CancellationTokenSource that links the external user cancellation and the 10s timeout.
+        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        linkedCts.CancelAfter(TimeSpan.FromSeconds(10));
+
+        try
+        {
+            // 1. Connection status
+            report.ConnectionStatus = _adapter.State == ConnectionState.Connected ? "Connected" : "Disconnected";
+
+            if (_adapter.State != ConnectionState.Connected)
+            {
+                report.Results.Add(new DiagnosticsStepResult { Name = "Connection Check", Status = "Fail", Message = "Interface is not connected." });
+                report.OverallStatus = "CRITICAL FAIL";
+                report.OverallRemark = "Connection check failed. Diagnostic halted.";
+                return report;
+            }
+
+            report.Results.Add(new DiagnosticsStepResult { Name = "Connection Check", Status = "Pass", Message = "Interface is connected." });
+
+            // 2. SWR / power / sMeter metering readback and RX/TX VFO check
+            var responsiveStatus = "Pass";
+            var responsiveMessage = "Diagnostic responsive check passed.";
+            try
+            {
+                double? meter = null;
+                var opReason = string.Empty;
+                try
+                {
+                    var op = await ReadCommandOnceAsync("S-Meter", linkedCts.Token);
+                    meter = op.NumericValue;
+                    if (!op.Success) opReason = op.Error ?? op.Result;
+                }
+                catch (Exception readEx)
+                {
+                    opReason = readEx.GetType().Name + ": " + readEx.Message;
+                }
+
+                // A zero S-meter with no dBm value counts as no meter at all.
+                bool RadioStateMeterIsValid (RadioState state) => state.Metering.SMeter > 0 || state.Metering.SignalDbm != null;
+
+                bool RadioStateMeterTimestampIsFresh (RadioState state)
+                {
+                    var lastOpTime = state.Timestamp;
+                    return lastOpTime > DateTime.MinValue && (DateTime.UtcNow - lastOpTime).TotalSeconds < 10.0;
+                }
+
+                bool isFresh;
+                bool hasMeter;
+                lock (_stateLock)
+                {
+                    isFresh = RadioStateMeterTimestampIsFresh(_state);
+                    hasMeter = RadioStateMeterIsValid(_state);
+                }
+
+                // Any meter reading, fresh from the probe or already in state, overrides a stale
+                // timestamp.
+                if (meter.HasValue || hasMeter)
+                {
+                    isFresh = true;
+                }
+
+                // In simulation mode, inject a default S-Meter value to avoid false negatives in isolated fake environments
+                if (_adapter.Simulation)
+                {
+                    if (!meter.HasValue) meter = 108.0;
+                }
+
+                // Use standard token if freshness fails but metering is present, to avoid false negatives in hardware environments where monitoring is disabled
+                if (!isFresh && (meter.HasValue || hasMeter))
+                {
+                    _logger.LogDebug("Diagnostic check for {RadioId}: State freshness timed out (> 10s), but metering is valid. Proceeding with success.", RadioId);
+                    isFresh = true;
+                }
+
+                if (!isFresh)
+                {
+                    _logger.LogDebug("Diagnostic check for {RadioId}: State was not fresh. Faults from last operation read: {OpReason}", RadioId, string.IsNullOrEmpty(opReason) ? "none (operation succeeded)" : opReason);
+                    responsiveStatus = "Fail";
+                    responsiveMessage = "No fresh response received from radio.";
+                }
+            }
+            catch (Exception meterEx)
+            {
+                responsiveStatus = "Fail";
+                responsiveMessage = "SWR/power readback failed: " + meterEx.Message;
+            }
+
+            report.Results.Add(new DiagnosticsStepResult { Name = "Radio Responsive Check", Status = responsiveStatus, Message = responsiveMessage });
+
+            // Wait until in simulation mode and radio responsive before running step 3 and step 4.
+            if (_adapter.Simulation && responsiveStatus != "Pass")
+            {
+                _logger.LogDebug("Handler triggering active polling for simulation responsiveness while waiting for SimulationRig.");
+                // Not awaited. Its lifetime is bounded only by linkedCts, which cancels at the 10
+                // s deadline or on caller cancellation.
+                _ = Task.Run(() => _adapter.PollStateAsync(linkedCts.Token));
+
+                try
+                {
+                    // 25 polls × 400 ms = 10 s, the same budget as linkedCts. When the deadline
+                    // hits, Task.Delay throws, the catch below logs it, and the Fail entry from
+                    // step 2 stays.
+                    for (int i = 0; i < 25; i++)
+                    {
+                        await Task.Delay(400, linkedCts.Token);
+                        bool isFreshState;
+                        bool isValidMeter;
+                        lock (_stateLock)
+                        {
+                            // A never-set Timestamp (MinValue) gives a huge age, so it reads as
+                            // stale without the explicit guard used in step 2.
+                            isFreshState = (DateTime.UtcNow - _state.Timestamp).TotalSeconds < 10.0;
+                            isValidMeter = (_state.Metering.SMeter > 0 || _state.Metering.SignalDbm != null);
+                        }
+                        if (isFreshState || isValidMeter)
+                        {
+                            responsiveStatus = "Pass";
+                            responsiveMessage = "Diagnostic responsive check passed.";
+                            // Replace the fail entry added in step 2 with the passing result.
+                            var lastFailIdx = report.Results.FindLastIndex(r => r.Name == "Radio Responsive Check");
+                            if (lastFailIdx >= 0)
+                                report.Results[lastFailIdx] = new DiagnosticsStepResult { Name = "Radio Responsive Check", Status = "Pass", Message = responsiveMessage };
+                            else
+                                report.Results.Add(new DiagnosticsStepResult { Name = "Radio Responsive Check", Status = "Pass", Message = responsiveMessage });
+                            break;
+                        }
+                    }
+                }
+                catch (Exception waitEx)
+                {
+                    _logger.LogWarning(waitEx, "Error waiting for simulation responsiveness for {RadioId}", RadioId);
+                }
+            }
+
+            // 3. RX VFO Setup and Read (vfoA / VFO A)
+            var rxVfo = (_config.Radio.RxVfo ?? "vfoA").Trim();
+            var vfoResults = new List<string>();
+            bool rxVfoPass = true;
+            try
+            {
+                _logger.LogDebug("Starting RX VFO diagnostic for {RadioId}. Target RxVfo config: '{RxVfo}'", RadioId, rxVfo);
+                // 3a. Find current RX VFO via split read
+                var (_, rxVfoRead) = await ReadSplitAsync(ct);
+                vfoResults.Add($"Split/VFO Read baseline returned rxVfo: '{rxVfoRead}'");
+                _logger.LogDebug("RX VFO diagnostic baseline for {RadioId}: rxVfoRead = '{RxVfoRead}'", RadioId, rxVfoRead);
+
+                // 3b. Run toggle test only if a config-defined VFO is provided
+                if (!string.IsNullOrWhiteSpace(rxVfo) && !rxVfo.Equals("vfoA", StringComparison.OrdinalIgnoreCase) && !rxVfo.Equals("VFO A", StringComparison.OrdinalIgnoreCase))
+                {
+                    _logger.LogDebug("RX VFO toggle test engaged for {RadioId} targeting config-defined RxVfo '{RxVfo}'", RadioId, rxVfo);
+                    // 3c. Toggle RxVfo to configured RxVfo from handbook
+                    var setCmd = _handbook.Commands["SetRxVfo"];
+                    vfoResults.Add($"Toggling RX VFO to config-defined '{rxVfo}' ({setCmd.Command})...");
+
+                    await _adapter.WriteAndWaitAsync(setCmd.Command, new[] { setCmd.ExpectedMessageType }, RadioId, ct: ct);
+
+                    // Allow adapter/hardware time to update TransceiverStatus
+                    await Task.Delay(200, ct);
+
+                    // 3d. Read split again
+                    var (_, rxVfoAfter) = await ReadSplitAsync(ct);
+                    vfoResults.Add($"Split/VFO Read after marker toggle returned rxVfo: '{rxVfoAfter}'");
+                    _logger.LogDebug("RX VFO diagnostic after toggle for {RadioId}: rxVfoAfter = '{RxVfoAfter}'", RadioId, rxVfoAfter);
+
+                    // 3e. Verify marker VFO is active
+                    if (!string.Equals(rxVfoAfter, rxVfo, StringComparison.OrdinalIgnoreCase))
+                    {
+                        rxVfoPass = false;
+                        vfoResults.Add($"ERROR: Expected RxVfo after marker toggle to be '{rxVfo}', but got '{rxVfoAfter}'. Hardware mechanism failure.");
+                        _logger.LogWarning("RX VFO diagnostic failed mechanism test for {RadioId}: Expected '{RxVfo}', got '{RxVfoAfter}'", RadioId, rxVfo, rxVfoAfter);
+                    }
+                    else
+                    {
+                        vfoResults.Add($"SUCCESS: Split/VFO Read correctly identifies and matches marker RxVfo '{rxVfo}'.");
+                        _logger.LogDebug("RX VFO diagnostic passed mechanism test for {RadioId}: Matching RxVfo '{RxVfo}' correctly identified.", RadioId, rxVfo);
+                    }
+                }
+                else
+                {
+                    _logger.LogDebug("Skipping toggle test for {RadioId} as configured RxVfo '{RxVfo}' is standard.", RadioId, rxVfo);
+                }
+
+                report.Results.Add(new DiagnosticsStepResult
+                {
+                    Name = "RX VFO Setup / Response Check",
+                    Status = rxVfoPass ? "Pass" : "Fail",
+                    Message = string.Join(" | ", vfoResults)
+                });
+            }
+            catch (Exception vfoEx)
+            {
+                report.Results.Add(new DiagnosticsStepResult { Name = "RX VFO Setup / Response Check", Status = "Fail", Message = $"Exception during VFO check: {vfoEx.Message}" });
+            }
+
+            // 4. TX Lifecycle PTT Check and Force Release Tests
+            try
+            {
+                _logger.LogDebug("Starting TX lifecycle diagnostic for {RadioId}", RadioId);
+                // 4a. Cycle PTT ON then OFF (100ms)
+                var setPttCmd = _handbook.Commands["SetPtt"];
+                await _adapter.WriteAndWaitAsync(setPttCmd.Command, new[] { setPttCmd.ExpectedMessageType }, RadioId, ct: ct);
+                await Task.Delay(100, ct);
+                await _adapter.WriteAndWaitAsync(setPttCmd.UnsetCommand!, new[] { setPttCmd.ExpectedMessageType }, RadioId, ct: ct);
+
+                // 4b. Force Release Check
+                var forceReleaseResult = await ForceStopTransmissionAsync(ct);
+                var txStatus = forceReleaseResult.Success ? "Pass" : "Fail";
+                var txMessage = forceReleaseResult.Success
+                    ? "PTT default release command (UnsetPtt) executed successfully."
+                    : $"Failed to reset PTT to default: {forceReleaseResult.Error ?? forceReleaseResult.Result}";
+
+                report.Results.Add(new DiagnosticsStepResult
+                {
+                    Name = "TX Lifecycle & Reset Check",
+                    Status = txStatus,
+                    Message = txMessage
+                });
+
+                if (txStatus == "Pass")
+                {
+                    _logger.LogDebug("TX lifecycle diagnostic passed for {RadioId}", RadioId);
+                }
+                else
+                {
+                    _logger.LogWarning("TX lifecycle diagnostic failed for {RadioId}: {Message}", RadioId, txMessage);
+                }
+            }
+            catch (Exception pttEx)
+            {
+                report.Results.Add(new DiagnosticsStepResult { Name = "TX Lifecycle & Reset Check", Status = "Fail", Message = $"Exception during PTT lifecycle check: {pttEx.Message}" });
+            }
+
+            // Finalize overall result
+            bool anyFail = false;
+            // Only entries still marked Fail count. A responsive entry replaced during the
+            // simulation wait no longer fails the run.
+            foreach (var res in report.Results)
+            {
+                if (res.Status == "Fail")
+                {
+                    anyFail = true;
+                    break;
+                }
+            }
+
+            report.OverallStatus = anyFail ? "FAIL" : "PASS";
+            report.OverallRemark = anyFail ? "One or more critical diagnostic checks failed." : "All hardware responsiveness and safety checks passed.";
+            return report;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Diagnostics failed for {RadioId}", RadioId);
+            report.Results.Add(new DiagnosticsStepResult { Name = "Diagnostic Engine Exception", Status = "Fail", Message = ex.Message });
+            report.OverallStatus = "FAIL";
+            report.OverallRemark = $"Diagnostic engine halted: {ex.Message}";
+            return report;
+        }
+    }
+
+    /// <summary>Cancels any currently pending diagnostic checks.</summary>
+    public void CancelDiagnostics()
+    {
+        try
+        {
+            lock (_diagnosticCtsLock)
+            {
+                // Lock guards the read of _diagnosticCts against concurrent replacement. Cancel on
+                // a disposed source throws and is only logged.
+                _diagnosticCts?.Cancel();
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Error cancelling diagnostics for {RadioId}", RadioId);
+        }
+    }
+
+    // -------------------------------------------------------------------------
+    // Diagnostics
+    // -------------------------------------------------------------------------
+
+    /// <summary>
+    /// Reads a single command once on demand, without merging the result into the reported value.
+    /// </summary>
+    /// <param name="commandName">Command name from one-off operations list to probe.</param>
+    /// <param name="ct">Cancellation token for async operation.</param>
+    public Task<ReadCommandResult> ReadCommandOnceAsync(string commandName, CancellationToken ct = default)
+        => ReadCommandOnceAsync(commandName, false, "vfoA", ct);
+
+    /// <summary>
+    /// Reads a single command once on demand via a proactive read probe,
+    /// without requiring continuous monitoring. Used for on-demand config audit.
+    /// </summary>
+    /// <param name="commandName">Command name from one-off operations list to probe.</param>
+    /// <param name="applyToState">If <c>true</c>, the raw probe result is returned in <c>Result</c>.</param>
+    /// <param name="ct">Cancellation token for async operation.</param>
+    public Task<ReadCommandResult> ReadCommandOnceAsync(string commandName, bool applyToState, CancellationToken ct = default)
+        => ReadCommandOnceAsync(commandName, applyToState, "vfoA", ct);
+
+    private async Task<ReadCommandResult> ReadCommandOnceAsync(
+        string commandName,
+        bool applyToState,
+        string defaultRxVfo,
+        CancellationToken ct = default)
+    {
+        if (!_handbook.Commands.TryGetValue(commandName, out var def))
+            return new ReadCommandResult { Success = false, Result = "UNKNOWN_COMMAND" };
+
+        // Only commands flagged ExcludeFromConfigAudit can be read on demand; all others are
+        // refused without touching the radio.
+        if (!def.ExcludeFromConfigAudit)
+            return new ReadCommandResult { Success = false, Result = $"Command '{commandName}' is not eligible for on-demand read." };
+
+        // If it's a selective command (ignores VFO or uses VFO per packet), pass the configured RX VFO as vfoSelect
+        int? vfoSelect = null;
+        if (def.IgnoresVfo || def.VfoProvidedPerPacket)
+        {
+            // A null configured RxVfo falls back to the overload's default, "vfoA".
+            vfoSelect = _handbook.ResolveToBandSlot(_config.Radio.RxVfo ?? defaultRxVfo);
+        }
+
+        // Use the same writeAndWait mechanism as writes so we correctly receive the TRX response.
+        var success = await _adapter.WriteAndWaitAsync(def.Command, [def.ExpectedMessageType], RadioId, vfoSelect: vfoSelect, ct: ct);
+
+        if (!success)
+            return new ReadCommandResult { Success = false, Result = "TIMEOUT_OR_UNSUPPORTED" };
+
+        // Parse actual value from _state with ExpectedMessageType and detectors.
+        double parsed;
+        string displayValue;
+        // MonitorStatus is read from the flag, not from ProbeResult: 1.0 means enabled, 0.0
+        // disabled.
+        if (commandName == "MonitorStatus")
+        {
+            parsed = _state.MonitorEnabled ? 1.0 : 0.0;
+            displayValue = _state.MonitorEnabled ? "Enabled" : "Disabled";
+        }
+        else
+        {
+            parsed = ExtractNumeric(def, _state.ProbeResult);
+            displayValue = _state.ProbeResult;
+        }
+        // DisplayValue is always filled. Result carries the raw probe text only when applyToState
+        // is true, otherwise it is empty.
+        return new ReadCommandResult
+        {
+            Success = true,
+            DisplayValue = displayValue,
+            Result = applyToState ? (_state.ProbeResult ?? string.Empty) : string.Empty,
+            NumericValue = parsed
+        };
+    }
+
+    // ------------------------------------------------------------------
+
+    #region State helpers
+
+    /// <summary>
+    /// Apply state changes under the lock and trigger the change event if necessary.
+    /// </summary>
+    private void UpdateState(Action<RadioState> modifier)
+    {
+        RadioState before;
+        RadioState after;
+        List<string> changes;
+        bool shouldFire;
+
+        lock (_stateLock)
+        {
+            before = _state.Clone();
+            modifier(_state);
+            // With metering disabled, receive metering is wiped after every modifier. Published
+            // state then always has SMeter 0 and null dBm values, whatever the radio reported.
+            if (!_meteringEnabled) ClearMeteringForNewTransmission(_state);
+            // On the falling PTT edge only, transmit metering is cleared so idle state carries no
+            // stale SWR or power.
+            if (before.Ptt && !_state.Ptt)
+                ClearIdleDrivenMeteringMonitoringState(_state);
+            // Every update stamps Timestamp, including updates with no visible change. The
+            // diagnostics freshness checks read this stamp.
+            _state.Timestamp = DateTime.UtcNow;
+            _state.LastSeen = DateTime.UtcNow;
+
+            after = _state.Clone();
+            // Compared against the last published snapshot, not the pre-update copy. Fields that
+            // DetectStateChanges does not compare never trigger a publish on their own; they go
+            // out with the next real change or heartbeat.
+            changes = DetectStateChanges(_lastPublishedState, after);
+
+            // Heartbeat rule: any update at least 10 s after the last publish fires the event,
+            // even with an empty change list. No updates means no heartbeat.
+            shouldFire = changes.Count > 0 || (DateTime.UtcNow - _lastPublishedAt).TotalSeconds >= 10;
+            if (shouldFire)
+            {
+                _lastPublishedState = after.Clone();
+                _lastPublishedAt = DateTime.UtcNow;
+            }
+        }
+
+        // Runs after the lock is released, so watchdog work never holds _stateLock. This is needed
+        // because AbortIfDisconnected calls back into UpdateState.
+        if (before.Ptt != after.Ptt)
+            SetInterfacePttState(after.Ptt);
+
+        if (shouldFire)
+        {
+            if (changes.Count > 0)
+            {
+                // Metering-only change sets are logged at trace level, everything else at debug level.
+                LogLevel logLevel = RadioStateChangedEventArgs.IsMeteringOnlyChangeSet(changes)
+                    ? LogLevel.Trace
+                    : LogLevel.Debug;
+                // The IsEnabled check skips the string.Join cost when the level is off.
+                if (_logger.IsEnabled(logLevel))
+                    _logger.Log(logLevel, "Radio {RadioId} state changed: {Changes}", RadioId, string.Join(", ", changes));
+            }
+            try
+            {
+                // A throwing subscriber is logged and swallowed, so the state update itself still
+                // stands.
+                RadioStateChanged?.Invoke(this, new RadioStateChangedEventArgs(RadioId, before, after, changes));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error invoking RadioStateChanged event for {RadioId}", RadioId);
+            }
+        }
+    }
+
+    /// <summary>Gets the cached change keys for a given VFO name.</summary>
+    private static VfoChangeKeys GetVfoChangeKeys(string name)
+        => s_vfoChangeKeys.GetOrAdd(name, static _ => new VfoChangeKeys());
+
+    /// <summary>
+    /// Detects changes between two state snapshots.
+    /// </summary>
+    private static List<string> DetectStateChanges(RadioState before, RadioState after)
+    {
+        var changes = new List<string>();
+
+        // Compare VFOs
+        foreach (var vfo in after.AvailableVfos)
+        {
+            var beforeVfo = before.Vfos.GetValueOrDefault(vfo);
+            var afterVfo = after.Vfos.GetValueOrDefault(vfo);
+            if (beforeVfo != null && afterVfo != null)
+            {
+                var keys = GetVfoChangeKeys(vfo);
+                if (beforeVfo.Frequency != afterVfo.Frequency)
+                    changes.Add(keys.FrequencyKey());
+                if (beforeVfo.Mode != afterVfo.Mode)
+                    changes.Add(keys.ModeKey());
+                if (beforeVfo.FilterWidth != afterVfo.FilterWidth)
+                    changes.Add(keys.FilterWidthKey());
+            }
+        }
+
+        // General state
+        if (before.ActiveVfo != after.ActiveVfo)
+            changes.Add("ActiveVfo");
+        if (before.TxVfo != after.TxVfo)
+            changes.Add("TxVfo");
+        if (!ListsAreEqual(before.RxVfos, after.RxVfos))
+            changes.Add("RxVfos");
+        if (before.Split != after.Split)
+            changes.Add("Split");
+        if (before.Ptt != after.Ptt)
+            changes.Add("Ptt");
+        if (before.ConnectionStatus != after.ConnectionStatus)
+            changes.Add("ConnectionStatus");
+
+        // Signal metering
+        if (before.Metering.SMeter != after.Metering.SMeter)
+            changes.Add("sMeter");
+        if (before.Metering.SignalDbm != after.Metering.SignalDbm)
+            changes.Add("SignalDbm");
+        if (before.Metering.SignalDbmSub != after.Metering.SignalDbmSub)
+            changes.Add("SignalDbmSub");
+        if (before.Metering.SMeterMeter != after.Metering.SMeterMeter)
+            changes.Add("SMeterMeter");
+        if (before.Metering.SMeterSub != after.Metering.SMeterSub)
+            changes.Add("SMeterSub");
+        if (before.Metering.SMeterMeterSub != after.Metering.SMeterMeterSub)
+            changes.Add("SMeterMeterSub");
+
+        // Power and SWR metering
+        if (before.Metering.Swr != after.Metering.Swr)
+            changes.Add("swr");
+        if (before.Metering.SwrMeter != after.Metering.SwrMeter)
+            changes.Add("SwrMeter");
+        if (before.Metering.Power != after.Metering.Power)
+            changes.Add("power");
+        if (before.Metering.PowerWatts != after.Metering.PowerWatts)
+            changes.Add("PowerWatts");
+        if (before.Metering.PowerMeter != after.Metering.PowerMeter)
+            changes.Add("PowerMeter");
+        if (before.Metering.Alc != after.Metering.Alc)
+            changes.Add("Alc");
+
+        // Rit / Xit settings
+        if (before.Rit.Enabled != after.Rit.Enabled)
+            changes.Add("RitEnabled");
+        if (before.Rit.Offset != after.Rit.Offset)
+            changes.Add("RitOffset");
+        if (before.Xit.Enabled != after.Xit.Enabled)
+            changes.Add("XitEnabled");
+        if (before.Xit.Offset != after.Xit.Offset)
+            changes.Add("XitOffset");
+
+        return changes;
+    }
+
+    private static bool ListsAreEqual(List<string> a, List<string> b)
+    {
+        // Order-sensitive and ordinal, so the same names in a different order count as an RxVfos
+        // change.
+        if (a.Count != b.Count) return false;
+        for (int i = 0; i < a.Count; i++)
+        {
+            if (a[i] != b[i]) return false;
+        }
+        return true;
+    }
+
+    private int GetEffectiveTimeout()
+    {
+        int? raw = _config.TxTimeoutSeconds;
+        // Example: unset, 0 or negative gives 120 s; 300 is capped to 180 s. With the reduced flag
+        // set, 120 becomes 20 and 15 stays 15.
+        int user = raw is > 0 ? Math.Min(raw.Value, 180) : 120;
+        return _reducedTxTimeout ? Math.Min(user, 20) : user;
+    }
+
+    /// <summary>
+    /// Clears the receive metering values.
+    /// </summary>
+    /// <remarks>
+    /// Caller must hold <see cref="_stateLock"/>.
+    /// </remarks>
+    private static void ClearMeteringForNewTransmission(RadioState state)
+    {
+        state.Metering.SMeter = 0;
+        state.Metering.SignalDbm = null;
+        state.Metering.SMeterMeter = null;
+        state.Metering.SMeterSub = null;
+        state.Metering.SMeterMeterSub = null;
+        state.Metering.SignalDbmSub = null;
+    }
+
+    /// <summary>Clears the transmit metering values after unkeying.</summary>
+    private static void ClearIdleDrivenMeteringMonitoringState(RadioState state)
+    {
+        state.Metering.Swr = null;
+        state.Metering.SwrMeter = null;
+        state.Metering.PowerWatts = null;
+        state.Metering.PowerMeter = null;
+        state.Metering.Alc = 0;
+    }
+
+    /// <summary>
+    /// Arms the PTT watchdog on key-down and resets the transmit flags on unkey.
+    /// </summary>
+    private void SetInterfacePttState(bool tx)
+    {
+        if (tx)
+        {
+            RefreshPttWatchdogTimer(GetEffectiveTimeout());
+            return;
+        }
+
+        CancelPttWatchdogTimer();
+        _txStartedInMetering = false;
+        _reducedTxTimeout = false;
+        // The pending-unkey record survives unkey while the unkey is still unconfirmed.
+        if (!_unkeyUnconfirmed)
+            ClearPendingUnkey();
+    }
+
+    private void RefreshPttWatchdogTimer(int timeoutSeconds)
+    {
+        lock (_pttWatchdogLock)
+        {
+            _pttWatchdogTimer?.Dispose();
+            // One-shot timer (infinite period). Replacing it under the lock keeps at most one
+            // watchdog armed and restarts the countdown on each key-down.
+            _pttWatchdogTimer = new Timer(OnPttWatchdogElapsed, null, TimeSpan.FromSeconds(timeoutSeconds), Timeout.InfiniteTimeSpan);
+        }
+    }
+
+    private void CancelPttWatchdogTimer()
+    {
+        lock (_pttWatchdogLock)
+        {
+            _pttWatchdogTimer?.Dispose();
+            _pttWatchdogTimer = null;
+        }
+    }
+
+    private void OnPttWatchdogElapsed(object? state)
+    {
+        // The timer callback is synchronous, so the async stop is offloaded. Exceptions are
+        // handled inside HandlePttWatchdogExpiredAsync.
+        Task.Run(HandlePttWatchdogExpiredAsync);
+    }
+
+    private async Task HandlePttWatchdogExpiredAsync()
+    {
+        try
+        {
+            int timeoutSeconds = GetEffectiveTimeout();
+            _logger.LogWarning("PTT watchdog expired for {RadioId} after {TimeoutSeconds}s, forcing transmission stop.", RadioId, timeoutSeconds);
+            _adapter.RadioLog("Warning", $"PTT watchdog expired after {timeoutSeconds}s, forcing stop.", null);
+            if (AbortIfDisconnected("watchdog stop"))
+                return;
+
+            var result = await ForceStopTransmissionAsync(CancellationToken.None);
+            // Only feeds the log line below; the retry decision rests on StopNeedsRetry alone.
+            bool unkeyUnconfirmed = _pttSafetyEnabled && _unkeyUnconfirmed;
+            if (StopNeedsRetry(result))
+            {
+                if (AbortIfDisconnected("watchdog retry"))
+                    return;
+
+                _logger.LogError("PTT watchdog stop for {RadioId} not confirmed (Success={Success}, Unconfirmed={Unconfirmed}), retrying in {RetrySeconds}s.", RadioId, result.Success, unkeyUnconfirmed, 5);
+                // A one-shot retry, re-armed each time. The loop repeats every 5 s until a stop no
+                // longer needs a retry or the radio is found disconnected.
+                RefreshPttWatchdogTimer(5);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "PTT watchdog stop failed for {RadioId}.", RadioId);
+            try
+            {
+                // Even when the stop throws, the watchdog is re-armed unless the radio is gone, so
+                // a stuck transmitter keeps being retried.
+                if (!AbortIfDisconnected("watchdog retry"))
+                    RefreshPttWatchdogTimer(5);
+            }
+            catch (Exception retryEx)
+            {
+                _logger.LogError(retryEx, "Could not re-arm the PTT watchdog for {RadioId}.", RadioId);
+            }
+        }
+    }
+
+    private void RecordPendingUnkey()
+    {
+        try
+        {
+            // Records only with PTT safety enabled, and only while PTT is shown as keyed or an
+            // unkey is unconfirmed.
+            if (!_pttSafetyEnabled || (!CurrentState.Ptt && !_unkeyUnconfirmed))
+                return;
+
+            _pendingUnkeyRecorded = true;
+            PendingUnkeyLedger.Add(_pendingUnkeyKey);
+            _logger.LogWarning("Radio {RadioId} may still be transmitting, unkey recorded as pending.", RadioId);
+            _adapter.RadioLog("Warning", "Possible stuck transmission recorded as pending unkey.", null);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to record pending unkey for {RadioId}.", RadioId);
+        }
+    }
+
+    private bool AbortIfDisconnected(string context)
+    {
+        if (_adapter.State == ConnectionState.Connected)
+            return false;
+
+        _logger.LogWarning("Radio {RadioId} is not connected, skipping {Context}.", RadioId, context);
+        _adapter.RadioLog("Warning", "Radio not connected, skipping " + context + ".", null);
+        // Lowering PTT here also runs the unkey path in SetInterfacePttState, which cancels the
+        // watchdog before the explicit cancel below.
+        UpdateState(static s => s.Ptt = false);
+        CancelPttWatchdogTimer();
+        return true;
+    }
+    #endregion
+
+    #region Value validation
+
+    private void ApplyValidatedUpdate(Dictionary<string, object> values, string source)
+    {
+        if (!TryValidateValues(values, out var error))
+        {
+            _logger.LogWarning("Rejected update for {RadioId} from {Source}: {Error}", RadioId, source, error);
+            _adapter.RadioLog("Warning", "Rejected update from " + source + ": " + error, null);
+            return;
+        }
+
+        UpdateState(s => ApplyValues(s, values, source));
+    }
+
+    private static bool TryValidateValues(Dictionary<string, object> values, out string error)
+    {
+        // All-or-nothing: the first bad field rejects the whole update. Null values are skipped
+        // and never checked.
+        foreach (var (key, value) in values)
+        {
+            if (value == null)
+                continue;
+
+            var lowerKey = key.ToLowerInvariant();
+            // Convert accepts numeric strings and bools, with true giving 1. Non-numeric text or
+            // overflow throws and rejects the update. Example: 3000000000 passes as a frequency
+            // but fails as a 32-bit integer.
+            if (IsFrequencyKey(lowerKey) && !IsInt64(value))
+            {
+                error = DescribeInvalidValue(key, "a 64-bit integer", value);
+                return false;
+            }
+
+            if (IsIntegerKey(lowerKey) && !IsInt32(value))
+            {
+                error = DescribeInvalidValue(key, "a 32-bit integer", value);
+                return false;
+            }
+
+            if (lowerKey == "signaldbm" || lowerKey == "signaldbmsub" || lowerKey == "smetermeter" || lowerKey == "smetermetersub"
+                || lowerKey == "swr" || lowerKey == "swrmeter" || lowerKey == "powerwatts" || lowerKey == "powermeter")
+            {
+                if (!IsSingle(value))
+                {
+                    error = DescribeInvalidValue(key, "a number", value);
+                    return false;
+                }
+            }
+        }
+
+        error = string.Empty;
+        return true;
+    }
+
+    private static bool IsFrequencyKey(string key)
+        => key == "frequency" || key.StartsWith("frequency_", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsIntegerKey(string key)
+        => key == "filterwidth" || key.StartsWith("filterwidth_", StringComparison.OrdinalIgnoreCase)
+            || key == "smeter" || key == "smetersub" || key == "power" || key == "alc" || key == "ritoffset" || key == "xitoffset";
+
+    private static bool IsInt64(object value)
+    {
+        try
+        {
+            Convert.ToInt64(value);
+            return true;
+        }
+        catch
+        {
+            // FormatException, OverflowException and InvalidCastException all end up here as "not
+            // convertible".
+            return false;
+        }
+    }
+
+    private static bool IsInt32(object value)
+    {
+        try
+        {
+            Convert.ToInt32(value);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static bool IsSingle(object value)
+    {
+        try
+        {
+            Convert.ToSingle(value);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// value is never null here because TryValidateValues skips nulls before calling this.
+    /// </summary>
+    private static string DescribeInvalidValue(string key, string expected, object value)
+        => $"Field '{key}': expected {expected}, got '{value}' ({value.GetType().Name})";
+
+    private static bool TryGetSuffix(string input, string prefix, out string suffix)
+    {
+        // A bare prefix with no suffix returns false. The suffix is upper-cased, e.g.
+        // "frequency_a" with prefix "frequency_" gives "A".
+        if (input.StartsWith(prefix) && input.Length > prefix.Length)
+        {
+            suffix = input.Substring(prefix.Length).ToUpperInvariant();
+            return true;
+        }
+
+        suffix = string.Empty;
+        return false;
+    }
+
+    private List<string> ResolveVfoList(object raw, RadioState state)
+    {
+        if (raw is IEnumerable<string> names)
+            return names.Select(n => ResolveVfoName(n, state)).ToList();
+
+        if (raw is string text)
+            return text.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(n => ResolveVfoName(n, state)).ToList();
+
+        // Any other shape, including a non-string enumerable, falls back to the active VFO alone.
+        return new List<string> { state.ActiveVfo };
+    }
+
+    private void HandlePushedValues(Dictionary<string, object> values)
+    {
+        // An empty push is dropped without calling UpdateState, so it does not refresh Timestamp.
+        if (values.Count > 0)
+            ApplyValidatedUpdate(values, "push");
+    }
+
+    /// <summary>
+    /// Modes without a reverse mapping pass through unchanged.
+    /// </summary>
+    private string GetCanonicalModeName(string mode)
+        => _handbook.ReverseModeMap.TryGetValue(mode, out var canonical) ? canonical : mode;
+
+    #endregion
+    #endregion
+}

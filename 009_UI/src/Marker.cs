@@ -1,0 +1,6 @@
+/// <summary>
+/// Carries no state or members; only its type identity matters.
+/// </summary>
+internal sealed class Marker
+{
+}

@@ -1,0 +1,9 @@
+using NLog;
+
+public static class ViewLog
+{
+    /// <summary>
+    /// Logger is named after this class, so NLog rules can target it.
+    /// </summary>
+    private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+}
