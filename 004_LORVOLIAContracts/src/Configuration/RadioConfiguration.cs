@@ -188,10 +188,10 @@ public class VfoFrequencyOffsetConfiguration
     public long OffsetHz { get; set; }
 
     /// <summary>
-    /// Translation direction, either +OFFSET or -OFFSET.
+    /// Translation direction, either plus or minus.
     /// </summary>
     [JsonPropertyName("direction")]
-    public string Direction { get; set; } = FrequencyTranslation.PlusOffsetMode;
+    public string Direction { get; set; } = VfoFrequencyOffsetDirections.ClientPlusRadio;
 
     /// <summary>
     /// Optional authored lower VFO operating-frequency limit.

@@ -32,6 +32,26 @@ public static class ProtocolConstants
     public const string ControlEndpoint = "control";
 
     /// <summary>
+    /// Endpoint named in a control welcome.
+    /// </summary>
+    public const string ModernEndpoint = ControlEndpoint;
+
+    /// <summary>
+    /// Protocol version named in a control welcome.
+    /// </summary>
+    public const string CurrentVersion = Version;
+
+    /// <summary>
+    /// Default role named in a control welcome.
+    /// </summary>
+    public const string RoleClient = "client";
+
+    /// <summary>
+    /// Message type of the welcome that a group sends to a control client.
+    /// </summary>
+    public const string TypeMasterWelcome = "ptt.v1.welcome";
+
+    /// <summary>
     /// Supported feature flags for control endpoint.
     /// </summary>
     public static readonly IReadOnlyList<string> ControlFeatures = new[]
