@@ -35,18 +35,12 @@ public enum AudioDeviceState
     Unplugged
 }
 
-public abstract record AudioFormat(
-    int SampleRateHz,
-    int Channels,
-    AudioSampleFormat SampleFormat);
-
 /// <summary>
-/// Frames equals the sample count, so with more than one interleaved channel it counts samples, not
-/// channel frames.
+/// Interleaved 16-bit PCM; SampleCount counts frames (one sample per channel).
 /// </summary>
-public record AudioBuffer(ReadOnlyMemory<float> Samples, int FirstFrameIndex = 0)
+public record AudioBuffer(AudioFormat Format, ReadOnlyMemory<byte> Data)
 {
-    public int Frames => Samples.Length;
+    public int SampleCount => Format.Channels <= 0 ? 0 : Data.Length / (2 * Format.Channels);
 }
 
 /// <summary>
@@ -56,30 +50,13 @@ public enum AudioEndpointRecoveryOutcome
 {
     NotConfigured,
     SavedEndpointUsable,
-    SavedEndpointHardwareMismatch,
-    RecoveredSameLocation,
-    RecoveredDifferentLocation,
+    RefusedHardwareIdMismatch,
+    ReplacedByLocationMatch,
+    ReplacedByExplicitHardwareIdPreferOnly,
     RefusedDifferentLocation,
-    RefusedAmbiguous,
+    Ambiguous,
     RefusedNoCandidate
 }
-
-/// <summary>
-/// The Bound fields record the radio or group the endpoint is assigned to; they are null when it is
-/// unassigned.
-/// </summary>
-public record AudioDeviceDescriptor(
-    string Id,
-    string DisplayName,
-    AudioDeviceDirection Direction,
-    bool IsDefault,
-    bool IsAvailable,
-    AudioDeviceState State = AudioDeviceState.Active,
-    string? HardwareIdentityKey = null,
-    string? ContainerId = null,
-    string? BoundRadioId = null,
-    string? BoundGroupId = null,
-    string? BoundRadioDisplayName = null);
 
 public enum AudioDeviceDirection
 {

@@ -1,19 +1,6 @@
 namespace LORVOLIA.Core.Audio;
 
 /// <summary>
-/// The exact endpoint the runtime should open next — including, in the declared-replacement case, the
-/// candidate whose Windows-reported format/channels (not the saved row's — they can differ, and must
-/// pair correctly) the runner then hands back to <c>AudioLinkRuntime.AssignAudioEndpoint</c>. Named
-/// specifically so an ordinary same-slot endpoint drift cannot accidentally pick up a different channel's
-/// format.
-/// </summary>
-public sealed record AudioEndpointRecoveryResult(
-    string? RecoveredDeviceId,
-    AudioEndpointRecoveryOutcome Outcome,
-    string Reason,
-    AudioDeviceDescriptor? ResolvedDevice);
-
-/// <summary>
 /// The one place an "open failed → what endpoint should the next attempt use" decision is allowed to
 /// happen (spec §10.4's "re-enumerate / re-associate / try next candidate / clear the active link" and
 /// §14.8's explicit stable-location/hardware-identity re-association rule).

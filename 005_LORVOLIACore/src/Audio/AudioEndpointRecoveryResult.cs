@@ -10,8 +10,8 @@ public readonly record struct AudioEndpointRecoveryResult(
     /// <summary>True when the result carries a device id.</summary>
     public bool Resolved => !string.IsNullOrWhiteSpace(DeviceId);
     /// <summary>
-    /// Only Repaired and Rediscovered count as recovered; a result can be Resolved with a device id
-    /// yet not Recovered.
+    /// Only a replacement counts as recovered; a result can be Resolved with a device id yet not
+    /// Recovered.
     /// </summary>
-    public bool Recovered => Outcome is AudioEndpointRecoveryOutcome.Repaired or AudioEndpointRecoveryOutcome.Rediscovered;
+    public bool Recovered => Outcome is AudioEndpointRecoveryOutcome.ReplacedByLocationMatch or AudioEndpointRecoveryOutcome.ReplacedByExplicitHardwareIdPreferOnly;
 }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using LORVOLIA.Contracts;
 using LORVOLIA.Contracts.Configuration;
 using Microsoft.Extensions.Logging;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Audio;
 
@@ -161,8 +162,8 @@ public sealed class RadioAudioHub : IAsyncDisposable
             case AudioEndpointRecoveryOutcome.SavedEndpointUsable:
             case AudioEndpointRecoveryOutcome.NotConfigured:
                 break;
-            case AudioEndpointRecoveryOutcome.Adopted:
-            case AudioEndpointRecoveryOutcome.AdoptedFromAnotherPort:
+            case AudioEndpointRecoveryOutcome.ReplacedByLocationMatch:
+            case AudioEndpointRecoveryOutcome.ReplacedByExplicitHardwareIdPreferOnly:
                 _logger.LogWarning("[audio] radio={Radio} {Detail}", _radioId, result.Detail);
                 // Adopted results always carry a descriptor. The new endpoint becomes current
                 // before it is persisted, so a failed persist only costs the saved config, not the

@@ -136,7 +136,7 @@ public class CommandExecutor
 
         // A status of Success with no response bytes is still a failure; it is routed to the
         // generic branch of HandleTransactFailure.
-        if (result.Status != TransactStatus.Success || !result.HasResponse)
+        if (result.Status != TransactStatus.Ok || !result.HasResponse)
         {
             return HandleTransactFailure(opId, sourceMethod, commandDef.Name, result);
         }
@@ -222,7 +222,7 @@ public class CommandExecutor
 
             var result = await _adapter.TransactAsync(request, _defaultTimeout, expectedLength, ct, stripLength, terminator: null).ConfigureAwait(false);
 
-            if (result.Status != TransactStatus.Success || !result.HasResponse)
+            if (result.Status != TransactStatus.Ok || !result.HasResponse)
             {
                 return HandleTransactFailure(opId, sourceMethod, $"{commandDef.Name} step={step.Name}", result);
             }

@@ -13,7 +13,7 @@ namespace LORVOLIA.Core.Handbook;
 /// </summary>
 public partial class RequestDefinition
 {
-    private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger s_logger = LogManager.GetCurrentClassLogger();
     private string _frameTemplate = string.Empty;
     private List<ParameterDefinition> _parameters = new List<ParameterDefinition>();
 
@@ -293,7 +293,7 @@ public partial class RequestDefinition
 /// </summary>
 public class ResponseDefinition
 {
-    private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger s_logger = LogManager.GetCurrentClassLogger();
     private string _pattern = string.Empty;
     private string _successIndicator = string.Empty;
     private bool _expectEcho;
@@ -425,7 +425,7 @@ public class ResponseDefinition
 /// </summary>
 public partial class ResponseFieldDefinition
 {
-    private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger s_logger = LogManager.GetCurrentClassLogger();
     private string _name = string.Empty;
     private string _type = string.Empty;
     private int _startIndex;

@@ -5,6 +5,7 @@ using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Radio;
 using Microsoft.Extensions.Logging;
 using System.Net.WebSockets;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Hub;
 

@@ -1,6 +1,7 @@
 using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Core.Radio;
 using Microsoft.Extensions.Logging;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Hub;
 

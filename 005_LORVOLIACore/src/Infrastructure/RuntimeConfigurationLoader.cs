@@ -12,7 +12,7 @@ namespace LORVOLIA.Core.Infrastructure;
 /// </summary>
 public static class RuntimeConfigurationLoader
 {
-    private static readonly Logger log = LogManager.GetCurrentClassLogger();
+    private static readonly NLog.Logger log = LogManager.GetCurrentClassLogger();
 
     public static RuntimeConfiguration Load()
     {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using LORVOLIA.Core.CAT;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Contracts.Radio;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Radio;
 

@@ -3,6 +3,7 @@ using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Handbook;
 using System.Diagnostics;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Radio;
 

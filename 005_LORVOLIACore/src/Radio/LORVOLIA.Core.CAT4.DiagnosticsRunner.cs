@@ -1,5 +1,6 @@
 using LORVOLIA.Contracts;
 using LORVOLIA.Contracts.Radio;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Radio;
 

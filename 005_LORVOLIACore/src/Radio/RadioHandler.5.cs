@@ -8,6 +8,7 @@ using LORVOLIA.Core.Profiles;
 using LORVOLIA.Core.Radio.Sync;
 using LORVOLIA.Core.Transport;
 using Microsoft.Extensions.Logging;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Radio;
 

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Core.Radio;
+using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Validation;
 
