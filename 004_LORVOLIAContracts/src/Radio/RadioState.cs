@@ -152,6 +152,45 @@ namespace LORVOLIA.Contracts.Radio
         [JsonIgnore]
         public Dictionary<string, string> DynamicVfoValues { get; set; } = [];
 
+        /// <summary>VFO names under which slice-based radios report their slices.</summary>
+        public const string SliceA = Radio.Vfo.A;
+        public const string SliceB = Radio.Vfo.B;
+
+        /// <summary>A VFO with no frequency, for a slice that is not loaded.</summary>
+        public static VfoState CreateEmptyVfo(string vfo) => new() { Vfo = vfo, Frequency = 0, Mode = string.Empty };
+
+        /// <summary>Applies <paramref name="update"/> to the named VFO, creating it when absent.</summary>
+        public void WithVfo(string vfo, Action<VfoState> update)
+        {
+            if (!Vfos.TryGetValue(vfo, out var current))
+                Vfos[vfo] = current = new VfoState { Vfo = vfo };
+            update(current);
+        }
+
+        /// <summary>The active slice of a slice-based radio is its active VFO.</summary>
+        [JsonIgnore]
+        public string ActiveSlice
+        {
+            get => ActiveVfo;
+            set => ActiveVfo = value;
+        }
+
+        /// <summary>Raised whenever a slice is loaded again, so band data cached for it is stale.</summary>
+        [JsonIgnore]
+        public int BandIndexSequence { get; set; }
+
+        [JsonIgnore]
+        public bool InterlockReady { get; set; }
+
+        [JsonIgnore]
+        public int InterlockState { get; set; }
+
+        [JsonIgnore]
+        public int AtuStatus { get; set; }
+
+        [JsonIgnore]
+        public int AtuState { get; set; }
+
         /// <summary>
         /// Deep copy for the mutable state: lists, the VFO dictionary, RIT/XIT, metering and
         /// dynamic VFO values get fresh containers, so edits to the copy do not touch the source.
@@ -194,7 +233,12 @@ namespace LORVOLIA.Contracts.Radio
                 FrequencyResolution = FrequencyResolution,
                 FrequencyGroups = FrequencyGroups,
                 RatedPowerWatts = RatedPowerWatts,
-                DynamicVfoValues = new Dictionary<string, string>(DynamicVfoValues)
+                DynamicVfoValues = new Dictionary<string, string>(DynamicVfoValues),
+                BandIndexSequence = BandIndexSequence,
+                InterlockReady = InterlockReady,
+                InterlockState = InterlockState,
+                AtuStatus = AtuStatus,
+                AtuState = AtuState
             };
         }
     }

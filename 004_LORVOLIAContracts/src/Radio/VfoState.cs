@@ -38,6 +38,10 @@ namespace LORVOLIA.Contracts.Radio
             set => filterWidth = value;
         }
 
+        /// <summary>Gap between the receive and transmit antenna of a slice, as a slice-based radio reports it.</summary>
+        [JsonIgnore]
+        public int Split { get; set; }
+
         [JsonPropertyName("frequencyOffset")]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public VfoFrequencyOffsetConfiguration? FrequencyOffset { get; set; }

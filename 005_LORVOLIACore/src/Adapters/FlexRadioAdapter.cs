@@ -156,7 +156,7 @@ public class FlexRadioAdapter : AdapterBase, IPushMessageSource
                     RadioIdentifier, parameters.Host, port);
             }
             State = ConnectionState.Error;
-            RaiseError(ex, ex.Message, isDisconnected: true);
+            RaiseError(ex, ex.Message, isFatal: true);
             return false;
         }
     }
@@ -410,7 +410,7 @@ public class FlexRadioAdapter : AdapterBase, IPushMessageSource
                         _logger.LogWarning("{RadioId} receive loop IO ended: {Message}", RadioIdentifier, ex.Message);
                         WireLog("RX", null, $"[receive io error] {ex.Message}");
                         State = ConnectionState.Disconnected;
-                        RaiseError(ex, ex.Message, isDisconnected: true);
+                        RaiseError(ex, ex.Message, isFatal: true);
                     }
                     break;
                 }
@@ -427,7 +427,7 @@ public class FlexRadioAdapter : AdapterBase, IPushMessageSource
                         WireLog("RX", null, "[closed by peer]");
                         State = ConnectionState.Disconnected;
                         var closed = new IOException("Connection closed by FlexRadio");
-                        RaiseError(closed, closed.Message, isDisconnected: true);
+                        RaiseError(closed, closed.Message, isFatal: true);
                     }
                     break;
                 }
@@ -450,7 +450,7 @@ public class FlexRadioAdapter : AdapterBase, IPushMessageSource
             if (!ct.IsCancellationRequested)
             {
                 _logger.LogError(ex, "Error in FlexRadio receive loop for {RadioId}", RadioIdentifier);
-                RaiseError(ex, ex.Message, isDisconnected: true);
+                RaiseError(ex, ex.Message, isFatal: true);
                 State = ConnectionState.Disconnected;
             }
         }

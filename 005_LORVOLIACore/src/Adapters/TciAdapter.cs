@@ -11,10 +11,8 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using LORVOLIA.Core.Audio;
-using LORVOLIA.Core.Contracts.Diagnostics;
 using LORVOLIA.Core.Infrastructure;
 using Microsoft.Extensions.Logging;
-using LORVOLIA.Core.Records;
 
 namespace LORVOLIA.Core.Adapters;
 

@@ -16,8 +16,8 @@ public static class AudioChannelAdapter
     /// to upmix something it has no defensible way to spread out.
     /// </summary>
     /// <remarks>
-    /// <paramref name="audioCaptureChannel"/> only matters for the stereo→mono case: an explicit "R"
-    /// device option takes the right channel (a debug setting mirroring the device row's
+    /// <paramref name="audioCaptureChannel"/> only matters for the stereo→mono case: an explicit "right"
+    /// (<c>AudioCaptureChannels.RightPlus</c>) takes the right channel (a debug setting mirroring the device row's
     /// <c>audio_capture_channel</c>), anything else takes the left channel. Always outputs
     /// a fresh buffer when a conversion actually happens (never the input itself).
     /// </remarks>
@@ -108,12 +108,12 @@ public static class AudioChannelAdapter
     }
 
     /// <summary>Stereo → mono by taking one channel of every frame at the same sample rate: the right
-    /// channel for "R" (case-insensitively), the left channel otherwise.</summary>
+    /// channel for "right" (case-insensitively), the left channel otherwise.</summary>
     private static AudioBuffer StereoToMono(AudioBuffer captured, string audioCaptureChannel)
     {
         // Offset 2 selects the right sample inside each 4-byte frame; null, empty or any other
         // value falls back to offset 0, the left channel.
-        int channelOffset = string.Equals(audioCaptureChannel, "R", StringComparison.OrdinalIgnoreCase)
+        int channelOffset = string.Equals(audioCaptureChannel, LORVOLIA.Contracts.Configuration.AudioCaptureChannels.RightPlus, StringComparison.OrdinalIgnoreCase)
             ? sizeof(short)
             : 0;
 

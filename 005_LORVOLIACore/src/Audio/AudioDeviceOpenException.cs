@@ -26,4 +26,12 @@ public sealed class AudioDeviceOpenException : Exception
     /// shows something actionable, not <c>&ldquo;HRESULT&rdquo;</c> or a stack frame.
     /// </summary>
     public string OperatorMessage { get; }
+
+    public AudioDeviceOpenException(string deviceId, AudioDeviceOpenFailure failure, string operatorMessage, Exception? innerException)
+        : base(operatorMessage, innerException)
+    {
+        DeviceId = deviceId;
+        Failure = failure;
+        OperatorMessage = operatorMessage;
+    }
 }

@@ -15,7 +15,7 @@ public static class TciLegacyAudioDevices {
                 // Ordinal compare against the normalized type; a null connection passes null to
                 // Normalize.
                 if (!string.Equals(ConnectionTypes.Normalize(r.Connection?.Type),
-                        ConnectionTypes.TciLegacy, StringComparison.Ordinal)) continue;
+                        ConnectionTypes.Tci, StringComparison.Ordinal)) continue;
                 bool hadCapture = Has(r.AudioCaptureDeviceId, r.AudioCaptureDeviceName,
                     r.AudioCaptureDeviceHardwareId, r.AudioCaptureDeviceLocation);
                 bool hadRender = Has(r.AudioRenderDeviceId, r.AudioRenderDeviceName,

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using LORVOLIA.Contracts.Configuration;
+using LORVOLIA.Core.Infrastructure;
 
 namespace LORVOLIA.Core.Discovery;
 

@@ -833,7 +833,7 @@ public static class ConfigValidator
         }
 
         // No bridge requested means there is no TCP port or audio radio to check.
-        if (state == BridgeProfileState.None)
+        if (state == BridgeProfileState.Disabled)
             return;
 
         // A profile not in this build is warned about but still goes through the audio and port

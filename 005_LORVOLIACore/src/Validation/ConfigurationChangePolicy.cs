@@ -39,7 +39,7 @@ public static class ConfigurationChangePolicy
             {
                 return new ErrorInfo
                 {
-                    Code = ErrorCodes.GroupRuntimeConfigurationChangeRequiresRestart,
+                    Code = ErrorCodes.GroupMustBeStoppedForConfigurationChange,
                     Message = $"Group '{newGroup.Id}' must be disabled before updating name, control port, authentication, autostart, or shutdown policy."
                 };
             }
@@ -55,11 +55,11 @@ public static class ConfigurationChangePolicy
                 // A radio counts as active only when the running group's status lists it. A
                 // changed radio absent from the status, or in a group with no status entry, is
                 // accepted.
-                if (groupStatus?.Radios.Any(r => r.Id == newRadio.Id) == true)
+                if (groupStatus?.Radios.Any(r => r.RadioId == newRadio.Id) == true)
                 {
                     return new ErrorInfo
                     {
-                        Code = ErrorCodes.RadioRuntimeConfigurationChangeRequiresRestart,
+                        Code = ErrorCodes.RadioMustBeStoppedForConfigurationChange,
                         Message = $"Radio '{newRadio.Id}' must be disabled before temporarily changing connection or runtime settings in group '{newGroup.Id}'."
                     };
                 }
@@ -110,14 +110,14 @@ public static class ConfigurationChangePolicy
     }
 
     /// <summary>
-    /// Created, Stopped and Disabled count as idle, and every other state counts as active. A newly
+    /// Unknown (never connected), Stopped and Disconnected count as idle, and every other state counts as active. A newly
     /// added status value is therefore treated as active by default.
     /// </summary>
     public static bool IsRadioRuntimeActive(RadioConnectionStatus state)
     {
         return state is not RadioConnectionStatus.Stopped
-               and not RadioConnectionStatus.Disabled
-               and not RadioConnectionStatus.Created;
+               and not RadioConnectionStatus.Disconnected
+               and not RadioConnectionStatus.Unknown;
     }
 
     public static bool AuthenticationSettingsEqual(AuthenticationSettings? left, AuthenticationSettings? right)

@@ -85,7 +85,7 @@ internal sealed class FlexStatusHandler : IPushComputedHandler
             // not applied to it.
             if (!sliceInUse && sliceLetter != null)
             {
-                _host.UpdateState(s => s.Vfo = RadioState.CreateEmptyVfo(sliceLetter));
+                _host.UpdateState(s => s.Vfos[sliceLetter] = RadioState.CreateEmptyVfo(sliceLetter));
                 _host.Logger.LogDebug("[{RadioId}] Slice {Slice}: empty VFO (slice unloaded)", _host.RadioId, sliceHandle, sliceLetter);
                 return;
             }
@@ -113,7 +113,7 @@ internal sealed class FlexStatusHandler : IPushComputedHandler
             // The value arrives in MHz; for example 14.0745 MHz becomes 14,074,500 Hz, with halves
             // rounded away from zero.
             long freqHz = (long)Math.Round(freqMhz * 1_000_000.0, MidpointRounding.AwayFromZero);
-            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo with { Frequency = freqHz }));
+            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo.Frequency = freqHz));
         }
 
         if (pairs.TryGetValue("mode", out var modeRaw))
@@ -121,7 +121,7 @@ internal sealed class FlexStatusHandler : IPushComputedHandler
             // Radio mode names are translated through the handbook, and unknown names are stored
             // unchanged.
             string normalizedMode = _host.Handbook.ReverseModeMap.TryGetValue(modeRaw, out var mapped) ? mapped : modeRaw;
-            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo with { Mode = normalizedMode }));
+            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo.Mode = normalizedMode));
         }
 
         if (pairs.TryGetValue("rx_ant", out var rxAntRaw) && int.TryParse(rxAntRaw, out int rxAntIdx) &&
@@ -130,7 +130,7 @@ internal sealed class FlexStatusHandler : IPushComputedHandler
             // Split is the absolute gap between tx and rx antenna indexes, so rx 1 and tx 2 gives
             // 1. Both must parse, or Split is left alone.
             int splitOffset = Math.Abs(txAntIdx - rxAntIdx);
-            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo with { Split = splitOffset }));
+            _host.UpdateState(s => s.WithVfo(sliceLetter, vfo => vfo.Split = splitOffset));
         }
 
         // Only "1" sets the transmit VFO; "0" leaves TxVfo unchanged and does not clear it.
