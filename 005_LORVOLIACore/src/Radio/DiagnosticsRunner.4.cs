@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using LORVOLIA.Core.Handbook;
-using LORVOLIA.Core.Helpers;
-using LORVOLIA.Core.Radio.Protocol;
 
 namespace LORVOLIA.Core.Radio;
 

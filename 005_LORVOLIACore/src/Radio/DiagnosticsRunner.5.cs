@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using LORVOLIA.CAT;
 
 namespace LORVOLIA.Core.Radio;
 

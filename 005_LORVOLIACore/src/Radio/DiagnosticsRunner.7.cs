@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using LORVOLIA.Core.CAT;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Contracts.Radio;
 using j = LORVOLIA.Strings;

@@ -1,19 +1,13 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using LORVOLIA.Contracts.Handbook;
-using LORVOLIA.Contracts.Managers;
 using LORVOLIA.Contracts.Protocol;
-using LORVOLIA.Contracts.Protocol.Models;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Audio;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Core.Infrastructure;
-using LORVOLIA.Core.Nerds;
 using LORVOLIA.Core.Radio.Sync;
-using Environment = LORVOLIA.Contracts.Radio.Environment;
-using Radio = LORVOLIA.Contracts.Radio.Radio;
-using RadioStatus = LORVOLIA.Contracts.Radio.RadioStatus;
 
 namespace LORVOLIA.Core.Radio;
 

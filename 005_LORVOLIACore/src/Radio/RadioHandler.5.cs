@@ -1,12 +1,8 @@
 using System.Collections.Concurrent;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
-using LORVOLIA.Core.Fingerprint;
 using LORVOLIA.Core.Handbook;
-using LORVOLIA.Core.Network;
-using LORVOLIA.Core.Profiles;
 using LORVOLIA.Core.Radio.Sync;
-using LORVOLIA.Core.Transport;
 using Microsoft.Extensions.Logging;
 using j = LORVOLIA.Strings;
 

@@ -1,7 +1,6 @@
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Radio.Sync;
-using LORVOLIA.Core.Radio.Protocol;
 using Microsoft.Extensions.Logging;
 
 namespace LORVOLIA.Core.Radio;

@@ -7,20 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Handbook;
-using LORVOLIA.Core.Models;
-using LORVOLIA.Core.Models.Configuration;
 using LORVOLIA.Core.Radio.Sync;
-using LORVOLIA.Core.TCP.Server;
-using LORVOLIA.Core.Utilities;
-using LORVOLIA.Core.Utilities.KeyerSerial;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using System.Xml.Linq;
-using LORVOLIA.Core.Serialization;
-using RadioConnectionStatus = LORVOLIA.Contracts.Radio.ConnectionStatus;
-using RadioMode = LORVOLIA.Contracts.Radio.Mode;
+using RadioConnectionStatus = LORVOLIA.Contracts.Radio.RadioConnectionStatus;
 using RadioState = LORVOLIA.Contracts.Radio.RadioState;
-using WireFrames = LORVOLIA.Contracts.Radio.Frames.V2;
 
 namespace LORVOLIA.Core.Radio
 {

@@ -6,9 +6,7 @@ using LORVOLIA.Core.Audio;
 using LORVOLIA.Core.Infrastructure;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Core.Radio.Sync;
-using LORVOLIA.Core.TrafficLogging;
 using Microsoft.Extensions.Logging;
-using LORVOLIA.Localization;
 
 namespace LORVOLIA.Core.Radio;
 
