@@ -125,17 +125,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     return graphBuilderConnected;
   }
 
-  public async Task DisconnectAsync(CancellationToken ct = default)
-  {
-    await this.eef.DisconnectAsync(ct);
-
-    // Connection is gone — level reading is switched off so no read is attempted against it.
-    this.eei = false;
-
-    // Release the state gate so nothing keeps waiting on the dead connection.
-    this.ReleaseStateGate();
-  }
-
   /// <summary>
   /// Waits — until <paramref name="graphBuilderCancelConnectionRequestToken"/> is cancelled —
   /// for the connection to become established. Completes on the adapter's
@@ -759,12 +748,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
       this.TryRadioLog(RadioAudioTaxonomy.DriverDefect, errorMessage);
       return CommandResult.Fail("INVALID_CONFIG", errorMessage);
     }
-  }
-
-  public async ValueTask DisposeAsync()
-  {
-    // Disposal only disconnects; adapter event handlers are not detached here.
-    await this.DisconnectAsync().ConfigureAwait(false);
   }
 
   RadioHandbook IPushHost.Handbook => this.eeg;

@@ -11,10 +11,10 @@ namespace LORVOLIA.Core.Radio;
 public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, IPollHost
 {
     private const string InstanceCommandName = "auto_info";
-    private const string RitCommandName = "rit";
-    private const string RitOffsetCommandName = "rit_offset";
+    private const string RitCommandName = "set_rit";
+    private const string RitOffsetCommandName = "set_rit_offset";
     private const string RitClearCommandName = "rit_clear";
-    private const string PowerCommandName = "power";
+    private const string PowerCommandName = "set_power";
     private const int MaxRitOffsetHz = 9999;
     private const int MinPower = 1;
     private const int MaxPower = 100;
@@ -129,8 +129,8 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         _logger.LogDebug("[{Radio}] SetRit: enabled={Enabled}, offset={Offset}", RadioId, enabled, offsetHz);
 
         var result = await SendSerializedAsync(RitCommandName, state => ApplyRitEnabledState(state, enabled), ct,
-            ("enabled", enabled),
-            ("offsetHz", offsetHz),
+            ("enabled", enabled ? 1 : 0),
+            ("offset_hz", offsetHz),
             ("targetVfo", targetVfo),
             ("requestedRxVfo", requestedRxVfo),
             ("vfo", targetVfo),
@@ -172,7 +172,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             return CommandResult.Fail("INVALID_PARAMETER", $"Power {power} is out of range {MinPower}-{MaxPower}.");
         }
 
-        return await SendSerializedAsync(PowerCommandName, null, ct,
+        return await SendSerializedAsync(PowerCommandName, s => s.Metering.Power = power, ct,
             ("power", power),
             ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));
     }
@@ -186,7 +186,14 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         _logger.LogDebug("[{Radio}] ClearRit", RadioId);
 
         if (!Commands.Commands.ContainsKey(RitClearCommandName))
+        {
+            // Without a clear command, clearing RIT sends set_rit with enabled 0, and the cache also
+            // resets the offset to 0, so disabled RIT never shows a leftover offset.
+            if (Commands.Commands.ContainsKey(RitCommandName))
+                return await ExecuteParameterlessBooleanControlAsync(
+                    RitCommandName, 0, delegate(RadioState s) { s.Rit.Enabled = false; s.Rit.Offset = 0; }, ct);
             return CommandResult.Fail("NOT_SUPPORTED", "RIT clear command not supported by this radio");
+        }
 
         return await SendSerializedAsync(RitClearCommandName, ApplyRitClearedState, ct,
             ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));

@@ -188,6 +188,12 @@ namespace LORVOLIA.Core.Radio
             return await ExecuteCommandAndWaitForSetAsync(commandName, stateUpdate, cancellationToken, finalParameters.ToArray());
         }
 
+        /// <summary>
+        /// Set a VFO frequency. <paramref name="vfo"/> must name a VFO advertised by this radio (<see cref="RadioState.AvailableVfos"/>).
+        /// Ham transceivers have a fixed physical VFO count (e.g. <c>"A"</c>/<c>"B"</c>, <c>"Main"</c>/<c>"Sub1"</c>); pass any
+        /// value outside that set and handbook command-building fails rather than silently falling back to the active VFO.
+        /// Omitting <paramref name="vfo"/> (or passing null/empty) targets the radio's currently active VFO.
+        /// </summary>
         public async Task<CommandResult> SetFrequencyAsync(long frequency, string? vfo = null, CancellationToken cancellationToken = default)
         {
             _ifaceAdapter.RadioLog("InterfaceBrain", $"SetFrequencyAsync({frequency}, vfo: {vfo ?? "current"}");
@@ -206,30 +212,29 @@ namespace LORVOLIA.Core.Radio
 
             // When the handbook says SetFrequency acts only on the current VFO, sending it for
             // another VFO would retune the wrong one, so that case is routed or refused here.
-            if (_handbook.Commands.TryGetValue("SetFrequency", out var setDefinition)
-                && string.Equals(setDefinition.VfoScope, "Current", StringComparison.OrdinalIgnoreCase)
+            if (_handbook.Commands.TryGetValue("set_frequency", out var setDefinition)
+                && string.Equals(setDefinition.VfoScope, "active", StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(targetVfo, currentVfo, StringComparison.OrdinalIgnoreCase))
             {
                 // The other-VFO command is used only when the target is exactly the inactive VFO;
                 // any other target, such as a third VFO, gets the scope conflict below.
-                if (_handbook.Commands.ContainsKey("SetOtherVfoFrequency")
+                if (_handbook.Commands.ContainsKey("set_other_vfo_frequency")
                     && string.Equals(GetInactiveVfo(CurrentState), targetVfo, StringComparison.OrdinalIgnoreCase))
                 {
                     _logger.LogDebug("[{RadioId}] Setting {Vfo} (other: {OtherVfo}) to {Frequency} via the other-VFO command.",
                         RadioId, targetVfo, otherVfo, frequency);
 
-                    return await ExecuteCommandAndWaitForSetAsync("SetOtherVfoFrequency",
+                    return await ExecuteCommandAndWaitForSetAsync("set_other_vfo_frequency",
                         state =>
                         {
-                            // Names the expected state by matching VFO names; a target that is
-                            // neither A nor B changes nothing in the expectation.
-                            if (string.Equals(state.CurrentVfoA.Name, targetVfo, StringComparison.OrdinalIgnoreCase))
-                                state.CurrentVfoA.FrequencyRaw = frequency;
-                            else if (string.Equals(state.CurrentVfoB.Name, targetVfo, StringComparison.OrdinalIgnoreCase))
-                                state.CurrentVfoB.FrequencyRaw = frequency;
+                            // The cached VFO is the one named, else the active VFO. A VFO name not in
+                            // Vfos gets an entry, so the update never throws after the radio accepted it.
+                            state.WithVfo(targetVfo, v => v.Frequency = frequency);
                         },
                         cancellationToken,
                         ("[Frequency]", frequency),
+                        ("frequency", frequency),
+                        ("vfo", targetVfo),
                         ("[Vfo]", targetVfo),
                         ("[OtherVfo]", otherVfo),
                         ("[ActiveVfo]", targetVfo),
@@ -246,16 +251,12 @@ namespace LORVOLIA.Core.Radio
 
             _logger.LogDebug("[{RadioId}] Setting {Vfo} (other: {OtherVfo}) to {Frequency}.", RadioId, targetVfo, otherVfo, frequency);
 
-            return await ExecuteCommandAndWaitForSetAsync("SetFrequency",
-                state =>
-                {
-                    if (string.Equals(state.CurrentVfoA.Name, targetVfo, StringComparison.OrdinalIgnoreCase))
-                        state.CurrentVfoA.FrequencyRaw = frequency;
-                    else if (string.Equals(state.CurrentVfoB.Name, targetVfo, StringComparison.OrdinalIgnoreCase))
-                        state.CurrentVfoB.FrequencyRaw = frequency;
-                },
+            return await ExecuteCommandAndWaitForSetAsync("set_frequency",
+                state => state.WithVfo(targetVfo, v => v.Frequency = frequency),
                 cancellationToken,
                 ("[Frequency]", frequency),
+                ("frequency", frequency),
+                ("vfo", targetVfo),
                 ("[Vfo]", targetVfo),
                 ("[OtherVfo]", otherVfo),
                 ("[ActiveVfo]", targetVfo),

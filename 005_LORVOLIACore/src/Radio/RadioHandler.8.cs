@@ -141,51 +141,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         // Pending work is cancelled and state reset only after the adapter has disconnected.
         CancelPending();
         ResetConnectionState();
+
+        // Release the state gate so nothing keeps waiting on the dead connection.
+        ReleaseStateGate();
     }
 
-    public async Task<CommandResult> SwapVfosAsync(CancellationToken ct = default)
-    {
-        _adapter.RadioLog("FlowControl", "VfoSwap", null);
-        _logger.LogDebug("SwapVfos called on radio {RadioId}", RadioId);
-
-        if (!_cmdHandler.Commands.ContainsKey("VfoSwap"))
-            return CommandResult.Fail(CommandResult.StatusNotSupported, "VFO swap is not supported for this radio.");
-
-        // The swap always uses the first two entries of AvailableVfos, as source and target, in
-        // that order.
-        var firstVfo = _cmdHandler.AvailableVfos.ElementAtOrDefault(0);
-        var secondVfo = _cmdHandler.AvailableVfos.ElementAtOrDefault(1);
-        if (string.IsNullOrWhiteSpace(firstVfo) || string.IsNullOrWhiteSpace(secondVfo))
-            return CommandResult.Fail(CommandResult.StatusNotSupported, "This radio does not expose two VFOs.");
-
-        // Each VFO must resolve to a code and group before anything is sent; the first failure is
-        // returned as is.
-        if (!TryResolveVfoSelection(firstVfo, out var firstCode, out var firstGroup, out var firstFailure))
-            return firstFailure;
-
-        if (!TryResolveVfoSelection(secondVfo, out var secondCode, out var secondGroup, out var secondFailure))
-            return secondFailure;
-
-        return await SendCommandAsync("VfoSwap", null, ct,
-            ("sourceVfo", firstCode),
-            ("sourceGroup", firstGroup),
-            ("targetVfo", secondCode),
-            ("targetGroup", secondGroup),
-            ("trx", _radioDefinition.Connection.TrxIndex.GetValueOrDefault()));
-    }
-
-    public async Task<CommandResult> SendRawAsync(byte[] data, CancellationToken ct = default)
-    {
-        _adapter.RadioLog("FlowControl",
-            $"RAW TX hex=[{BitConverter.ToString(data)}] ascii=[{WireFormat.ToAsciiSafe(data)}]", null);
-        _logger.LogDebug("Raw send on radio {RadioId}: {Hex} ({Ascii})",
-            RadioId, BitConverter.ToString(data), WireFormat.ToAsciiSafe(data));
-
-        // Raw bytes bypass command building and response handling; success means only that the
-        // adapter accepted the send.
-        if (!await _adapter.SendAsync(data, ct))
-            return CommandResult.Fail(CommandResult.StatusError, "Failed to send raw bytes to the radio.");
-
-        return CommandResult.Ok(null);
-    }
 }

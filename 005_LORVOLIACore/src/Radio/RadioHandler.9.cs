@@ -28,9 +28,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
         _logger.LogDebug("[{RadioId}] Setting XIT enabled={Enabled} offset={Offset}", RadioId, enabled, offsetHz);
 
-        CommandResult result = await ExecuteCommandAsync("set_xit", state => state.Xit = enabled, cancellationToken,
-            ("enabled", enabled),
-            ("offset", offsetHz),
+        CommandResult result = await ExecuteCommandAsync("set_xit", state => state.Xit.Enabled = enabled, cancellationToken,
+            ("enabled", enabled ? 1 : 0),
+            ("offset_hz", offsetHz),
             ("vfo", vfo),
             ("vfoArg", vfoArg),
             ("targetVfo", vfo),
@@ -52,11 +52,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         return await SetXitOffsetAsync(offsetHz.Value, cancellationToken);
     }
 
-    public async Task<CommandResult> SetXitOffsetAsync(int offsetHz, CancellationToken cancellationToken)
-    {
-        return await ExecuteCommandAsync("set_xit_offset", offsetHz, state => state.XitOffset = offsetHz, cancellationToken);
-    }
-
     public async Task<CommandResult> StopTransmitAsync(CancellationToken cancellationToken)
     {
         // If CW is being sent, stopping the Morse sender comes first; plain PTT off is the
@@ -73,7 +68,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         return await SetPttAsync(false, cancellationToken);
     }
 
-    public async Task<CommandResult> SetPttAsync(bool transmit, CancellationToken cancellationToken)
+    private async Task<CommandResult> SendPttCommandAsync(bool transmit, CancellationToken cancellationToken)
     {
         _adapter.RadioLog("Radio", $"SetPtt({transmit})", null);
 
@@ -91,8 +86,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             _logger.LogDebug("[{RadioId}] Transmit audio over session {State}", RadioId, sendAudio ? "enabled" : "disabled");
         }
 
+        // The handbook expects PTT as 1 or 0, not a boolean.
         CommandResult result = await ExecuteCommandAsync("set_ptt", state => state.Ptt = transmit, cancellationToken,
-            ("enabled", transmit),
+            ("enabled", transmit ? 1 : 0),
             ("vfo", vfo),
             ("vfoArg", vfoArg),
             ("targetVfo", vfo),
@@ -116,6 +112,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        await DisconnectAsync().ConfigureAwait(false);
         StopHeartbeat();
         StopRecovery();
 
@@ -139,7 +136,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         GC.SuppressFinalize(this);
     }
 
-    public async Task<CommandResult> SwapVfoAsync(CancellationToken cancellationToken)
+    public async Task<CommandResult> VfoSwapAsync(CancellationToken cancellationToken = default)
     {
         _adapter.RadioLog("Radio", "vfo_swap", null);
         _logger.LogDebug("[{RadioId}] Swapping VFOs", RadioId);

@@ -159,33 +159,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             this, this, _adapter, _logger, config.Connection.TrxIndex ?? 0, config.Connection.SlicePair);
     }
 
-    /// <summary>
-    /// Set a VFO frequency. <paramref name="vfo"/> must name a VFO advertised by this radio (<see cref="RadioState.AvailableVfos"/>).
-    /// Ham transceivers have a fixed physical VFO count (e.g. <c>"A"</c>/<c>"B"</c>, <c>"Main"</c>/<c>"Sub1"</c>); pass any
-    /// value outside that set and handbook command-building fails rather than silently falling back to the active VFO.
-    /// Omitting <paramref name="vfo"/> (or passing null/empty) targets the radio's currently active VFO.
-    /// </summary>
-    public async Task<CommandResult> SetFrequencyAsync(long frequencyHz, string? vfo = null, CancellationToken ct = default)
-    {
-        var response = await _fallbackExecutor.ExecuteAsync(
-            "set_frequency",
-            new Dictionary<string, object> { ["frequency"] = frequencyHz, ["vfo"] = vfo ?? string.Empty },
-            ct);
-
-        if (response.Success)
-        {
-            // The cached VFO is the one named, else the active VFO, else the first known VFO, else
-            // the reserved token. A VFO name not in Vfos makes the indexer throw inside the update
-            // even though the radio already accepted the command.
-            var targetVfo = !string.IsNullOrEmpty(vfo) ? vfo
-                : !string.IsNullOrEmpty(GetCurrentState().ActiveVfo) ? GetCurrentState().ActiveVfo
-                : GetCurrentState().Vfos.Keys.FirstOrDefault() ?? ReservedUnselectedVfoToken;
-            UpdateState(s => s.Vfos[targetVfo].Frequency = frequencyHz);
-        }
-
-        return response;
-    }
-
     /// <param name="vfo">Optional VFO target.</param>
     public async Task<CommandResult> SetModeAsync(string mode, int? filterWidth = null, string? vfo = null, CancellationToken ct = default)
     {
@@ -241,19 +214,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         return response;
     }
 
-    public async Task<CommandResult> SetPttAsync(bool enabled, CancellationToken ct = default)
-    {
-        // The handbook expects PTT as 1 or 0, not a boolean.
-        var response = await _fallbackExecutor.ExecuteAsync("set_ptt", new Dictionary<string, object> { ["enabled"] = enabled ? 1 : 0 }, ct);
-
-        if (response.Success)
-        {
-            UpdateState(s => s.Ptt = enabled);
-        }
-
-        return response;
-    }
-
     private async Task<CommandResult> OnAdapterStateChanged(bool connected, CancellationToken ct)
     {
         if (connected)
@@ -293,32 +253,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         return CommandResult.SuccessResult();
     }
 
-    public async Task<CommandResult> SetRitAsync(bool enabled, int? offsetHz = null, CancellationToken ct = default)
-    {
-        // Hamlib handles RIT/XIT itself and returns at once; those paths do not update the cached
-        // state here, so it changes only when the radio reports it.
-        if (_adapter is HamlibAdapter ham) return await ham.SetRitAsync(enabled, offsetHz, ct);
-        var response = await _fallbackExecutor.ExecuteAsync(
-            "set_rit",
-            new Dictionary<string, object?> { ["enabled"] = enabled ? 1 : 0, ["offset_hz"] = offsetHz },
-            ct);
-        if (response.Success)
-            UpdateState(s => { s.RitEnabled = enabled; if (offsetHz.HasValue) s.RitOffsetHz = offsetHz.Value; });
-        return response;
-    }
-
-    public async Task<CommandResult> SetXitAsync(bool enabled, int? offsetHz = null, CancellationToken ct = default)
-    {
-        if (_adapter is HamlibAdapter ham) return await ham.SetXitAsync(enabled, offsetHz, ct);
-        var response = await _fallbackExecutor.ExecuteAsync(
-            "set_xit",
-            new Dictionary<string, object?> { ["enabled"] = enabled ? 1 : 0, ["offset_hz"] = offsetHz },
-            ct);
-        if (response.Success)
-            UpdateState(s => { s.XitEnabled = enabled; if (offsetHz.HasValue) s.XitOffsetHz = offsetHz.Value; });
-        return response;
-    }
-
     public async Task<CommandResult> SetRitOffsetAsync(int offsetHz, CancellationToken ct = default)
     {
         if (_adapter is HamlibAdapter ham) return await ham.SetRitOffsetAsync(offsetHz, ct);
@@ -348,23 +282,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             commandName, new Dictionary<string, object?> { ["enabled"] = value }, ct);
         if (response.Success)
             UpdateState(updateState);
-        return response;
-    }
-
-    public async Task<CommandResult> ClearRitAsync(CancellationToken ct = default)
-    {
-        if (_adapter is HamlibAdapter ham) return await ham.ClearRitAsync(ct);
-        // Clearing RIT sends set_rit with enabled 0, and the cache also resets the offset to 0, so
-        // disabled RIT never shows a leftover offset.
-        return await ExecuteParameterlessBooleanControlAsync(
-            "set_rit", 0, delegate(RadioState s) { s.RitEnabled = false; s.RitOffsetHz = 0; }, ct);
-    }
-
-    public async Task<CommandResult> SetPowerAsync(int power, CancellationToken ct = default)
-    {
-        var response = await _fallbackExecutor.ExecuteAsync("set_power", new Dictionary<string, object?> { ["power"] = power }, ct);
-        if (response.Success)
-            UpdateState(s => s.Power = power);
         return response;
     }
 
@@ -464,13 +381,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     {
         if (_adapter is HamlibAdapter ham) return await ham.VfoEqualizeAsync(ct);
         var response = await _fallbackExecutor.ExecuteAsync("vfo_equalize", new Dictionary<string, object?>(), ct);
-        return response;
-    }
-
-    public async Task<CommandResult> VfoSwapAsync(CancellationToken ct = default)
-    {
-        if (_adapter is HamlibAdapter ham) return await ham.VfoSwapAsync(ct);
-        var response = await _fallbackExecutor.ExecuteAsync("vfo_swap", new Dictionary<string, object?>(), ct);
         return response;
     }
 
