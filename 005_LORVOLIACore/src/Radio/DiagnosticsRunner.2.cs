@@ -138,7 +138,7 @@ internal sealed partial class DiagnosticsRunner
                 var outcome = await WaitForReadBackAsync(KnownCommands.CwSpeed, null, ct);
                 // Any outcome other than TimedOut falls through and is judged by the state value
                 // itself.
-                if (outcome == ReadBackOutcome.TimedOut)
+                if (outcome == ReadBackResult.ReadFailed)
                 {
                     Log("✗ CW Speed: read-back timed out");
                     _results.Add(DiagTestResult.Fail(testName, "Read-back timed out", verifyStopwatch.Elapsed));

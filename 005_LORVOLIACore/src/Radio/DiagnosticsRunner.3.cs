@@ -56,7 +56,7 @@ internal sealed partial class DiagnosticsRunner
                     }
 
                     var outcome = await RunCommandStepAsync("VFO-CHAN-GAIN", null, ct);
-                    if (outcome == StepOutcome.Fail)
+                    if (outcome == ReadBackResult.ReadFailed)
                     {
                         Log($"  VFO_{channel} — FAIL (command step failed)");
                         failures.Add($"VFO_{channel} command step failed");

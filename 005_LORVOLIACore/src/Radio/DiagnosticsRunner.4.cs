@@ -99,7 +99,7 @@ internal sealed partial class DiagnosticsRunner
 
             // Only NoResponse counts as unreadable; any other outcome falls through to comparing
             // the cached value from getValue.
-            if (await ReadBackAsync(refreshKey, null, ct) == ReadBackOutcome.NoResponse)
+            if (await ReadBackAsync(refreshKey, null, ct) == ReadBackResult.ReadFailed)
             {
                Log($"[TEŞHİS]   {commandKey} [{value}] yazıldı ama geri okuma yanıt vermedi");
                errors.Add($"[{value}] okunamadı");
@@ -215,7 +215,7 @@ internal sealed partial class DiagnosticsRunner
             return;
          }
 
-         if (await ReadBackAsync("rit", null, ct) == ReadBackOutcome.NoResponse)
+         if (await ReadBackAsync("rit", null, ct) == ReadBackResult.ReadFailed)
          {
             Log("[TEŞHİS] RIT temizlendi ama geri okuma yanıt vermedi");
             _tests.Add(DiagTestResult.Fail(RitClearKey, "RIT okunamadı", swAll.Elapsed));

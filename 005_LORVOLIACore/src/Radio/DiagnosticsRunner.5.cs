@@ -46,7 +46,7 @@ internal sealed partial class DiagnosticsRunner
     {
         // A command missing from the CAT database is recorded as a skip, and nothing is sent, so
         // no restore is needed.
-        if (!_engine.Commands.ContainsKey(commandName))
+        if (!_handbook.Commands.ContainsKey(commandName))
         {
             Log($"SKIP: {testName} — command '{commandName}' not in CAT database");
             _testResults.Add(DiagTestResult.Skip(testName, $"{commandName} not found"));
@@ -124,7 +124,7 @@ internal sealed partial class DiagnosticsRunner
 
                     // Only a missing reply to the query counts as failure here; any other status
                     // moves on to read the control, so the verdict rests on the control's value.
-                    if (await ReadBackAsync(queryCommandName, null, ct) == ReadbackStatus.NoResponse)
+                    if (await ReadBackAsync(queryCommandName, null, ct) == ReadBackResult.ReadFailed)
                     {
                         Log($"  FAIL: {commandName}({desiredState}) — no response to state query");
                         failReasons.Add($"Set({desiredState}): no response");

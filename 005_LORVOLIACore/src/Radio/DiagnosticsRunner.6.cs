@@ -140,7 +140,7 @@ internal sealed partial class DiagnosticsRunner
         {
             // Short pause so the radio has applied the write before it is queried.
             await Task.Delay(150, ct);
-            var readResult = await _transceiver.ReadCommandOnceAsync(readCommand, isOneShot: true, ct);
+            var readResult = await _transceiver.ReadCommandOnceAsync(readCommand, true, ct);
             return readResult.Success ? ReadBackResult.Ok : ReadBackResult.ReadFailed;
         }
 

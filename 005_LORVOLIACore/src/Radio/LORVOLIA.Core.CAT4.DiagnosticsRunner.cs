@@ -15,7 +15,7 @@ internal sealed partial class DiagnosticsRunner
     {
         Log(j.us(-1576736198));
         var fanoutModes = new[] { j.us(-1576734395), j.us(-1576734345), j.us(-1576734343), j.us(-1576734491) }
-            .Where(mode => _profile.Commands.ContainsKey(_adapter!.GetOperationName(mode)))
+            .Where(mode => _profile.Commands.ContainsKey(GetOperationName(mode)))
             .ToList();
 
         // If no candidate mode has a command, the run records one skip result and performs no mode

@@ -109,14 +109,14 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
   {
     bool graphBuilderConnected;
 
-    graphBuilderConnected = await this.eef.ConnectAsync(ct);
+    graphBuilderConnected = await this.EnsureReadyAsync(ct);
 
     if (graphBuilderConnected)
     {
       // A control-link event (re)arms the state gate.
       this.ArmStateGate();
       // Only polled radios start the poll path here; push-based radios rely on unsolicited data.
-      if (this.eeg.IsPolled)
+      if (!this.eeg.IsPushBased)
       {
         this.gat();
       }
@@ -164,8 +164,8 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
       return true;
     }
 
-    this.eef.ConnectionStateChanged += graphBuilderConnectionStateChangedDelegate;
-    this.eef.ErrorOccurred += graphBuilderConnectionAttemptFailedDelegate;
+    this.eef.StateChanged += graphBuilderConnectionStateChangedDelegate;
+    this.eef.Error += graphBuilderConnectionAttemptFailedDelegate;
     try
     {
       // Checked again after subscribing: a Connected transition that fired between the first check
@@ -186,8 +186,8 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     }
     finally
     {
-      this.eef.ConnectionStateChanged -= graphBuilderConnectionStateChangedDelegate;
-      this.eef.ErrorOccurred -= graphBuilderConnectionAttemptFailedDelegate;
+      this.eef.StateChanged -= graphBuilderConnectionStateChangedDelegate;
+      this.eef.Error -= graphBuilderConnectionAttemptFailedDelegate;
     }
   }
 
@@ -260,15 +260,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     catch (Exception ex)
     {
       this.eed.LogError(ex, "[{Id}] failed to log to audio", this.RadioId);
-    }
-  }
-
-  private async Task ProbeTransportRecoveryAsync(CancellationToken graphBuilderPendableCommandRecoveryToken)
-  {
-    var graphBuilderKeywordResult = await this.eef.ReadCommandResultAsync(this.eeg.ModelProbe, graphBuilderPendableCommandRecoveryToken);
-    if (graphBuilderKeywordResult != null)
-    {
-      this.TryRadioLog(RadioAudioTaxonomy.RecoveryEvent, $"{graphBuilderKeywordResult.StatusMessage} - {(graphBuilderKeywordResult.Success ? "transport recovered" : "transport recovery failed")}");
     }
   }
 
@@ -564,190 +555,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
       return graphBuilderCustomCommandResult;
     }
 
-    // ── Connectionless one-shot path ────────────────────────────────────────────────
-    // These commands never go through the long-lived control link; they use their own
-    // throwaway connection and complete fully inside the call.
-    if (string.Equals(graphBuilderCommandDefinition.Connectionless, "always", StringComparison.OrdinalIgnoreCase))
-    {
-      ReadCommandResult graphBuilderConnectionlessResult = await this.eef.ReadCommandOneShotAsync(graphBuilderCommandName, graphBuilderCancelCommandRequestToken).ConfigureAwait(false);
-
-      // An unhandled one-shot is reported as a security incident carrying the command
-      // name, a sanitised preview of the reply and the byte count.
-      if (!graphBuilderConnectionlessResult.ParsedHandled)
-      {
-        this.eef.SecurityIncident(DiagnosticSecurityIncidentKind.UnhandledOneShot, "command", $"{graphBuilderConnectionlessResult.StatusMessage} - {(graphBuilderConnectionlessResult.Success ? "host unhandled" : "one-shot failed")}", new Dictionary<string, object?>
-        {
-          ["command_name"] = graphBuilderCommandName,
-          ["byte_count"] = graphBuilderConnectionlessResult.Data?.Length ?? 0,
-          ["reply_handled"] = false,
-          ["reply_preview"] = ClientSyncSafetyTaxonomy.SanitizePreviewText(graphBuilderConnectionlessResult.Data),
-        });
-      }
-
-      CommandResult graphBuilderConnectionlessResultPublished;
-      if (!graphBuilderConnectionlessResult.Success)
-      {
-        graphBuilderConnectionlessResultPublished = CommandResult.Fail("CONTROL_FAILED", $"Connectionless command '{graphBuilderCommandName}' failed: {graphBuilderConnectionlessResult.StatusMessage}");
-      }
-      else
-      {
-        // Success with a parsed reply yields an UNHANDLED pending result; success without one
-        // yields a pending result under the command name.
-        graphBuilderConnectionlessResultPublished = graphBuilderConnectionlessResult.ParsedHandled
-          ? CommandResult.Pending("UNHANDLED", $"Connectionless command '{graphBuilderCommandName}' returned a reply the host handled (synchronization skipped): {graphBuilderConnectionlessResult.StatusMessage}", new Dictionary<string, object?> { ["reply_preview"] = ClientSyncSafetyTaxonomy.SanitizePreviewText(graphBuilderConnectionlessResult.Data) })
-          : CommandResult.Pending(graphBuilderCommandName, $"Connectionless command '{graphBuilderCommandName}' synced from reply: {graphBuilderConnectionlessResult.StatusMessage}");
-      }
-      return graphBuilderConnectionlessResultPublished;
-    }
-
-    // Read once; validation, dictionary keying and the emission-order fallback all use this
-    // snapshot.
-    string graphBuilderStateMachineState = this.GetActiveVfo();
-
-    // ── State validation ─────────────────────────────────────────
-    // Skip validation if no expected_state is defined (query/stateless commands)
-    if (graphBuilderCommandDefinition.ExpectedState != null)
-    {
-      // Check connection state
-      if (graphBuilderCommandDefinition.ExpectedState.Connected == true && !this.eef.IsConnected)
-      {
-        var errorMessage = $"Command '{graphBuilderCommandName}' requires connection, but radio is not connected";
-        this.eed.LogWarning(errorMessage);
-        return CommandResult.Fail("NOT_CONNECTED", errorMessage);
-      }
-
-      // Check that radio's current external value is allowed
-      if (graphBuilderCommandDefinition.ExpectedState.RadioState != null && !graphBuilderCommandDefinition.ExpectedState.RadioState.Contains(graphBuilderStateMachineState, StringComparer.OrdinalIgnoreCase))
-      {
-        var errorMessage = $"Command '{graphBuilderCommandName}' requires radio state [{string.Join(", ", graphBuilderCommandDefinition.ExpectedState.RadioState)}], but current is {graphBuilderStateMachineState}";
-        this.eed.LogWarning(errorMessage);
-        return CommandResult.Fail("INVALID_STATE", errorMessage);
-      }
-    }
-
-    // Install the caller's parameters before the frame is rendered.
-    if (graphBuilderValueTupleArray != null && graphBuilderValueTupleArray.Length != 0)
-    {
-      // Replaces the definition's parameter set for this call; keys must be unique or ToDictionary
-      // throws.
-      graphBuilderCommandDefinition.Parameters = new Dictionary<string, object?>(graphBuilderValueTupleArray.ToDictionary(t => t.Key, t => (object?)t.Value));
-    }
-
-    // State-conditional fan-out: a command holding a state frame dictionary picks its
-    // frame from that dictionary by the requested state value.
-    if (graphBuilderCommandDefinition.EmitsDictionaryFrame())
-    {
-      // Optional prefix for the standard radio state names; the dictionaries are keyed
-      // without it.
-      const string graphBuilderCanonicalRadioStatePrefix = "RadioState_";
-
-      // The first parameter the gat predicate accepts supplies the dictionary key; with no such
-      // parameter, or a null value, the active VFO is used.
-      string graphBuilderDictionaryKeyToken = graphBuilderValueTupleArray!.FirstOrDefault(t => this.gat(t.Key)).Value?.ToString() ?? graphBuilderStateMachineState;
-      // Strips the prefix case-insensitively, so "RadioState_TX" and "TX" select the same frame.
-      string graphBuilderDictionaryKey = graphBuilderDictionaryKeyToken.StartsWith(graphBuilderCanonicalRadioStatePrefix, StringComparison.OrdinalIgnoreCase) ? graphBuilderDictionaryKeyToken.Substring(graphBuilderCanonicalRadioStatePrefix.Length) : graphBuilderDictionaryKeyToken;
-
-      if (!graphBuilderCommandDefinition.TryGetStateFrame(graphBuilderDictionaryKey, out string? graphBuilderStateFrame))
-      {
-        // Fallback: position in the comma-separated emission order.
-        int graphBuilderIdxInEmissionOrder = Array.IndexOf(graphBuilderStateMachineState.Split(',').Select(p => p.Trim()).ToArray(), graphBuilderDictionaryKey);
-        if (graphBuilderIdxInEmissionOrder < 0 || !graphBuilderCommandDefinition.TryGetStateFrameByOrder(graphBuilderIdxInEmissionOrder, out graphBuilderStateFrame))
-        {
-          var errorMessage2 = $"Command '{graphBuilderCommandName}': no state_frame for dictionary key '{graphBuilderDictionaryKey}' ({graphBuilderStateMachineState}) in either dictionary or emission_order '{graphBuilderCommandDefinition.EmissionOrder}'";
-          this.eed.LogWarning("[{Id}] {Message}", this.RadioId, errorMessage2);
-          return CommandResult.Fail("INVALID_STATE_SELECTION", errorMessage2);
-        }
-      }
-
-      // Consume the keying token — it is not a frame parameter.
-      graphBuilderCommandDefinition.Parameters.Remove(graphBuilderCommandDefinition.DictionarySelector);
-      graphBuilderCommandDefinition.SelectedFrame = graphBuilderStateFrame;
-    }
-
-    if (graphBuilderCommandDefinition.Parameters != null)
-    {
-      // Check required parameters
-      foreach (var param in graphBuilderCommandDefinition.Parameters)
-      {
-        // Any null-valued parameter stops the call before anything is sent; the result is Pending,
-        // not Fail.
-        if (param.Value == null)
-        {
-          return CommandResult.Pending(graphBuilderCommandName, $"Required parameter '{param.Key}' is missing");
-        }
-      }
-    }
-    // ── Send path: FRAME-templated command ────────────────────────
-    // Full placeholder substitution runs before encoding so no text placeholder
-    // reaches the wire.
-    if (!string.IsNullOrEmpty(graphBuilderCommandDefinition.Frame) || graphBuilderCommandDefinition.HasSelectedFrame)
-    {
-      // fan-out selected its variant; otherwise the command's own template.
-      string graphBuilderFrameDescription = graphBuilderCommandDefinition.HasSelectedFrame ? graphBuilderCommandDefinition.SelectedFrame! : graphBuilderCommandDefinition.Frame!;
-      byte[] graphBuilderBytesToSend;
-      bool graphBuilderFrameIsReady = this.TryRenderFrame(graphBuilderFrameDescription, graphBuilderCommandName, out graphBuilderBytesToSend);
-      if (!graphBuilderFrameIsReady)
-      {
-        graphBuilderCustomCommandResult = CommandResult.Fail("COMMAND_FAILED", $"Command '{graphBuilderCommandName}' failed to execute, command bytes not sent to radio.");
-        return graphBuilderCustomCommandResult;
-      }
-
-      // Optimistic state update so the GUI reflects the send immediately.
-      this.efi(graphBuilderRadioStateUpdater);
-
-      // Bidirectional command: the reply is read back with a bounded wait and becomes
-      // this method's result.
-      if (graphBuilderCommandDefinition.IsBidirectional)
-      {
-        var graphBuilderCommandToken = this.NextCommandToken();
-        // The token is added after the frame bytes were already rendered, so it only reaches
-        // routing and reply handling, not the rendered bytes.
-        graphBuilderCommandDefinition.Parameters ??= new Dictionary<string, object?>();
-        graphBuilderCommandDefinition.Parameters["command_token_value"] = graphBuilderCommandToken;
-        graphBuilderCommandDefinition.Parameters["command_token"] = graphBuilderCommandDefinition.CommandTokenPrefix + graphBuilderCommandToken;
-
-        // Routing may split one rendered frame into several writes; each is recorded and sent in
-        // order.
-        foreach (byte[] graphBuilderRoutedBytes in this.eef.RouteCommandBytes(graphBuilderCommandDefinition, graphBuilderBytesToSend))
-        {
-          this.eef.RecordAttempt(graphBuilderCommandName, new(graphBuilderRoutedBytes), ConnectionState.Connected);
-          await this.eef.SendCommandAsync(graphBuilderRoutedBytes, graphBuilderCancelCommandRequestToken);
-        }
-
-        // expected_reply_prefix when the command carries one, else the driver's ack_prefix.
-        var graphBuilderReadCommandResult = await this.eef.ReadCommandResultAsync(graphBuilderCommandDefinition.ExpectedReplyPrefix ?? new(this.eeg.AckPrefix), graphBuilderCancelCommandRequestToken, graphBuilderCommandDefinition.ReplyDeadline);
-        if (!graphBuilderReadCommandResult.ParsedHandled)
-        {
-          this.eef.SecurityIncident(DiagnosticSecurityIncidentKind.MissingReply, "command", $"{this.eef.FallbackStatus()} - {(graphBuilderReadCommandResult.Success ? "host read it" : "no reply received")} after {graphBuilderCommandDefinition.AckTimeoutMs} ms");
-          graphBuilderCustomCommandResult = CommandResult.Fail("COMMAND_FAILED", $"Command '{graphBuilderCommandName}' receive failed: {graphBuilderReadCommandResult.StatusMessage}");
-          return graphBuilderCustomCommandResult;
-        }
-
-        this.eef.RecordAck(this.GetActiveVfo(), new(graphBuilderReadCommandResult.AckPrefix), ConnectionState.Connected);
-
-        graphBuilderCustomCommandResult = CommandResult.Pending(graphBuilderCommandName, $"Bi directional command received for tsid {graphBuilderCommandToken}: {graphBuilderReadCommandResult.StatusMessage}");
-        return graphBuilderCustomCommandResult;
-      }
-
-      foreach (byte[] graphBuilderRoutedBytes in this.eef.RouteCommandBytes(graphBuilderCommandDefinition, graphBuilderBytesToSend))
-      {
-        this.eef.RecordAttempt(graphBuilderCommandName, new(graphBuilderRoutedBytes), ConnectionState.Connected);
-        await this.eef.SendCommandAsync(graphBuilderRoutedBytes, graphBuilderCancelCommandRequestToken);
-      }
-
-      // The message shows the command's own frame template even when a dictionary variant was
-      // sent.
-      graphBuilderCustomCommandResult = CommandResult.Pending(graphBuilderCommandName, $"Frame-templated command '{graphBuilderCommandName}' emitted ({graphBuilderCommandDefinition.Frame})");
-      return graphBuilderCustomCommandResult;
-    }
-
-    // A command without a frame template is a driver configuration defect.
-    {
-      var errorMessage = $"Command '{graphBuilderCommandName}' has no frame template and no wtlist_dictionary_template for the radio's dictionary selector - a driver configuration defect (commands carry a `frame`, generator commands carry a dictionary)";
-      this.eed.LogWarning("[{Id}] {Message}", this.RadioId, errorMessage);
-      this.TryRadioLog(RadioAudioTaxonomy.DriverDefect, errorMessage);
-      return CommandResult.Fail("INVALID_CONFIG", errorMessage);
-    }
+    // The handbook's command model has no frame templates, state frames or connectionless
+    // one-shots, so a command runs through the handbook executor like every other command.
+    return await this.SendSerializedAsync(graphBuilderCommandName, graphBuilderRadioStateUpdater, graphBuilderCancelCommandRequestToken, graphBuilderValueTupleArray);
   }
 
   RadioHandbook IPushHost.Handbook => this.eeg;
@@ -816,7 +626,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
   private void ResetSignalReadings()
   {
-    this.efi(s => s.ClearSignalReadings());
+    this.efi(s => ClearMeteringForNewTransmission(s));
   }
 
   private void OnAdapterConnectionStateChanged(object? graphBuilderSourceObject, ConnectionStateChangedEventArgs graphBuilderEventArgs)

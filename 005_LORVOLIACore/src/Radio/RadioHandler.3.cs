@@ -99,52 +99,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         string defaultRxVfo,
         CancellationToken ct = default)
     {
-        if (!_handbook.Commands.TryGetValue(commandName, out var def))
-            return new ReadCommandResult { Success = false, Result = "UNKNOWN_COMMAND" };
-
-        // Only commands flagged ExcludeFromConfigAudit can be read on demand; all others are
-        // refused without touching the radio.
-        if (!def.ExcludeFromConfigAudit)
-            return new ReadCommandResult { Success = false, Result = $"Command '{commandName}' is not eligible for on-demand read." };
-
-        // If it's a selective command (ignores VFO or uses VFO per packet), pass the configured RX VFO as vfoSelect
-        int? vfoSelect = null;
-        if (def.IgnoresVfo || def.VfoProvidedPerPacket)
-        {
-            // A null configured RxVfo falls back to the overload's default, "vfoA".
-            vfoSelect = _handbook.ResolveToBandSlot(_config.Radio.RxVfo ?? defaultRxVfo);
-        }
-
-        // Use the same writeAndWait mechanism as writes so we correctly receive the TRX response.
-        var success = await _adapter.WriteAndWaitAsync(def.Command, [def.ExpectedMessageType], RadioId, vfoSelect: vfoSelect, ct: ct);
-
-        if (!success)
-            return new ReadCommandResult { Success = false, Result = "TIMEOUT_OR_UNSUPPORTED" };
-
-        // Parse actual value from _state with ExpectedMessageType and detectors.
-        double parsed;
-        string displayValue;
-        // MonitorStatus is read from the flag, not from ProbeResult: 1.0 means enabled, 0.0
-        // disabled.
-        if (commandName == "MonitorStatus")
-        {
-            parsed = _state.MonitorEnabled ? 1.0 : 0.0;
-            displayValue = _state.MonitorEnabled ? "Enabled" : "Disabled";
-        }
-        else
-        {
-            parsed = ExtractNumeric(def, _state.ProbeResult);
-            displayValue = _state.ProbeResult;
-        }
-        // DisplayValue is always filled. Result carries the raw probe text only when applyToState
-        // is true, otherwise it is empty.
-        return new ReadCommandResult
-        {
-            Success = true,
-            DisplayValue = displayValue,
-            Result = applyToState ? (_state.ProbeResult ?? string.Empty) : string.Empty,
-            NumericValue = parsed
-        };
+        // The read goes through the same transaction path as polling (ReadCommandAsync); the
+        // configured RX VFO default is not needed there, since the handbook command names its VFO.
+        return await ReadAndApplyAsync(commandName, applyToState, "once", ct);
     }
 
     // ------------------------------------------------------------------
@@ -225,7 +182,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
     /// <summary>Gets the cached change keys for a given VFO name.</summary>
     private static VfoChangeKeys GetVfoChangeKeys(string name)
-        => s_vfoChangeKeys.GetOrAdd(name, static _ => new VfoChangeKeys());
+        => s_vfoChangeKeys.GetOrAdd(name, static vfo => new VfoChangeKeys(vfo));
 
     /// <summary>
     /// Detects changes between two state snapshots.

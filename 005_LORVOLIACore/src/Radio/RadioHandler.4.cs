@@ -69,9 +69,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       {
         // The state stores the radio-side mode from MapModeToRadio, the same value sent as "mode",
         // not the inbound name.
-        state.Mode = _protocol.MapModeToRadio(requestedMode);
-        state.Frequency = frequency;
-        state.Vfo = requestedVfo;
+        state.WithVfo(requestedVfo, v => v.Mode = _protocol.MapModeToRadio(requestedMode));
+        if (frequency.HasValue) state.WithVfo(requestedVfo, v => v.Frequency = frequency.Value);
+        state.ActiveVfo = requestedVfo;
       }),
       cancellationToken,
       ("mode", mapped),
@@ -128,7 +128,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
     // against a radio that failed to connect.
     if (_audio != null)
     {
-      await _audio.PrepareAsync(cancellationToken);
+      _audio.PrepareEndpoints();
     }
 
     var connectParameters = new ConnectionParameters
@@ -161,13 +161,13 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       {
         _logger.LogWarning("[{RadioId}] EnsureReady: Serial connect failed to open port ({Failure})", RadioId, RepeatedFailureLog.Describe(currentTransportFailureCount));
       }
-      SetRadioState(s => s.Status = Constants.OFFLINE);
+      SetRadioState(s => s.ConnectionStatus = Constants.OFFLINE);
       return false;
     }
 
     _handlerLogState.Reset();
     EmitRadioState();
-    SetRadioState(s => s.Status = Constants.CONNECTED);
+    SetRadioState(s => s.ConnectionStatus = Constants.CONNECTED);
 
     // Push-based radios skip the initial poll: the mode is entered even when the push source is
     // not ready, and that case is only logged as a warning.
@@ -181,14 +181,9 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       {
         _logger.LogWarning("[{RadioId}] EnsureReady: push-based telemetry requested but push source is not ready/available", RadioId);
       }
-      SetRadioState(s => s.Status = "Push-based Telemetry");
+      _interfaceAdapter.RadioLog("RadioHandler", "Push-based Telemetry", null);
       await SendInitCommandsAsync(cancellationToken);
       await BeginMaintenanceLoopAsync(cancellationToken);
-
-      if (_audio != null)
-      {
-        await _audio.StartAsync(cancellationToken);
-      }
 
       return true;
     }
@@ -198,12 +193,12 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
     if (!await PollUntilInitializedAsync(cancellationToken))
     {
       _logger.LogWarning("[{RadioId}] EnsureReady: pulse polling failed", RadioId);
-      SetRadioState(s => s.Status = Constants.POLLING_FAILED);
+      SetRadioState(s => s.ConnectionStatus = Constants.POLLING_FAILED);
       await _interfaceAdapter.DisconnectAsync(cancellationToken);
       return false;
     }
 
-    SetRadioState(s => s.Status = "Polling for telemetry");
+    _interfaceAdapter.RadioLog("RadioHandler", "Polling for telemetry", null);
     _logger.LogInformation("[{RadioId}] EnsureReady: helped into ready state", RadioId);
 
     await SendInitCommandsAsync(cancellationToken);
@@ -211,11 +206,6 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
     // the maintenance loop.
     Audio.PrepareEndpoints();
     await BeginMaintenanceLoopAsync(cancellationToken);
-
-    if (_audio != null)
-    {
-      await _audio.StartAsync(cancellationToken);
-    }
 
     return true;
   }
@@ -259,7 +249,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
         {
           // Responses are awaited for up to one second and then discarded; an init command's reply
           // is not checked.
-          await _interfaceAdapter.TransactAsync(frame, TimeSpan.FromSeconds(1), cancellationToken: cancellationToken);
+          await _interfaceAdapter.TransactAsync(frame, TimeSpan.FromSeconds(1), 0, cancellationToken);
         }
         else
         {

@@ -39,15 +39,13 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
         // Execute the command
         var result = await SendSerializedAsync(InstanceCommandName, ApplyInstanceCommandState, ct,
-            ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
 
         if (result.Success)
         {
-            // After a successful auto-info command, any poll backoff is cleared and a poll is
-            // scheduled after 20 ms, so the new state is read back quickly instead of on the next
-            // regular cycle.
+            // After a successful auto-info command a poll is scheduled after 20 ms, so the new
+            // state is read back quickly instead of on the next regular cycle.
             _immediatePollPending = true;
-            ClearPollBackoff();
             SchedulePoll(20);
         }
 
@@ -134,7 +132,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             ("targetVfo", targetVfo),
             ("requestedRxVfo", requestedRxVfo),
             ("vfo", targetVfo),
-            ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
 
         // A failed enable/disable is returned as is, and the offset step runs only when an offset
         // was given.
@@ -174,7 +172,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
         return await SendSerializedAsync(PowerCommandName, s => s.Metering.Power = power, ct,
             ("power", power),
-            ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
     }
 
     /// <summary>
@@ -196,7 +194,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         }
 
         return await SendSerializedAsync(RitClearCommandName, ApplyRitClearedState, ct,
-            ("trx", _state.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
     }
 
     // ═══════════════════════════════════════════════════════════

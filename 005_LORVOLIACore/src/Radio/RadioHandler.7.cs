@@ -52,7 +52,7 @@ namespace LORVOLIA.Core.Radio
 
             return await ExecuteCommandAndWaitForSetAsync(
                 "UpdateVfoBAndConfirm",
-                state => state.CurrentVfoB.FrequencyRaw = state.CurrentVfoA.FrequencyRaw,
+                state => state.WithVfo(otherVfo, v => v.Frequency = state.Vfos.TryGetValue(currentVfo, out var current) ? current.Frequency : v.Frequency),
                 cancellationToken,
                 ("[Vfo]", currentVfo),
                 ("[OtherVfo]", otherVfo),

@@ -59,7 +59,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
             // A failed transaction that still collected bytes is reported as Partial with those
             // bytes attached; one with no partial data counts as Rejected.
-            if (t.Status != TransactStatus.Success)
+            if (t.Status != TransactStatus.Ok)
             {
                 _adapter.RadioLog(source + ".RadioRead",
                     $"{commandName} status={t.Status} partial={t.IsPartial} bytes={t.BytesReceived} err={t.Error ?? string.Empty}", null);
@@ -136,6 +136,11 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         // disconnected adapter.
         if (_pollScheduler != null)
             await _pollScheduler.StopAsync();
+
+        // A transmitter still keyed is released first; if that cannot be confirmed, the unkey is
+        // recorded as pending so the next handler for this connection starts latched.
+        await ReleaseStuckTransmitterAsync("disconnect");
+        RecordPendingUnkey();
 
         await _adapter.DisconnectAsync(ct);
         // Pending work is cancelled and state reset only after the adapter has disconnected.

@@ -178,7 +178,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
         // A transfer that succeeds but returns no bytes is still a failure, because callers expect
         // reply bytes back.
-        if (transact.Status != TransactStatus.Success || !transact.HasResponse)
+        if (transact.Status != TransactStatus.Ok || !transact.HasResponse)
         {
             string code = transact.Status switch
             {

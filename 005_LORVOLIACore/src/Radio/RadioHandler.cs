@@ -20,7 +20,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     private DateTime _lastControlCommandUtc = DateTime.MinValue;
     private bool _ownerFailed;
     private readonly object _streamGate = new();
-    private TaskCompletionSource _streamConnectedTcs = NewStreamConnectedTcs();
+    private TaskCompletionSource eew = NewStreamConnectedTcs();
     private readonly object _cancelGate = new();
     private readonly RadioConfiguration _config;
     private volatile bool _signalEnabled;
@@ -39,8 +39,8 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     private int _resyncInProgress;
     private CancellationTokenSource? _inFlightCts;
     private int _controlPending;
-    private EventHandler<RadioStateChangedEventArgs>? _radioStateChanged;
-    private EventHandler<ConnectionStateChangedEventArgs>? _connectionStateChanged;
+    private EventHandler<RadioStateChangedEventArgs>? efe;
+    private EventHandler<ConnectionStateChangedEventArgs>? eff;
     internal const string ReservedUnselectedVfoToken = "UNSELECTED";
 
 
@@ -88,7 +88,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         // The first command with a non-blank voicemeter VFO wins; the handbook's SignalVfo is used
         // only when no command names one.
         var signalVfoCommand = handbook.Commands.Values
-            .Select(c => c.VoicemeterVfo)
+            .Select(c => c.SignalVfo)
             .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? handbook.SignalVfo; // fallback to SignalVfo property (also inferred from handbook data)
         if (!string.IsNullOrWhiteSpace(signalVfoCommand))
         {
@@ -120,7 +120,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
                 .Where(static kv => !string.IsNullOrEmpty(kv.Value.VfoScope))
                 .ToDictionary(static kv => kv.Key, static kv => kv.Value.VfoScope!, StringComparer.OrdinalIgnoreCase),
             AvailableStateFields = handbook.Commands.Values
-                .SelectMany(static c => c.ResponseSchema)
+                .SelectMany(static c => c.Response.Fields)
                 .Select(static r => r.Name)
                 .Where(static n => !string.IsNullOrEmpty(n))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -176,12 +176,11 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             UpdateState(s =>
             {
                 s.Vfos[targetVfo].Mode = mode;
-                // A new filter width makes the cached low and high edges stale, so they are
-                // cleared until the radio reports them again.
+                // A new filter width replaces the cached one; without one the cache keeps its width
+                // until the radio reports it again.
                 if (filterWidth.HasValue)
                 {
-                    s.Vfos[targetVfo].FilterLow = null;
-                    s.Vfos[targetVfo].FilterHigh = null;
+                    s.Vfos[targetVfo].FilterWidth = filterWidth.Value;
                 }
             });
         }
@@ -255,19 +254,17 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
     public async Task<CommandResult> SetRitOffsetAsync(int offsetHz, CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.SetRitOffsetAsync(offsetHz, ct);
         var response = await _fallbackExecutor.ExecuteAsync("set_rit_offset", new Dictionary<string, object?> { ["offset_hz"] = offsetHz }, ct);
         if (response.Success)
-            UpdateState(s => s.RitOffsetHz = offsetHz);
+            UpdateState(s => s.Rit.Offset = offsetHz);
         return response;
     }
 
     public async Task<CommandResult> SetXitOffsetAsync(int offsetHz, CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.SetXitOffsetAsync(offsetHz, ct);
         var response = await _fallbackExecutor.ExecuteAsync("set_xit_offset", new Dictionary<string, object?> { ["offset_hz"] = offsetHz }, ct);
         if (response.Success)
-            UpdateState(s => s.XitOffsetHz = offsetHz);
+            UpdateState(s => s.Xit.Offset = offsetHz);
         return response;
     }
 
@@ -295,8 +292,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
                 : GetCurrentState().Vfos.Keys.FirstOrDefault() ?? ReservedUnselectedVfoToken;
             UpdateState(s =>
             {
-                s.Vfos[targetVfo].FilterLow = lowHz;
-                s.Vfos[targetVfo].FilterHigh = highHz;
+                s.Vfos[targetVfo].FilterWidth = highHz - lowHz;
             });
         }
         return response;
@@ -304,24 +300,20 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
     public async Task<CommandResult> SendRawCommandAsync(byte[] command, CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham)
-            return await ham.SendRawCommandAsync(command, ct);
-        // Without Hamlib the bytes go straight to the adapter, bypassing the handbook, so cached
-        // state is not updated.
+        // The bytes go straight to the adapter, bypassing the handbook, so cached state is not
+        // updated.
         var sent = await _adapter.SendAsync(command, ct);
         return sent ? CommandResult.SuccessResult() : CommandResult.FailureResult("send failed");
     }
 
     public async Task<CommandResult> SendRawCmdFireAndForgetAsync(byte[] command, CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham)
-            return await ham.SendRawCmdFireAndForgetAsync(command, ct);
         var tci = _adapter as TciAdapter;
         // Fire-and-forget is only possible over a connected TCI adapter; any other adapter, or
         // none, gets "not connected".
-        if (tci?.State != ConnectionStatus.Connected)
+        if (tci?.State != ConnectionState.Connected)
             return CommandResult.FailureResult("not connected");
-        var result = await tci.FireAndForgetAsync(command, ct);
+        var result = await tci.SendAsync(command, ct);
         return result ? CommandResult.SuccessResult() : CommandResult.FailureResult("send failed");
     }
 
@@ -365,40 +357,29 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
     public async Task<CommandResult> VfoAtoBAsync(CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.VfoAtoBAsync(ct);
         var response = await _fallbackExecutor.ExecuteAsync("vfo_atob", new Dictionary<string, object?>(), ct);
         return response;
     }
 
     public async Task<CommandResult> VfoBtoAAsync(CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.VfoBtoAAsync(ct);
         var response = await _fallbackExecutor.ExecuteAsync("vfo_btoa", new Dictionary<string, object?>(), ct);
         return response;
     }
 
     public async Task<CommandResult> VfoEqualizeAsync(CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.VfoEqualizeAsync(ct);
         var response = await _fallbackExecutor.ExecuteAsync("vfo_equalize", new Dictionary<string, object?>(), ct);
         return response;
     }
 
     public async Task<CommandResult> SetSplitAsync(bool enabled, string? txVfo = null, CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham)
-        {
-            // Hamlib split is called with no TX VFO, so txVfo is ignored on this path and only the
-            // split flag is cached.
-            var r = await ham.SetSplitAsync(enabled, null, ct);
-            if (r.Success) UpdateState(s => s.SplitEnabled = enabled);
-            return r;
-        }
         var args = new Dictionary<string, object?> { ["enabled"] = enabled ? 1 : 0 };
         if (txVfo is not null) args["tx_vfo"] = txVfo;
         var response = await _fallbackExecutor.ExecuteAsync("set_split", args, ct);
         if (response.Success)
-            UpdateState(s => { s.SplitEnabled = enabled; if (txVfo is not null) s.TxVfo = txVfo; });
+            UpdateState(s => { s.Split = enabled; if (txVfo is not null) s.TxVfo = txVfo; });
         return response;
     }
 
@@ -412,20 +393,10 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             return CommandResult.FailureResult("Adapter does not support per-receiver VFO selection");
         }
 
-        if (_adapter is HamlibAdapter ham)
+        // Only a TCI adapter may drive per-receiver selection through the handbook.
+        if (!string.Equals(_adapter.AdapterType, "tci", StringComparison.OrdinalIgnoreCase))
         {
-            var to = enabled ? LORVOLIA.Core.Hamlib.HamlibVfoOperation.CpyAB : LORVOLIA.Core.Hamlib.HamlibVfoOperation.None;
-            var r = await ham.SetVfoAsync(to, ct).ConfigureAwait(false);
-            // With Hamlib the cached receiver list becomes just this VFO when enabled, or empty
-            // when disabled or the name is empty.
-            if (r.Success) UpdateState(s => s.RxVfos = enabled && vfo.Length > 0 ? [vfo] : []);
-            return r;
-        }
-        // Apart from Hamlib, only a TCI adapter may drive per-receiver selection through the
-        // handbook.
-        if (!string.Equals(_adapter.AdapterKind, TciAdapter.AdapterKindName, StringComparison.OrdinalIgnoreCase))
-        {
-            _logger.LogWarning("[{Id}] SetRxVfoAsync ignored: adapter '{Kind}' is not a multi-receiver-capable adapter", RadioId, _adapter.AdapterKind);
+            _logger.LogWarning("[{Id}] SetRxVfoAsync ignored: adapter '{Kind}' is not a multi-receiver-capable adapter", RadioId, _adapter.AdapterType);
             return CommandResult.FailureResult("Selected adapter is not multi-receiver-capable");
         }
 
@@ -459,20 +430,18 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
     public async Task<CommandResult> PowerOnAsync(CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.PowerOnAsync(ct);
         // Power on and off share the powerstat command and differ only in the enabled value.
         var response = await _fallbackExecutor.ExecuteAsync("powerstat", new Dictionary<string, object?> { ["enabled"] = 1 }, ct);
         if (response.Success)
-            UpdateState(s => s.RigPowered = true);
+            UpdateState(s => s.DynamicVfoValues["powerstat"] = "true");
         return response;
     }
 
     public async Task<CommandResult> PowerOffAsync(CancellationToken ct = default)
     {
-        if (_adapter is HamlibAdapter ham) return await ham.PowerOffAsync(ct);
         var response = await _fallbackExecutor.ExecuteAsync("powerstat", new Dictionary<string, object?> { ["enabled"] = 0 }, ct);
         if (response.Success)
-            UpdateState(s => s.RigPowered = false);
+            UpdateState(s => s.DynamicVfoValues["powerstat"] = "false");
         return response;
     }
 }

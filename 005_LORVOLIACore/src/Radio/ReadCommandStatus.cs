@@ -41,4 +41,12 @@ public enum ReadCommandStatus
     /// reply, or parsing it.
     /// </summary>
     Error = 6,
+
+    /// <summary>
+    /// The transport refused or failed the exchange before any reply arrived.
+    /// </summary>
+    Rejected = 7,
+
+    /// <summary>Same as <see cref="PartialResponse"/>.</summary>
+    Partial = PartialResponse,
 }
