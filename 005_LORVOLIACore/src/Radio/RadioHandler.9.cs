@@ -124,7 +124,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         _adapter.Error -= OnAdapterError;
 
         if (_adapter is IAudioSessionSinkProvider sinkProvider)
-            sinkProvider.TransmitAudioStalled -= OnTransmitAudioStalled;
+            sinkProvider.TransmitAudioStalled -= RequestTransmitAudioRenegotiation;
 
         if (_adapter is TciAdapter tciAdapter)
             tciAdapter.Initialized -= OnTciInitialized;

@@ -157,7 +157,6 @@ public partial class RadioHandler
 
     private void OnAdapterError(object? sender, AdapterErrorEventArgs e) => OnAdapterErrorOccurred(sender, e);
     private void OnTciInitialized(object? sender, TciInitializedEventArgs e) => HandleTciInitialized(sender, e);
-    private void OnTransmitAudioStalled(string message) => RequestTransmitAudioRenegotiation(message);
 
     /// <summary>
     /// Adapter connection events: the connected/disconnected bookkeeping of RadioHandler.cs runs
