@@ -32,6 +32,13 @@ namespace LORVOLIA.Core.Adapters
         /// <summary>CI-V quiet interval after which a keepalive open is sent.</summary>
         private static readonly TimeSpan IcomRetransmitSweepQuietInterval = TimeSpan.FromSeconds(2);
 
+        /// <summary>ExtendedProperties keys: CI-V port (int), network user name and password (strings).</summary>
+        public const string IcomCivDataPortKey = "civDataPort";
+        public const string IcomUsernameKey = "networkUsername";
+        public const string IcomPasswordKey = "networkPassword";
+
+        private readonly RepeatedFailureLog _connectFailureLog = new();
+
         private IcomUdpStream? _civData;
         private IcomUdpStream? _control;
         private CancellationTokenSource? _linkCts;
