@@ -1,0 +1,206 @@
+// Stand-in for a radio device, for tests and tries: not the real device.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace StandInRadio;
+
+/// <summary>
+/// TCI WebSocket front end (Kestrel on 127.0.0.1) for one transceiver (TRX 0) with two channels
+/// (0 = VFO A, 1 = VFO B). Sends an init burst ending in <c>ready;</c>, answers the get/set forms of
+/// <c>vfo</c>, <c>modulation</c> and <c>trx</c>, and pushes every state change to all clients.
+/// Binary (audio) frames and commands it does not know are ignored.
+/// </summary>
+public sealed class TciRadioServer : IAsyncDisposable
+{
+    private static readonly string[] Modulations = ["am", "sam", "dsb", "lsb", "usb", "cw", "nfm", "digl", "digu", "wfm", "drm"];
+
+    private readonly RadioStateStore _store;
+    private readonly int _requestedPort;
+    private readonly ConcurrentDictionary<Client, byte> _clients = new();
+    private WebApplication? _app;
+
+    public TciRadioServer(RadioStateStore store, int port = 0)
+    {
+        _store = store;
+        _requestedPort = port;
+    }
+
+    /// <summary>The bound port (valid after <see cref="StartAsync"/>).</summary>
+    public int Port { get; private set; }
+
+    public async Task StartAsync(CancellationToken ct = default)
+    {
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = [] });
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, _requestedPort));
+        _app = builder.Build();
+        _app.UseWebSockets();
+        _app.Run(ServeAsync);
+        await _app.StartAsync(ct);
+        var address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Port = new Uri(address).Port;
+        _store.Changed += OnChanged;
+    }
+
+    private async Task ServeAsync(HttpContext context)
+    {
+        if (!context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status400BadRequest;
+            return;
+        }
+
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        var client = new Client(socket);
+        var s = _store.Snapshot;
+        foreach (var line in new[]
+        {
+            "protocol:stand-in,1.8;", "device:StandInRadio;", "receive_only:false;", "trx_count:1;",
+            "channel_count:2;", "vfo_limits:10000,60000000;", $"modulations_list:{string.Join(",", Modulations)};",
+            Vfo(s, StandInRadio.Vfo.A), Vfo(s, StandInRadio.Vfo.B), Modulation(s), Trx(s), "ready;",
+        })
+        {
+            await client.SendAsync(line);
+        }
+
+        _clients[client] = 0;
+        try
+        {
+            var buffer = new byte[8192];
+            var text = new StringBuilder();
+            while (socket.State == WebSocketState.Open)
+            {
+                var result = await socket.ReceiveAsync(buffer, context.RequestAborted);
+                if (result.MessageType == WebSocketMessageType.Close)
+                {
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                    break;
+                }
+                if (result.MessageType != WebSocketMessageType.Text)
+                {
+                    continue;
+                }
+
+                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                var all = text.ToString();
+                var end = all.LastIndexOf(';');
+                if (end < 0)
+                {
+                    continue;
+                }
+                text.Clear().Append(all[(end + 1)..]);
+                foreach (var command in all[..end].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                {
+                    var reply = Handle(command);
+                    if (reply != null)
+                    {
+                        await client.SendAsync(reply);
+                    }
+                }
+            }
+        }
+        catch (Exception) when (!socket.CloseStatus.HasValue)
+        {
+            // Client gone or server stopping.
+        }
+        finally
+        {
+            _clients.TryRemove(client, out _);
+        }
+    }
+
+    /// <summary>Applies one command; returns the line for the sender when nothing changed (changes go to all clients).</summary>
+    private string? Handle(string command)
+    {
+        var colon = command.IndexOf(':');
+        var name = (colon < 0 ? command : command[..colon]).ToLowerInvariant();
+        var args = colon < 0 ? [] : command[(colon + 1)..].Split(',');
+        if (args.Length == 0 || args[0] != "0")
+        {
+            return null;
+        }
+
+        switch (name)
+        {
+            case "vfo" when args.Length >= 2 && args[1] is "0" or "1":
+                var vfo = args[1] == "1" ? StandInRadio.Vfo.B : StandInRadio.Vfo.A;
+                if (args.Length >= 3 && long.TryParse(args[2], out var hz) && hz > 0 && _store.Update(s => s.WithFrequency(vfo, hz)))
+                    return null;
+                return Vfo(_store.Snapshot, vfo);
+            case "modulation":
+                if (args.Length >= 2 && args[1].Length > 0 && _store.Update(s => s with { Mode = args[1].ToUpperInvariant() }))
+                    return null;
+                return Modulation(_store.Snapshot);
+            case "trx":
+                if (args.Length >= 2 && bool.TryParse(args[1], out var on) && _store.Update(s => s with { Ptt = on }))
+                    return null;
+                return Trx(_store.Snapshot);
+            default:
+                return null;
+        }
+    }
+
+    private static string Vfo(RadioSnapshot s, Vfo vfo) => $"vfo:0,{(int)vfo},{s.FrequencyOf(vfo)};";
+    private static string Modulation(RadioSnapshot s) => $"modulation:0,{s.Mode.ToLowerInvariant()};";
+    private static string Trx(RadioSnapshot s) => $"trx:0,{(s.Ptt ? "true" : "false")};";
+
+    private void OnChanged(object? sender, RadioStateChangedEventArgs e)
+    {
+        var (o, n) = (e.OldState, e.NewState);
+        var lines = new List<string>();
+        if (o.FrequencyA != n.FrequencyA) lines.Add(Vfo(n, StandInRadio.Vfo.A));
+        if (o.FrequencyB != n.FrequencyB) lines.Add(Vfo(n, StandInRadio.Vfo.B));
+        if (o.Mode != n.Mode) lines.Add(Modulation(n));
+        if (o.Ptt != n.Ptt) lines.Add(Trx(n));
+        if (lines.Count == 0)
+        {
+            return;
+        }
+        var frame = string.Concat(lines);
+        foreach (var client in _clients.Keys)
+        {
+            _ = client.SendAsync(frame);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _store.Changed -= OnChanged;
+        if (_app != null)
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+    }
+
+    private sealed class Client(WebSocket socket)
+    {
+        private readonly SemaphoreSlim _sendGate = new(1, 1);
+
+        public async Task SendAsync(string line)
+        {
+            await _sendGate.WaitAsync();
+            try
+            {
+                await socket.SendAsync(Encoding.UTF8.GetBytes(line), WebSocketMessageType.Text, true, CancellationToken.None);
+            }
+            catch
+            {
+                // The receive loop notices the closed socket.
+            }
+            finally
+            {
+                _sendGate.Release();
+            }
+        }
+    }
+}
