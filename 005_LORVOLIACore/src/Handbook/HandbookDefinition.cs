@@ -35,6 +35,54 @@ public partial class RequestDefinition
         return Build(civAddress, null, parameters);
     }
 
+    /// <summary>
+    /// Builds the request bytes. {ADDR} takes the CI-V address and each declared parameter's
+    /// {name} takes the caller's value, turned into its wire token by the parameter's value map
+    /// or scaled and written in its format. The frame is sent as hex bytes when isHexEncoding is
+    /// true, as ASCII when false; null decides from the template. Returns null when a value is
+    /// missing or unmapped, or a placeholder is left over.
+    /// </summary>
+    public byte[]? Build(string? civAddress, bool? isHexEncoding, params (string Name, object Value)[] parameters)
+    {
+        string frame = FramePlaceholders.Apply(FrameTemplate, civAddress, null);
+        foreach (ParameterDefinition parameter in Parameters)
+        {
+            var supplied = parameters.FirstOrDefault(p => string.Equals(p.Name, parameter.Name, StringComparison.OrdinalIgnoreCase));
+            string? text = supplied.Name == null ? null : FormatParameter(parameter, supplied.Value);
+            if (text == null)
+            {
+                s_logger.Warn("No usable value for parameter {Name} of frame {Frame}", parameter.Name, FrameTemplate);
+                return null;
+            }
+
+            frame = frame.Replace("{" + parameter.Name + "}", text, StringComparison.OrdinalIgnoreCase);
+        }
+
+        if (FramePlaceholders.TryFindUnresolved(frame, out string placeholder))
+        {
+            s_logger.Warn("Unresolved placeholder {Placeholder} in frame {Frame}", placeholder, FrameTemplate);
+            return null;
+        }
+
+        return (isHexEncoding ?? !LooksLikeHexFrame(frame)) ? ParseHexFrame(frame) : Encoding.ASCII.GetBytes(frame);
+    }
+
+    /// <summary>
+    /// A mapped parameter yields the map key of its value (a bool counts as 1 or 0), or null when
+    /// the map has no such value; any other value is scaled as value / Divisor * Multiplier + Offset
+    /// when those differ from 1, 1 and 0, then written in the parameter's format.
+    /// </summary>
+    private static string? FormatParameter(ParameterDefinition parameter, object value)
+    {
+        if (parameter.ValueMap.Count > 0)
+            return TryResolveMappedToken(parameter, value is bool flag ? (flag ? 1 : 0) : value, out string token) ? token : null;
+
+        if ((parameter.Divisor != 1 || parameter.Multiplier != 1 || parameter.Offset != 0) && TryConvertToDouble(value, out double number))
+            value = (long)Math.Round(number / parameter.Divisor * parameter.Multiplier + parameter.Offset);
+
+        return FormatPlaceholderValue(value, parameter.Format);
+    }
+
     private static bool LooksLikeHexFrame(string text)
     {
         // A template counts as plain hex only when it has a space and every token is exactly two
@@ -89,6 +137,7 @@ public partial class RequestDefinition
             "DEC5" => Convert.ToInt64(value).ToString("D5"),
             "DEC6" => Convert.ToInt64(value).ToString("D6"),
             "DEC8" => Convert.ToInt64(value).ToString("D8"),
+            "DEC11" => Convert.ToInt64(value).ToString("D11"),
             "SIGNED" => FormatBcdWithSign(Convert.ToInt64(value), 5),
             "LOWN" => ToBoolValue(value) ? "01" : "02",
             "ON" => ToBoolValue(value) ? "1" : "0",
@@ -417,6 +466,15 @@ public class ResponseDefinition
         return CanParse(response) || response.Length > 0;
     }
 
+    /// <summary>
+    /// Parses the named field (name matched ignoring case); default when there is no such field.
+    /// </summary>
+    public T? Parse<T>(byte[] response, string fieldName)
+    {
+        var field = Fields.FirstOrDefault(f => f.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
+        return field == null ? default : field.Parse<T>(response);
+    }
+
     private sealed record CachedPatternRegex(string Pattern, Regex Regex);
 }
 
@@ -618,6 +676,100 @@ public partial class ResponseFieldDefinition
 
         return value;
     }
+
+    /// <summary>
+    /// Parses the field and converts the result to T; default when nothing was parsed. Throws
+    /// when the value cannot be converted (for example a mapped mode name asked for as int).
+    /// </summary>
+    public T? Parse<T>(byte[] response) => Parse(response) switch
+    {
+        T typed => typed,
+        IConvertible convertible => (T)Convert.ChangeType(convertible, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture),
+        _ => default,
+    };
+
+    /// <summary>
+    /// The field's bytes, StartIndex for Length bytes (at least one); null when they run past the
+    /// end of the reply.
+    /// </summary>
+    private byte[]? FieldBytes(byte[] response)
+    {
+        int end = StartIndex + Math.Max(1, Length);
+        return StartIndex < 0 || end > response.Length ? null : response[StartIndex..end];
+    }
+
+    /// <summary>
+    /// Given the reply, reads the field as a number: packed BCD for BCD and FLAGS formats (least
+    /// significant byte first unless the format is big endian), decimal text such as
+    /// "00014074000" for "ascii" (or no format, when the text is a number), else an unsigned
+    /// binary number, so a one-byte "D2" field 0x25 reads 37. Any other value, such as an already
+    /// parsed result, passes through unchanged.
+    /// </summary>
+    private object? ParseBcd(object? value)
+    {
+        if (value is not byte[] response)
+            return value;
+        if (FieldBytes(response) is not { } bytes)
+            return null;
+
+        string format = Format.ToUpperInvariant();
+        if (format.Contains("BCD") || format == "FLAGS")
+            return ParseBcd(bytes, !format.StartsWith("BIG"));
+
+        if (format is "" or "ASCII" &&
+            long.TryParse(Encoding.ASCII.GetString(bytes), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long number))
+            return number;
+
+        return format == "ASCII" ? null : bytes.Aggregate(0L, (total, b) => (total << 8) | b);
+    }
+
+    /// <summary>
+    /// Reads the field as fixed-width decimal text (the F formats, e.g. "0015" or "14.074000"): a
+    /// whole number as long, else a double; null when the text is not a number.
+    /// </summary>
+    private object? ParseFbcd(byte[] response)
+    {
+        if (FieldBytes(response) is not { } bytes)
+            return null;
+
+        string text = Encoding.ASCII.GetString(bytes).Trim();
+        if (long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long whole))
+            return whole;
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? number : null;
+    }
+
+    /// <summary>
+    /// Reads a signed BCD offset, the inverse of the BCD_FRQ request format: BCD digit bytes,
+    /// least significant first, then a sign byte where 01 means negative ("50 01 01" is -150).
+    /// </summary>
+    private long? ParseBcdFrq(byte[] response)
+    {
+        if (FieldBytes(response) is not { Length: > 1 } bytes)
+            return null;
+
+        long value = ParseBcd(bytes[..^1], true);
+        return bytes[^1] == 0x01 ? -value : value;
+    }
+
+    /// <summary>Divides a number by Divisor when one is set; anything else passes through.</summary>
+    private object? ApplyDivisor(object? value)
+        => Divisor is double divisor && divisor != 0 && value is long or int or double ? Convert.ToDouble(value) / divisor : value;
+
+    /// <summary>Turns a raw number into an SWR ratio, capped at <see cref="SwrScale.MaxRatio"/>.</summary>
+    private object? ApplySwrScale(object? value)
+        => SwrScale is { } scale && value is long or int or double ? Math.Min(scale.ToRatio(Convert.ToDouble(value)), SwrScale.MaxRatio) : value;
+
+    /// <summary>Turns a raw number into dBm through the field's scale.</summary>
+    private object? ApplyDbmScale(object? value)
+        => DbmScale is { } scale && value is long or int or double ? scale.ToDbm(Convert.ToDouble(value)) : value;
+
+    /// <summary>
+    /// Replaces the value by its entry in ValueMap (e.g. 2 becomes "USB"); an unmapped value
+    /// passes through unchanged.
+    /// </summary>
+    private object? ApplyValueMap(object? value)
+        => value != null && ValueMap.Count > 0 &&
+           TryResolveMappedValue(Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty, out string mapped) ? mapped : value;
 
     /// <summary>
     /// Parse field as a single byte (for flag fields e.g. TRANSMIT, SPLIT, VFO)

@@ -591,6 +591,46 @@ public partial class HandbookParser
         }
     }
 
+    /// <summary>
+    /// Parse one response field element from its attributes; null when it has no name. A
+    /// malformed swr_scale or dbm_scale is reported as a parse notice and left unset.
+    /// </summary>
+    private ResponseFieldDefinition? ParseFieldDefinition(XElement element)
+    {
+        var name = element.Attribute("name")?.Value;
+        if (string.IsNullOrEmpty(name))
+            return null;
+
+        var field = new ResponseFieldDefinition
+        {
+            Name = name,
+            Type = element.Attribute("type")?.Value ?? string.Empty,
+            StartIndex = ParseStartIndex(element.Attribute("start")?.Value),
+            Length = ParseIntOrDefault(element.Attribute("length")?.Value, 1),
+            Format = element.Attribute("format")?.Value ?? string.Empty,
+            MapRef = element.Attribute("map_ref")?.Value,
+            Mask = ParseByte(element.Attribute("mask")?.Value) ?? 0,
+            Masks = ParseHexByteArray(element.Attribute("masks")?.Value),
+            Invert = ParseBoolOrDefault(element.Attribute("invert")?.Value, false),
+            Multiplier = ParseIntOrDefault(element.Attribute("multiplier")?.Value, 1),
+            Offset = ParseIntOrDefault(element.Attribute("offset")?.Value, 0),
+            Divisor = ParseDoubleOrNull(element.Attribute("divisor")?.Value),
+            FullScale = ParseDoubleOrNull(element.Attribute("full_scale")?.Value),
+            Unit = element.Attribute("unit")?.Value ?? "raw",
+            SwrScale = SwrScale.TryParse(element.Attribute("swr_scale")?.Value, out var swrError),
+            DbmScale = DbmScale.TryParse(element.Attribute("dbm_scale")?.Value ?? string.Empty, out var dbmError)
+        };
+
+        foreach (var error in new[] { swrError, dbmError }.Where(e => e.Length > 0))
+        {
+            _parseNotices?.Add(new ValidationIssue(
+                ValidationSeverity.Warning, $"fields/{name}", error,
+                $"Fix the scale of field {name}; it is ignored until then."));
+        }
+
+        return field;
+    }
+
     private void ParseSequence(XElement element, CommandDefinition command)
     {
         var sequence = element.Element("sequence");
