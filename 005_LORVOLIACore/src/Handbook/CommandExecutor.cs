@@ -132,7 +132,7 @@ public class CommandExecutor
         var stripLength = commandDef.Response.ExpectEcho ? request.Length : 0;
 
         // Send and wait for response using TransactAsync
-        var result = await _adapter.TransactAsync(request, _defaultTimeout, expectedLength, ct, stripLength, terminator: null).ConfigureAwait(false);
+        var result = await _adapter.TransactAsync(request, _defaultTimeout, expectedLength, ct, stripLength, isExpectedFrame: null).ConfigureAwait(false);
 
         // A status of Success with no response bytes is still a failure; it is routed to the
         // generic branch of HandleTransactFailure.
@@ -220,7 +220,7 @@ public class CommandExecutor
             // checked.
             var stripLength = step.Response.ExpectEcho ? request.Length : 0;
 
-            var result = await _adapter.TransactAsync(request, _defaultTimeout, expectedLength, ct, stripLength, terminator: null).ConfigureAwait(false);
+            var result = await _adapter.TransactAsync(request, _defaultTimeout, expectedLength, ct, stripLength, isExpectedFrame: null).ConfigureAwait(false);
 
             if (result.Status != TransactStatus.Ok || !result.HasResponse)
             {

@@ -15,4 +15,10 @@ public class InitializationCommand
     /// Defaults to 50 when a handbook omits it; zero or negative values are not rejected here.
     /// </summary>
     public int DelayAfterMs { get; set; } = 50;
+
+    /// <summary>
+    /// An init command that needs telemetry turns on a telemetry stream, so it is sent only when
+    /// telemetry is enabled.
+    /// </summary>
+    public bool IsTelemetrySubscription => RequiresTelemetry;
 }

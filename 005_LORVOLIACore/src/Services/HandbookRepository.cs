@@ -253,6 +253,17 @@ public partial class HandbookRepository
     }
 
     /// <summary>
+    /// The reverse of FileIdFromPath: the .yaml file for an ID under HandbooksPath, or null when
+    /// there is none or the ID would lead outside the handbooks folder.
+    /// </summary>
+    private string? FindHandbookFile(string handbookId)
+    {
+        var root = Path.GetFullPath(_handbooksPath);
+        var filePath = Path.GetFullPath(Path.Combine(root, handbookId.Replace('/', Path.DirectorySeparatorChar) + ".yaml"));
+        return filePath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(filePath) ? filePath : null;
+    }
+
+    /// <summary>
     /// The ID depends on the current HandbooksPath, so changing the path changes every ID, and IDs
     /// listed earlier may no longer resolve.
     /// </summary>
