@@ -258,7 +258,7 @@ public partial class HandbookRepository
     /// </summary>
     private string? FindHandbookFile(string handbookId)
     {
-        var root = Path.GetFullPath(_handbooksPath);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_handbooksPath));
         var filePath = Path.GetFullPath(Path.Combine(root, handbookId.Replace('/', Path.DirectorySeparatorChar) + ".yaml"));
         return filePath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(filePath) ? filePath : null;
     }
