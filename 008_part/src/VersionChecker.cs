@@ -82,9 +82,7 @@ internal sealed partial class VersionChecker
                     logger.Info("This version of the LORVOLIA software is up to date. local={Local} compatible={Compatible}", currentVersion);
                 }
 
-                // Runs after the version comparison, so its result replaces the update flag set
-                // just above.
-                SetUpdateAvailable(FlagSystemMessages(response.Messages));
+                systemMessages = FlagSystemMessages(response.Messages);
             }
         }
         catch (Exception exception)
