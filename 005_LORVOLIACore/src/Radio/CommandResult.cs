@@ -26,22 +26,9 @@ namespace LORVOLIA.Core.Radio
         public static CommandResult Fail(string errorCode, string errorMessage)
             => new CommandResult { Success = false, ErrorCode = errorCode, ErrorMessage = errorMessage };
 
-        /// <summary>Error code of a command the radio or its handbook does not support.</summary>
-        public const string StatusNotSupported = "NOT_SUPPORTED";
-
-        /// <summary>Error code of a failed send or transport error.</summary>
-        public const string StatusError = "ERROR";
-
         public static CommandResult SuccessResult() => Ok();
 
         public static CommandResult FailureResult(string errorMessage) => Fail("COMMAND_FAILED", errorMessage);
-
-        /// <summary>
-        /// A command that was sent but whose effect is not confirmed yet; it counts as success, and
-        /// the message says what is still outstanding.
-        /// </summary>
-        public static CommandResult Pending(string commandName, string message, object? data = null)
-            => new CommandResult { Success = true, ErrorCode = "PENDING", ErrorMessage = commandName + ": " + message, Data = data };
 
         /// <summary>
         /// Lets callers write if (result); a null result throws here rather than converting to

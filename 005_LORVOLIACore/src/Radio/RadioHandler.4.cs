@@ -134,13 +134,14 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
     var connectParameters = new ConnectionParameters
     {
       SerialPortName = _connections.Connection.SerialPort,
-      BaudRate = _connections.Connection.BaudRate ?? 38400,
-      DataBits = _connections.Connection.DataBits ?? 8,
-      StopBits = _connections.Connection.StopBits ?? 1,
-      Parity = _connections.Connection.Parity ?? "None",
+      // Serial settings the radio configuration leaves out come from the handbook defaults.
+      BaudRate = _connections.Connection.BaudRate ?? _protocol.ConnectionDefaults.BaudRate,
+      DataBits = _connections.Connection.DataBits ?? _protocol.ConnectionDefaults.DataBits,
+      StopBits = _connections.Connection.StopBits ?? _protocol.ConnectionDefaults.StopBits,
+      Parity = _connections.Connection.Parity ?? _protocol.ConnectionDefaults.Parity,
       Host = _connections.Connection.Host,
       UdpPort = _connections.Connection.Port ?? 0,
-      CivAddress = _connections.Connection.CivAddress,
+      CivAddress = _connections.Connection.CivAddress ?? _protocol.ConnectionDefaults.CivAddress,
       ExtendedProperties = new Dictionary<string, object>
       {
         [Constants.RTS_ENABLE] = _connections.Connection.RtsEnable ?? true,

@@ -56,7 +56,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     {
         // If CW is being sent, stopping the Morse sender comes first; plain PTT off is the
         // fallback only when that stop fails or PTT still reads as keyed.
-        if (_cwSending && _profile.Commands.ContainsKey("stop_morse"))
+        if (_cwSending && _profile.Commands.ContainsKey("stop_cw"))
         {
             CommandResult stopResult = await StopCwAsync(cancellationToken);
             if (stopResult.Success && !CurrentState.Ptt)

@@ -331,6 +331,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             commandName,
             new Dictionary<string, object?> { ["text"] = text },
             ct);
+        if (response.Success) _cwSending = true;
         return response;
     }
 
@@ -338,6 +339,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     {
         var commandName = "stop_cw";
         var response = await _fallbackExecutor.ExecuteAsync(commandName, new Dictionary<string, object?>(), ct);
+        if (response.Success) _cwSending = false;
         return response;
     }
 

@@ -14,9 +14,9 @@ internal static class Constants
     public const string RADIO_PROTOCOL = "protocol";
 
     /// <summary>Read by IcomNetworkAdapter.</summary>
-    public const string CIV_DATA_PORT = "civDataPort";
-    public const string NETWORK_USERNAME = "networkUsername";
-    public const string NETWORK_PASSWORD = "networkPassword";
+    public const string CIV_DATA_PORT = Adapters.IcomNetworkAdapter.IcomCivDataPortKey;
+    public const string NETWORK_USERNAME = Adapters.IcomNetworkAdapter.IcomUsernameKey;
+    public const string NETWORK_PASSWORD = Adapters.IcomNetworkAdapter.IcomPasswordKey;
 
     public const string READY_CONNECT_FAILED = "ready-connect-failed";
 
@@ -49,7 +49,6 @@ internal static class VfoCommandContextNames
 internal static class RadioAudioTaxonomy
 {
     public const string LifecycleProblem = "Warning";
-    public const string DriverDefect = "Error";
 }
 
 /// <summary>
