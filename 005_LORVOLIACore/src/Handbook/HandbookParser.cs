@@ -222,6 +222,9 @@ public partial class HandbookParser
 
         handbook.SharedVfoMode = ParseBoolOrDefault(
             radioInfo.Element("shared_vfo_mode")?.Value, false);
+        handbook.SelectedVfoFollowsTx = ParseBoolOrDefault(
+            radioInfo.Element("selected_vfo_follows_tx")?.Value, false);
+        handbook.SchemaVersion = ParseIntOrDefault(radioInfo.Element("schema_version")?.Value, 1);
 
         var cwKeyingElement = radioInfo.Element("cw_keying");
         var cwKeyingMode = cwKeyingElement?.Attribute("mode")?.Value;

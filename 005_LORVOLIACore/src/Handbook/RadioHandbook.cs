@@ -52,6 +52,17 @@ namespace LORVOLIA.Core.Handbook
         public bool IsPushBased { get; set; } = false;
 
         /// <summary>
+        /// True when selecting a VFO also makes it the transmit VFO (radio_info/selected_vfo_follows_tx).
+        /// </summary>
+        public bool SelectedVfoFollowsTx { get; set; }
+
+        /// <summary>
+        /// Handbook format version (radio_info/schema_version, 1 when absent); version 4 adds
+        /// per-receiver VFO selection.
+        /// </summary>
+        public int SchemaVersion { get; set; } = 1;
+
+        /// <summary>
         /// Indicates whether this radio has a single shared VFO (like Yaesu 2900/991)
         /// where TX and RX commands control the same physical VFO.
         /// When true, setting RX frequency also affects TX frequency (and vice versa).

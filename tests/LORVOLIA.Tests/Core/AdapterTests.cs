@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using System.Text;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Infrastructure;
@@ -54,53 +53,13 @@ public sealed class AdapterTests : IDisposable
         return Encoding.ASCII.GetString(result.Response!);
     }
 
-    /// <summary>
-    /// SerialAdapter opens only ports that SerialPort.GetPortNames() lists (entries of /sys/class/tty
-    /// with device/tty), which a pty is not. So the connect runs on a thread in a private mount
-    /// namespace where /sys/class/tty lists only "tty" and /dev/tty is the pty slave; both mounts are
-    /// undone once the port is open. Needs root (CAP_SYS_ADMIN), as `unshare -m` does.
-    /// </summary>
-    private static Task<bool> ConnectAsPortAlias(SerialAdapter adapter, ConnectionParameters parameters, string slavePath)
-    {
-        const int CloneNewNs = 0x20000, MsBind = 0x1000, MsRec = 0x4000, MsPrivate = 0x40000, MntDetach = 2;
-        static void Check(int rc, string step) =>
-            Assert.True(rc == 0, $"{step} failed (errno {Marshal.GetLastPInvokeError()}); this test needs root");
-
-        Task<bool>? connect = null;
-        Exception? failure = null;
-        var thread = new Thread(() =>
+    private static Task<bool> ConnectAsPortAlias(SerialAdapter adapter, ConnectionParameters parameters, string slavePath) =>
+        PtyPortAlias.Run(slavePath, port =>
         {
-            try
-            {
-                Check(unshare(CloneNewNs), "unshare(CLONE_NEWNS)");
-                Check(mount(null, "/", null, MsRec | MsPrivate, 0), "mount --make-rprivate /");
-                Check(mount("tmpfs", "/sys/class/tty", "tmpfs", 0, 0), "tmpfs on /sys/class/tty");
-                Directory.CreateDirectory("/sys/class/tty/tty/device/tty");
-                Check(mount(slavePath, "/dev/tty", null, MsBind, 0), "bind the pty on /dev/tty");
-                try
-                {
-                    parameters.SerialPortName = "/dev/tty";
-                    connect = adapter.ConnectAsync(parameters); // opens the port before its first await
-                }
-                finally
-                {
-                    umount2("/dev/tty", MntDetach);
-                    umount2("/sys/class/tty", MntDetach);
-                }
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
+            parameters.SerialPortName = port;
+            return adapter.ConnectAsync(parameters); // opens the port before its first await
         });
-        thread.Start();
-        thread.Join();
-        return failure is null ? connect! : Task.FromException<bool>(failure);
-    }
 
-    [DllImport("libc", SetLastError = true)] private static extern int unshare(int flags);
-    [DllImport("libc", SetLastError = true)] private static extern int mount(string? source, string target, string? type, ulong flags, nint data);
-    [DllImport("libc", SetLastError = true)] private static extern int umount2(string target, int flags);
 
     [Fact]
     public async Task Serial_adapter_reads_and_sets_the_stand_in_over_a_pty()
