@@ -33,7 +33,8 @@ internal sealed class PollingSyncStrategy : IRadioSyncStrategy, IAsyncDisposable
     {
         if (_loop is not null) return Task.CompletedTask;
         _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => RunAsync(_cts.Token));
+        var token = _cts.Token;
+        _loop = Task.Run(() => RunAsync(token));
         return Task.CompletedTask;
     }
 
