@@ -12,7 +12,7 @@ public sealed partial class AlsaAudioSink : IAudioSink, IAsyncDisposable
     private const int EAgain = 11;
 
     private readonly string _alsaName;
-    private readonly int? _periodFrames;
+    private readonly int? _requestedSampleRateHz;
     private readonly Func<AlsaEndpoint> _descriptorSource;
     private readonly ILinuxFileSystem _fs;
     private readonly ILogger<AlsaAudioSink> _logger;
@@ -27,10 +27,10 @@ public sealed partial class AlsaAudioSink : IAudioSink, IAsyncDisposable
 
     public event Action<Exception> Faulted;
 
-    internal AlsaAudioSink(string alsaName, int? periodFrames, Func<AlsaEndpoint> descriptorSource, ILinuxFileSystem fs, ILogger<AlsaAudioSink> logger)
+    internal AlsaAudioSink(string alsaName, int? requestedSampleRateHz, Func<AlsaEndpoint> descriptorSource, ILinuxFileSystem fs, ILogger<AlsaAudioSink> logger)
     {
         _alsaName = alsaName;
-        _periodFrames = periodFrames;
+        _requestedSampleRateHz = requestedSampleRateHz;
         _descriptorSource = descriptorSource;
         _fs = fs;
         _logger = logger;
@@ -46,7 +46,7 @@ public sealed partial class AlsaAudioSink : IAudioSink, IAsyncDisposable
         }
 
         AlsaEndpoint endpoint = _descriptorSource();
-        DeviceSession session = DeviceSession.Open(_alsaName, endpoint, AudioDeviceDirection.Render, _periodFrames, _fs, _logger);
+        DeviceSession session = DeviceSession.Open(_alsaName, endpoint, AudioDeviceDirection.Render, _requestedSampleRateHz, _fs, _logger);
         try
         {
             AudioFormat format = session.Format;

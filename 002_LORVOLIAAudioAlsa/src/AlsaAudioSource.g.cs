@@ -11,7 +11,7 @@ public sealed partial class AlsaAudioSource : IAudioSource, IAsyncDisposable
     private const int EAgain = 11;
 
     private readonly string _alsaName;
-    private readonly int? _periodFrames;
+    private readonly int? _requestedSampleRateHz;
     private readonly Func<AlsaEndpoint> _descriptorSource;
     private readonly ILinuxFileSystem _fs;
     private readonly ILogger<AlsaAudioSource> _logger;
@@ -29,10 +29,10 @@ public sealed partial class AlsaAudioSource : IAudioSource, IAsyncDisposable
 
     public event Action<Exception> Faulted;
 
-    internal AlsaAudioSource(string alsaName, int? periodFrames, Func<AlsaEndpoint> descriptorSource, ILinuxFileSystem fs, ILogger<AlsaAudioSource> logger)
+    internal AlsaAudioSource(string alsaName, int? requestedSampleRateHz, Func<AlsaEndpoint> descriptorSource, ILinuxFileSystem fs, ILogger<AlsaAudioSource> logger)
     {
         _alsaName = alsaName;
-        _periodFrames = periodFrames;
+        _requestedSampleRateHz = requestedSampleRateHz;
         _descriptorSource = descriptorSource;
         _fs = fs;
         _logger = logger;
@@ -50,7 +50,7 @@ public sealed partial class AlsaAudioSource : IAudioSource, IAsyncDisposable
         DeviceSession session;
         int rc;
         AlsaEndpoint endpoint = _descriptorSource();
-        session = DeviceSession.Open(_alsaName, endpoint, AudioDeviceDirection.Capture, _periodFrames, _fs, _logger);
+        session = DeviceSession.Open(_alsaName, endpoint, AudioDeviceDirection.Capture, _requestedSampleRateHz, _fs, _logger);
         try
         {
             rc = AlsaInterop.snd_pcm_start(session.Handle);

@@ -34,12 +34,12 @@ public sealed class AlsaDeviceEnumerator : IAudioDeviceEnumerator
     /// </summary>
     public Task<IReadOnlyList<AudioDeviceDescriptor>> EnumerateCaptureDevicesAsync(CancellationToken ct) =>
         Task.FromResult<IReadOnlyList<AudioDeviceDescriptor>>(
-            AllEndpoints().Where(static endpoint => endpoint.Direction == AudioDeviceDirection.Capture)
+            AllEndpoints().Where(static endpoint => endpoint.Descriptor.Direction == AudioDeviceDirection.Capture)
                           .Select(static endpoint => endpoint.Descriptor).ToList());
 
     public Task<IReadOnlyList<AudioDeviceDescriptor>> EnumerateRenderDevicesAsync(CancellationToken ct) =>
         Task.FromResult<IReadOnlyList<AudioDeviceDescriptor>>(
-            AllEndpoints().Where(static endpoint => endpoint.Direction == AudioDeviceDirection.Render)
+            AllEndpoints().Where(static endpoint => endpoint.Descriptor.Direction == AudioDeviceDirection.Render)
                           .Select(static endpoint => endpoint.Descriptor).ToList());
 
     public IAudioSource OpenSource(string deviceId, int? requestedSampleRateHz = null)
@@ -70,7 +70,7 @@ public sealed class AlsaDeviceEnumerator : IAudioDeviceEnumerator
 
         // Lookup is by exact id string, so a card whose USB identity or index changed no longer
         // matches.
-        var endpoint = AllEndpoints().FirstOrDefault(candidate => candidate.Descriptor.DeviceId == deviceId);
+        var endpoint = AllEndpoints().FirstOrDefault(candidate => candidate.Descriptor.Id == deviceId);
         if (endpoint is null)
         {
             throw new AudioDeviceNotPresentException(deviceId, $"Sound adapter '{deviceId}' is no longer enumerable in /proc/asound.");

@@ -51,7 +51,7 @@ public static class AlsaDeviceFailure
         return -error switch
         {
             EBusy => new AudioDeviceOpenException(deviceId, AudioDeviceOpenFailure.Busy, "Device is busy that lock is the host's permission", new InvalidOperationException(message)),
-            EPerm or EAcces => new AudioDeviceOpenException(deviceId, AudioDeviceOpenFailure.Denied,
+            EPerm or EAcces => new AudioDeviceOpenException(deviceId, AudioDeviceOpenFailure.AccessDenied,
                 $"Permission denied. Add \"{userName}\" to the group \u2018audio\u2019 which the host grants ALSA node access.", new InvalidOperationException(message)),
             EInval when stage == "snd_pcm_open" => new AudioDeviceOpenException(deviceId, AudioDeviceOpenFailure.Faulted,
                 "The device rejected this node (unsupported endpoint type).", new InvalidOperationException(message)),

@@ -33,7 +33,7 @@ public static class AlsaEndpointId
         return id[^1] switch
         {
             'c' => AudioDeviceDirection.Capture,
-            'p' => AudioDeviceDirection.Playback,
+            'p' => AudioDeviceDirection.Render,
             _ => null,
         };
     }

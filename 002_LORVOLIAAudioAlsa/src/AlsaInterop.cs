@@ -74,4 +74,7 @@ internal static class AlsaInterop
 
     [DllImport("asound", EntryPoint = "snd_config_delete")]
     public static extern int snd_config_delete(nint config);
+
+    /// <summary>ALSA's text for a negative error code.</summary>
+    public static string DescribeError(int error) => Marshal.PtrToStringUTF8(snd_strerror(error)) ?? $"error {error}";
 }

@@ -7,6 +7,9 @@ namespace LORVOLIA.Audio.Alsa;
 /// port to the USB device it belongs to by walking the /sys/class/tty/&lt;port&gt;/device symlink chain.</summary>
 public sealed partial class SysfsSerialPortContainerResolver : ISerialPortContainerResolver
 {
+    private const string SysClassTty = "/sys/class/tty/";
+    private const string DeviceLink = "/device";
+
     private readonly ILogger<SysfsSerialPortContainerResolver> _logger;
     private readonly ILinuxFileSystem _fileSystem;
 

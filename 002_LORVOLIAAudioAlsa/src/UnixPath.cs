@@ -6,6 +6,10 @@ public static partial class UnixPath
     /// <summary>Maximum number of symbolic links followed before giving up — same limit the Linux kernel uses.</summary>
     public const int MaxLinksFollowed = 40;
 
+    public const string RootDirectory = "/";
+    public const string Current = ".";
+    public const string ParentDirectory = "..";
+
     /// <summary>Collapses slashes, '.' and '..' into the canonical absolute form (no trailing slash).</summary>
     public static string Normalize(string path)
     {

@@ -7,6 +7,14 @@ namespace LORVOLIA.Audio.Alsa;
 /// numbers.</summary>
 public static partial class UsbTopology
 {
+    private const string RootDirectory = UnixPath.RootDirectory;
+    private const string VendorFileName = "/idVendor";
+    private const string ProductFileName = "/idProduct";
+    private const string InterfaceNumberFileName = "/bInterfaceNumber";
+
+    /// <summary>Location prefix for a USB host that is not a PCI device (an SoC "platform" controller).</summary>
+    private const string StoreDiscriminator = "PLATFORM";
+
     /// <summary>Walks towards the root from a resolved sysfs device path until the USB device owning it
     /// is found.</summary>
     public static UsbDeviceInfo? FindUsbDevice(ILinuxFileSystem fileSystem, string realDevicePath)

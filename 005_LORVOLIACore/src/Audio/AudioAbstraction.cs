@@ -24,7 +24,9 @@ public enum AudioDeviceOpenFailure
     Unspecified,
     Busy,
     AccessDenied,
-    FormatRefused
+    FormatRefused,
+    /// <summary>The device refused the node or the open faulted for another reason.</summary>
+    Faulted
 }
 
 public enum AudioDeviceState
