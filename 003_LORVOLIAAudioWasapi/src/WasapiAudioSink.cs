@@ -75,7 +75,7 @@ public sealed class WasapiAudioSink : IAudioSink, IAsyncDisposable
         {
             _deviceEnumerator.Dispose();
             _deviceEnumerator = null;
-            throw AudioDeviceNotFoundException.ForDevice(_deviceId, AudioDeviceDirection.Output, $"Audio sink: device '{_deviceId}' does not exist.", ex);
+            throw new AudioDeviceNotPresentException(_deviceId, $"Audio sink: device '{_deviceId}' does not exist.", ex);
         }
 
         // Only render endpoints are accepted; a capture device id is rejected before any client is
@@ -135,7 +135,7 @@ public sealed class WasapiAudioSink : IAudioSink, IAsyncDisposable
 
             // Format reflects the requested rate, not the mix rate; RenderAsync callers must match
             // it.
-            SetDeviceFormat(new AudioFormat(sampleRate: waveFormat.SampleRate, channels: waveFormat.Channels));
+            SetDeviceFormat(new AudioFormat(waveFormat.SampleRate, waveFormat.Channels));
 
             // Pre-fill buffer with silence
             var silenceInt32Ptr = renderClient.GetBuffer(bufferFrameCount);
@@ -159,7 +159,7 @@ public sealed class WasapiAudioSink : IAudioSink, IAsyncDisposable
         {
             device.Dispose();
             CleanupOnStartFailure();
-            throw AudioDeviceNotFoundException.ForDevice(_deviceId, AudioDeviceDirection.Output, $"Audio sink: failed to start for device '{_deviceId}'.", ex);
+            throw new AudioDeviceNotPresentException(_deviceId, $"Audio sink: failed to start for device '{_deviceId}'.", ex);
         }
 
         return Task.CompletedTask;

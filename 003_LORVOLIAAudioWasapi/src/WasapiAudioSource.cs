@@ -77,7 +77,7 @@ public sealed partial class WasapiAudioSource : IAudioSource, IAsyncDisposable
         {
             _deviceEnumerator.Dispose();
             _deviceEnumerator = null;
-            throw AudioDeviceNotFoundException.ForDevice(_deviceId, AudioDeviceDirection.Input, $"Audio source: device '{_deviceId}' does not exist.", ex);
+            throw new AudioDeviceNotPresentException(_deviceId, $"Audio source: device '{_deviceId}' does not exist.", ex);
         }
 
         // Only capture endpoints are accepted; a render device id is rejected before
@@ -130,7 +130,7 @@ public sealed partial class WasapiAudioSource : IAudioSource, IAsyncDisposable
 
             _cts = new CancellationTokenSource();
 
-            SetDeviceFormat(new AudioFormat(sampleRate: waveFormat.SampleRate, channels: waveFormat.Channels));
+            SetDeviceFormat(new AudioFormat(waveFormat.SampleRate, waveFormat.Channels));
 
             audioClient.Start();
 
@@ -152,7 +152,7 @@ public sealed partial class WasapiAudioSource : IAudioSource, IAsyncDisposable
         {
             device.Dispose();
             CleanupOnStartFailure();
-            throw AudioDeviceNotFoundException.ForDevice(_deviceId, AudioDeviceDirection.Input, $"Audio source: failed to start for device '{_deviceId}'.", ex);
+            throw new AudioDeviceNotPresentException(_deviceId, $"Audio source: failed to start for device '{_deviceId}'.", ex);
         }
 
         return Task.CompletedTask;
