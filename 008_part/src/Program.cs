@@ -19,7 +19,7 @@ internal static partial class StartupFlags
     private static readonly bool IsRunningInDebugMode = IsRunningInDebugModeCore();
 }
 
-internal static class Program
+internal static partial class Program
 {
     private static Mutex? singleInstanceMutex;
     /// <summary>
