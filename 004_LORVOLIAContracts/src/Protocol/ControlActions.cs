@@ -39,6 +39,8 @@ public static class ControlActions
     public const string SetReceiveSignal = "setReceiveSignal";
     public const string StartAudioStream = "startAudioStream";
     public const string StopAudioStream = "stopAudioStream";
+    /// <summary>The sending client asks to become the group's master.</summary>
+    public const string TransferMaster = "transferMaster";
 }
 
 /// <summary>

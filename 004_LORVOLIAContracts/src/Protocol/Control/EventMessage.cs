@@ -21,6 +21,9 @@ public class EventMessage : Message
 
     public override string Type => "ptt.v1.event";
 
+    /// <summary>An event that names a radio-state change, such as "power".</summary>
+    public static EventMessage RadioState(string change) => new() { Event = change };
+
     [JsonPropertyName("event")]
     public string Event
     {
