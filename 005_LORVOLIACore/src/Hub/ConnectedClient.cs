@@ -86,6 +86,9 @@ public class ConnectedClient
     /// </summary>
     public DateTime LastStateUpdateAt { get; set; } = DateTime.UtcNow;
 
+    /// <summary>The keepalive loop's name for <see cref="LastStateUpdateAt"/>.</summary>
+    public DateTime LastSeenAt => LastStateUpdateAt;
+
     /// <summary>
     /// Per-connection seq generator for terminal CommandResult frames. Each connection owns its
     /// own counter; see <see cref="AnchorStateSeq"/> for setting its starting point.
@@ -107,4 +110,13 @@ public class ConnectedClient
 
     /// <summary>Per-client send lock.</summary>
     public SemaphoreSlim SendLock { get; } = new(1, 1);
+
+    /// <summary>The entry for this client in a group status.</summary>
+    public LORVOLIA.Contracts.Protocol.Management.ClientInfo ToClientInfo() => new()
+    {
+        ClientId = ClientId,
+        AppName = AppName,
+        IsSubscribed = ReceiveSignal,
+        Role = IsServiceObserver ? "observer" : Role == ClientRole.Master ? "master" : "slave",
+    };
 }

@@ -52,6 +52,17 @@ public interface IExclusiveControlHost
     /// hold the slot.
     /// </summary>
     Task<bool> ReleaseExclusiveAsync(string radioId, string sessionId, string reason);
+
+    /// <summary>The handler of a radio in this group, or null for an unknown id.</summary>
+    LORVOLIA.Core.Radio.IRadioHandler? FindRadio(string radioId);
+
+    /// <summary>
+    /// The state as clients see it (offsets applied), or null when the radio is unknown or not connected.
+    /// </summary>
+    LORVOLIA.Contracts.Radio.RadioState? GetProjectedState(string radioId);
+
+    /// <summary>Tells the group's clients that the radio's exclusive-control state changed.</summary>
+    void NotifyStateChanged(string radioId);
 }
 
 /// <summary>

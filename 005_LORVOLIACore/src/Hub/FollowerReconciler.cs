@@ -366,7 +366,7 @@ namespace LORVOLIA.Core.Hub
                     await ApplyWithTxGuardAsync(follower,
                         "setFrequency",
                         frequency.ToString(),
-                        () => follower.SetFrequencyAsync(frequency, token),
+                        () => follower.SetFrequencyAsync(frequency, ct: token),
                         null,
                         false).ConfigureAwait(false);
                 }
@@ -392,7 +392,7 @@ namespace LORVOLIA.Core.Hub
                 bool applied = await ApplyWithTxGuardAsync(follower,
                     "setMode",
                     plan.ModeLeading ?? plan.ModeToApply,
-                    () => follower.SetModeAsync(plan.ModeToApply!, token),
+                    () => follower.SetModeAsync(plan.ModeToApply!, ct: token),
                     plan.ModeToApply,
                     plan.ModeIsProxy).ConfigureAwait(false);
 

@@ -90,7 +90,7 @@ public class LorvoLiaHub : IAsyncDisposable
             this.groupManager.SetManagementPort(this.managementServer.Port);
             // Groups start one at a time in configuration order; a failure stops the loop, leaves
             // earlier groups running and isRunning false.
-            foreach (var groupConfig in this.configManager.Configuration.Groups.Where(g => g.Enabled))
+            foreach (var groupConfig in this.configManager.Configuration.Groups.Where(g => g.AutoStart))
             {
                 await this.groupManager.StartGroupAsync(groupConfig.Id, ct).ConfigureAwait(false);
             }

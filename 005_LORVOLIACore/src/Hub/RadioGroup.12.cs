@@ -27,7 +27,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             _wsHost = new KestrelWebSocketHost(
                 _logger,
                 Port,
-                _cts,
+                _bindAddress,
                 HandleWebSocketAsync,
                 HandleHttpRequestAsync,
                 IsOpenFloorConnectionAllowed);
@@ -35,7 +35,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
             _StartInactivityMonitor(_linkedCts.Token);
 
-            _hubHost = _hubHostFactory?.Invoke(this, _hubOutOptions, _cts, _loggerFactory, _logger);
+            _hubHost = _hubHostFactory?.Invoke(this, _configuration, _bindAddress, _bindAddressPolicy, _logger);
             if (_hubHost != null)
             {
                 await _hubHost.StartAsync();

@@ -1,10 +1,6 @@
 using LORVOLIA.Contracts.Configuration;
-using LORVOLIA.Contracts.Events;
 using LORVOLIA.Contracts.Protocol;
-using LORVOLIA.Core.Bridge;
-using LORVOLIA.Core.Metrics;
 using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Radio.Commands;
 using LORVOLIA.Contracts.Radio;
 using Microsoft.Extensions.Logging;
 using System.Buffers.Binary;
@@ -12,7 +8,6 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using data = LORVOLIA.Contracts.Shared.DataFrameType;
 using j = LORVOLIA.Strings;
 
 namespace LORVOLIA.Core.Hub

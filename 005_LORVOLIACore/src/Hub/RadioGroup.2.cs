@@ -8,23 +8,11 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using LORVOLIA.Contracts.Combined;
-using LORVOLIA.Contracts.Combined.Events;
 using LORVOLIA.Contracts.Configuration;
-using LORVOLIA.Contracts.Connectivity;
 using LORVOLIA.Contracts.Protocol;
-using LORVOLIA.Contracts.Protocol.Data;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
-using LORVOLIA.Core.Drivers;
-using LORVOLIA.Core.Drivers.Suspension;
-using LORVOLIA.Core.Drivers.TransceiverStateMachine;
-using LORVOLIA.Core.Hub.Security;
-using LORVOLIA.Core.Hub.UI;
 using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Recording;
-using LORVOLIA.Core.Support;
-using LORVOLIA.Core.Transport;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -169,7 +157,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         // Broadcast to all registered clients
         var handler = sender as IRadioHandler;
         var scope = handler != null
-            ? BroadcastScope.ForRadio(handler.RadioId, new List<string> { "state" })
+            ? BroadcastScope.ForRadio(handler.RadioId, new List<string> { StateChangeCategories.Data })
             : BroadcastScope.ForAllRadios();
         // Fire-and-forget: the broadcast task is discarded so the connection-state event is not
         // held up by slow clients.
@@ -262,7 +250,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
     void IExclusiveControlHost.NotifyStateChanged(string radioId)
     {
-        _ = BroadcastRadioStateAsync(BroadcastScope.ForRadio(radioId, new List<string> { "exclusive" }), null);
+        _ = BroadcastRadioStateAsync(BroadcastScope.ForRadio(radioId, new List<string> { StateChangeCategories.ExclusiveControl }), null);
     }
 
     // ==================== FOLLOW LINKS ====================
@@ -330,15 +318,15 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         var request = new RequestMessage
         {
-            Action = "set_frequency",
-            RadioId = radioId,
+            Action = ControlActions.SetFrequency,
+            RadioId = leadingId,
             Params = new Dictionary<string, object>
             {
                 ["frequency"] = frequency,
                 ["vfo"] = vfo
             }
         };
-        var caller = CommandCaller.ForSystem("follow:" + leadingId);
+        var caller = CommandCaller.ForLegacyOwner("follow:" + radioId, leadingId);
         return ProcessCommandAsync(request, caller, ct);
     }
 
@@ -396,7 +384,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         client = null;
         // Only client callers map to a connected client. System callers such as the follow path
         // always get false with a null client.
-        if (caller.Kind != CommandCallerKind.Client)
+        if (caller.Kind != CommandCallerKind.WebSocketClient)
             return false;
 
         // Both client maps are checked, cuj first, then cuk.

@@ -2,13 +2,13 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Contracts.Protocol;
+using LORVOLIA.Contracts.Protocol.Control;
 using LORVOLIA.Contracts.Protocol.Management;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
 using LORVOLIA.Core.Radio;
 using Microsoft.Extensions.Logging;
 using LORVOLIA.Core.Services;
-using LORVOLIA.Core.WebSocket;
 
 namespace LORVOLIA.Core.Hub;
 
@@ -23,7 +23,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         if (!TryGetClient(caller, out var client))
         {
-            return ErrorResponse(request, ErrorCodes.RADIO_NOT_FOUND, ErrorCodes.MESSAGES[ErrorCodes.RADIO_NOT_FOUND]);
+            return ErrorResponse(request, ErrorCodes.NotIdentified, "Only a connected control client can change its signal setting");
         }
 
         // The parameter must be present and readable as a boolean. A missing or badly typed
@@ -101,7 +101,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             Success = false,
             Error = new ErrorInfo
             {
-                Code = ErrorCodes.RADIO_NOT_FOUND,
+                Code = ErrorCodes.NotFound,
                 Message = "Radio not found: " + request.RadioId
             }
         };
@@ -119,7 +119,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 ? null
                 : new ErrorInfo
                 {
-                    Code = result.ErrorCode ?? ErrorCodes.UNKNOWN_ERROR,
+                    Code = result.ErrorCode ?? ErrorCodes.CommandFailed,
                     Message = result.ErrorMessage ?? "Command failed"
                 }
         };
@@ -200,7 +200,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             RadioId = request.RadioId,
             Error = new ErrorInfo
             {
-                Code = ErrorCodes.INVALID_PARAMS,
+                Code = ErrorCodes.InvalidParam,
                 Message = $"Invalid or missing parameter '{paramName}': expected {expectedType}"
             }
         };
@@ -217,7 +217,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             ConnectedClients = _clients.Count,
             MasterClientId = _masterClientId,
             Clients = _clients.Values.Select(c => c.ToClientInfo()).ToList(),
-            Radios = _handlers.Values.Select(h => h.GetStatus()).ToList()
+            Radios = _handlers.Values.Select(GetRadioStatus).ToList()
         };
     }
 
@@ -227,12 +227,12 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         // shows Running. Any unlisted state leaves the current status unchanged.
         return state switch
         {
-            ConnectionState.Connected => (currentStatus == RadioConnectionStatus.Starting)
-                ? RadioConnectionStatus.Starting
-                : RadioConnectionStatus.Running,
-            ConnectionState.Connecting => RadioConnectionStatus.Starting,
+            ConnectionState.Connected => (currentStatus == RadioConnectionStatus.Connecting)
+                ? RadioConnectionStatus.Connecting
+                : RadioConnectionStatus.Connected,
+            ConnectionState.Connecting => RadioConnectionStatus.Connecting,
             ConnectionState.Reconnecting => RadioConnectionStatus.Reconnecting,
-            ConnectionState.Error => RadioConnectionStatus.Error,
+            ConnectionState.Error => RadioConnectionStatus.NoResponse,
             _ => currentStatus
         };
     }
@@ -289,52 +289,24 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             // Configuration is refreshed before connecting, because the reconnect settings depend
             // on the current group config.
             if (radioConfig != null)
-                handler.ApplyConfiguration(radioConfig, this.GetReconnectConfig(handler));
+                ApplyReconnectConfiguration(handler);
 
             var connected = await handler.ConnectAsync(ct);
             if (!connected)
             {
                 var msg = $"radio {radioId} failed to connect";
-                // A port error's detail replaces the message entirely, and other details are
-                // appended to it.
-                if (handler.LastError?.Category == ErrorCategory.Port)
-                    msg = handler.LastError.Detail!;
-                else if (!string.IsNullOrWhiteSpace(handler.LastError?.Detail))
-                    msg = $"{msg}: {handler.LastError.Detail}";
                 _logger.LogError(msg);
                 return (false, msg);
             }
 
-            // After connecting, a state dump is requested so clients get a full snapshot rather
-            // than only later changes.
-            await handler.RequestStateDumpAsync(ct);
+            // After connecting, a full snapshot goes to clients rather than only later changes.
+            await BroadcastStateAsync();
             _logger.LogInformation("Radio {radioId} powered on successfully", radioId);
             return (true, "");
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error powering on radio {radioId}", radioId);
-            return (false, ex.Message);
-        }
-    }
-
-    public async Task<(bool success, string error)> PowerOffRadioAsync(string radioId, CancellationToken ct = default)
-    {
-        if (!_handlers.TryGetValue(radioId, out var handler))
-        {
-            _logger.LogWarning("Cannot power off radio {radioId} - radio not found in group {groupId}", radioId, GroupId);
-            return (false, "Radio not found");
-        }
-
-        try
-        {
-            await handler.DisonnectAsync(ct);
-            _logger.LogInformation("Radio {radioId} powered off successfully", radioId);
-            return (true, "");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error powering off radio {radioId}", radioId);
             return (false, ex.Message);
         }
     }
@@ -352,7 +324,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         if (IsSignalHandlerOnly(radioId))
             return false;
 
-        var groupConfig = _config.Radios.FirstOrDefault(r => r.RadioId == radioId);
+        var groupConfig = _config.Radios.FirstOrDefault(r => r.Id == radioId);
         // A radio that is absent from the group config or disabled is reported as not started,
         // even if a handler exists.
         if (groupConfig == null || !groupConfig.Enabled)
@@ -375,7 +347,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
     private bool ConfigDiffers(IRadioHandler handler)
     {
-        var configFromGroup = _config.Radios.FirstOrDefault(r => r.RadioId == handler.RadioId);
+        var configFromGroup = _config.Radios.FirstOrDefault(r => r.Id == handler.RadioId);
         if (configFromGroup == null)
             return false;
 
@@ -395,76 +367,6 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
 
         return await RestartHadlerIfNeededAsync(handler, handler.Configuration, ct);
-    }
-
-    public async Task<ReconnectDisconnectedRadiosResult> ReconnectDisconnectedRadiosAsync(CancellationToken ct = default)
-    {
-        var successfulIds = new List<string>();
-        var failedIds = new List<string>();
-
-        // The keys are copied to an array first so radios added or removed during the awaits below
-        // cannot break the loop.
-        foreach (var radioId in _handlers.Keys.ToArray())
-        {
-            if (IsSignalHandlerOnly(radioId))
-                continue;
-
-            if (!_handlers.TryGetValue(radioId, out var handler))
-                continue;
-
-            if (handler.ConnectionState == ConnectionState.Connected)
-                continue;
-
-            try
-            {
-                // A radio that is already connecting or reconnecting is left to finish on its own
-                // and is not torn down. A state dump is still requested and the radio is counted
-                // as successful.
-                if (handler.ConnectionState != ConnectionState.Connecting && 
-                    handler.ConnectionState != ConnectionState.Reconnecting)
-                {
-                    await handler.DisonnectAsync(ct);
-                    await handler.ConnectAsync(ct);
-                }
-
-                await handler.RequestStateDumpAsync(ct);
-                successfulIds.Add(radioId);
-                _logger.LogInformation("Radio {radioId} reconnected successfully", radioId);
-            }
-            catch (Exception ex)
-            {
-                failedIds.Add(radioId);
-                _logger.LogWarning(ex, "Failed to reconnect radio {radioId}", radioId);
-            }
-        }
-
-        return new ReconnectDisconnectedRadiosResult(successfulIds, failedIds);
-    }
-
-    public async Task<bool> StopRadioAsync(string radioId, CancellationToken ct = default)
-    {
-        if (IsSignalHandlerOnly(radioId))
-            return false;
-
-        if (!_handlers.TryGetValue(radioId, out var handler))
-            return false;
-
-        try
-        {
-            await handler.DisonnectAsync(ct);
-            _logger.LogInformation("Radio {radioId} stopped via API", radioId);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Error stopping radio {radioId}", radioId);
-        }
-
-        if (_config.Radios.FirstOrDefault(r => r.RadioId == radioId) != null)
-        {
-            _logger.LogWarning("DEV {radioId} not supported", radioId);
-        }
-
-        return true;
     }
 
     private ResponseMessage? ValidateCommandPermissions(RequestMessage request, CommandCaller caller)
@@ -515,7 +417,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     Success = false,
                     Error = new ErrorInfo
                     {
-                        Code = ErrorCodes.RADIO_NOT_FOUND,
+                        Code = ErrorCodes.TxInProgress,
                         Message = "Radio " + keyedRadioId + " is transmitting; try again after it unkeys"
                     }
                 };
@@ -539,7 +441,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     RadioId = request.RadioId,
                     Error = new ErrorInfo
                     {
-                        Code = ErrorCodes.RADIO_NOT_FOUND,
+                        Code = ErrorCodes.TxInProgress,
                         Message = $"Radio {request.RadioId} is a SignalHandler-only radio and cannot be controlled",
                         Details = new Dictionary<string, object>
                         {
@@ -589,7 +491,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             RadioId = request.RadioId,
             Error = new ErrorInfo
             {
-                Code = ErrorCodes.RADIO_NOT_FOUND,
+                Code = ErrorCodes.TxInProgress,
                 Message = $"Tx interlock: radio {blockedRadio} cannot transmit while radio {activeRadioId} is keyed" +
                           (stale
                               ? " (WARNING: the radio's firmware may still be physically keying — HD 1990 does not auto-unkey on timed tx watchdog, so audio will leak.)"
@@ -712,10 +614,9 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 return;
             }
 
-            var bytes = handler.GetHandler().Ptt(new CommandQueue.PttCommand(false));
             // CancellationToken.None lets the unkey command go out even while a caller is being
             // cancelled.
-            await handler.SendCommandAsync(bytes, CancellationToken.None);
+            await handler.SetPttAsync(false, CancellationToken.None);
             _logger.LogWarning("RadioGroup {groupId}: Unkeyed radio {radioId} due to tx interlock PTT timeout",
                 GroupId, radioId);
         }
@@ -771,7 +672,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                         Success = false,
                         Error = new ErrorInfo
                         {
-                            Code = ErrorCodes.CLIENT_TIMEOUT,
+                            Code = ErrorCodes.OwnershipCooldown,
                             Message = $"Minimum command interval not met. Wait {waitMs:F1}ms before next command",
                             RetryAfterMs = (int)Math.Ceiling(waitMs)
                         }
@@ -807,7 +708,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         return _handlers.Values
             .Where(h => !IsSignalHandlerOnly(h.RadioId))
-            .Select(h => new RadioState(h.GetState()))
+            .Select(h => ApplyOutputBoundary(h.CurrentState))
             .ToList();
     }
 
@@ -881,7 +782,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
 
         // Radio ids are matched exactly, with case significant, unlike the PTT comparisons.
-        return _config.Radios.FirstOrDefault(r => r.RadioId == radioId)?.FrequencyOffset;
+        return _config.Radios.FirstOrDefault(r => r.Id == radioId)?.FrequencyOffset;
     }
 
     private VfoFrequencyOffsetConfiguration? GetVfoFrequencyOffsetConfig(string radioId, string? vfo)

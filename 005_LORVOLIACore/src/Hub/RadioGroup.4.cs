@@ -5,16 +5,12 @@ using System.Net.WebSockets;
 using Microsoft.AspNetCore.Http;
 using LORVOLIA.Contracts;
 using LORVOLIA.Contracts.Configuration;
-using LORVOLIA.Contracts.Events;
 using LORVOLIA.Contracts.Protocol;
-using LORVOLIA.Contracts.Protocol.CAT;
 using LORVOLIA.Contracts.Protocol.Management;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Adapters;
-using LORVOLIA.Core.Logging;
-using LORVOLIA.Core.Event;
+using LORVOLIA.Core.Infrastructure;
 using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Radio.Intents;
 using LORVOLIA.Core.Services;
 
 namespace LORVOLIA.Core.Hub

@@ -4,12 +4,8 @@ using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Contracts.Protocol.Control;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Configuration;
-using LORVOLIA.Core.Hosting;
 using LORVOLIA.Core.Infrastructure;
-using LORVOLIA.Core.Remote;
-using LORVOLIA.Core.Streaming;
 using LORVOLIA.Core.Services;
-using LORVOLIA.Core.Workflow;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System.Net.WebSockets;
@@ -373,7 +369,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         RequestMessage request,
         CancellationToken ct)
     {
-        if (request.Type == RequestTypes.ReconnectRequest)
+        if (request.Action == ControlActions.ReconnectDisconnectedRadios)
         {
             var result = await ReconnectDisconnectedRadiosAsync(ct);
             return new ResponseMessage
@@ -387,15 +383,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     result.Reconnected,
                     result.Failed,
                     result.Skipped,
-                    Radios = result.Radios.Select(i => new
-                    {
-                        i.RadioId,
-                        i.Reconnected,
-                        State = i.State.ToString(),
-                        i.Message,
-                        i.WasUnavailable,
-                        i.ErrorCode
-                    }).ToList()
+                    result.Radios
                 }
             };
         }
@@ -404,11 +392,11 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         {
             Id = request.Id,
             Success = false,
-            Error = $"Unknown management request type: {request.Type}"
+            Error = new ErrorInfo { Code = ErrorCodes.UnknownAction, Message = $"Unknown management request type: {request.Action}" }
         };
     }
 
-    async Task IExclusiveControlHost.SendControlResultAsync(ConnectedClient client, ControlNotice message, CancellationToken ct)
+    private async Task SendControlResultAsync(ConnectedClient client, ControlNotice message, CancellationToken ct)
     {
         await SendMessageAsync(client, message, ct);
     }

@@ -1,8 +1,6 @@
 using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Contracts.Protocol.Control;
-using LORVOLIA.Contracts.Telemetry;
 using LORVOLIA.Core.Adapters;
-using LORVOLIA.Core.Logging;
 using LORVOLIA.Core.Radio;
 using Microsoft.Extensions.Logging;
 
@@ -102,7 +100,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         {
             try
             {
-                if (!radio.ReadState<bool>(state => state.IsTransmitting))
+                if (!radio.ReadState<bool>(state => state.Ptt))
                 {
                     continue;
                 }
@@ -125,7 +123,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     /// </summary>
     private async Task<ResponseMessage> HandleReleaseBusyAsync(CommandCaller caller, RequestMessage request)
     {
-        var callerClientId = caller.Kind == CommandCallerKind.Client ? caller.CallerId : null;
+        var callerClientId = caller.Kind == CommandCallerKind.WebSocketClient ? caller.CallerId : null;
         if (string.IsNullOrWhiteSpace(callerClientId))
         {
             return ErrorResponse(request, GroupProtocol.ErrorCodes.Forbidden, CatMessages.ReleaseBusyRequiresClient);

@@ -2,11 +2,9 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text.Json;
-using LORVOLIA.Core.Control;
 using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Contracts.Radio;
 using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Radio.Elecraft;
 using Microsoft.Extensions.Logging;
 
 namespace LORVOLIA.Core.Hub;
@@ -99,7 +97,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         {
             await StopRadioAsync(radioId, ct);
         }
-        _radios.StopAll();
+        _connectionMonitor.StopAll();
         
         // Cleared last, so a StopAsync call made during shutdown still runs the whole sequence.
         _isRunning = false;

@@ -50,7 +50,9 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 		ResponseMessage result;
 		// Action names are compared by exact ordinal string equality, so case or spacing
 		// differences fall through to the unknown-action error.
-		if (action == j.us(-1576719356))
+		if (await DispatchControlActionAsync(request, caller, cancellationToken) is { } dispatched)
+			result = dispatched;
+		else if (action == j.us(-1576719356))
 			result = cvk(request);
 		else if (action == j.us(-1576719310))
 			result = cvl(request);

@@ -130,6 +130,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             TryClaimTxAudio,
             SendTxAudioAsync,
             CaptureSignalAudioAsync);
+        RebuildFollowers();
     }
 
     private static readonly HashSet<string> s_meteringCommandTypes = new(StringComparer.Ordinal)
@@ -260,6 +261,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         _configuration = config;
         ApplyLogLevelConfiguration();
+        RebuildFollowers();
         // A null value keeps the current reduce-bandwidth setting, but signal reading is still
         // refreshed because the new configuration may change which radios receive signal.
         if (reduceBandwidth.HasValue)
