@@ -22,7 +22,6 @@ public class GroupManager : IAsyncDisposable
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger<GroupManager> _logger;
     private readonly LorvoLiaConfigurationManager _configManager;
-    private readonly HandbookRepository _handbooks;
     private readonly IRadioHandlerFactory _radioHandlerFactory;
     private readonly GroupBridgeFactory? _bridgeFactory;
     private readonly Action<string, string, ConsoleColor?, ConsoleColor?>? _writeConsoleLogLine;
@@ -33,7 +32,6 @@ public class GroupManager : IAsyncDisposable
     public GroupManager(
         ILoggerFactory loggerFactory,
         LorvoLiaConfigurationManager configManager,
-        HandbookRepository handbooks,
         IRadioHandlerFactory radioHandlerFactory,
         GroupBridgeFactory? bridgeFactory = null,
         Action<string, string, ConsoleColor?, ConsoleColor?>? writeConsoleLogLine = null)
@@ -41,7 +39,6 @@ public class GroupManager : IAsyncDisposable
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<GroupManager>();
         _configManager = configManager;
-        _handbooks = handbooks;
         _radioHandlerFactory = radioHandlerFactory;
         _bridgeFactory = bridgeFactory;
         _writeConsoleLogLine = writeConsoleLogLine;
@@ -94,17 +91,11 @@ public class GroupManager : IAsyncDisposable
                     ? HostConfiguration.BindAddressPolicyConfigured
                     : HostConfiguration.BindAddressPolicyLoopbackEnforced)
             {
-                RadioHandlerFactory = (radio, _) => Task.FromResult(CreateHandler(radio)!),
+                RadioHandlerFactory = _radioHandlerFactory.CreateAsync,
             };
             group.SetManagementPort(_managementPort);
             group.SetOwnershipCooldown(hub.OwnershipCooldownMs);
             group.SetReduceBandwidth(hub.ReduceBandwidth);
-            foreach (var radio in config.Radios.Where(r => r.Enabled))
-            {
-                if (CreateHandler(radio) is { } handler)
-                    group.AddRadio(handler);
-            }
-
             try
             {
                 await group.StartAsync(ct);
@@ -117,9 +108,10 @@ public class GroupManager : IAsyncDisposable
 
             _groups[config.Id] = group;
             _logger.LogInformation("Group {GroupId} started on control port {Port}", config.Id, group.Port);
-            // Radios connect in the background; the connection monitor keeps retrying those that fail.
-            foreach (var radioId in config.Radios.Where(r => r.Enabled).Select(r => r.Id))
-                _ = group.EnsureRadioAsync(radioId, CancellationToken.None);
+            // Radios are built and connected in the background, so a slow radio does not hold the
+            // group (or the hub) back; the connection monitor keeps retrying those that fail.
+            foreach (var radio in config.Radios.Where(r => r.Enabled))
+                _ = AddRadioAsync(group, radio, CancellationToken.None);
         }
         finally
         {
@@ -183,10 +175,7 @@ public class GroupManager : IAsyncDisposable
             return false;
         if (group.ContainsRadio(radioId))
             await group.StopRadioAsync(radioId, ct);
-        if (!radio.Enabled || CreateHandler(radio) is not { } handler)
-            return false;
-        group.AddRadio(handler);
-        return await handler.ConnectAsync(ct);
+        return radio.Enabled && await AddRadioAsync(group, radio, ct);
     }
 
     /// <summary>Hands the saved configuration to each running group.</summary>
@@ -208,23 +197,28 @@ public class GroupManager : IAsyncDisposable
     public async Task<(bool Connected, string? Error, RadioState? State)> ProbeRadioAsync(
         RadioConfiguration radio, TimeSpan timeout, CancellationToken ct = default)
     {
-        if (CreateHandler(radio) is not { } handler)
-            return (false, $"Handbook '{radio.Handbook}' is not available", null);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        limit.CancelAfter(timeout);
+        IRadioHandler handler;
+        try
+        {
+            handler = await _radioHandlerFactory.CreateAsync(radio, limit.Token);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return (false, $"No answer within {timeout.TotalSeconds:0} s", null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return (false, ex.Message, null);
+        }
+
         await using (handler)
         {
-            using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            limit.CancelAfter(timeout);
-            try
-            {
-                var connected = await handler.ConnectAsync(limit.Token);
-                var state = connected ? handler.CurrentState.Clone() : null;
-                await handler.DisconnectAsync(CancellationToken.None);
-                return (connected, connected ? null : $"Radio '{radio.Id}' did not answer", state);
-            }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-            {
-                return (false, $"No answer within {timeout.TotalSeconds:0} s", null);
-            }
+            var connected = handler.ConnectionState == ConnectionState.Connected;
+            var state = connected ? handler.CurrentState.Clone() : null;
+            await handler.DisconnectAsync(CancellationToken.None);
+            return (connected, connected ? null : $"Radio '{radio.Id}' did not answer", state);
         }
     }
 
@@ -247,23 +241,26 @@ public class GroupManager : IAsyncDisposable
         GC.SuppressFinalize(this);
     }
 
-    private IRadioHandler? CreateHandler(RadioConfiguration radio)
+    /// <summary>Builds, connects and adds one radio; false when it could not be built or did not connect.</summary>
+    private async Task<bool> AddRadioAsync(RadioGroup group, RadioConfiguration radio, CancellationToken ct)
     {
         try
         {
-            var handbook = _handbooks.LoadHandbook(radio.Handbook);
-            if (handbook is null)
+            var handler = await _radioHandlerFactory.CreateAsync(radio, ct);
+            if (!group.IsRunning)
             {
-                _logger.LogError("Radio {RadioId}: handbook '{Handbook}' not found; the radio is left out", radio.Id, radio.Handbook);
-                return null;
+                // The group stopped while the radio was being built.
+                await handler.DisposeAsync();
+                return false;
             }
 
-            return _radioHandlerFactory.Create(radio, handbook, _loggerFactory);
+            group.AddRadio(handler);
+            return handler.ConnectionState == ConnectionState.Connected;
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Radio {RadioId}: the handler could not be created", radio.Id);
-            return null;
+            _logger.LogError(ex, "Radio {RadioId} of group {GroupId} could not be built; it is left out", radio.Id, group.GroupId);
+            return false;
         }
     }
 }

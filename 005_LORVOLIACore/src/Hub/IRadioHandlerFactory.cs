@@ -1,15 +1,14 @@
 using LORVOLIA.Contracts.Configuration;
-using LORVOLIA.Core.Handbook;
 using LORVOLIA.Core.Radio;
-using Microsoft.Extensions.Logging;
 
 namespace LORVOLIA.Core.Hub;
 
 /// <summary>
-/// Makes the handler for one configured radio: the adapter is picked from
-/// <c>radio.Connection.Type</c> (see ConnectionTypes). The handler comes back not yet connected.
+/// Makes the handler of one configured radio (handbook loaded, adapter picked by
+/// <c>radio.Connection.Type</c>) and connects it. The handler comes back also when the connect
+/// fails; its ConnectionState tells. Throws when the radio cannot be built at all.
 /// </summary>
 public interface IRadioHandlerFactory
 {
-    IRadioHandler Create(RadioConfiguration radio, RadioHandbook handbook, ILoggerFactory loggerFactory);
+    Task<IRadioHandler> CreateAsync(RadioConfiguration radio, CancellationToken ct);
 }

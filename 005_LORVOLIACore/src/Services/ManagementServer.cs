@@ -794,7 +794,7 @@ public partial class ManagementServer : IAsyncDisposable
             // Groups are matched by id rather than by position, so reordering groups alone counts
             // as no change. The earlier count check, together with a miss here, catches an added
             // or renamed group.
-            var previous = _lastBroadcastStatus.Groups.FirstOrDefault(g => g.GroupId == current.Groups[i].GroupId);
+            var previous = _lastBroadcastStatus.Groups.FirstOrDefault(g => g.Id == current.Groups[i].Id);
             if (previous is null)
                 return true;
 
@@ -880,28 +880,16 @@ public partial class ManagementServer : IAsyncDisposable
             SupportedBridgeProfiles = LORVOLIA.Core.Infrastructure.BridgeProfileCatalog.SupportedProfiles.ToList(),
             Groups = config.Groups.Select(g => new GroupInfo
             {
-                GroupId = g.Id,
-                GroupName = g.Name,
-                IsRunning = groupStatuses.TryGetValue(g.Id, out var status) && status.Running,
-                ConnectedClients = groupStatuses.TryGetValue(g.Id, out status) ? status.ActiveClients : 0,
+                Id = g.Id,
+                Name = g.Name,
+                ControlPort = g.ControlPort,
+                AutoStart = g.AutoStart,
+                IsRunning = groupStatuses.TryGetValue(g.Id, out var status) && status.IsRunning,
+                ConnectedClients = groupStatuses.TryGetValue(g.Id, out status) ? status.ConnectedClients : 0,
                 RadioCount = g.Radios.Count,
-                Clients = groupStatuses.TryGetValue(g.Id, out status) ? status.ClientList : [],
-                Radios = g.Radios.Select(r => new RadioStatus
-                {
-                    RadioId = r.Id,
-                    ConnectionState = status?.Radios?.TryGetValue(r.Id, out var radioStatus) == true
-                        ? radioStatus.ConnectionState.ToString().ToLowerInvariant()
-                        : "disconnected",
-                    Frequency = status?.Radios?.TryGetValue(r.Id, out radioStatus) == true
-                        ? radioStatus.CurrentFrequency
-                        : null,
-                    Mode = status?.Radios?.TryGetValue(r.Id, out radioStatus) == true
-                        ? radioStatus.CurrentMode
-                        : null,
-                    BridgeControlledBy = status?.Radios?.TryGetValue(r.Id, out radioStatus) == true
-                        ? radioStatus.BridgeControlledBy
-                        : null
-                }).ToList()
+                Clients = groupStatuses.TryGetValue(g.Id, out status) ? status.Clients : [],
+                Radios = g.Radios.Select(r => status?.Radios.Find(s => s.RadioId == r.Id)
+                    ?? new RadioStatus { RadioId = r.Id, RadioName = r.Name }).ToList()
             }).ToList()
         };
     }
@@ -1374,7 +1362,7 @@ public partial class ManagementServer : IAsyncDisposable
         return new AudioDeviceInfo
         {
             Id = descriptor.Id,
-            Direction = descriptor.Direction == LORVOLIA.Core.Audio.AudioEndpointDirection.Capture ? "input" : "output",
+            Direction = descriptor.Direction == LORVOLIA.Core.Audio.AudioDeviceDirection.Capture ? "input" : "output",
             FriendlyName = descriptor.FriendlyName,
             AdapterName = descriptor.AdapterName,
             State = descriptor.State switch
