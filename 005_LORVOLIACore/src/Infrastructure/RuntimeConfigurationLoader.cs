@@ -37,7 +37,7 @@ public static class RuntimeConfigurationLoader
 
             var root = document.RootElement;
             // Only UpdateCheckUrl is read; other properties in the file are ignored.
-            if (root.TryGetProperty(nameof(RuntimeConfiguration.UpdateCheckUrl), out var update))
+            if (root.TryGetProperty("updateCheckUrl", out var update))
             {
                 configuration.UpdateCheckUrl = update.GetString();
             }

@@ -14,11 +14,11 @@ public static class SerialPortReport
     {
         try
         {
-            // Only radios whose connection type is exactly "Serial" (case-sensitive) are checked
+            // Only serial radios (connection type matched as ConnectionTypes does) are checked
             // against the present ports.
             var serialRadios = configuration.Groups
                 .SelectMany(g => g.Radios)
-                .Where(r => r.Connection.Type == "Serial")
+                .Where(r => ConnectionTypes.Matches(r.Connection.Type, ConnectionTypes.Serial))
                 .Select(r => (Name: r.Name, PortSpec: r.Connection.SerialPort))
                 .ToList();
 
