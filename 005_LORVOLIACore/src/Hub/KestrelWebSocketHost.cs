@@ -54,7 +54,16 @@ public sealed class KestrelWebSocketHost : IAsyncDisposable
         var app = builder.Build();
         app.UseWebSockets();
         app.Run(HandleAsync);
-        await app.StartAsync(ct);
+        try
+        {
+            await app.StartAsync(ct);
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
+
         _app = app;
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault();
         Port = address is not null && Uri.TryCreate(address.Replace("[::]", "localhost"), UriKind.Absolute, out var uri) ? uri.Port : _port;

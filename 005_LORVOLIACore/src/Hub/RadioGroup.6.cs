@@ -58,7 +58,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     return;
                 }
 
-                await SendToClientAsync(client, data, cancellationToken);
+                await SendBytesAsync(client, data, cancellationToken);
             }
             finally
             {

@@ -64,7 +64,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     await client.WebSocket.CloseAsync(
                         WebSocketCloseStatus.NormalClosure,
                         "RadioGroup stopping",
-                        CancellationToken.None);
+                        Services.WebSocketHandshake.CloseGrace());
                 }
             }
             catch (Exception ex)

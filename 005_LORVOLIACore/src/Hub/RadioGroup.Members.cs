@@ -300,9 +300,16 @@ public partial class RadioGroup
         _ => false,
     };
 
-    /// <summary>A command that only reads.</summary>
-    private static bool IsQueryAction(RequestMessage request) =>
-        request.Action is ControlActions.GetAllState or ControlActions.GetState or ControlActions.GetOwnership;
+    /// <summary>
+    /// A command that may run while the radio transmits: one that only reads, or one that ends
+    /// the transmission.
+    /// </summary>
+    private static bool IsQueryAction(RequestMessage request) => request.Action switch
+    {
+        ControlActions.GetAllState or ControlActions.GetState or ControlActions.GetOwnership or ControlActions.StopCw => true,
+        ControlActions.SetPtt or ControlActions.CwKeyDown => !GetParamOrDefault(request.Params, "enabled", true),
+        _ => false,
+    };
 
     private bool IsRadioLocked(string radioId)
     {

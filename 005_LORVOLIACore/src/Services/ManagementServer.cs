@@ -124,6 +124,8 @@ public partial class ManagementServer : IAsyncDisposable
             HandleStaticRequestAsync,
             IsIpAllowed);
         await _webSocketHost.StartAsync(_cts.Token);
+        // With port 0 the host picks a free port; that one is what Port reports from here on.
+        BindPort(_webSocketHost.Port);
 
         _logger.LogInformation("Management server started on {BindAddress}:{Port}", bindAddress, port);
 
@@ -153,7 +155,7 @@ public partial class ManagementServer : IAsyncDisposable
                     // Closing uses CancellationToken.None, so the close frames still go out after
                     // _cts was cancelled above.
                     await client.WebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Server shutting down",
-                        CancellationToken.None);
+                        WebSocketHandshake.CloseGrace());
                 }
             }
             catch (Exception ex)

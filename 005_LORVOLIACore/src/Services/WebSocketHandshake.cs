@@ -25,6 +25,12 @@ public static class WebSocketHandshake
     public const int MaxInboundMessageBytes = 1_048_576;
 
     /// <summary>
+    /// How long a close waits for the peer's close frame, so a peer that never answers cannot hold
+    /// a shutdown.
+    /// </summary>
+    public static CancellationToken CloseGrace() => new CancellationTokenSource(TimeSpan.FromSeconds(2)).Token;
+
+    /// <summary>
     /// Väntar på första text-frame, försöker tolka som Hello och returnerar en
     /// <see cref="HelloMessage"/> om klienten skickade giltigt Hello-meddelande. Returnerar
     /// <c>null</c> om klienten stängde uppkopplingen, skickade fel frame-typ eller misslyckades med
@@ -276,7 +282,7 @@ public static class WebSocketHandshake
             // The error code doubles as the close description; PolicyViolation is used for every
             // handshake rejection.
             if (ws.State == WebSocketState.Open)
-                await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, code, CancellationToken.None);
+                await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, code, CloseGrace());
         }
         catch (Exception ex2)
         {
