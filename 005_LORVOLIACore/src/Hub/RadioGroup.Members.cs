@@ -311,13 +311,11 @@ public partial class RadioGroup
         _ => false,
     };
 
-    private bool IsRadioLocked(string radioId)
-    {
-        lock (_lockTimestamps)
-            return _lockTimestamps.TryGetValue(radioId, out var at) && (DateTime.UtcNow - at).TotalMilliseconds < _lockDurationMs;
-    }
+    /// <summary>A bridge session holds the radio.</summary>
+    private bool IsRadioLocked(string radioId) => _radioClaims.IsClaimed(radioId);
 
-    private bool IsRadioReserved(string radioId) => _radioClaims.IsClaimed(radioId);
+    /// <summary>The TX interlock has the radio stamped as keying.</summary>
+    private bool IsRadioReserved(string radioId) => _radioPttStartTimes.ContainsKey(radioId);
 
     /// <summary>Restarts the radio's reconnect watch with the group's current settings.</summary>
     private void ApplyReconnectConfiguration(IRadioHandler handler)
