@@ -93,7 +93,7 @@ internal static partial class Program
         await host.StopAsync(TimeSpan.FromSeconds(30));
         await updates;
         await groupManager.DisposeAsync();
-        singleInstanceMutex.ReleaseMutex();
+        singleInstanceMutex.Dispose();
         NLog.LogManager.Shutdown();
         return 0;
     }

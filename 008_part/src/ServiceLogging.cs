@@ -27,8 +27,12 @@ internal static class ServiceLogging
             Layout = "${longdate} ${event-properties:item=direction} ${event-properties:item=kind} ${event-properties:item=tag} ${message}",
         };
         config.AddRule(NLog.LogLevel.Trace, NLog.LogLevel.Fatal, wire, "wire", final: true);
-        LevelRules.Add(config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, console, "*"));
-        LevelRules.Add(config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, file, "*"));
+        foreach (Target target in new Target[] { console, file })
+        {
+            var rule = new LoggingRule("*", NLog.LogLevel.Info, NLog.LogLevel.Fatal, target);
+            config.LoggingRules.Add(rule);
+            LevelRules.Add(rule);
+        }
         LogManager.Configuration = config;
     }
 

@@ -12,7 +12,7 @@ namespace LORVOLIA.Core.Radio;
 /// by <see cref="ConnectionTypes"/> and connects. A group takes <see cref="CreateAsync"/> as its
 /// <c>RadioHandlerFactory</c>.
 /// </summary>
-public sealed class RadioHandlerFactory
+public sealed class RadioHandlerFactory : LORVOLIA.Core.Hub.IRadioHandlerFactory
 {
     private readonly ILoggerFactory _loggerFactory;
     private readonly HandbookRepository _handbooks;
