@@ -16,7 +16,7 @@
   }
 
   function show(status) {
-    service.textContent = 'Service ' + text(status.serviceVersion) + ', management clients: ' + text(status.managementClients);
+    service.textContent = 'Service ' + text(status.version) + ', management clients: ' + text(status.managementClients);
     groups.replaceChildren();
     for (const group of status.groups || []) {
       const title = document.createElement('h2');
@@ -50,7 +50,7 @@
     socket.onopen = function () {
       connection.textContent = 'Connected';
       socket.send(JSON.stringify({
-        type: 'hello', appName: 'web-monitor', appVersion: '1.0', protocolVersion: '1.0.0', noRegister: true
+        type: 'hello', client: 'web-monitor', clientVersion: '1.0', protocolVersion: '1.0.0', noRegister: true
       }));
     };
     socket.onmessage = function (event) {
