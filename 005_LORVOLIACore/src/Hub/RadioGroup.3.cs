@@ -252,6 +252,13 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         // sees a fully set-up handler.
         handler.SetSignalReading(GetSignalReading(handler.RadioId));
         _healthMonitor.StartMonitoring(handler, this.GetReconnectConfig(handler));
+        // A handler that arrives connected sent its connect and first state before the group
+        // listened: its follow link takes that state as the reverse baseline and is re-asserted.
+        if (handler.ConnectionState == ConnectionState.Connected && cun.TryGetValue(handler.RadioId, out var follower))
+        {
+            follower.NotifyFollowerChanged(handler.CurrentState);
+            NotifyFollowerConnected(follower);
+        }
         _logger.LogInformation("Radio {radioId} added to group {groupId}", handler.RadioId, GroupId);
         
         var power = "power";
