@@ -1,0 +1,91 @@
+using System.Text.Json;
+using LORVOLIA.Contracts.Configuration;
+using LORVOLIA.Contracts.Protocol;
+using LORVOLIA.Core.Hub;
+using StandInRadio;
+
+namespace LORVOLIA.Tests.Hub;
+
+/// <summary>
+/// Groups that the hub starts through GroupManager, with serial stand-in radios, driven over the
+/// group's control WebSocket on loopback.
+/// </summary>
+public sealed class RadioGroupTests
+{
+    private static async Task<(WsClient Client, JsonElement Welcome)> JoinAsync(ServiceRig rig, string groupId)
+    {
+        var client = await WsClient.ConnectAsync(rig.ConfigManager.GetGroup(groupId)!.ControlPort, WsClient.Hello());
+        return (client, await client.ReceiveTypeAsync(ProtocolConstants.TypeMasterWelcome));
+    }
+
+    private static Task<JsonElement> SetFrequencyAsync(WsClient client, string radioId, long hz) =>
+        client.RequestAsync(ControlActions.SetFrequency, new() { ["frequency"] = hz }, radioId);
+
+    private static string? ErrorCode(JsonElement response) =>
+        response.TryGetProperty("error", out var error) ? error.GetProperty("code").GetString() : null;
+
+    [Fact]
+    public async Task First_control_client_is_master_the_second_is_not_until_the_master_leaves()
+    {
+        var radio = new RadioStateStore();
+        await using var rig = await ServiceRig.StartAsync(
+            new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", ServiceRig.SerialRadio("r1"))] },
+            new() { ["r1"] = radio });
+        await rig.WaitForRadiosAsync("g1");
+
+        var (first, firstWelcome) = await JoinAsync(rig, "g1");
+        var (second, secondWelcome) = await JoinAsync(rig, "g1");
+        await using var _ = second;
+        Assert.Equal("master", firstWelcome.GetProperty("role").GetString());
+        Assert.Equal("slave", secondWelcome.GetProperty("role").GetString());
+
+        Assert.Equal(CommandHandler.ErrorCode.NotMaster, ErrorCode(await SetFrequencyAsync(second, "r1", 7_000_000)));
+        var byMaster = await SetFrequencyAsync(first, "r1", 7_074_000);
+        Assert.True(byMaster.GetProperty("success").GetBoolean(), byMaster.ToString());
+        await ServiceRig.Eventually(() => radio.FrequencyA == 7_074_000, "the master's frequency at the radio");
+
+        // The master leaves: the other client is told it is master now, and its commands pass.
+        await first.DisposeAsync();
+        var secondId = secondWelcome.GetProperty("clientId").GetString();
+        await second.ReceiveAsync(f => f.GetProperty("type").GetString() == "ptt.v1.event"
+            && f.GetProperty("event").GetString() == "master.changed"
+            && f.GetProperty("details").GetProperty("masterClientId").GetString() == secondId);
+        var byNewMaster = await SetFrequencyAsync(second, "r1", 3_573_000);
+        Assert.True(byNewMaster.GetProperty("success").GetBoolean(), byNewMaster.ToString());
+        await ServiceRig.Eventually(() => radio.FrequencyA == 3_573_000, "the new master's frequency at the radio");
+    }
+
+    [Fact]
+    public async Task Follower_takes_the_frequency_the_master_sets_on_the_leader()
+    {
+        var (leader, follower) = (new RadioStateStore(14_074_000), new RadioStateStore(7_074_000));
+        await using var rig = await ServiceRig.StartAsync(
+            new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", ServiceRig.SerialRadio("lead"),
+                ServiceRig.SerialRadio("follow", new FollowConfiguration { LeadingRadioId = "lead" }))] },
+            new() { ["lead"] = leader, ["follow"] = follower });
+        await rig.WaitForRadiosAsync("g1");
+        var (master, _) = await JoinAsync(rig, "g1");
+        await using var __ = master;
+
+        Assert.True((await SetFrequencyAsync(master, "lead", 10_136_000)).GetProperty("success").GetBoolean());
+
+        await ServiceRig.Eventually(() => follower.FrequencyA == 10_136_000, "the follower on the leader's frequency");
+        Assert.Equal(10_136_000, leader.FrequencyA);
+    }
+
+    [Fact]
+    public async Task Bidirectional_follower_tuned_at_the_radio_sets_the_leader()
+    {
+        var (leader, follower) = (new RadioStateStore(14_074_000), new RadioStateStore(14_074_000));
+        await using var rig = await ServiceRig.StartAsync(
+            new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", ServiceRig.SerialRadio("lead"),
+                ServiceRig.SerialRadio("follow", new FollowConfiguration { LeadingRadioId = "lead", Bidirectional = true }))] },
+            new() { ["lead"] = leader, ["follow"] = follower });
+        await rig.WaitForRadiosAsync("g1");
+
+        follower.FrequencyA = 21_074_000; // the operator turns the follower's knob
+
+        await ServiceRig.Eventually(() => leader.FrequencyA == 21_074_000, "the leader on the follower's frequency");
+        Assert.Equal(21_074_000, follower.FrequencyA);
+    }
+}
