@@ -43,6 +43,7 @@ public sealed partial class CatClient : IDisposable
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver()
     };
     /// <summary>
@@ -104,7 +105,7 @@ public sealed partial class CatClient : IDisposable
     /// </summary>
     public async Task<T> SendRequestAsync<T>(
         string command,
-        object? payload,
+        Dictionary<string, object>? payload,
         TimeSpan? timeout = null)
     {
         if (!fpv())
@@ -127,14 +128,14 @@ public sealed partial class CatClient : IDisposable
             await _sendLock.WaitAsync();
             try
             {
-                var request = new
+                var request = new RequestMessage
                 {
-                    id = requestId,
-                    type = command,
-                    data = payload
+                    Id = requestId,
+                    Action = command,
+                    Params = payload
                 };
 
-                var requestString = JsonSerializer.Serialize(request);
+                var requestString = JsonSerializer.Serialize(request, JsonOptions);
 
                 _logger?.LogDebug(ResourceStrings.dtm(1061413489), command);
 
@@ -176,7 +177,7 @@ public sealed partial class CatClient : IDisposable
 
             // A reply counts as a failure only when the success flag is present and false. A reply
             // without that flag is treated as a success.
-            if (element.TryGetProperty(ResourceStrings.dtm(1061406977), out var successProp) && !successProp.GetBoolean())
+            if (element.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Success)), out var successProp) && !successProp.GetBoolean())
             {
                 if (element.TryGetProperty(ResourceStrings.dtm(1061413564), out var availableProp) &&
                     availableProp.ValueKind == JsonValueKind.Array)
@@ -198,13 +199,13 @@ public sealed partial class CatClient : IDisposable
 
                 string error = ResourceStrings.dtm(1061413514);
                 string? code = null;
-                if (element.TryGetProperty(ResourceStrings.dtm(1061376997), out var errorElement))
+                if (element.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Error)), out var errorElement))
                 {
-                    if (errorElement.TryGetProperty(ResourceStrings.dtm(1061408153), out var messageProp))
+                    if (errorElement.TryGetProperty(ProtocolNames.Of<ErrorInfo>(nameof(ErrorInfo.Message)), out var messageProp))
                     {
                         error = messageProp.GetString() ?? error;
                     }
-                    if (errorElement.TryGetProperty(ResourceStrings.dtm(1061408150), out var codeProp))
+                    if (errorElement.TryGetProperty(ProtocolNames.Of<ErrorInfo>(nameof(ErrorInfo.Code)), out var codeProp))
                     {
                         code = codeProp.GetString();
                     }
@@ -214,7 +215,7 @@ public sealed partial class CatClient : IDisposable
 
             // A success reply with no data property returns default(T), which is null for
             // reference types. Callers must handle that case.
-            if (element.TryGetProperty(ResourceStrings.dtm(1061407080), out var dataProp))
+            if (element.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Result)), out var dataProp))
             {
                 // GetRawText re-parses the data property with JsonOptions, so property names match
                 // regardless of letter case.
@@ -276,12 +277,13 @@ public sealed partial class CatClient : IDisposable
             ?? ResourceStrings.dtm(1061418540);
         _logger?.LogInformation(ResourceStrings.dtm(1061413606), version);
 
-        var hello = new HelloEnvelope<string, string, string, string, HelloAuthInfo?>(
-            ResourceStrings.dtm(1061418615),
-            ResourceStrings.dtm(1061411466),
-            ResourceStrings.dtm(1061418619),
-            version,
-            string.IsNullOrEmpty(fdm) ? null : HelloAuthProof.Create(fdm, DateTime.UtcNow));
+        var hello = new HelloMessage
+        {
+            ProtocolVersion = ProtocolConstants.Version,
+            AppName = ResourceStrings.dtm(1061418619),
+            AppVersion = version,
+            Auth = string.IsNullOrEmpty(fdm) ? null : HelloAuthProof.Create(fdm, DateTime.UtcNow)
+        };
         var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(hello, JsonOptions));
 
         await _sendLock.WaitAsync();
@@ -319,7 +321,7 @@ public sealed partial class CatClient : IDisposable
             // the stored credential.
             fdm = accessToken ?? fdm;
 
-            var uri = new Uri($"{ResourceStrings.dtm(1061407808)}{host}{ResourceStrings.dtm(1061411259)}{port}");
+            var uri = new UriBuilder(Uri.UriSchemeWs, host, port).Uri;
             await _webSocket.ConnectAsync(uri, _cts.Token);
             _logger?.LogInformation(ResourceStrings.dtm(1061407828));
 
@@ -468,25 +470,25 @@ public sealed partial class CatClient : IDisposable
         var json = await ReceiveMessageAsync(TimeSpan.FromSeconds(5));
         var root = JsonSerializer.Deserialize<JsonElement>(json, JsonOptions);
 
-        var type = dxw(root, ResourceStrings.dtm(1061408131));
-        if (type == ResourceStrings.dtm(1061376997))
+        var type = dxw(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
+        if (type == ProtocolMessageTypes.Error)
         {
-            var code = root.TryGetProperty(ResourceStrings.dtm(1061408150), out var codeProp) ? codeProp.GetString() : null;
-            var message = root.TryGetProperty(ResourceStrings.dtm(1061408153), out var messageProp) ? messageProp.GetString() : null;
+            var code = root.TryGetProperty(ProtocolNames.Of<ErrorMessage>(nameof(ErrorMessage.Code)), out var codeProp) ? codeProp.GetString() : null;
+            var message = root.TryGetProperty(ProtocolNames.Of<ErrorMessage>(nameof(ErrorMessage.Message)), out var messageProp) ? messageProp.GetString() : null;
             throw new InvalidOperationException(ResourceStrings.dtm(1061408239) + code + ResourceStrings.dtm(1061408214) + message);
         }
 
-        if (type != ResourceStrings.dtm(1061413932))
+        if (type != new ManagementWelcomeMessage().Type)
         {
             throw new InvalidOperationException(ResourceStrings.dtm(1061413892) + type + ResourceStrings.dtm(1061407296));
         }
 
-        var protocol = dxw(root, ResourceStrings.dtm(1061407305));
-        var version = dxw(root, ResourceStrings.dtm(1061407320));
-        if (protocol != ResourceStrings.dtm(1061414060))
+        var protocol = dxw(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.Endpoint)));
+        var version = dxw(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.ProtocolVersion)));
+        if (protocol != ProtocolConstants.ManagementEndpoint)
         {
             throw new InvalidOperationException(
-                $"{ResourceStrings.dtm(1061407364)}{protocol}{ResourceStrings.dtm(1061407467)}{ResourceStrings.dtm(1061414060)}{ResourceStrings.dtm(1061407296)}");
+                $"{ResourceStrings.dtm(1061407364)}{protocol}{ResourceStrings.dtm(1061407467)}{ProtocolConstants.ManagementEndpoint}{ResourceStrings.dtm(1061407296)}");
         }
 
         if (!ProtocolConstants.IsCompatible(version, out string? reason, out bool isOutdated))

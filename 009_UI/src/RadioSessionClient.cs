@@ -61,11 +61,11 @@ public sealed partial class RadioSessionClient : IDisposable
 
     public void Dispose() { _cts?.Cancel(); _cts?.Dispose(); _ws?.Dispose(); _sendLock.Dispose(); }
 
-    public async Task ConnectAsync(bool allowControl, string host, int port, string? authSecret = null)
+    public async Task ConnectAsync(string host, int port, string? authSecret = null, bool receiveSignal = false)
     {
         try
         {
-            _allowControl = allowControl;
+            _receiveSignal = receiveSignal;
             _logger?.LogInformation(ResourceStrings.Get(1061407766), host, port);
             // The previous socket and token source are torn down first. Cancelling the old token
             // is what stops an earlier receive loop.
@@ -77,7 +77,7 @@ public sealed partial class RadioSessionClient : IDisposable
             // A null secret keeps the stored one, so a reconnect without a secret still sends a
             // proof built from the earlier secret.
             _fleetPasswordPlaintext = authSecret ?? _fleetPasswordPlaintext;
-            var uri = new Uri(ResourceStrings.Get(1061407808) + host + ResourceStrings.Get(1061411259) + port);
+            var uri = new UriBuilder(Uri.UriSchemeWs, host, port).Uri;
             await _ws.ConnectAsync(uri, _cts.Token);
             _logger?.LogInformation(ResourceStrings.Get(1061407828));
             await SendHelloAsync();
@@ -122,14 +122,14 @@ public sealed partial class RadioSessionClient : IDisposable
         var version = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? ResourceStrings.Get(1061418540);
         _logger?.LogInformation(ResourceStrings.Get(1061418544), version);
-        var hello = new
+        var hello = new HelloMessage
         {
-            type = ResourceStrings.Get(1061418615),
-            protocolVersion = ResourceStrings.Get(1061411466),
-            client = ResourceStrings.Get(1061418619),
-            clientVersion = version,
-            allowControl = _allowControl,
-            auth = string.IsNullOrEmpty(_fleetPasswordPlaintext) ? null : HelloAuthProof.Create(_fleetPasswordPlaintext, DateTime.UtcNow)
+            ProtocolVersion = ProtocolConstants.Version,
+            AppName = ResourceStrings.Get(1061418619),
+            AppVersion = version,
+            NoRegister = _allowControl ? null : true,
+            ReceiveSignal = _receiveSignal ? true : null,
+            Auth = string.IsNullOrEmpty(_fleetPasswordPlaintext) ? null : HelloAuthProof.Create(_fleetPasswordPlaintext, DateTime.UtcNow)
         };
         var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(hello, _jsonOpts));
         // Hello takes the send lock so it cannot interleave with other sends on the socket.
@@ -159,36 +159,36 @@ public sealed partial class RadioSessionClient : IDisposable
         try
         {
             var root = JsonSerializer.Deserialize<JsonElement>(json, _jsonOpts);
-            var type = GetStr(root, ResourceStrings.Get(1061408131));
-            if (type == ResourceStrings.Get(1061376997))
+            var type = GetStr(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
+            if (type == ProtocolMessageTypes.Error)
             {
-                var message = root.TryGetProperty(ResourceStrings.Get(1061408150), out var m) ? m.GetString() : null;
-                var code = root.TryGetProperty(ResourceStrings.Get(1061408153), out var c) ? c.GetString() : null;
+                var message = root.TryGetProperty(ProtocolNames.Of<ErrorMessage>(nameof(ErrorMessage.Message)), out var m) ? m.GetString() : null;
+                var code = root.TryGetProperty(ProtocolNames.Of<ErrorMessage>(nameof(ErrorMessage.Code)), out var c) ? c.GetString() : null;
                 throw new InvalidOperationException(ResourceStrings.Get(1061408239) + message + ResourceStrings.Get(1061408214) + code);
             }
             // Any message type other than an error or a welcome fails the connect. The protocol
             // name must match and the version must be compatible. A minor mismatch only logs a
             // warning.
-            if (type != ResourceStrings.Get(1061408223))
+            if (type != ProtocolConstants.TypeMasterWelcome)
                 throw new InvalidOperationException(ResourceStrings.Get(1061407277) + type + ResourceStrings.Get(1061407296));
-            var protocol = GetStr(root, ResourceStrings.Get(1061407305));
-            var version = GetStr(root, ResourceStrings.Get(1061407320));
-            if (protocol != ResourceStrings.Get(1061407414))
-                throw new InvalidOperationException(ResourceStrings.Get(1061407364) + protocol + ResourceStrings.Get(1061407467) + ResourceStrings.Get(1061407414) + ResourceStrings.Get(1061407296));
+            var protocol = GetStr(root, ProtocolNames.Of<WelcomeMessage>(nameof(WelcomeMessage.Endpoint)));
+            var version = GetStr(root, ProtocolNames.Of<WelcomeMessage>(nameof(WelcomeMessage.ProtocolVersion)));
+            if (protocol != ProtocolConstants.ControlEndpoint)
+                throw new InvalidOperationException(ResourceStrings.Get(1061407364) + protocol + ResourceStrings.Get(1061407467) + ProtocolConstants.ControlEndpoint + ResourceStrings.Get(1061407296));
             if (!ProtocolConstants.IsCompatible(version, out var reason, out var minorMismatch))
                 throw new InvalidOperationException(ResourceStrings.Get(1061407482) + version + ResourceStrings.Get(1061407535) + reason);
             if (minorMismatch)
                 _logger?.LogWarning(ResourceStrings.Get(1061407537), version, ResourceStrings.Get(1061411466));
             _serverKey = GetStr(root, ResourceStrings.Get(1061407640));
-            _connId = GetStr(root, ResourceStrings.Get(1061407726));
+            _connId = GetStr(root, ProtocolNames.Of<WelcomeMessage>(nameof(WelcomeMessage.ClientId)));
             // The client id is set from the connection id only when this field holds the expected
             // value. Otherwise it keeps its previous value.
-            if (GetStr(root, ResourceStrings.Get(1061407741)) == ResourceStrings.Get(1061407680))
+            if (GetStr(root, ProtocolNames.Of<WelcomeMessage>(nameof(WelcomeMessage.Role))) == nameof(SyncRole.Master).ToLowerInvariant())
                 _clientId = _connId;
             ParseWelcome(root);
             // The cached radio list is replaced only when the welcome carries a non-null list.
             // Otherwise the earlier cache is kept.
-            if (root.TryGetProperty(ResourceStrings.Get(1061407701), out var radiosElement))
+            if (root.TryGetProperty(ProtocolNames.Of<WelcomeMessage>(nameof(WelcomeMessage.Radios)), out var radiosElement))
             {
                 var radios = JsonSerializer.Deserialize<List<RadioState>>(radiosElement.GetRawText(), _jsonOpts);
                 if (radios != null)
@@ -278,9 +278,9 @@ public sealed partial class RadioSessionClient : IDisposable
             await _sendLock.WaitAsync();
             try
             {
-                var msg = JsonSerializer.Serialize(new
+                var msg = JsonSerializer.Serialize(new RequestMessage
                 {
-                    type = ResourceStrings.Get(1061406937), id = reqId, connId = _connId, method, target, data = args
+                    Id = reqId, Action = method, RadioId = target, Params = args
                 }, _jsonOpts);
                 _logger?.LogDebug(ResourceStrings.Get(1061407023), msg);
                 var bytes = Encoding.UTF8.GetBytes(msg);
@@ -298,20 +298,20 @@ public sealed partial class RadioSessionClient : IDisposable
                 if (completed == tcs.Task)
                 {
                     var result = await tcs.Task;
-                    var success = result.TryGetProperty(ResourceStrings.Get(1061406977), out var s) && s.GetBoolean();
+                    var success = result.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Success)), out var s) && s.GetBoolean();
                     string? error = null, code = null, message = null;
-                    if (!success && result.TryGetProperty(ResourceStrings.Get(1061376997), out var errEl))
+                    if (!success && result.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Error)), out var errEl))
                     {
-                        if (errEl.TryGetProperty(ResourceStrings.Get(1061408153), out var c)) code = c.GetString();
-                        if (errEl.TryGetProperty(ResourceStrings.Get(1061408150), out var m)) message = m.GetString();
-                        if (errEl.TryGetProperty(ResourceStrings.Get(1061406999), out var d) && d.ValueKind == JsonValueKind.Object)
+                        if (errEl.TryGetProperty(ProtocolNames.Of<ErrorInfo>(nameof(ErrorInfo.Code)), out var c)) code = c.GetString();
+                        if (errEl.TryGetProperty(ProtocolNames.Of<ErrorInfo>(nameof(ErrorInfo.Message)), out var m)) message = m.GetString();
+                        if (errEl.TryGetProperty(ProtocolNames.Of<ErrorInfo>(nameof(ErrorInfo.Details)), out var d) && d.ValueKind == JsonValueKind.Object)
                         {
                             if (d.TryGetProperty(ResourceStrings.Get(1061407077), out var e)) error = e.GetString();
                         }
                     }
                     // Clone gives the result its own copy of the data, so it stays usable after
                     // the reply's backing document is released.
-                    JsonElement? data = result.TryGetProperty(ResourceStrings.Get(1061407080), out var dataEl) ? dataEl.Clone() : null;
+                    JsonElement? data = result.TryGetProperty(ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Result)), out var dataEl) ? dataEl.Clone() : null;
                     _logger?.LogDebug(ResourceStrings.Get(1061407101), method, success);
                     return new RadioCommandResult(success, code, message, error, data);
                 }
@@ -338,7 +338,7 @@ public sealed partial class RadioSessionClient : IDisposable
         // trailing 2 bytes are not sent. Fewer bytes than one frame send nothing.
         var frameCount = samples.Length / bytesPerFrame;
         if (frameCount <= 0) return;
-        var header = new AudioFrameHeader(AudioStreamKind.Tx, AudioCodec.Pcm, (byte)channels, timestamp, (uint)sequenceNumber, (uint)frameCount, flags, GetCaptureTimestamp());
+        var header = new AudioFrameHeader(AudioStreamKind.TxAudio, AudioCodec.Pcm16, (byte)channels, timestamp, (uint)sequenceNumber, (uint)frameCount, flags, GetCaptureTimestamp());
         var frame = header.ToFrame(samples.AsSpan(0, frameCount * bytesPerFrame));
         // Waiting with the session token lets a disconnect release a sender that is blocked on the
         // lock.
