@@ -38,15 +38,13 @@ public sealed partial class AudioInputService : IDisposable
         _capture = capture;
         _logger = logger;
 
-        connection.Opened += OnOpenedChanged;
-        connection.Closed += OnClosedChanged;
+        connection.ConnectionChanged += OnConnectionChanged;
     }
 
     public void Dispose()
     {
         // Detached first so connection events no longer reach this service while it tears down.
-        _connection.Opened -= OnOpenedChanged;
-        _connection.Closed -= OnClosedChanged;
+        _connection.ConnectionChanged -= OnConnectionChanged;
 
         try
         {

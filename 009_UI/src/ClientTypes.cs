@@ -47,3 +47,6 @@ public readonly record struct StreamReply(bool Ok, string? Reason)
     public bool Succeeded() => Ok;
     public string? Error() => Reason;
 }
+
+/// <summary>The sender's contact details that go with an exported log archive.</summary>
+public sealed record LogKind(string Name, string Email, string Phone, string? Employment);

@@ -40,7 +40,7 @@ public sealed partial class DiscoveryListener : IDisposable
     private async Task ProbeLoop(CancellationToken ct)
     {
         var probeBytes = JsonSerializer.SerializeToUtf8Bytes(new DiscoveryRequest());
-        var destination = new IPEndPoint(IPAddress.Parse(DiscoveryPorts.Group), 17498);
+        var destination = new IPEndPoint(IPAddress.Parse(DiscoveryConstants.MulticastAddress), DiscoveryConstants.RequestPort);
 
         // At most three probes, 700 ms apart, so the burst lasts about 2.1 seconds unless
         // cancelled.

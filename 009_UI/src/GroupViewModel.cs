@@ -19,7 +19,7 @@ public sealed partial class GroupViewModel : ObservableObject
     public partial GroupShutdownPolicy ShutdownPolicy { get; set; }
 
     [ObservableProperty]
-    public partial string BridgeProfile { get; set; } = BridgeProfiles.BridgeCorrect;
+    public partial string BridgeProfile { get; set; } = BridgeProfiles.None;
 
     /// <summary>Whether the saved profile asks for the bridge.</summary>
     public bool ExposesBridge => BridgeProfiles.RequestsBridge(BridgeProfile);
@@ -74,7 +74,7 @@ public sealed partial class GroupViewModel : ObservableObject
         ControlPort = g.ControlPort;
         AutoStart = g.AutoStart;
         ShutdownPolicy = g.ShutdownPolicy;
-        BridgeProfile = string.IsNullOrWhiteSpace(g.BridgeProfile) ? BridgeProfiles.BridgeCorrect : g.BridgeProfile;
+        BridgeProfile = string.IsNullOrWhiteSpace(g.BridgeProfile) ? BridgeProfiles.None : g.BridgeProfile;
         // Runs after BridgeProfile is set so a missing or non-positive port falls back to the
         // default for the resolved profile.
         TcpPort = g.TcpPort > 0 ? g.TcpPort : BridgeProfiles.DefaultPortFor(BridgeProfile);

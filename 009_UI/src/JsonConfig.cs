@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 
-public static class JsonConfig
+public static partial class JsonConfig
 {
     /// <summary>
     /// One shared options instance: camelCase names on write, case-insensitive names on read, and

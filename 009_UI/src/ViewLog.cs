@@ -1,6 +1,6 @@
 using NLog;
 
-public static class ViewLog
+public static partial class ViewLog
 {
     /// <summary>
     /// Logger is named after this class, so NLog rules can target it.

@@ -31,5 +31,11 @@ namespace LORVOLIA.Contracts.Radio
             var sUnit = (int)Math.Round(9.0 + ((dbm + 73.0) / 6.0), MidpointRounding.AwayFromZero);
             return $"S{Math.Clamp(sUnit, 0, 9)}";
         }
+
+        /// <summary>
+        /// The reading on a meter scale from S0 (-127 dBm, 0.0) to S9 (-73 dBm, 1.0), by the same
+        /// 6 dB steps; stronger signals give more than 1.0.
+        /// </summary>
+        public static double ToNormalized(double dbm) => (dbm + 127.0) / 54.0;
     }
 }
