@@ -86,7 +86,7 @@ public sealed partial class RadioSettingsViewModel : ObservableObject
     private string leadingRadioId = string.Empty;
 
     [ObservableProperty]
-    private string frequencyBasis = FollowFrequencyBasis.Tx;
+    private string frequencyBasis = FrequencyBasisValues.Display;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(FollowsCaption))]
@@ -124,9 +124,6 @@ public sealed partial class RadioSettingsViewModel : ObservableObject
         RadioConnectionStatus.Connected => "Connected",
         RadioConnectionStatus.Connecting => "Connecting",
         RadioConnectionStatus.Reconnecting => "Reconnecting",
-        RadioConnectionStatus.Disconnecting => "Disconnecting",
-        RadioConnectionStatus.Disabled => "Disabled",
-        RadioConnectionStatus.Error => "Error",
         _ => ConnectionStatus.ToString()
     };
 
@@ -214,7 +211,7 @@ public sealed partial class RadioSettingsViewModel : ObservableObject
             LeadingRadioId = follow.LeadingRadioId;
             // A missing or blank basis falls back to Tx, the same value as the field default.
             FrequencyBasis = string.IsNullOrWhiteSpace(follow.FrequencyBasis)
-                ? FollowFrequencyBasis.Tx
+                ? FrequencyBasisValues.Display
                 : follow.FrequencyBasis;
             Bidirectional = follow.Bidirectional;
         }

@@ -7,7 +7,7 @@ internal static class DialogGate
     // only one ContentDialog may be open at a time
     private static readonly SemaphoreSlim _dialogLock = new(1, 1);
 
-    public static async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
+    public static async Task<ContentDialogResult> ShowAsync(ContentDialog dialog)
     {
         // Later callers wait here until the open dialog closes. The finally block releases the
         // lock even if ShowAsync throws.

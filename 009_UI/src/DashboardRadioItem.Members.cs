@@ -1,0 +1,15 @@
+using LORVOLIA.Contracts.Configuration;
+
+/// <summary>Members of <see cref="RadioSettingsViewModel"/> that its other part uses and no part held.</summary>
+public sealed partial class RadioSettingsViewModel
+{
+    /// <summary>The first enabled, positive VFO offset of an enabled offset configuration.</summary>
+    private VfoFrequencyOffsetConfiguration? ActiveOffset() =>
+        FrequencyOffset is { Enabled: true } offsets ? offsets.Vfos.Values.FirstOrDefault(v => v.Enabled && v.OffsetHz > 0) : null;
+
+    /// <summary>A one-line summary of the connection: the serial port and rate, or host and port.</summary>
+    private void InitConnectionProperties() =>
+        ConnectionSummary = ConnectionTypes.Normalize(Connection.Type) == ConnectionTypes.Serial
+            ? $"{Connection.SerialPort} @ {Connection.BaudRate}"
+            : $"{Connection.Host}:{Connection.Port}";
+}
