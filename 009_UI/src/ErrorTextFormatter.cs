@@ -59,7 +59,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
         // These subscriptions are undone in Dispose, because the client can outlive this object.
         _managementClient.ConnectionStateChanged += OnConnectionStateChanged;
         _managementClient.LogAvailable += OnLogAvailable;
-        _managementClient.StatusAvailable += OnStatusAvailable;
+        _managementClient.ServiceStatusReceived += OnStatusAvailable;
     }
 
     /// <summary>
@@ -177,7 +177,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
         _isDisposed = true;
         _managementClient.ConnectionStateChanged -= OnConnectionStateChanged;
         _managementClient.LogAvailable -= OnLogAvailable;
-        _managementClient.StatusAvailable -= OnStatusAvailable;
+        _managementClient.ServiceStatusReceived -= OnStatusAvailable;
         _discoveryClient.Unsubscribe(OnDiscoveredServersChanged);
         _discoveryClient.Dispose();
         // The gate is disposed last. A configuration load started after this point throws when it
@@ -716,7 +716,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
                     string.Join(", ", group.Radios.Where(static r => !string.IsNullOrWhiteSpace(r.Id)).Select(static r => r.Id)));
             }
 
-            await _managementClient.SaveConfigurationAsync(_currentConfiguration);
+            await _managementClient.UpdateAsync(_currentConfiguration);
             StatusMessage = "Configuration saved.";
             _logger?.LogInformation("Configuration saved to server.");
 
@@ -808,7 +808,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
                 StatusMessage = "Loading configuration from server...";
                 _logger?.LogInformation("Requesting configuration from server.");
 
-                var configuration = await _managementClient.RequestConfigurationAsync();
+                var configuration = await _managementClient.GetAsync();
                 _currentConfiguration = configuration;
 
                 // Storing a local copy is best effort. A storage failure only logs a warning and

@@ -59,7 +59,7 @@ public sealed partial class ManagementClient
     /// Does nothing until a local config is cached. On the first run it adopts the server's station
     /// values; after that the local values win.
     /// </summary>
-    private async Task BootstrapAsync(LorvoLiaConfiguration? cfg = null)
+    public async Task BootstrapAsync(LorvoLiaConfiguration? cfg = null)
     {
         if (!viewModel.HasCachedLocalConfig())
             return;

@@ -71,11 +71,11 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
         ControlPort = _configuration.ControlPort > 0 ? _configuration.ControlPort : 17301;
         ApplyConfiguredEndpoint();
 
-        _client.StatusChanged += OnStatusChanged;
-        _client.SessionChanged += OnSessionChanged;
-        _client.RadiosUpdated += OnRadiosUpdated;
+        _client.ConnectionChanged += OnStatusChanged;
+        _client.SessionStateChanged += OnSessionChanged;
+        _client.RadioListReceived += OnRadiosUpdated;
         _client.SpotReceived += OnSpotReceived;
-        _client.NotificationReceived += OnNotificationReceived;
+        _client.ChangeReceived += OnNotificationReceived;
         _client.ErrorOccurred += OnClientErrorOccurred;
         _listeningService.StatusChanged += OnListeningStatusChanged;
 
@@ -399,11 +399,11 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
         // client is passed in rather than created here.
         if (_client is not null)
         {
-            _client.StatusChanged -= OnStatusChanged;
-            _client.SessionChanged -= OnSessionChanged;
-            _client.RadiosUpdated -= OnRadiosUpdated;
+            _client.ConnectionChanged -= OnStatusChanged;
+            _client.SessionStateChanged -= OnSessionChanged;
+            _client.RadioListReceived -= OnRadiosUpdated;
             _client.SpotReceived -= OnSpotReceived;
-            _client.NotificationReceived -= OnNotificationReceived;
+            _client.ChangeReceived -= OnNotificationReceived;
             _client.ErrorOccurred -= OnClientErrorOccurred;
         }
     }
@@ -505,7 +505,7 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
             OpenResult startResult = await _listeningService.StartAsync(radio.RadioId, _configuration.AudioOutputDeviceId, 48000, 2, _configuration.AudioJitterBufferMs);
             // Anything other than a normal start or a fallback to the default output counts as
             // failure.
-            if (startResult is not OpenResult.Started and not OpenResult.OpenedOnDefault)
+            if (startResult is not OpenResult.Opened and not OpenResult.OpenedOnDefault)
             {
                 StopLevelMeter();
                 NotifyListeningStateChanged();
@@ -955,7 +955,7 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
                 }
                 else
                 {
-                    await _audioInputService.StopAsync();
+                    await _audioInputService.StopSessionAsync();
                 }
             }
             else
@@ -994,7 +994,7 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
         }
 
         OpenResult startResult = await _audioInputService
-            .StartAsync(radio.RadioId, _configuration.AudioInputDeviceId);
+            .EnsureSessionStartedAsync(_configuration.AudioInputDeviceId, radio.RadioId);
         // When the input device is missing, the configured audio is stopped, but PTT remains
         // engaged as the message says.
         if (startResult == OpenResult.DeviceMissing)
@@ -1004,7 +1004,7 @@ public sealed partial class RadioControlViewModel : ObservableObject, IDisposabl
             return;
         }
 
-        if (startResult != OpenResult.Started)
+        if (startResult != OpenResult.Opened)
         {
             StatusMessage = FormatAudioSenderStartFailure(startResult);
             return;

@@ -64,7 +64,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         ChangelogRtf     = ReleaseNotes.GetChangelogRtf();
 
         // Subscribe to connection changes
-        _managementApi.ConnectionChanged += OnConnectionChanged;
+        _managementApi.ConnectionStateChanged += OnConnectionChanged;
     }
 
     #region App Settings
@@ -794,7 +794,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
 
         try
         {
-            await _managementClient.ApplyStationInfoAsync(country, callsign);
+            await _managementClient.SaveStationInfoAsync(callsign, country);
 
             StationCallsign = _clientConfig.StationCallsign;
             StationCountry = _clientConfig.StationCountry;
@@ -866,7 +866,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
             ServerCheckForUpdates = cfg.CheckForUpdates;
             ServerSendStatistics = cfg.SendStatistics;
 
-            await _managementClient.ApplyStationInfoAsync(cfg);
+            await _managementClient.BootstrapAsync(cfg);
             StationCallsign = _clientConfig.StationCallsign;
             StationCountry = string.IsNullOrWhiteSpace(_clientConfig.StationCountry) ? null : _clientConfig.StationCountry;
 
@@ -937,6 +937,6 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         }
 
         _disposed = true;
-        _managementApi.ConnectionChanged -= OnConnectionChanged;
+        _managementApi.ConnectionStateChanged -= OnConnectionChanged;
     }
 }
