@@ -155,6 +155,12 @@ public class RadioConfiguration
     public string AudioCaptureChannel { get; set; } = "left";
 
     /// <summary>
+    /// The radio's place in its group; a group bridge serves the first radio that is not <see cref="RadioGroupPosition.AB"/>.
+    /// </summary>
+    [JsonPropertyName("position")]
+    public RadioGroupPosition Position { get; set; }
+
+    /// <summary>
     /// Radio-following policy. When enabled, changes to the named radio's operating state drive this slot.
     /// </summary>
     [JsonPropertyName("follow")]
