@@ -16,6 +16,8 @@ public enum AudioStreamStatus
     AlreadyInUse,
     /// <summary>The device's rate conflicts with another active endpoint of the same direction.</summary>
     RateConflict,
+    /// <summary>The stream opened, but not at the requested format.</summary>
+    FormatMismatch,
     ShuttingDown
 }
 

@@ -39,3 +39,6 @@ public sealed class AudioTransmitLease : IAsyncDisposable
 
 /// <summary>Outcome of an administered audio transmit request.</summary>
 public readonly record struct AudioTransmitResult(AudioTransmitLease? Lease, AudioStreamStatus Status, string Detail);
+
+/// <summary>Outcome of a receive-audio subscription request.</summary>
+public readonly record struct AudioCaptureResult(AudioCaptureSubscription? Subscription, AudioStreamStatus Status, string Detail);

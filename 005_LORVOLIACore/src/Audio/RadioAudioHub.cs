@@ -593,6 +593,101 @@ public sealed class RadioAudioHub : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Subscribes to the radio's receive audio at the requested rate: subscribers at one rate share
+    /// one capture source (the session's own, else the configured device). A capture whose rate
+    /// differs from the request is handed out as <see cref="AudioStreamStatus.FormatMismatch"/>.
+    /// </summary>
+    public async Task<AudioCaptureResult> SubscribeCaptureAsync(string subscriberId, int sampleRateHz, CancellationToken ct)
+    {
+        if (_disposed) return new(null, AudioStreamStatus.ShuttingDown, "audio is shutting down");
+        if (!CaptureConfigured) return new(null, AudioStreamStatus.NotConfigured, "no capture device configured");
+        await _captureGate.WaitAsync(ct);
+        try
+        {
+            CaptureSource? cs;
+            lock (_captures) _captures.TryGetValue(sampleRateHz, out cs);
+            if (cs is null)
+            {
+                IAudioSource? source;
+                try
+                {
+                    source = _sessionSource?.OpenSessionCaptureSource()
+                        ?? (await OpenWithRecoveryAsync(AudioDeviceDirection.Capture, id => _devices!.OpenSource(id, sampleRateHz), ct)).Opened;
+                }
+                catch (Exception ex)
+                {
+                    return new(null, ex is AudioDeviceNotPresentException ? AudioStreamStatus.DeviceNotPresent : AudioStreamStatus.DeviceOpenFailed, ex.Message);
+                }
+                if (source is null) return new(null, AudioStreamStatus.DeviceNotPresent, "capture device " + CaptureDescriptor() + " not found");
+                CaptureSource created = null!;
+                created = new CaptureSource(source, buffer => DispatchCapture(created, buffer), ex => FaultCapture(created, ex), sampleRateHz, new());
+                source.AudioCaptured += created.SessionHandler;
+                source.Faulted += created.SessionFault;
+                try
+                {
+                    await source.StartAsync(ct);
+                }
+                catch (Exception ex)
+                {
+                    source.AudioCaptured -= created.SessionHandler;
+                    source.Faulted -= created.SessionFault;
+                    await StopSourceAsync(source);
+                    return new(null, AudioStreamStatus.DeviceOpenFailed, ex.Message);
+                }
+                lock (_captures) _captures[sampleRateHz] = created;
+                cs = created;
+                _logger.LogInformation("[audio] radio={Radio} opened capture {Device} at {Rate}Hz", _radioId, CaptureDescriptor(), source.Format.SampleRateHz);
+            }
+
+            var subscription = new AudioCaptureSubscription(this, Guid.NewGuid(), subscriberId, cs.Source.Format, sampleRateHz, 64);
+            cs.Subscriptions[subscription.Key] = subscription;
+            var format = cs.Source.Format;
+            return new(subscription, format.SampleRateHz == sampleRateHz ? AudioStreamStatus.Available : AudioStreamStatus.FormatMismatch,
+                $"{format.SampleRateHz} Hz, {format.Channels} ch (requested {sampleRateHz} Hz)");
+        }
+        finally
+        {
+            _captureGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Grants the one transmit lease: a sink on the session, else on the configured device. A sink
+    /// whose rate differs from the request is handed out as <see cref="AudioStreamStatus.FormatMismatch"/>.
+    /// </summary>
+    public async Task<AudioTransmitResult> AcquireTransmitAsync(string holderId, int sampleRateHz, CancellationToken ct)
+    {
+        if (_disposed) return new(null, AudioStreamStatus.ShuttingDown, "audio is shutting down");
+        if (!RenderConfigured) return new(null, AudioStreamStatus.NotConfigured, "no render device configured");
+        await _renderGate.WaitAsync(ct);
+        try
+        {
+            if (_transmitLease is { } held) return new(null, AudioStreamStatus.AlreadyInUse, "transmit audio is held by " + held.HolderId);
+            IAudioSink? sink;
+            try
+            {
+                sink = _sessionSink?.OpenSessionTransmitSink()
+                    ?? (await OpenWithRecoveryAsync(AudioDeviceDirection.Render, id => _devices!.OpenSink(id, sampleRateHz), ct)).Opened;
+                if (sink is null) return new(null, AudioStreamStatus.DeviceNotPresent, "render device " + RenderDescriptor() + " not found");
+                await sink.StartAsync(ct);
+            }
+            catch (Exception ex)
+            {
+                return new(null, ex is AudioDeviceNotPresentException ? AudioStreamStatus.DeviceNotPresent : AudioStreamStatus.DeviceOpenFailed, ex.Message);
+            }
+            var lease = new AudioTransmitLease(this, holderId, sink);
+            sink.Faulted += ex => FaultTransmit(lease, ex);
+            _transmitLease = lease;
+            return new(lease, sink.Format.SampleRateHz == sampleRateHz ? AudioStreamStatus.Available : AudioStreamStatus.FormatMismatch,
+                $"{sink.Format.SampleRateHz} Hz, {sink.Format.Channels} ch (requested {sampleRateHz} Hz)");
+        }
+        finally
+        {
+            _renderGate.Release();
+        }
+    }
+
     public bool TransmitLeaseHeld => _transmitLease != null;
 
     // Marks transmit audio as expected for the next five seconds, even before a lease is held.
