@@ -448,12 +448,24 @@ public partial class RadioGroup
     // ==================== AUDIO ====================
 
     /// <summary>
-    /// Radio audio reaches a control client only through the radio's <see cref="RadioAudioHub"/>,
-    /// which offers no capture or transmit entry yet, so both directions are refused.
+    /// Radio audio reaches a control client only through the radio's <see cref="RadioAudioHub"/>:
+    /// receive audio is a capture subscription whose buffers go to onAudio. Transmit audio from a
+    /// control client has no lease holder here yet, so it is refused.
     /// </summary>
-    private Task<IAsyncDisposable?> CaptureSignalAudioAsync(
-        string radioId, string clientId, int sampleRateHz, Func<AudioBuffer, Task> onAudio, CancellationToken ct) =>
-        Task.FromResult<IAsyncDisposable?>(null);
+    private async Task<IAsyncDisposable?> CaptureSignalAudioAsync(
+        string radioId, string clientId, int sampleRateHz, Func<AudioBuffer, Task> onAudio, CancellationToken ct)
+    {
+        if (!_radios.TryGetValue(radioId, out var radio) || radio.Audio is null)
+            return null;
+        var subscription = (await radio.Audio.SubscribeCaptureAsync(clientId, sampleRateHz, ct)).Subscription;
+        if (subscription is not null)
+            _ = Task.Run(async () =>
+            {
+                await foreach (var buffer in subscription.Buffers.ReadAllAsync())
+                    await onAudio(buffer);
+            });
+        return subscription;
+    }
 
     private Task<bool> SendTxAudioAsync(string radioId, string clientId, AudioBuffer buffer, CancellationToken ct) =>
         Task.FromResult(false);
