@@ -41,6 +41,11 @@ internal sealed class RadioGroupBridge : IGroupBridge, IAsyncDisposable
             logger);
     }
 
+    /// <summary>The bridge of one group; the bind-address policy labels its connector.</summary>
+    public static RadioGroupBridge Create(IExclusiveControlHost host, GroupConfiguration config,
+        System.Net.IPAddress bindAddress, string bindAddressPolicy, ILogger logger) =>
+        new(host, config, bindAddress, bindAddressPolicy, logger);
+
     public int? Port => _bridge?.Port;
     public string ProfileName => "TCI WebSocket Transport";
 

@@ -71,8 +71,8 @@ internal sealed partial class TciClientSession : IAsyncDisposable
     private static readonly HashSet<string> AudioCommands =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            "tune", "start", "rx_channel_enable", "tx_enable", "protocol",
-            "audio_samplerate", "if_limits"
+            "audio_start", "audio_stop", "audio_samplerate", "audio_sample_format", "audio_channels",
+            "audio_samples_per_packet", "audio_tx_audio_buffering"
         };
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.WebSockets;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Core.Hub;
+using LORVOLIA.Core.Infrastructure;
 using LORVOLIA.Core.Services;
 using Microsoft.Extensions.Logging;
 
@@ -71,7 +72,7 @@ internal sealed partial class WebSocketHostController : IAsyncDisposable
     /// <summary>
     /// Cancels all sessions and stops the WebSocket server.
     /// </summary>
-    private async Task StopAsync()
+    public async Task StopAsync()
     {
         try
         {

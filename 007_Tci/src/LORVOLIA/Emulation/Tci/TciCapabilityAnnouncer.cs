@@ -48,16 +48,16 @@ public static class TciCapabilityAnnouncer
         // The order of these lines is the order they are sent to the client.
         var lines = new List<string>
         {
-            Strings.ci(LookupCache.ce(1174713514), new[] { LookupCache.ce(1174713495), LookupCache.ce(1174713531) }),
-            Strings.ci(LookupCache.ce(1174713521), new[] { name }),
-            Strings.ci(LookupCache.ce(1174713540), new[] { Strings.ci(device.ReceiveOnly) }),
-            Strings.ci(LookupCache.ce(1174713553), new[] { Strings.ci((long)TrxCount) }),
-            Strings.ci(LookupCache.ce(1174713569), new[] { Strings.ci((long)vfoCount) }),
-            Strings.ci(LookupCache.ce(1174713357), new[] { Strings.ci((long)vfoCount) }),
-            Strings.ci(LookupCache.ce(1174713368), new[] { Strings.ci(rxMin), Strings.ci(rxMax) }),
-            Strings.ci(LookupCache.ce(1174713383), new[] { Strings.ci(-(long)IfLimitHz), Strings.ci((long)IfLimitHz) }),
-            Strings.ci(LookupCache.ce(1174713399), new[] { Strings.ci((IEnumerable<string>)modes) }),
-            Strings.ci(LookupCache.ce(1174713408), Array.Empty<string>()),
+            TciCommandCodec.Format(LookupCache.ce(1174713514), new[] { LookupCache.ce(1174713495), LookupCache.ce(1174713531) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713521), new[] { name }),
+            TciCommandCodec.Format(LookupCache.ce(1174713540), new[] { TciCommandCodec.FormatArgument(device.ReceiveOnly) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713553), new[] { TciCommandCodec.FormatArgument((long)TrxCount) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713569), new[] { TciCommandCodec.FormatArgument((long)vfoCount) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713357), new[] { TciCommandCodec.FormatArgument((long)vfoCount) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713368), new[] { TciCommandCodec.FormatArgument(rxMin), TciCommandCodec.FormatArgument(rxMax) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713383), new[] { TciCommandCodec.FormatArgument(-(long)IfLimitHz), TciCommandCodec.FormatArgument((long)IfLimitHz) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713399), new[] { TciCommandCodec.FormatArgument((IEnumerable<string>)modes) }),
+            TciCommandCodec.Format(LookupCache.ce(1174713408), Array.Empty<string>()),
         };
         return new TciAnnouncement(lines, unmappable);
     }
