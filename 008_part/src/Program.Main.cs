@@ -99,7 +99,16 @@ internal static partial class Program
     }
 
     /// <summary>The hub's bridge factories; the bridge parts join through this one place.</summary>
-    private static GroupBridgeFactory? BridgeFactory() => GroupBridgeFactories.Combine();
+    private static GroupBridgeFactory? BridgeFactory()
+    {
+        const string tci = LORVOLIA.Emulation.Tci.TciEmulationProfile.ProfileId;
+        BridgeProfileCatalog.DeclareSupportedProfiles(tci);
+        return GroupBridgeFactories.Combine(
+            (host, config, bindAddress, policy, logger) =>
+                string.Equals(config.BridgeProfile?.Trim(), tci, StringComparison.OrdinalIgnoreCase)
+                    ? LORVOLIA.Emulation.Tci.TciEmulationProfile.Create(host, config, bindAddress, policy, logger)
+                    : null!);
+    }
 
     private static IAudioDeviceEnumerator? CreateAudioBackend(ILoggerFactory loggerFactory)
     {
