@@ -795,7 +795,7 @@ internal sealed partial class TciClientSession : IAsyncDisposable
         if (!await WaitForSlot("text", token)) return;
         try
         {
-            var bytes = Encoding.UTF8.GetBytes(text);
+            var bytes = Encoding.UTF8.GetBytes(text + ";");
             await _socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, token);
         }
         finally

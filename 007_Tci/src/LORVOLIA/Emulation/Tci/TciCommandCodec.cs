@@ -70,16 +70,16 @@ public sealed class TciStatementReader
 
 /// <summary>
 /// The text form of TCI statements: names are compared in lower case, and a statement is written as
-/// <c>name:arg1,arg2;</c> (or <c>name;</c> without arguments).
+/// <c>name:arg1,arg2</c> (or <c>name</c> without arguments); the session ends each line it sends with ';'.
 /// </summary>
 public static class TciCommandCodec
 {
     /// <summary>The form in which a received command name is matched, e.g. " VFO " gives "vfo".</summary>
     public static string Canonical(string name) => name.Trim().ToLowerInvariant();
 
-    /// <summary>One statement line, e.g. <c>Format("vfo", 0, 1, 7074000L)</c> gives "vfo:0,1,7074000;".</summary>
+    /// <summary>One statement line, e.g. <c>Format("vfo", 0, 1, 7074000L)</c> gives "vfo:0,1,7074000".</summary>
     public static string Format(string command, params object?[] args) =>
-        args.Length == 0 ? command + ";" : command + ":" + string.Join(",", args.Select(FormatArgument)) + ";";
+        args.Length == 0 ? command : command + ":" + string.Join(",", args.Select(FormatArgument));
 
     /// <summary>One argument: booleans as true/false, numbers in invariant form, lists joined by commas.</summary>
     public static string FormatArgument(object? arg) => arg switch
