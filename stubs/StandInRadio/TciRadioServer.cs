@@ -1,5 +1,6 @@
 // Stand-in for a radio device, for tests and tries: not the real device.
 using System.Collections.Concurrent;
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -17,7 +18,9 @@ namespace StandInRadio;
 /// TCI WebSocket front end (Kestrel on 127.0.0.1) for one transceiver (TRX 0) with two channels
 /// (0 = VFO A, 1 = VFO B). Sends an init burst ending in <c>ready;</c>, answers the get/set forms of
 /// <c>vfo</c>, <c>modulation</c> and <c>trx</c>, and pushes every state change to all clients.
-/// Binary (audio) frames and commands it does not know are ignored.
+/// After <c>audio_start:0</c> it streams RX audio to that client (until <c>audio_stop:0</c>): binary
+/// frames of a 64-byte header and 48 kHz mono int16 samples of a tone that follows VFO A, silent
+/// while transmitting. Binary frames it receives and commands it does not know are ignored.
 /// </summary>
 public sealed class TciRadioServer : IAsyncDisposable
 {
@@ -100,6 +103,10 @@ public sealed class TciRadioServer : IAsyncDisposable
                 text.Clear().Append(all[(end + 1)..]);
                 foreach (var command in all[..end].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
+                    if (HandleAudio(client, command))
+                    {
+                        continue;
+                    }
                     var reply = Handle(command);
                     if (reply != null)
                     {
@@ -114,6 +121,7 @@ public sealed class TciRadioServer : IAsyncDisposable
         }
         finally
         {
+            client.StopAudio();
             _clients.TryRemove(client, out _);
         }
     }
@@ -146,6 +154,47 @@ public sealed class TciRadioServer : IAsyncDisposable
                 return Trx(_store.Snapshot);
             default:
                 return null;
+        }
+    }
+
+    /// <summary>Starts or stops the client's RX audio stream; true when the command was audio_start:0 or audio_stop:0.</summary>
+    private bool HandleAudio(Client client, string command)
+    {
+        switch (command.ToLowerInvariant())
+        {
+            case "audio_start:0":
+                client.StartAudio(ct => StreamAudioAsync(client, ct));
+                return true;
+            case "audio_stop:0":
+                client.StopAudio();
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    /// <summary>One RX audio frame every 20 ms: a tone at 500 Hz plus VFO A's last three digits mod 1000 Hz.</summary>
+    private async Task StreamAudioAsync(Client client, CancellationToken ct)
+    {
+        const int Rate = 48_000, Samples = 960;
+        var phase = 0.0;
+        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(20));
+        while (await timer.WaitForNextTickAsync(ct))
+        {
+            var s = _store.Snapshot;
+            var step = 2 * Math.PI * (500 + s.FrequencyA % 1000) / Rate;
+            var frame = new byte[64 + Samples * 2];
+            // receiver, sample rate, format (0 = int16), codec, crc, length (samples), stream kind (1 = RX audio), channels
+            uint[] header = [0, Rate, 0, 0, 0, Samples, 1, 1];
+            for (var i = 0; i < header.Length; i++)
+            {
+                BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(i * 4), header[i]);
+            }
+            for (var i = 0; i < Samples; i++, phase += step)
+            {
+                BinaryPrimitives.WriteInt16LittleEndian(frame.AsSpan(64 + i * 2), s.Ptt ? (short)0 : (short)(8000 * Math.Sin(phase)));
+            }
+            await client.SendAsync(frame, WebSocketMessageType.Binary);
         }
     }
 
@@ -185,13 +234,36 @@ public sealed class TciRadioServer : IAsyncDisposable
     private sealed class Client(WebSocket socket)
     {
         private readonly SemaphoreSlim _sendGate = new(1, 1);
+        private CancellationTokenSource? _audio;
 
-        public async Task SendAsync(string line)
+        public void StartAudio(Func<CancellationToken, Task> stream)
+        {
+            if (_audio != null)
+            {
+                return;
+            }
+            _audio = new CancellationTokenSource();
+            var token = _audio.Token;
+            _ = Task.Run(async () =>
+            {
+                try { await stream(token); } catch (OperationCanceledException) { }
+            });
+        }
+
+        public void StopAudio()
+        {
+            _audio?.Cancel();
+            _audio = null;
+        }
+
+        public Task SendAsync(string line) => SendAsync(Encoding.UTF8.GetBytes(line), WebSocketMessageType.Text);
+
+        public async Task SendAsync(byte[] data, WebSocketMessageType type)
         {
             await _sendGate.WaitAsync();
             try
             {
-                await socket.SendAsync(Encoding.UTF8.GetBytes(line), WebSocketMessageType.Text, true, CancellationToken.None);
+                await socket.SendAsync(data, type, true, CancellationToken.None);
             }
             catch
             {
