@@ -96,15 +96,19 @@ public sealed class TciBridgeTests : IAsyncLifetime
         await client.SendAsync("audio_samplerate:0;audio_start:0;");
         await client.WaitForLine("audio_samplerate:0,48000");
         await client.WaitForLine("audio_start:0");
-        var frame = await client.NextFrame();
+        var frame = await client.WaitForFrame(TciStreamKind.RxAudio);
         Assert.True(TciAudioStreamHeader.TryParse(frame, out var header, out var samples));
         var payload = samples.ToArray();
-        Assert.Equal(TciStreamKind.RxAudio, header.StreamKind);
         Assert.Equal(48_000u, header.SampleRate);
         Assert.Equal(TciSampleFormat.Float32, header.SampleFormat);
         Assert.Equal(2u, header.Channels);
         Assert.Equal(header.Length * 4, (uint)payload.Length);
         Assert.Contains(Enumerable.Range(0, payload.Length / 4), i => Math.Abs(BitConverter.ToSingle(payload, i * 4)) > 0.1f);
+
+        // Keyed while streaming, the session takes the transmit lease and asks for TX audio (chrono frames).
+        _store.Ptt = true;
+        await client.WaitForLine("trx:0,true", 2);
+        await client.WaitForFrame(TciStreamKind.TxChrono);
     }
 
     [Fact]
@@ -203,11 +207,14 @@ public sealed class TciBridgeTests : IAsyncLifetime
         public Task WaitForLine(string line, int times = 1) =>
             Eventually(() => _lines.Count(l => l == line) >= times, $"'{line}' x{times} (got: {string.Join(" ", _lines)})");
 
-        public async Task<byte[]> NextFrame()
+        /// <summary>Waits for a binary frame of the given stream kind; frames of other kinds are dropped.</summary>
+        public async Task<byte[]> WaitForFrame(TciStreamKind kind)
         {
-            byte[]? frame = null;
-            await Eventually(() => _frames.TryDequeue(out frame), "an RX audio frame");
-            return frame!;
+            byte[]? found = null;
+            await Eventually(() => _frames.TryDequeue(out var frame)
+                && TciAudioStreamHeader.TryParse(frame, out var header, out _) && header.StreamKind == kind && (found = frame) != null,
+                $"a {kind} frame");
+            return found!;
         }
 
         public async ValueTask DisposeAsync()
