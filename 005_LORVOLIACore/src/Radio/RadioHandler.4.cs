@@ -154,6 +154,11 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       }
     };
 
+    // The sync strategy's pre-open work runs before the link opens, so what the radio pushes on
+    // connect (a TCI init burst) reaches the state.
+    if (_sync is not null)
+      await _sync.PrepareAsync(cancellationToken);
+
     if (!await _interfaceAdapter.ConnectAsync(connectParameters, cancellationToken))
     {
       // Repeated connect failures are throttled through the log state so a retry loop does not

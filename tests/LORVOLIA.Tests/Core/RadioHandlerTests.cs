@@ -90,4 +90,24 @@ public sealed class RadioHandlerTests : IDisposable
         Assert.NotEmpty(report.Results);
         Assert.Equal(0, report.Failed);
     }
+
+    [Fact]
+    public async Task A_pushing_radio_state_is_read_from_what_it_sends_on_connect()
+    {
+        var store = new RadioStateStore(frequencyA: 10_136_000);
+        await using var radio = new TciRadioServer(store);
+        await radio.StartAsync();
+        var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser())
+        {
+            HandbooksPath = Path.Combine(AppContext.BaseDirectory, "handbooks")
+        };
+        var factory = new RadioHandlerFactory(NullLoggerFactory.Instance, handbooks, new CoreRuntimePaths(handbooks.HandbooksPath, _root, _root));
+        await using var handler = await factory.CreateAsync(new RadioConfiguration
+        {
+            Id = "t1", Name = "TCI", Handbook = "standin-tci",
+            Connection = new ConnectionConfiguration { Type = ConnectionTypes.Tci, Host = "127.0.0.1", Port = radio.Port },
+        }, CancellationToken.None).WaitAsync(Wait);
+
+        await Eventually(() => FrequencyA(handler) == 10_136_000, "the frequency of the init burst");
+    }
 }
