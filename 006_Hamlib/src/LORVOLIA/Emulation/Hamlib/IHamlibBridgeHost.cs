@@ -17,9 +17,9 @@ public interface IHamlibBridgeHost
     /// Returns the state the bridge may expose for the given radio id, which may differ from the
     /// radio's raw state.
     /// </summary>
-    RadioState GetExposedRadioState(string radioId);
+    RadioState? GetExposedRadioState(string radioId);
 
-    RigCapabilities GetCapabilities(string radioId);
+    RigCapabilities? GetCapabilities(string radioId);
 
     /// <summary>
     /// The boolean result reports whether the session was opened; it can be false without throwing.
