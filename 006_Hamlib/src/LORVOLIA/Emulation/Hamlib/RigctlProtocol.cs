@@ -112,25 +112,25 @@ public static partial class RigctlProtocol
         var vfoMask = caps.HasVfoB ? 0x03L : 0x01L;
 
         var body = new StringBuilder();
-        // The first line of the body depends on includeExtended: it is 0 when the extended block
-        // is appended and 1 otherwise.
-        body.Append(includeExtended ? "0\n" : "1\n");
+        // The first line of the body depends on includeExtended: it is 1 when the extended block
+        // is appended and 0 otherwise.
+        body.Append(includeExtended ? "1\n" : "0\n");
 
         body.Append("0\n");
         body.Append("0\n");
 
         body.Append(FormatRange(caps.RxMinHz, caps.RxMaxHz, modesMask, vfoMask));
         // The all-zero line closes each range list, so the RX list ends before the TX list starts.
-        body.Append("0 0 0 0 0\n");
+        body.Append("0 0 0 0 0 0 0\n");
 
         body.Append(FormatTxRange(caps.TxMinHz, caps.TxMaxHz, modesMask, vfoMask));
-        body.Append("0 0 0 0 0\n");
+        body.Append("0 0 0 0 0 0 0\n");
 
         // The tuning-step entry pairs the mode mask with a fixed VFO field of 1 instead of
         // vfoMask.
         body.Append(FormatZeroMask(modesMask, 1L));
-        body.Append("\n");
-        body.Append("\n");
+        body.Append("0 0\n");
+        body.Append("0 0\n");
 
         body.Append("1\n");
         body.Append("1\n");
@@ -143,7 +143,7 @@ public static partial class RigctlProtocol
 
         // X8 pads to at least eight hex digits but does not cut off; the meter bits at 1<<32 and
         // 1<<39 give longer values, for example 0x8000000000.
-        body.Append(string.Format(CultureInfo.InvariantCulture, "has_set_level=0x{0:X8}\n", LevelsBitmask(caps)));
+        body.Append(string.Format(CultureInfo.InvariantCulture, "0x{0:X8}\n", LevelsBitmask(caps)));
         body.Append("1\n");
         body.Append("1\n");
         body.Append("1\n");
@@ -177,7 +177,7 @@ public static partial class RigctlProtocol
 
     private static string FormatZeroMask(long modesMask, long vfoMask)
     {
-        return string.Format(CultureInfo.InvariantCulture, "{0} 0 {1}\n", modesMask, vfoMask);
+        return string.Format(CultureInfo.InvariantCulture, "0x{0:x} {1}\n", modesMask, vfoMask);
     }
 
     /// <summary>Deterministic set_level bitmask derived from <see cref="RigCapabilities"/>'s SupportsXxxLevel
