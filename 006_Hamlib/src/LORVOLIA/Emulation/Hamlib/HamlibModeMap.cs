@@ -83,7 +83,7 @@ public static partial class HamlibModeMap
 
         if (!HamlibToRadioModes.TryGetValue(hamlibMode.Trim(), out var candidates))
         {
-            return null;
+            candidates = new[] { hamlibMode.Trim() };
         }
 
         // Materialized once so the candidate loop does not re-enumerate the caller's sequence.
@@ -122,7 +122,7 @@ public static partial class HamlibModeMap
         var normalized = OperatingModes.Normalize(trimmed);
         if (!RadioToHamlibModes.TryGetValue(normalized, out var normalizedMode))
         {
-            return null;
+            return RigctlProtocol.ModeNames.FirstOrDefault(name => MatchesMode(normalized, name));
         }
 
         return normalizedMode;

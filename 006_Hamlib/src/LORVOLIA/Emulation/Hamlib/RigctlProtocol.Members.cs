@@ -14,6 +14,9 @@ public static partial class RigctlProtocol
     /// <summary>Hamlib has no name for both VFOs; dual watch is reported as the main receiver.</summary>
     public const string VfoDw = "Main";
 
+    /// <summary>The Hamlib mode names that the <c>dump_state</c> mode mask knows.</summary>
+    internal static IEnumerable<string> ModeNames => HamlibModeBits.Keys;
+
     /// <summary>
     /// One <c>dump_state</c> frequency-range line as Hamlib reads it: start and end in Hz, the mode mask (hex),
     /// low and high power in mW (-1: none given), the VFO mask and the antenna mask (hex).

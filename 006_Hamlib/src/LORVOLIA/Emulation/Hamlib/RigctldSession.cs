@@ -206,7 +206,7 @@ public sealed class RigctldSession
             return Report(-1);
         }
 
-        var parameters = new Dictionary<string, object?> { [LookupStrings.eg(-2093064852)] = frequency };
+        var parameters = new Dictionary<string, object?> { [ControlParams.Frequency] = frequency };
         if (vfoToken is not null)
         {
             // The vfoId is sent only when the client named one. Otherwise the host decides which
@@ -214,7 +214,7 @@ public sealed class RigctldSession
             parameters["vfoId"] = vfoToken;
         }
 
-        return Report(await ExecuteOwnerAsync(CreateRequest(LookupStrings.eg(-2093064942), parameters), ct));
+        return Report(await ExecuteOwnerAsync(CreateRequest(ControlActions.SetFrequency, parameters), ct));
     }
 
     private async Task<string> HandleSetModeAsync(IReadOnlyList<string> args, string? vfoToken, CancellationToken ct)
@@ -238,13 +238,13 @@ public sealed class RigctldSession
             return Report(-11);
         }
 
-        var parameters = new Dictionary<string, object?> { [LookupStrings.eg(-2093064959)] = mode };
+        var parameters = new Dictionary<string, object?> { [ControlParams.Mode] = mode };
         if (vfoToken is not null)
         {
             parameters["vfoId"] = vfoToken;
         }
 
-        return Report(await ExecuteOwnerAsync(CreateRequest(LookupStrings.eg(-2093064908), parameters), ct));
+        return Report(await ExecuteOwnerAsync(CreateRequest(ControlActions.SetMode, parameters), ct));
     }
 
     private async Task<string> HandleSetPttAsync(IReadOnlyList<string> args, CancellationToken ct)
@@ -255,8 +255,8 @@ public sealed class RigctldSession
         }
 
         var request = CreateRequest(
-            LookupStrings.eg(-2093064922),
-            new Dictionary<string, object?> { [LookupStrings.eg(-2093064997)] = ptt });
+            ControlActions.SetPtt,
+            new Dictionary<string, object?> { [ControlParams.Enabled] = ptt });
         return Report(await ExecuteOwnerAsync(request, ct));
     }
 
@@ -297,7 +297,7 @@ public sealed class RigctldSession
             return Report(-1);
         }
 
-        var parameters = new Dictionary<string, object?> { [LookupStrings.eg(-2093064997)] = split };
+        var parameters = new Dictionary<string, object?> { [ControlParams.Enabled] = split };
         // A second argument that does not parse as a VFO is ignored rather than rejected, and only
         // the split flag is sent.
         if (args.Count >= 2 && RigctlProtocol.TryParseVfoToken(args[1], out var txVfo))
@@ -318,8 +318,8 @@ public sealed class RigctldSession
         // When the radio state is unavailable, the split frequency goes to VFO B.
         var txVfo = _host.GetExposedRadioState(_radioId)?.TxVfo ?? EmulatorActivityVfos.B;
         var request = CreateRequest(
-            LookupStrings.eg(-2093064942),
-            new Dictionary<string, object?> { [LookupStrings.eg(-2093064852)] = frequency, ["vfoId"] = txVfo });
+            ControlActions.SetFrequency,
+            new Dictionary<string, object?> { [ControlParams.Frequency] = frequency, ["vfoId"] = txVfo });
         return Report(await ExecuteOwnerAsync(request, ct));
     }
 
