@@ -10,6 +10,7 @@ using LORVOLIA.Core.Hub;
 using LORVOLIA.Core.Infrastructure;
 using LORVOLIA.Core.Radio;
 using LORVOLIA.Core.Services;
+using LORVOLIA.Emulation.Hamlib;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -99,7 +100,17 @@ internal static partial class Program
     }
 
     /// <summary>The hub's bridge factories; the bridge parts join through this one place.</summary>
-    private static GroupBridgeFactory? BridgeFactory() => GroupBridgeFactories.Combine();
+    private static GroupBridgeFactory? BridgeFactory()
+    {
+        BridgeProfileCatalog.DeclareSupportedProfiles(HamlibEmulationProfile.ProfileId);
+        return GroupBridgeFactories.Combine(
+            (host, config, address, policy, logger) => IsProfile(config, HamlibEmulationProfile.ProfileId)
+                ? HamlibEmulationProfile.Create(host, config, address, policy, logger)
+                : null!);
+
+        static bool IsProfile(LORVOLIA.Contracts.Configuration.GroupConfiguration config, string profile) =>
+            string.Equals(config.BridgeProfile?.Trim(), profile, StringComparison.OrdinalIgnoreCase);
+    }
 
     private static IAudioDeviceEnumerator? CreateAudioBackend(ILoggerFactory loggerFactory)
     {
