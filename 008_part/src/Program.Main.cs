@@ -10,6 +10,8 @@ using LORVOLIA.Core.Hub;
 using LORVOLIA.Core.Infrastructure;
 using LORVOLIA.Core.Radio;
 using LORVOLIA.Core.Services;
+using LORVOLIA.Emulation.Hamlib;
+using LORVOLIA.Emulation.Tci;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -101,13 +103,17 @@ internal static partial class Program
     /// <summary>The hub's bridge factories; the bridge parts join through this one place.</summary>
     private static GroupBridgeFactory? BridgeFactory()
     {
-        const string tci = LORVOLIA.Emulation.Tci.TciEmulationProfile.ProfileId;
-        BridgeProfileCatalog.DeclareSupportedProfiles(tci);
+        BridgeProfileCatalog.DeclareSupportedProfiles(HamlibEmulationProfile.ProfileId, TciEmulationProfile.ProfileId);
         return GroupBridgeFactories.Combine(
-            (host, config, bindAddress, policy, logger) =>
-                string.Equals(config.BridgeProfile?.Trim(), tci, StringComparison.OrdinalIgnoreCase)
-                    ? LORVOLIA.Emulation.Tci.TciEmulationProfile.Create(host, config, bindAddress, policy, logger)
-                    : null!);
+            (host, config, address, policy, logger) => IsProfile(config, HamlibEmulationProfile.ProfileId)
+                ? HamlibEmulationProfile.Create(host, config, address, policy, logger)
+                : null!,
+            (host, config, address, policy, logger) => IsProfile(config, TciEmulationProfile.ProfileId)
+                ? TciEmulationProfile.Create(host, config, address, policy, logger)
+                : null!);
+
+        static bool IsProfile(LORVOLIA.Contracts.Configuration.GroupConfiguration config, string profile) =>
+            string.Equals(config.BridgeProfile?.Trim(), profile, StringComparison.OrdinalIgnoreCase);
     }
 
     private static IAudioDeviceEnumerator? CreateAudioBackend(ILoggerFactory loggerFactory)
