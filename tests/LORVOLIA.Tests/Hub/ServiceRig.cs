@@ -6,6 +6,7 @@ using System.Text.Json;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Contracts.Radio;
+using LORVOLIA.Core.Audio;
 using LORVOLIA.Core.Handbook;
 using LORVOLIA.Core.Hub;
 using LORVOLIA.Core.Infrastructure;
@@ -27,7 +28,7 @@ internal sealed class ServiceRig : IAsyncDisposable
 
     private readonly Dictionary<string, SerialCatRadio> _radios;
 
-    private ServiceRig(LorvoLiaConfiguration configuration, Dictionary<string, SerialCatRadio> radios)
+    private ServiceRig(LorvoLiaConfiguration configuration, Dictionary<string, SerialCatRadio> radios, IAudioDeviceEnumerator? audioDevices)
     {
         _radios = radios;
         ConfigPath = Path.Combine(Root, "LORVOLIA.json");
@@ -37,9 +38,9 @@ internal sealed class ServiceRig : IAsyncDisposable
         ConfigManager = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
         ConfigManager.LoadConfiguration(ConfigPath);
         var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser()) { HandbooksPath = Paths.HandbooksPath };
-        var radioFactory = new PtyRadioFactory(new RadioHandlerFactory(loggers, handbooks, Paths), radios);
+        var radioFactory = new PtyRadioFactory(new RadioHandlerFactory(loggers, handbooks, Paths, audioDevices), radios);
         Groups = new GroupManager(loggers, ConfigManager, radioFactory, GroupBridgeFactories.Combine());
-        Management = new ManagementServer(NullLogger<ManagementServer>.Instance, loggers, ConfigManager, handbooks, Paths, _ => { }, () => Groups);
+        Management = new ManagementServer(NullLogger<ManagementServer>.Instance, loggers, ConfigManager, handbooks, Paths, _ => { }, () => Groups, audioDevices);
         Hub = new LorvoLiaHub(NullLogger<LorvoLiaHub>.Instance, ConfigManager, Groups, Management);
     }
 
@@ -51,15 +52,19 @@ internal sealed class ServiceRig : IAsyncDisposable
     public ManagementServer Management { get; }
     public LorvoLiaHub Hub { get; }
 
-    /// <summary>Starts the hub on <paramref name="configuration"/> (management port 0) with one serial stand-in per named radio.</summary>
-    public static async Task<ServiceRig> StartAsync(LorvoLiaConfiguration configuration, Dictionary<string, RadioStateStore>? radios = null)
+    /// <summary>
+    /// Starts the hub on <paramref name="configuration"/> (management port 0) with one serial stand-in per named radio,
+    /// and <paramref name="audioDevices"/> as the audio backend.
+    /// </summary>
+    public static async Task<ServiceRig> StartAsync(
+        LorvoLiaConfiguration configuration, Dictionary<string, RadioStateStore>? radios = null, IAudioDeviceEnumerator? audioDevices = null)
     {
         configuration.Hub.ManagementPort = 0;
         configuration.Hub.DiscoveryEnabled = false;
         var standIns = (radios ?? []).ToDictionary(r => r.Key, r => new SerialCatRadio(r.Value));
         foreach (var radio in standIns.Values)
             radio.Start();
-        var rig = new ServiceRig(configuration, standIns);
+        var rig = new ServiceRig(configuration, standIns, audioDevices);
         await rig.Hub.StartAsync();
         return rig;
     }
