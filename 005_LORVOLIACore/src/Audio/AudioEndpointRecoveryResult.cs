@@ -7,8 +7,11 @@ public readonly record struct AudioEndpointRecoveryResult(
     string Detail,
     AudioDeviceDescriptor? Adopted = null)
 {
-    /// <summary>True when the result carries a device id.</summary>
-    public bool Resolved => !string.IsNullOrWhiteSpace(DeviceId);
+    /// <summary>
+    /// True when the result carries a device id to open; a refusal that names the mismatching
+    /// slot's id does not count.
+    /// </summary>
+    public bool Resolved => !string.IsNullOrWhiteSpace(DeviceId) && Outcome != AudioEndpointRecoveryOutcome.RefusedHardwareIdMismatch;
     /// <summary>
     /// Only a replacement counts as recovered; a result can be Resolved with a device id yet not
     /// Recovered.
