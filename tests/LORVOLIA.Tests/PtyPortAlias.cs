@@ -1,4 +1,7 @@
 using System.Runtime.InteropServices;
+using LORVOLIA.Contracts.Configuration;
+using LORVOLIA.Core.Hub;
+using LORVOLIA.Core.Radio;
 
 namespace LORVOLIA.Tests;
 
@@ -51,4 +54,13 @@ internal static class PtyPortAlias
     [DllImport("libc", SetLastError = true)] private static extern int unshare(int flags);
     [DllImport("libc", SetLastError = true)] private static extern int mount(string? source, string target, string? type, ulong flags, nint data);
     [DllImport("libc", SetLastError = true)] private static extern int umount2(string target, int flags);
+}
+
+/// <summary>The program's radio factory, each radio opened on <see cref="PtyPortAlias"/>'s thread with its stand-in's pty.</summary>
+internal sealed class PtyRadioFactory(IRadioHandlerFactory inner, Func<RadioConfiguration, string> slavePathFor) : IRadioHandlerFactory
+{
+    public PtyRadioFactory(IRadioHandlerFactory inner, string slavePath) : this(inner, _ => slavePath) { }
+
+    public Task<IRadioHandler> CreateAsync(RadioConfiguration radio, CancellationToken ct) =>
+        PtyPortAlias.Run(slavePathFor(radio), _ => inner.CreateAsync(radio, ct));
 }

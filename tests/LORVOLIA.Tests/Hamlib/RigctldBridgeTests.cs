@@ -26,13 +26,6 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
     private SerialCatRadio _radio = null!;
     private GroupManager _groups = null!;
 
-    /// <summary>Creates handlers through the program's factory, each opened on PtyPortAlias's thread.</summary>
-    private sealed class PtyRadioFactory(RadioHandlerFactory inner, string slavePath) : IRadioHandlerFactory
-    {
-        public Task<IRadioHandler> CreateAsync(RadioConfiguration radio, CancellationToken ct) =>
-            PtyPortAlias.Run(slavePath, _ => inner.CreateAsync(radio, ct));
-    }
-
     public async Task InitializeAsync()
     {
         _radio = new SerialCatRadio(_store);

@@ -38,7 +38,7 @@ internal sealed class ServiceRig : IAsyncDisposable
         ConfigManager = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
         ConfigManager.LoadConfiguration(ConfigPath);
         var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser()) { HandbooksPath = Paths.HandbooksPath };
-        var radioFactory = new PtyRadioFactory(new RadioHandlerFactory(loggers, handbooks, Paths, audioDevices), radios);
+        var radioFactory = new PtyRadioFactory(new RadioHandlerFactory(loggers, handbooks, Paths, audioDevices), radio => radios[radio.Id].SlavePath);
         Groups = new GroupManager(loggers, ConfigManager, radioFactory, GroupBridgeFactories.Combine());
         Management = new ManagementServer(NullLogger<ManagementServer>.Instance, loggers, ConfigManager, handbooks, Paths, _ => { }, () => Groups, audioDevices);
         Hub = new LorvoLiaHub(NullLogger<LorvoLiaHub>.Instance, ConfigManager, Groups, Management);
@@ -116,13 +116,6 @@ internal sealed class ServiceRig : IAsyncDisposable
         foreach (var radio in _radios.Values)
             radio.Dispose();
         Directory.Delete(Root, recursive: true);
-    }
-
-    /// <summary>The real factory, started on PtyPortAlias's thread so that the radio's pty is its serial port.</summary>
-    private sealed class PtyRadioFactory(RadioHandlerFactory inner, Dictionary<string, SerialCatRadio> radios) : IRadioHandlerFactory
-    {
-        public Task<IRadioHandler> CreateAsync(RadioConfiguration radio, CancellationToken ct) =>
-            PtyPortAlias.Run(radios[radio.Id].SlavePath, _ => inner.CreateAsync(radio, ct));
     }
 }
 

@@ -31,13 +31,6 @@ public sealed class ClientTests : IAsyncLifetime
 
     public ClientTests() => _radio = new SerialCatRadio(_store);
 
-    /// <summary>Opens each radio inside <see cref="PtyPortAlias"/>, where /dev/tty is the stand-in's pty.</summary>
-    private sealed class PtyRadioFactory(IRadioHandlerFactory inner, string slavePath) : IRadioHandlerFactory
-    {
-        public Task<IRadioHandler> CreateAsync(RadioConfiguration radio, CancellationToken ct) =>
-            PtyPortAlias.Run(slavePath, _ => inner.CreateAsync(radio, ct));
-    }
-
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
