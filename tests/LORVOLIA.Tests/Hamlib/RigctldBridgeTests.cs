@@ -10,6 +10,7 @@ using LORVOLIA.Core.Services;
 using LORVOLIA.Emulation.Hamlib;
 using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
+using LORVOLIA.Tests.Hub;
 
 namespace LORVOLIA.Tests.Hamlib;
 
@@ -22,7 +23,7 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
     private readonly string _root = Directory.CreateTempSubdirectory("lorvolia-hamlib-").FullName;
     private readonly RadioStateStore _store = new();
-    private readonly int _rigctlPort = FreePort();
+    private readonly int _rigctlPort = ServiceRig.FreePort();
     private SerialCatRadio _radio = null!;
     private GroupManager _groups = null!;
 
@@ -33,7 +34,7 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
         var configPath = Path.Combine(_root, "LORVOLIA.json");
         File.WriteAllText(configPath, $$"""
             { "hub": { "bindAddress": "127.0.0.1" },
-              "groups": [ { "id": "g", "controlPort": {{FreePort()}}, "tcpPort": {{_rigctlPort}}, "bridgeProfile": "hamlib",
+              "groups": [ { "id": "g", "controlPort": {{ServiceRig.FreePort()}}, "tcpPort": {{_rigctlPort}}, "bridgeProfile": "hamlib",
                 "radios": [ { "id": "rig1", "handbook": "standin-cat",
                   "connection": { "type": "serial", "serialPort": "/dev/tty", "rtsEnable": false, "dtrEnable": false } } ] } ] }
             """);
@@ -55,14 +56,6 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
         Directory.Delete(_root, recursive: true);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>One rigctld connection: a line out, the reply's lines back.</summary>
     private sealed class Client(TcpClient tcp) : IDisposable

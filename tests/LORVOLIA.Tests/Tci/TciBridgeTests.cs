@@ -11,6 +11,7 @@ using LORVOLIA.Core.Services;
 using LORVOLIA.Emulation.Tci;
 using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
+using LORVOLIA.Tests.Hub;
 
 namespace LORVOLIA.Tests.Tci;
 
@@ -31,13 +32,13 @@ public sealed class TciBridgeTests : IAsyncLifetime
     {
         _radio = new TciRadioServer(_store);
         await _radio.StartAsync();
-        _bridgePort = FreePort();
+        _bridgePort = ServiceRig.FreePort();
         var configPath = Path.Combine(_root, "LORVOLIA.json");
         await File.WriteAllTextAsync(configPath, $$"""
             {
-              "hub": { "managementPort": {{FreePort()}}, "bindAddress": "127.0.0.1", "discoveryEnabled": false },
+              "hub": { "managementPort": {{ServiceRig.FreePort()}}, "bindAddress": "127.0.0.1", "discoveryEnabled": false },
               "groups": [ {
-                "id": "g1", "name": "TCI group", "controlPort": {{FreePort()}}, "tcpPort": {{_bridgePort}}, "bridgeProfile": "tci",
+                "id": "g1", "name": "TCI group", "controlPort": {{ServiceRig.FreePort()}}, "tcpPort": {{_bridgePort}}, "bridgeProfile": "tci",
                 "radios": [ { "id": "r1", "name": "Stand-in TCI", "handbook": "standin-tci", "audioEnabled": true,
                               "connection": { "type": "tci", "host": "127.0.0.1", "port": {{_radio.Port}} } } ]
               } ]
@@ -137,12 +138,6 @@ public sealed class TciBridgeTests : IAsyncLifetime
         Assert.Equal(14_074_000, _store.FrequencyA);
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     private static async Task Eventually(Func<bool> condition, string what)
     {

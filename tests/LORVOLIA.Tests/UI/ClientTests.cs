@@ -11,6 +11,7 @@ using LORVOLIA.Core.Radio;
 using LORVOLIA.Core.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
+using LORVOLIA.Tests.Hub;
 
 namespace LORVOLIA.Tests.UI;
 
@@ -24,21 +25,13 @@ public sealed class ClientTests : IAsyncLifetime
     private readonly string _root = Directory.CreateTempSubdirectory("lorvolia-ui-").FullName;
     private readonly RadioStateStore _store = new();
     private readonly SerialCatRadio _radio;
-    private readonly int _controlPort = FreePort();
+    private readonly int _controlPort = ServiceRig.FreePort();
     private GroupManager _groups = null!;
     private ManagementServer _server = null!;
     private LorvoLiaHub _hub = null!;
 
     public ClientTests() => _radio = new SerialCatRadio(_store);
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     public async Task InitializeAsync()
     {
