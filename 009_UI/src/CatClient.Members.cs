@@ -23,6 +23,13 @@ public sealed partial class CatClient
         remove => AudioLevelReceived -= value;
     }
 
+    /// <summary>The client's error texts (connect and receive failures) as log lines.</summary>
+    public event EventHandler<string>? LogAvailable
+    {
+        add => ErrorOccurred += value;
+        remove => ErrorOccurred -= value;
+    }
+
     public bool IsConnected() => fpv();
 
     private bool fpv() => _isReady && _webSocket?.State == WebSocketState.Open;
@@ -77,6 +84,8 @@ public sealed partial class CatClient
 
     public Task<ServiceStatus> GetStatusAsync() => SendRequestAsync<ServiceStatus>(ManagementProtocol.Actions.GetStatus, null);
 
+    public Task<ServiceStatus> RequestStatusAsync() => GetStatusAsync();
+
     public async Task<LorvoLiaConfiguration> GetAsync() =>
         _cachedConfig = await SendRequestAsync<LorvoLiaConfiguration>(ManagementProtocol.Actions.GetConfiguration, null);
 
@@ -115,6 +124,14 @@ public sealed partial class CatClient
     public Task StartRadioAsync(string groupId, string radioId) => GroupRequestAsync(ManagementProtocol.Actions.RestartRadio, groupId, radioId);
 
     public Task StopRadioAsync(string groupId, string radioId) => GroupRequestAsync(ManagementProtocol.Actions.StopRadio, groupId, radioId);
+
+    /// <summary>The management service has no power action; a radio is powered through its group's control connection.</summary>
+    public Task PowerOnRadioAsync(string groupId, string radioId) =>
+        throw new NotSupportedException("Powering a radio on is not a management action; use the radio's control connection.");
+
+    /// <inheritdoc cref="PowerOnRadioAsync"/>
+    public Task PowerOffRadioAsync(string groupId, string radioId) =>
+        throw new NotSupportedException("Powering a radio off is not a management action; use the radio's control connection.");
 
     private Task<JsonElement> GroupRequestAsync(string action, string groupId, string? radioId = null)
     {

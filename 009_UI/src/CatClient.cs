@@ -193,7 +193,7 @@ public sealed partial class CatClient : IDisposable
                     // error handling below.
                     if (available.Count > 0)
                     {
-                        throw new RemoteException(null, string.Join(ResourceStrings.dtm(1061413505), available));
+                        throw new RemoteException(null, string.Join(ResourceStrings.dtm(1061413505), available)) { Operation = command };
                     }
                 }
 
@@ -210,7 +210,7 @@ public sealed partial class CatClient : IDisposable
                         code = codeProp.GetString();
                     }
                 }
-                throw new RemoteException(code, error);
+                throw new RemoteException(code, error) { Operation = command };
             }
 
             // A success reply with no data property returns default(T), which is null for

@@ -12,4 +12,30 @@ public sealed partial class RadioSettingsViewModel
         ConnectionSummary = ConnectionTypes.Normalize(Connection.Type) == ConnectionTypes.Serial
             ? $"{Connection.SerialPort} @ {Connection.BaudRate}"
             : $"{Connection.Host}:{Connection.Port}";
+
+    /// <summary>The radio as configuration again: the fields the constructor reads.</summary>
+    public RadioConfiguration ToConfiguration() => new()
+    {
+        Id = Id,
+        Name = Name,
+        Handbook = Handbook,
+        Enabled = Enabled,
+        ExposedAsTcp = ExposedAsTcp,
+        ReceiveSignal = ReceiveSignal,
+        AudioEnabled = AudioEnabled,
+        AudioCaptureDeviceId = AudioCaptureDeviceId,
+        AudioCaptureDeviceName = AudioCaptureDeviceName,
+        AudioCaptureDeviceHardwareId = AudioCaptureDeviceHardwareId,
+        AudioCaptureDeviceLocation = AudioCaptureDeviceLocation,
+        AudioRenderDeviceId = AudioRenderDeviceId,
+        AudioRenderDeviceName = AudioRenderDeviceName,
+        AudioRenderDeviceHardwareId = AudioRenderDeviceHardwareId,
+        AudioRenderDeviceLocation = AudioRenderDeviceLocation,
+        Connection = Connection,
+        FrequencyOffset = FrequencyOffset,
+        Reconnect = Reconnect,
+        Follow = FollowEnabled
+            ? new FollowConfiguration { LeadingRadioId = LeadingRadioId, FrequencyBasis = FrequencyBasis, Bidirectional = Bidirectional }
+            : null,
+    };
 }

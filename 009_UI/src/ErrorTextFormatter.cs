@@ -283,7 +283,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
                 Name = $"New Group {Groups.Count + 1}",
                 ControlPort = LorvoLiaPorts.ControlPortForGroupIndex(Groups.Count),
                 AutoStart = true,
-                ShutdownPolicy = GroupShutdownPolicy.StopWhenLastListenerDisconnects,
+                ShutdownPolicy = GroupShutdownPolicy.CleanupThenClose,
                 Status = "Validating…",
             };
 
@@ -672,7 +672,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
 
             // Ids are compared ordinally. A missing Groups list or an unknown group id counts as
             // stopped.
-            var isRunning = status.Groups?.FirstOrDefault(g => string.Equals(g.GroupId, groupId, StringComparison.Ordinal))?.IsRunning ?? false;
+            var isRunning = status.Groups?.FirstOrDefault(g => string.Equals(g.Id, groupId, StringComparison.Ordinal))?.IsRunning ?? false;
             StatusMessage = isRunning
                 ? $"Group '{groupName}' reports running after the {operation} request timed out."
                 : $"Group '{groupName}' reports stopped after the {operation} request timed out.";

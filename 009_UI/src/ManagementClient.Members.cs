@@ -1,3 +1,5 @@
+using LORVOLIA.Contracts.Configuration;
+
 /// <summary>Members of <see cref="ManagementClient"/> that its other part uses and no part held.</summary>
 public sealed partial class ManagementClient
 {
@@ -7,4 +9,7 @@ public sealed partial class ManagementClient
     public IReadOnlyList<string> StationCountries => _stationCountries;
 
     private void SetBootstrapping(bool value) => IsBootstrapping = value;
+
+    /// <summary>Keeps locally what the client takes from a configuration loaded from the service (see <see cref="BootstrapAsync"/>).</summary>
+    public Task SaveAsync(LorvoLiaConfiguration configuration) => BootstrapAsync(configuration);
 }
