@@ -167,5 +167,3 @@ public sealed partial class MainWindow : Window
         catch { }
     }
 }
-
-public readonly record struct AudioInputDevice(string Title, string Hint, bool Available);
