@@ -56,9 +56,17 @@ public sealed partial class RadioSessionClient
     /// <summary>Microseconds on the local monotonic clock, stamped on each sent audio frame.</summary>
     private static ulong GetCaptureTimestamp() => (ulong)(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency * 1_000_000);
 
-    /// <summary>Received audio (an RX stream); no part of the client plays it, so it is dropped.</summary>
-    private void HandleBinaryMessage(byte[] buffer, int length) =>
-        _logger?.LogTrace("Audio frame of {Length} bytes dropped", length);
+    /// <summary>Raised on the receive loop with each frame of an RX stream (16-bit PCM).</summary>
+    public event EventHandler<RxAudioFrame>? AudioReceived;
+
+    /// <summary>Received audio: an RX frame goes to <see cref="AudioReceived"/>; anything else is dropped.</summary>
+    private void HandleBinaryMessage(byte[] buffer, int length)
+    {
+        if (AudioFrameHeader.TryParse(buffer.AsSpan(0, length), out var header, out var payload) && header.StreamKind == AudioStreamKind.RxAudio)
+            AudioReceived?.Invoke(this, new RxAudioFrame(header, payload.ToArray()));
+        else
+            _logger?.LogTrace("Audio frame of {Length} bytes dropped", length);
+    }
 
     /// <summary>A response completes its waiting command; state updates and events are raised.</summary>
     private void HandleTextMessage(string json)
@@ -152,6 +160,19 @@ public sealed partial class RadioSessionClient
         return result;
     }
 
+    /// <summary>Opens a receive-audio stream of one radio; null when the group refuses it.</summary>
+    public async Task<AudioStreamContract?> OpenRxStreamAsync(string radioId, int sampleRate)
+    {
+        var result = await SendCommandAsync(ControlActions.StartAudioStream, radioId, new() { ["direction"] = "rx", ["sampleRate"] = sampleRate });
+        if (!result.Success || result.Data is not JsonElement data)
+        {
+            _logger?.LogWarning("Receive audio of radio {RadioId} refused: {Error}", radioId, result.ErrorMessage);
+            return null;
+        }
+
+        return new AudioStreamContract(data.GetProperty("streamId").GetUInt32(), data.GetProperty("sampleRate").GetInt32(), data.GetProperty("channels").GetInt32());
+    }
+
     /// <summary>Opens a transmit-audio stream; null when the group refuses it.</summary>
     public async Task<AudioStreamContract?> TryCreateOpenContractAsync(string title, string codec, int sampleRate, int channels)
     {
@@ -181,3 +202,6 @@ public sealed partial class RadioSessionClient
         return parameters;
     }
 }
+
+/// <summary>One received RX audio frame: its header and a copy of its 16-bit PCM payload.</summary>
+public sealed record RxAudioFrame(AudioFrameHeader Header, byte[] Pcm);
