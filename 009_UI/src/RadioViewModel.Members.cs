@@ -22,4 +22,16 @@ public sealed partial class RadioViewModel
     private static string FormatFrequency(long hz) =>
         (hz / 1_000_000).ToString(CultureInfo.InvariantCulture) + "." + (hz / 1_000 % 1_000).ToString("000", CultureInfo.InvariantCulture)
         + "." + (hz % 1_000).ToString("000", CultureInfo.InvariantCulture);
+
+    /// <summary>The radio offers the named command (case-insensitive).</summary>
+    public bool SupportsCapability(string name) => AvailableCommands.Contains(name, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Some command of the radio is limited to the named VFO scope (case-insensitive).</summary>
+    public bool HasRestriction(string scope) => CommandVfoScopes.Values.Contains(scope, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The highest frequency the VFO tunes: 2 GHz widened by that VFO's enabled offset, else the radio's limit.</summary>
+    public long GetMaxFrequency(string vfo) =>
+        FrequencyOffsetsByVfo.TryGetValue(vfo, out var offset) && offset.Enabled && offset.OffsetHz > 0
+            ? 2_000_000_000L + Math.Min(offset.OffsetHz, long.MaxValue - 2_000_000_000L)
+            : MaxTuneFrequencyHz;
 }
