@@ -1,14 +1,7 @@
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using LORVOLIA.Contracts.Configuration;
-using LORVOLIA.Core.Handbook;
-using LORVOLIA.Core.Hub;
-using LORVOLIA.Core.Infrastructure;
-using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Services;
 using LORVOLIA.Emulation.Hamlib;
-using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
 using LORVOLIA.Tests.Hub;
 
@@ -21,41 +14,20 @@ namespace LORVOLIA.Tests.Hamlib;
 public sealed class RigctldBridgeTests : IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-    private readonly string _root = Directory.CreateTempSubdirectory("lorvolia-hamlib-").FullName;
     private readonly RadioStateStore _store = new();
     private readonly int _rigctlPort = ServiceRig.FreePort();
-    private SerialCatRadio _radio = null!;
-    private GroupManager _groups = null!;
+    private ServiceRig _rig = null!;
 
     public async Task InitializeAsync()
     {
-        _radio = new SerialCatRadio(_store);
-        _radio.Start();
-        var configPath = Path.Combine(_root, "LORVOLIA.json");
-        File.WriteAllText(configPath, $$"""
-            { "hub": { "bindAddress": "127.0.0.1" },
-              "groups": [ { "id": "g", "controlPort": {{ServiceRig.FreePort()}}, "tcpPort": {{_rigctlPort}}, "bridgeProfile": "hamlib",
-                "radios": [ { "id": "rig1", "handbook": "standin-cat",
-                  "connection": { "type": "serial", "serialPort": "/dev/tty", "rtsEnable": false, "dtrEnable": false } } ] } ] }
-            """);
-        var config = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
-        config.LoadConfiguration(configPath);
-        var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser())
-        {
-            HandbooksPath = Path.Combine(AppContext.BaseDirectory, "handbooks")
-        };
-        var radios = new RadioHandlerFactory(NullLoggerFactory.Instance, handbooks, new CoreRuntimePaths(handbooks.HandbooksPath, _root, _root));
-        _groups = new GroupManager(NullLoggerFactory.Instance, config, new PtyRadioFactory(radios, _radio.SlavePath), HamlibEmulationProfile.Create);
-        await _groups.StartGroupAsync("g");
+        var group = ServiceRig.Group("g", ServiceRig.SerialRadio("rig1"));
+        group.TcpPort = _rigctlPort;
+        group.BridgeProfile = BridgeProfiles.Hamlib;
+        _rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [group] },
+            new() { ["rig1"] = _store }, bridges: HamlibEmulationProfile.Create);
     }
 
-    public async Task DisposeAsync()
-    {
-        await _groups.DisposeAsync();
-        _radio.Dispose();
-        Directory.Delete(_root, recursive: true);
-    }
-
+    public async Task DisposeAsync() => await _rig.DisposeAsync();
 
     /// <summary>One rigctld connection: a line out, the reply's lines back.</summary>
     private sealed class Client(TcpClient tcp) : IDisposable

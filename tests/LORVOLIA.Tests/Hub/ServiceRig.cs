@@ -28,7 +28,8 @@ internal sealed class ServiceRig : IAsyncDisposable
 
     private readonly Dictionary<string, SerialCatRadio> _radios;
 
-    private ServiceRig(LorvoLiaConfiguration configuration, Dictionary<string, SerialCatRadio> radios, IAudioDeviceEnumerator? audioDevices)
+    private ServiceRig(LorvoLiaConfiguration configuration, Dictionary<string, SerialCatRadio> radios, IAudioDeviceEnumerator? audioDevices,
+        GroupBridgeFactory? bridges)
     {
         _radios = radios;
         ConfigPath = Path.Combine(Root, "LORVOLIA.json");
@@ -38,8 +39,10 @@ internal sealed class ServiceRig : IAsyncDisposable
         ConfigManager = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
         ConfigManager.LoadConfiguration(ConfigPath);
         var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser()) { HandbooksPath = Paths.HandbooksPath };
-        var radioFactory = new PtyRadioFactory(new RadioHandlerFactory(loggers, handbooks, Paths, audioDevices), radio => radios[radio.Id].SlavePath);
-        Groups = new GroupManager(loggers, ConfigManager, radioFactory, GroupBridgeFactories.Combine());
+        IRadioHandlerFactory radioFactory = new RadioHandlerFactory(loggers, handbooks, Paths, audioDevices);
+        if (radios.Count > 0)
+            radioFactory = new PtyRadioFactory(radioFactory, radio => radios[radio.Id].SlavePath);
+        Groups = new GroupManager(loggers, ConfigManager, radioFactory, bridges);
         Management = new ManagementServer(NullLogger<ManagementServer>.Instance, loggers, ConfigManager, handbooks, Paths, _ => { }, () => Groups, audioDevices);
         Hub = new LorvoLiaHub(NullLogger<LorvoLiaHub>.Instance, ConfigManager, Groups, Management);
     }
@@ -54,17 +57,18 @@ internal sealed class ServiceRig : IAsyncDisposable
 
     /// <summary>
     /// Starts the hub on <paramref name="configuration"/> (management port 0) with one serial stand-in per named radio,
-    /// and <paramref name="audioDevices"/> as the audio backend.
+    /// <paramref name="audioDevices"/> as the audio backend and <paramref name="bridges"/> as the group bridge factory.
     /// </summary>
     public static async Task<ServiceRig> StartAsync(
-        LorvoLiaConfiguration configuration, Dictionary<string, RadioStateStore>? radios = null, IAudioDeviceEnumerator? audioDevices = null)
+        LorvoLiaConfiguration configuration, Dictionary<string, RadioStateStore>? radios = null, IAudioDeviceEnumerator? audioDevices = null,
+        GroupBridgeFactory? bridges = null)
     {
         configuration.Hub.ManagementPort = 0;
         configuration.Hub.DiscoveryEnabled = false;
         var standIns = (radios ?? []).ToDictionary(r => r.Key, r => new SerialCatRadio(r.Value));
         foreach (var radio in standIns.Values)
             radio.Start();
-        var rig = new ServiceRig(configuration, standIns, audioDevices);
+        var rig = new ServiceRig(configuration, standIns, audioDevices, bridges);
         await rig.Hub.StartAsync();
         return rig;
     }

@@ -1,15 +1,10 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
-using LORVOLIA.Core.Handbook;
+using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Core.Hub;
-using LORVOLIA.Core.Infrastructure;
-using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Services;
 using LORVOLIA.Emulation.Tci;
-using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
 using LORVOLIA.Tests.Hub;
 
@@ -22,40 +17,27 @@ namespace LORVOLIA.Tests.Tci;
 public sealed class TciBridgeTests : IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-    private readonly string _root = Directory.CreateTempSubdirectory("lorvolia-tci-").FullName;
     private readonly RadioStateStore _store = new(frequencyA: 14_070_000);
     private TciRadioServer _radio = null!;
-    private GroupManager _groups = null!;
+    private ServiceRig _rig = null!;
     private int _bridgePort;
 
     public async Task InitializeAsync()
     {
         _radio = new TciRadioServer(_store);
         await _radio.StartAsync();
-        _bridgePort = ServiceRig.FreePort();
-        var configPath = Path.Combine(_root, "LORVOLIA.json");
-        await File.WriteAllTextAsync(configPath, $$"""
-            {
-              "hub": { "managementPort": {{ServiceRig.FreePort()}}, "bindAddress": "127.0.0.1", "discoveryEnabled": false },
-              "groups": [ {
-                "id": "g1", "name": "TCI group", "controlPort": {{ServiceRig.FreePort()}}, "tcpPort": {{_bridgePort}}, "bridgeProfile": "tci",
-                "radios": [ { "id": "r1", "name": "Stand-in TCI", "handbook": "standin-tci", "audioEnabled": true,
-                              "connection": { "type": "tci", "host": "127.0.0.1", "port": {{_radio.Port}} } } ]
-              } ]
-            }
-            """);
-        var configManager = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
-        configManager.LoadConfiguration(configPath);
-        var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser())
+        var group = ServiceRig.Group("g1", new RadioConfiguration
         {
-            HandbooksPath = Path.Combine(AppContext.BaseDirectory, "handbooks")
-        };
-        var radios = new RadioHandlerFactory(NullLoggerFactory.Instance, handbooks, new CoreRuntimePaths(handbooks.HandbooksPath, _root, _root));
-        _groups = new GroupManager(NullLoggerFactory.Instance, configManager, radios, TciEmulationProfile.Create);
-        await _groups.StartGroupAsync("g1");
-        // The radio's init burst comes before the handler listens to pushes: a change after it
-        // gives the state its first frequency and mode.
-        var host = (IExclusiveControlHost)_groups.GetGroup("g1")!;
+            Id = "r1", Name = "Stand-in TCI", Handbook = "standin-tci", AudioEnabled = true,
+            Connection = new ConnectionConfiguration { Type = ConnectionTypes.Tci, Host = "127.0.0.1", Port = _radio.Port },
+        });
+        group.Name = "TCI group";
+        group.TcpPort = _bridgePort = ServiceRig.FreePort();
+        group.BridgeProfile = BridgeProfiles.Tci;
+        _rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [group] }, bridges: TciEmulationProfile.Create);
+        // The init burst ends on VFO B, which the stand-in handbook's push rules make the active VFO;
+        // a change to VFO A after it puts A in front with a known frequency and mode.
+        var host = (IExclusiveControlHost)_rig.Groups.GetGroup("g1")!;
         await Eventually(() => host.GetProjectedState("r1") != null, "the radio's connection");
         _store.Update(s => s with { FrequencyA = 14_074_000, Mode = "LSB" });
         await Eventually(() => host.GetProjectedState("r1")?.Vfos.GetValueOrDefault("A")?.Mode == "LSB", "the radio's state");
@@ -63,9 +45,8 @@ public sealed class TciBridgeTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await _groups.DisposeAsync();
+        await _rig.DisposeAsync();
         await _radio.DisposeAsync();
-        Directory.Delete(_root, recursive: true);
     }
 
     [Fact]

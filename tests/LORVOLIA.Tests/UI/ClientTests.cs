@@ -1,15 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text.Json;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Contracts.Protocol.Management;
 using LORVOLIA.Contracts.Radio;
-using LORVOLIA.Core.Handbook;
-using LORVOLIA.Core.Hub;
-using LORVOLIA.Core.Infrastructure;
-using LORVOLIA.Core.Radio;
-using LORVOLIA.Core.Services;
-using Microsoft.Extensions.Logging.Abstractions;
 using StandInRadio;
 using LORVOLIA.Tests.Hub;
 
@@ -22,65 +13,19 @@ namespace LORVOLIA.Tests.UI;
 public sealed class ClientTests : IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-    private readonly string _root = Directory.CreateTempSubdirectory("lorvolia-ui-").FullName;
     private readonly RadioStateStore _store = new();
-    private readonly SerialCatRadio _radio;
-    private readonly int _controlPort = ServiceRig.FreePort();
-    private GroupManager _groups = null!;
-    private ManagementServer _server = null!;
-    private LorvoLiaHub _hub = null!;
-
-    public ClientTests() => _radio = new SerialCatRadio(_store);
-
+    private ServiceRig _rig = null!;
+    private int _controlPort;
 
     public async Task InitializeAsync()
     {
-        _radio.Start();
-        var configPath = Path.Combine(_root, "LORVOLIA.json");
-        await File.WriteAllTextAsync(configPath, JsonSerializer.Serialize(new
-        {
-            version = "2.0",
-            hub = new { managementPort = 0, bindAddress = "127.0.0.1", discoveryEnabled = false },
-            checkForUpdates = false,
-            groups = new[]
-            {
-                new
-                {
-                    id = "main", name = "Main", controlPort = _controlPort, autoStart = false, bridgeProfile = "none",
-                    radios = new[]
-                    {
-                        new
-                        {
-                            id = "rig1", name = "Stand-in", handbook = "standin-cat",
-                            connection = new { type = "serial", serialPort = "/dev/tty", rtsEnable = false, dtrEnable = false },
-                        },
-                    },
-                },
-            },
-        }));
-
-        var configManager = new LorvoLiaConfigurationManager(NullLogger<LorvoLiaConfigurationManager>.Instance);
-        configManager.LoadConfiguration(configPath);
-        var handbooks = new HandbookRepository(NullLogger<HandbookRepository>.Instance, new HandbookParser())
-        {
-            HandbooksPath = Path.Combine(AppContext.BaseDirectory, "handbooks")
-        };
-        var paths = new CoreRuntimePaths(handbooks.HandbooksPath, _root, _root);
-        var factory = new PtyRadioFactory(new RadioHandlerFactory(NullLoggerFactory.Instance, handbooks, paths), _radio.SlavePath);
-        _groups = new GroupManager(NullLoggerFactory.Instance, configManager, factory);
-        _server = new ManagementServer(NullLogger<ManagementServer>.Instance, NullLoggerFactory.Instance, configManager,
-            handbooks, paths, _ => { }, () => _groups);
-        _hub = new LorvoLiaHub(NullLogger<LorvoLiaHub>.Instance, configManager, _groups, _server);
-        await _hub.StartAsync();
+        var group = ServiceRig.Group("main", ServiceRig.SerialRadio("rig1"));
+        group.AutoStart = false;
+        _controlPort = group.ControlPort;
+        _rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [group] }, new() { ["rig1"] = _store });
     }
 
-    public async Task DisposeAsync()
-    {
-        await _hub.StopAsync();
-        await _groups.DisposeAsync();
-        await _radio.DisposeAsync();
-        Directory.Delete(_root, recursive: true);
-    }
+    public async Task DisposeAsync() => await _rig.DisposeAsync();
 
     private static async Task Eventually(Func<Task<bool>> condition, string what)
     {
@@ -95,7 +40,7 @@ public sealed class ClientTests : IAsyncLifetime
     private async Task<CatClient> ConnectManagementAsync()
     {
         var cat = new CatClient();
-        await cat.ConnectAsync("127.0.0.1", _server.Port);
+        await cat.ConnectAsync("127.0.0.1", _rig.Management.Port);
         return cat;
     }
 
@@ -116,7 +61,7 @@ public sealed class ClientTests : IAsyncLifetime
         Assert.True(cat.IsConnected());
 
         var status = await cat.GetStatusAsync();
-        Assert.Equal(_server.Port, status.ManagementPort);
+        Assert.Equal(_rig.Management.Port, status.ManagementPort);
         var group = Assert.Single(status.Groups);
         Assert.Equal(("main", _controlPort, false), (group.Id, group.ControlPort, group.IsRunning));
 
