@@ -37,15 +37,7 @@ public sealed class AdapterTests : IDisposable
         }
     }
 
-    private static async Task WaitUntil(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            await Task.Delay(20);
-        }
-    }
+    private static Task WaitUntil(Func<bool> condition, string what) => Poll.Until(condition, what, Wait);
 
     private static string Ascii(TransactResult result)
     {

@@ -35,15 +35,7 @@ public sealed class RadioHandlerTests : IDisposable
         return await PtyPortAlias.Run(radio.SlavePath, _ => factory.CreateAsync(config, CancellationToken.None)).WaitAsync(Wait);
     }
 
-    private static async Task Eventually(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            await Task.Delay(50);
-        }
-    }
+    private static Task Eventually(Func<bool> condition, string what) => Poll.Until(condition, what, Wait);
 
     private static long FrequencyA(IRadioHandler handler) =>
         handler.ReadState(s => s.Vfos.TryGetValue(Vfo.A, out var vfo) ? vfo.Frequency : 0);

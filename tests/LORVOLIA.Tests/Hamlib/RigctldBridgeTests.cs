@@ -71,15 +71,7 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
         }
     }
 
-    private static async Task Eventually(Func<Task<bool>> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            await Task.Delay(100);
-        }
-    }
+    private static Task Eventually(Func<Task<bool>> condition, string what) => Poll.Until(condition, what, Wait);
 
     [Fact]
     public async Task Client_gets_and_sets_frequency_mode_and_ptt_on_the_radio()

@@ -103,15 +103,7 @@ internal sealed class ServiceRig : IAsyncDisposable
             s.ConnectionStatus == RadioConnectionStatus.Connected && s.Vfos.TryGetValue(LORVOLIA.Contracts.Radio.Vfo.A, out var a) && a.Frequency > 0);
     }, "the radios of " + groupId);
 
-    public static async Task Eventually(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            await Task.Delay(50);
-        }
-    }
+    public static Task Eventually(Func<bool> condition, string what) => Poll.Until(condition, what, Wait);
 
     public async ValueTask DisposeAsync()
     {

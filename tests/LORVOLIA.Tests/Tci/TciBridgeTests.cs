@@ -120,15 +120,7 @@ public sealed class TciBridgeTests : IAsyncLifetime
     }
 
 
-    private static async Task Eventually(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-            await Task.Delay(50);
-        }
-    }
+    private static Task Eventually(Func<bool> condition, string what) => Poll.Until(condition, what, Wait);
 
     /// <summary>A TCI client: collects the text lines (split at ';') and binary frames it receives.</summary>
     private sealed class TciClient : IAsyncDisposable
