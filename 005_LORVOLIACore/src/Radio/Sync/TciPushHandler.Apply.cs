@@ -10,19 +10,9 @@ namespace LORVOLIA.Core.Radio.Sync;
 /// </summary>
 internal sealed partial class TciPushHandler
 {
-    private static VfoState ActiveVfo(RadioState s)
-    {
-        if (!s.Vfos.TryGetValue(s.ActiveVfo, out var vfo))
-        {
-            vfo = new VfoState { Vfo = s.ActiveVfo };
-            s.Vfos[s.ActiveVfo] = vfo;
-        }
-        return vfo;
-    }
+    private static void ApplyMode(RadioState s, string mode) => s.WithVfo(s.ActiveVfo, vfo => vfo.Mode = mode);
 
-    private static void ApplyMode(RadioState s, string mode) => ActiveVfo(s).Mode = mode;
-
-    private static void ApplyFilterWidth(RadioState s, int width) => ActiveVfo(s).FilterWidth = width;
+    private static void ApplyFilterWidth(RadioState s, int width) => s.WithVfo(s.ActiveVfo, vfo => vfo.FilterWidth = width);
 
     private static void ApplyCwSpeed(RadioState s, int speed) => s.CwWpm = speed;
 
