@@ -3,26 +3,13 @@
 // the top of 005_LORVOLIACore/src/Adapters/Icom/IcomNetworkProtocol.cs), written separately here
 // because it plays the other end. It listens on 127.0.0.1 only, on a control port and a CI-V port
 // (0 = any free port), accepts one login, hands out a token, answers the stream request, and answers
-// CI-V frames from the state it keeps in IcomRadioState.
+// CI-V frames from the shared RadioStateStore (frequency of the active VFO, mode, PTT).
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 namespace StandInRadio;
-
-/// <summary>Radio state the Icom stand-in reads and changes.</summary>
-public sealed class IcomRadioState
-{
-    public long FrequencyHz { get; set; } = 14_074_000;
-
-    /// <summary>CI-V mode byte (0 LSB, 1 USB, 2 AM, 3 CW, 4 RTTY, 5 FM).</summary>
-    public byte Mode { get; set; } = 0x01;
-
-    public byte Filter { get; set; } = 0x01;
-
-    public bool Ptt { get; set; }
-}
 
 /// <summary>Stand-in Icom network radio: a control and a CI-V UDP stream on loopback.</summary>
 public sealed class IcomNetworkRadio : IAsyncDisposable
@@ -32,7 +19,10 @@ public sealed class IcomNetworkRadio : IAsyncDisposable
         StreamRequest = 0x14, StreamReply = 0x15, OpenClose = 0x20, CivData = 0x21;
     private const uint ErrBadLogin = 1, ErrBadToken = 2;
 
-    private readonly IcomRadioState _state;
+    /// <summary>CI-V mode bytes 0x00..0x05 in order.</summary>
+    private static readonly string[] Modes = ["LSB", "USB", "AM", "CW", "RTTY", "FM"];
+
+    private readonly RadioStateStore _store;
     private readonly string _username, _password, _name;
     private readonly byte _civAddress;
     private readonly Link _control, _civ;
@@ -41,11 +31,12 @@ public sealed class IcomNetworkRadio : IAsyncDisposable
     private readonly List<Task> _loops = new();
     private uint _token;
     private bool _tokenConfirmed, _civOpen;
+    private byte _filter = 0x01;
 
-    public IcomNetworkRadio(IcomRadioState state, string username, string password,
+    public IcomNetworkRadio(RadioStateStore store, string username, string password,
         int controlPort = 0, int civPort = 0, byte civAddress = 0x94, string name = "STAND-IN")
     {
-        _state = state;
+        _store = store;
         _username = username;
         _password = password;
         _civAddress = civAddress;
@@ -234,10 +225,11 @@ public sealed class IcomNetworkRadio : IAsyncDisposable
     private byte[] Answer(byte cmd, ReadOnlySpan<byte> data)
     {
         byte[] ack = { 0xFB }, nak = { 0xFA };
+        RadioSnapshot s = _store.Snapshot;
         switch (cmd)
         {
             case 0x03 when data.Length == 0:
-                return new byte[] { 0x03 }.Concat(ToBcd(_state.FrequencyHz)).ToArray();
+                return new byte[] { 0x03 }.Concat(ToBcd(s.FrequencyOf(s.ActiveVfo))).ToArray();
             case 0x05 when data.Length == 5:
                 long hz = FromBcd(data);
                 if (hz < 0)
@@ -245,22 +237,23 @@ public sealed class IcomNetworkRadio : IAsyncDisposable
                     return nak;
                 }
 
-                _state.FrequencyHz = hz;
+                _store.Update(x => x.WithFrequency(x.ActiveVfo, hz));
                 return ack;
             case 0x04 when data.Length == 0:
-                return new byte[] { 0x04, _state.Mode, _state.Filter };
-            case 0x06 when data.Length is 1 or 2:
-                _state.Mode = data[0];
+                int mode = Array.IndexOf(Modes, s.Mode);
+                return mode < 0 ? nak : new byte[] { 0x04, (byte)mode, _filter };
+            case 0x06 when data.Length is 1 or 2 && data[0] < Modes.Length:
+                _store.Mode = Modes[data[0]];
                 if (data.Length == 2)
                 {
-                    _state.Filter = data[1];
+                    _filter = data[1];
                 }
 
                 return ack;
             case 0x1C when data.Length == 1 && data[0] == 0x00:
-                return new byte[] { 0x1C, 0x00, (byte)(_state.Ptt ? 1 : 0) };
+                return new byte[] { 0x1C, 0x00, (byte)(s.Ptt ? 1 : 0) };
             case 0x1C when data.Length == 2 && data[0] == 0x00 && data[1] <= 1:
-                _state.Ptt = data[1] == 1;
+                _store.Ptt = data[1] == 1;
                 return ack;
             default:
                 return nak;

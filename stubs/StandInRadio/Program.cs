@@ -4,8 +4,10 @@ using System.Runtime.InteropServices;
 namespace StandInRadio;
 
 /// <summary>
-/// Starts one stand-in radio: <c>StandInRadio flex|tci|serial [--port N]</c> (port 0 = any free port,
-/// loopback only). Prints <c>PORT=&lt;n&gt;</c> (flex, tci) or <c>PTY=&lt;path&gt;</c> (serial), then one
+/// Starts one stand-in radio: <c>StandInRadio flex|tci|icom|serial [--port N]</c> (port 0 = any free port,
+/// loopback only; icom takes N as its control port and N + 1 as its CI-V port, user <c>op</c>, password
+/// <c>secret</c>). Prints <c>PORT=&lt;n&gt;</c> (flex, tci, icom's control port; icom also
+/// <c>CIVPORT=&lt;n&gt;</c>) or <c>PTY=&lt;path&gt;</c> (serial), then one
 /// <c>STATE ...</c> line per change, and runs until stdin closes, Ctrl+C or SIGTERM.
 /// </summary>
 public static class Program
@@ -15,10 +17,10 @@ public static class Program
         var kind = args.FirstOrDefault()?.ToLowerInvariant();
         var portIndex = Array.IndexOf(args, "--port");
         var port = 0;
-        if (kind is not ("flex" or "tci" or "serial") ||
+        if (kind is not ("flex" or "tci" or "icom" or "serial") ||
             (portIndex >= 0 && (portIndex + 1 >= args.Length || !int.TryParse(args[portIndex + 1], out port))))
         {
-            Console.Error.WriteLine("usage: StandInRadio flex|tci|serial [--port N]");
+            Console.Error.WriteLine("usage: StandInRadio flex|tci|icom|serial [--port N]");
             return 2;
         }
 
@@ -38,6 +40,13 @@ public static class Program
                 await tci.StartAsync();
                 Console.WriteLine($"PORT={tci.Port}");
                 radio = tci;
+                break;
+            case "icom":
+                var icom = new IcomNetworkRadio(store, "op", "secret", port, port == 0 ? 0 : port + 1);
+                icom.Start();
+                Console.WriteLine($"PORT={icom.ControlPort}");
+                Console.WriteLine($"CIVPORT={icom.CivPort}");
+                radio = icom;
                 break;
             default:
                 var serial = new SerialCatRadio(store);

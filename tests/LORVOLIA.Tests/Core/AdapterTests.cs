@@ -122,8 +122,8 @@ public sealed class AdapterTests : IDisposable
     [Fact]
     public async Task Icom_adapter_logs_in_then_reads_and_sets_frequency_over_civ()
     {
-        var state = new IcomRadioState();
-        await using var radio = new IcomNetworkRadio(state, "op", "secret");
+        var store = new RadioStateStore();
+        await using var radio = new IcomNetworkRadio(store, "op", "secret");
         radio.Start();
 
         ConnectionParameters Parameters(string password)
@@ -149,7 +149,7 @@ public sealed class AdapterTests : IDisposable
 
         var set = await adapter.TransactAsync([0xFE, 0xFE, 0x94, 0xE0, 0x05, 0x00, 0x50, 0x10, 0x07, 0x00, 0xFD], Wait, 0);
         Assert.Equal([0xFE, 0xFE, 0xE0, 0x94, 0xFB, 0xFD], set.Response);
-        Assert.Equal(7_105_000, state.FrequencyHz);
+        Assert.Equal(7_105_000, store.FrequencyA);
     }
 
     [Fact]

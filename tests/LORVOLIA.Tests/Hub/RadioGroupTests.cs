@@ -88,4 +88,60 @@ public sealed class RadioGroupTests
         await ServiceRig.Eventually(() => leader.FrequencyA == 21_074_000, "the leader on the follower's frequency");
         Assert.Equal(21_074_000, follower.FrequencyA);
     }
+
+    private static RadioConfiguration NetworkRadio(string handbook, ConnectionConfiguration connection) => new()
+    {
+        Id = "r1", Name = "r1", Handbook = handbook, Connection = connection,
+    };
+
+    /// <summary>
+    /// Starts a group with <paramref name="radio"/>, checks that it reports the stand-in's VFO A, frequency and mode,
+    /// and tunes it as the master.
+    /// </summary>
+    private static async Task ConnectsAndTakesTheMastersFrequency(RadioConfiguration radio, RadioStateStore store)
+    {
+        await using var rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", radio)] });
+        await rig.WaitForRadiosAsync("g1");
+        var state = rig.Groups.GetGroupRadioStates("g1").Single();
+        Assert.Equal(("A", 14_074_000, "USB"), (state.ActiveVfo, state.Vfos["A"].Frequency, state.Vfos["A"].Mode));
+        var (master, _) = await JoinAsync(rig, "g1");
+        await using var __ = master;
+
+        var response = await SetFrequencyAsync(master, "r1", 7_074_000);
+        Assert.True(response.GetProperty("success").GetBoolean(), response.ToString());
+        await ServiceRig.Eventually(() => store.FrequencyA == 7_074_000, "the master's frequency at the radio");
+    }
+
+    [Fact]
+    public async Task Flex_radio_connects_from_its_handbook_and_takes_the_masters_frequency()
+    {
+        var store = new RadioStateStore();
+        await using var flex = new FlexRadioServer(store);
+        flex.Start();
+        await ConnectsAndTakesTheMastersFrequency(NetworkRadio("standin-flex",
+            new ConnectionConfiguration { Type = ConnectionTypes.Flex, Host = "127.0.0.1", Port = flex.Port }), store);
+    }
+
+    [Fact]
+    public async Task Icom_network_radio_connects_from_its_handbook_and_takes_the_masters_frequency()
+    {
+        var store = new RadioStateStore();
+        await using var icom = new IcomNetworkRadio(store, "op", "secret");
+        icom.Start();
+        await ConnectsAndTakesTheMastersFrequency(NetworkRadio("standin-icom", new ConnectionConfiguration
+        {
+            Type = ConnectionTypes.IcomNetwork, Host = "127.0.0.1", Port = icom.ControlPort, CivDataPort = icom.CivPort,
+            NetworkUsername = "op", NetworkPassword = "secret",
+        }), store);
+    }
+
+    [Fact]
+    public async Task Tci_radio_reports_vfo_a_after_connecting_and_tunes_it()
+    {
+        var store = new RadioStateStore();
+        await using var tci = new TciRadioServer(store);
+        await tci.StartAsync();
+        await ConnectsAndTakesTheMastersFrequency(NetworkRadio("standin-tci",
+            new ConnectionConfiguration { Type = ConnectionTypes.Tci, Host = "127.0.0.1", Port = tci.Port }), store);
+    }
 }

@@ -35,8 +35,7 @@ public sealed class TciBridgeTests : IAsyncLifetime
         group.TcpPort = _bridgePort = ServiceRig.FreePort();
         group.BridgeProfile = BridgeProfiles.Tci;
         _rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [group] }, bridges: TciEmulationProfile.Create);
-        // The init burst ends on VFO B, which the stand-in handbook's push rules make the active VFO;
-        // a change to VFO A after it puts A in front with a known frequency and mode.
+        // A change after connecting gives VFO A a known frequency and mode.
         var host = (IExclusiveControlHost)_rig.Groups.GetGroup("g1")!;
         await Eventually(() => host.GetProjectedState("r1") != null, "the radio's connection");
         _store.Update(s => s with { FrequencyA = 14_074_000, Mode = "LSB" });

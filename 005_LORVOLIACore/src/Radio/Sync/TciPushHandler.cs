@@ -26,6 +26,16 @@ internal sealed partial class TciPushHandler : IPushComputedHandler
         {
             switch (command.ToUpperInvariant())
             {
+                case "VFO":
+                    // vfo:trx,channel,frequency tunes the VFO whose handbook code is the channel;
+                    // the active VFO stays as it is.
+                    if (args.Length >= 3 && ParseTrx(args) == ourTrx && long.TryParse(args[2], out var hz)
+                        && _host.Handbook.VfoMap.FirstOrDefault(v => v.Value == args[1]).Key is { } vfoName)
+                    {
+                        _host.UpdateState(s => s.WithVfo(vfoName, vfo => vfo.Frequency = hz));
+                    }
+                    break;
+
                 case "MODULATION":
                     // For TRX-scoped commands args[0] is the TRX, and a missing or non-numeric
                     // value is read as 0, so such messages are applied to TRX 0.
