@@ -97,6 +97,22 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Client_selects_vfo_b_reads_it_back_and_tunes_it_then_selects_vfo_a()
+    {
+        using var client = await ConnectAsync();
+        Assert.Equal("RPRT 0", await client.AskAsync("V VFOB"));
+        await Eventually(() => Task.FromResult(_store.ActiveVfo == Vfo.B), "VFO B at the radio");
+        await Eventually(async () => await client.AskAsync("v") == "VFOB", "VFO B read back");
+
+        Assert.Equal("RPRT 0", await client.AskAsync("F 10136000"));
+        await Eventually(() => Task.FromResult(_store.FrequencyB == 10_136_000), "VFO B's frequency at the radio");
+        Assert.Equal(14_074_000, _store.FrequencyA);
+
+        Assert.Equal("RPRT 0", await client.AskAsync("V VFOA"));
+        await Eventually(() => Task.FromResult(_store.ActiveVfo == Vfo.A), "VFO A at the radio");
+    }
+
+    [Fact]
     public async Task Second_client_is_refused_while_the_first_holds_the_radio()
     {
         using (var first = await ConnectAsync())
@@ -124,6 +140,7 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
 
         var extended = RigctlProtocol.BuildDumpState(caps, includeExtended: true);
         Assert.StartsWith("1\n", extended);
+        Assert.Contains("\nhas_set_vfo=0x1\nhas_get_vfo=0x1\n", extended); // else rigctl refuses V and v itself
         Assert.EndsWith("\ndone\n", extended);
     }
 }

@@ -9,4 +9,5 @@ internal static class ControlParams
     public const string Frequency = "frequency";
     public const string Mode = "mode";
     public const string Enabled = "enabled";
+    public const string Vfo = "vfo";
 }

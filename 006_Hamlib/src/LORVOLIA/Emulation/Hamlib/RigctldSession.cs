@@ -209,9 +209,9 @@ public sealed class RigctldSession
         var parameters = new Dictionary<string, object?> { [ControlParams.Frequency] = frequency };
         if (vfoToken is not null)
         {
-            // The vfoId is sent only when the client named one. Otherwise the host decides which
+            // The VFO is sent only when the client named one. Otherwise the host decides which
             // VFO is meant.
-            parameters["vfoId"] = vfoToken;
+            parameters[ControlParams.Vfo] = ToGroupVfo(vfoToken);
         }
 
         return Report(await ExecuteOwnerAsync(CreateRequest(ControlActions.SetFrequency, parameters), ct));
@@ -241,7 +241,7 @@ public sealed class RigctldSession
         var parameters = new Dictionary<string, object?> { [ControlParams.Mode] = mode };
         if (vfoToken is not null)
         {
-            parameters["vfoId"] = vfoToken;
+            parameters[ControlParams.Vfo] = ToGroupVfo(vfoToken);
         }
 
         return Report(await ExecuteOwnerAsync(CreateRequest(ControlActions.SetMode, parameters), ct));
@@ -286,7 +286,7 @@ public sealed class RigctldSession
             return Report(-1);
         }
 
-        var select = CreateRequest(EmulatorCommands.SelectVfo, new Dictionary<string, object?> { ["vfoId"] = vfo });
+        var select = CreateRequest(EmulatorCommands.SelectVfo, new Dictionary<string, object?> { [ControlParams.Vfo] = ToGroupVfo(vfo) });
         return Report(await ExecuteOwnerAsync(select, ct));
     }
 
@@ -319,7 +319,7 @@ public sealed class RigctldSession
         var txVfo = _host.GetExposedRadioState(_radioId)?.TxVfo ?? EmulatorActivityVfos.B;
         var request = CreateRequest(
             ControlActions.SetFrequency,
-            new Dictionary<string, object?> { [ControlParams.Frequency] = frequency, ["vfoId"] = txVfo });
+            new Dictionary<string, object?> { [ControlParams.Frequency] = frequency, [ControlParams.Vfo] = ToGroupVfo(txVfo) });
         return Report(await ExecuteOwnerAsync(request, ct));
     }
 
@@ -702,6 +702,9 @@ public sealed class RigctldSession
         && code < 0;
 
     // ---- Hamlib <-> emulator vocabulary translation ------------------------------------
+
+    /// <summary>The group's name of a VFO: "B" for Hamlib's VFOB; a name taken from the radio state stays as it is.</summary>
+    private static string ToGroupVfo(string vfo) => vfo.StartsWith("VFO", StringComparison.Ordinal) ? vfo[3..] : vfo;
 
     private static string ToHamlibVfo(string emulatorVfo) => emulatorVfo?.ToUpperInvariant() switch
     {
