@@ -173,10 +173,10 @@ public sealed partial class RadioSessionClient
         return new AudioStreamContract(data.GetProperty("streamId").GetUInt32(), data.GetProperty("sampleRate").GetInt32(), data.GetProperty("channels").GetInt32());
     }
 
-    /// <summary>Opens a transmit-audio stream; null when the group refuses it.</summary>
+    /// <summary>Opens a transmit-audio stream on the radio that <paramref name="title"/> names (the caller passes its id); null when the group refuses it.</summary>
     public async Task<AudioStreamContract?> TryCreateOpenContractAsync(string title, string codec, int sampleRate, int channels)
     {
-        var result = await SendCommandAsync(ControlActions.StartAudioStream, null!, new() { ["direction"] = "tx", ["sampleRate"] = sampleRate });
+        var result = await SendCommandAsync(ControlActions.StartAudioStream, title, new() { ["direction"] = "tx", ["sampleRate"] = sampleRate });
         if (!result.Success || result.Data is not JsonElement data)
         {
             _logger?.LogWarning("Audio stream {Title} ({Codec}) refused: {Error}", title, codec, result.ErrorMessage);

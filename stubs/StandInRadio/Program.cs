@@ -8,7 +8,8 @@ namespace StandInRadio;
 /// loopback only; icom takes N as its control port and N + 1 as its CI-V port, user <c>op</c>, password
 /// <c>secret</c>). Prints <c>PORT=&lt;n&gt;</c> (flex, tci, icom's control port; icom also
 /// <c>CIVPORT=&lt;n&gt;</c>) or <c>PTY=&lt;path&gt;</c> (serial), then one
-/// <c>STATE ...</c> line per change, and runs until stdin closes, Ctrl+C or SIGTERM.
+/// <c>STATE ...</c> line per change (tci: after each unkey also <c>TXAUDIO frames=.. samples=..</c>, the
+/// TX audio received so far), and runs until stdin closes, Ctrl+C or SIGTERM.
 /// </summary>
 public static class Program
 {
@@ -39,6 +40,11 @@ public static class Program
                 var tci = new TciRadioServer(store, port);
                 await tci.StartAsync();
                 Console.WriteLine($"PORT={tci.Port}");
+                store.Changed += (_, e) =>
+                {
+                    if (e.OldState.Ptt && !e.NewState.Ptt)
+                        Console.WriteLine($"TXAUDIO frames={tci.TxAudioFrames} samples={tci.TxAudioSamples}");
+                };
                 radio = tci;
                 break;
             case "icom":

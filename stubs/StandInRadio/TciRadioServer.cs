@@ -20,7 +20,10 @@ namespace StandInRadio;
 /// <c>vfo</c>, <c>modulation</c> and <c>trx</c>, and pushes every state change to all clients.
 /// After <c>audio_start:0</c> it streams RX audio to that client (until <c>audio_stop:0</c>): binary
 /// frames of a 64-byte header and 48 kHz mono int16 samples of a tone that follows VFO A, silent
-/// while transmitting. Binary frames it receives and commands it does not know are ignored.
+/// while transmitting; while it transmits it also sends that client a TX chrono frame (a request for
+/// 960 samples) every 20 ms and counts the TX audio frames it receives and the samples in them that
+/// carry sound (<see cref="TxAudioFrames"/>, <see cref="TxAudioSamples"/>). Other binary frames and commands it
+/// does not know are ignored.
 /// </summary>
 public sealed class TciRadioServer : IAsyncDisposable
 {
@@ -30,6 +33,7 @@ public sealed class TciRadioServer : IAsyncDisposable
     private readonly int _requestedPort;
     private readonly ConcurrentDictionary<Client, byte> _clients = new();
     private WebApplication? _app;
+    private long _txAudioFrames, _txAudioSamples;
 
     public TciRadioServer(RadioStateStore store, int port = 0)
     {
@@ -39,6 +43,12 @@ public sealed class TciRadioServer : IAsyncDisposable
 
     /// <summary>The bound port (valid after <see cref="StartAsync"/>).</summary>
     public int Port { get; private set; }
+
+    /// <summary>TX audio frames (stream kind 2) received while transmitting, from all clients.</summary>
+    public long TxAudioFrames => Interlocked.Read(ref _txAudioFrames);
+
+    /// <summary>The samples in those frames that are not silent (not 0); a frame answered with silence adds none.</summary>
+    public long TxAudioSamples => Interlocked.Read(ref _txAudioSamples);
 
     public async Task StartAsync(CancellationToken ct = default)
     {
@@ -80,6 +90,7 @@ public sealed class TciRadioServer : IAsyncDisposable
         {
             var buffer = new byte[8192];
             var text = new StringBuilder();
+            var binary = new MemoryStream();
             while (socket.State == WebSocketState.Open)
             {
                 var result = await socket.ReceiveAsync(buffer, context.RequestAborted);
@@ -88,8 +99,14 @@ public sealed class TciRadioServer : IAsyncDisposable
                     await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                     break;
                 }
-                if (result.MessageType != WebSocketMessageType.Text)
+                if (result.MessageType == WebSocketMessageType.Binary)
                 {
+                    binary.Write(buffer, 0, result.Count);
+                    if (result.EndOfMessage)
+                    {
+                        CountTxAudio(binary.ToArray());
+                        binary.SetLength(0);
+                    }
                     continue;
                 }
 
@@ -173,7 +190,25 @@ public sealed class TciRadioServer : IAsyncDisposable
         }
     }
 
-    /// <summary>One RX audio frame every 20 ms: a tone at 500 Hz plus VFO A's last three digits mod 1000 Hz.</summary>
+    /// <summary>Counts a TX audio frame (64-byte header with stream kind 2 at offset 24, int16 samples) while transmitting.</summary>
+    private void CountTxAudio(byte[] frame)
+    {
+        if (frame.Length >= 64 && BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(24)) == 2 && _store.Ptt)
+        {
+            Interlocked.Increment(ref _txAudioFrames);
+            var sound = 0;
+            for (var i = 64; i + 1 < frame.Length; i += 2)
+            {
+                sound += BinaryPrimitives.ReadInt16LittleEndian(frame.AsSpan(i)) != 0 ? 1 : 0;
+            }
+            Interlocked.Add(ref _txAudioSamples, sound);
+        }
+    }
+
+    /// <summary>
+    /// One RX audio frame every 20 ms: a tone at 500 Hz plus VFO A's last three digits mod 1000 Hz; while
+    /// transmitting, a TX chrono frame asking for the next 20 ms of TX audio follows it.
+    /// </summary>
     private async Task StreamAudioAsync(Client client, CancellationToken ct)
     {
         const int Rate = 48_000, Samples = 960;
@@ -185,17 +220,28 @@ public sealed class TciRadioServer : IAsyncDisposable
             var step = 2 * Math.PI * (500 + s.FrequencyA % 1000) / Rate;
             var frame = new byte[64 + Samples * 2];
             // receiver, sample rate, format (0 = int16), codec, crc, length (samples), stream kind (1 = RX audio), channels
-            uint[] header = [0, Rate, 0, 0, 0, Samples, 1, 1];
-            for (var i = 0; i < header.Length; i++)
-            {
-                BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(i * 4), header[i]);
-            }
+            Header([0, Rate, 0, 0, 0, Samples, 1, 1]).CopyTo(frame, 0);
             for (var i = 0; i < Samples; i++, phase += step)
             {
                 BinaryPrimitives.WriteInt16LittleEndian(frame.AsSpan(64 + i * 2), s.Ptt ? (short)0 : (short)(8000 * Math.Sin(phase)));
             }
             await client.SendAsync(frame, WebSocketMessageType.Binary);
+            if (s.Ptt)
+            {
+                await client.SendAsync(Header([0, Rate, 0, 0, 0, Samples, 3, 1]), WebSocketMessageType.Binary);
+            }
         }
+    }
+
+    /// <summary>A 64-byte TCI stream header: receiver, sample rate, format, codec, crc, length, stream kind, channels.</summary>
+    private static byte[] Header(uint[] fields)
+    {
+        var header = new byte[64];
+        for (var i = 0; i < fields.Length; i++)
+        {
+            BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(i * 4), fields[i]);
+        }
+        return header;
     }
 
     private static string Vfo(RadioSnapshot s, Vfo vfo) => $"vfo:0,{(int)vfo},{s.FrequencyOf(vfo)};";

@@ -10,7 +10,9 @@ namespace LORVOLIA.Core.Hub;
 /// <summary>
 /// The audio streams a group's control clients open with startAudioStream: RX audio goes out to
 /// the client as binary frames behind an <see cref="AudioFrameHeader"/>, TX audio comes in the same
-/// way. Reaching the radio's audio is left to the delegates the group hands in.
+/// way. A TX stream holds the radio's transmit lease (<see cref="RadioAudioHub.AcquireTransmitAsync"/>)
+/// until it stops; the radio's capture and the writing of TX frames are left to the delegates the
+/// group hands in.
 /// </summary>
 public sealed class ControlAudioStreams(
     ILogger logger,
@@ -21,8 +23,9 @@ public sealed class ControlAudioStreams(
     Func<string, string, int, Func<AudioBuffer, Task>, CancellationToken, Task<IAsyncDisposable?>> captureRxAudio)
     : IAsyncDisposable
 {
+    /// <summary>Held: the RX stream's capture subscription, or the TX stream's transmit lease.</summary>
     private sealed record OpenStream(
-        uint Id, string ClientId, string RadioId, ControlAudioDirection Direction, int SampleRateHz, IAsyncDisposable? Capture);
+        uint Id, string ClientId, string RadioId, ControlAudioDirection Direction, int SampleRateHz, IAsyncDisposable? Held);
 
     private readonly ConcurrentDictionary<uint, OpenStream> _streams = new();
     private int _lastId;
@@ -43,34 +46,50 @@ public sealed class ControlAudioStreams(
             return AudioStreamGrant.Refused(ErrorCodes.AudioTransmitInUse, $"Radio '{radioId}' does not take transmit audio from this client now");
 
         var id = (uint)Interlocked.Increment(ref _lastId);
-        IAsyncDisposable? capture = null;
-        if (direction == ControlAudioDirection.Rx)
+        IAsyncDisposable? held;
+        var (grantedRate, grantedChannels) = (sampleRateHz, 1);
+        if (direction == ControlAudioDirection.Tx)
+        {
+            var transmit = await findRadio(radioId)!.Audio.AcquireTransmitAsync(clientId, sampleRateHz, ct);
+            if (transmit.Lease is null)
+                return AudioStreamGrant.Refused(
+                    transmit.Status == AudioStreamStatus.AlreadyInUse ? ErrorCodes.AudioTransmitInUse : ErrorCodes.AudioNotAvailable,
+                    $"No transmit audio for radio '{radioId}': {transmit.Detail}");
+            held = transmit.Lease;
+            (grantedRate, grantedChannels) = (transmit.Lease.Format.SampleRateHz, transmit.Lease.Format.Channels);
+        }
+        else
         {
             var sequence = 0u;
-            capture = await captureRxAudio(radioId, clientId, sampleRateHz, buffer =>
+            held = await captureRxAudio(radioId, clientId, sampleRateHz, buffer =>
             {
                 var header = new AudioFrameHeader(AudioStreamKind.RxAudio, AudioCodec.Pcm16, (byte)buffer.Format.Channels, id,
                     (uint)buffer.Format.SampleRateHz, (uint)buffer.SampleCount, sequence++,
                     (ulong)(DateTime.UtcNow.Ticks / 10));
                 return sendFrame(header.ToFrame(buffer.Data.Span), CancellationToken.None);
             }, ct);
-            if (capture is null)
+            if (held is null)
                 return AudioStreamGrant.Refused(ErrorCodes.AudioNotAvailable, $"No receive audio for radio '{radioId}'");
         }
 
-        _streams[id] = new OpenStream(id, clientId, radioId, direction, sampleRateHz, capture);
+        _streams[id] = new OpenStream(id, clientId, radioId, direction, sampleRateHz, held);
         logger.LogInformation("Audio stream {StreamId} ({Direction}) opened for client {ClientId} on radio {RadioId} in group {GroupId}",
             id, direction, clientId, radioId, groupId);
-        return AudioStreamGrant.Granted(id, sampleRateHz, 1);
+        return AudioStreamGrant.Granted(id, grantedRate, grantedChannels);
     }
+
+    /// <summary>The transmit lease of the client's TX stream on the radio; null when it has none open.</summary>
+    public AudioTransmitLease? TransmitLeaseOf(string radioId, string clientId) =>
+        _streams.Values.FirstOrDefault(s => s.ClientId == clientId && s.Direction == ControlAudioDirection.Tx &&
+                                            string.Equals(s.RadioId, radioId, StringComparison.OrdinalIgnoreCase))?.Held as AudioTransmitLease;
 
     /// <summary>Stops one of the client's streams: null when stopped, otherwise why not.</summary>
     public async Task<AuthorizationResult?> StopAsync(string clientId, uint streamId)
     {
         if (!_streams.TryGetValue(streamId, out var stream) || stream.ClientId != clientId || !_streams.TryRemove(streamId, out _))
             return AuthorizationResult.Denied(ErrorCodes.AudioStreamNotFound, $"No audio stream {streamId} for this client");
-        if (stream.Capture is not null)
-            await stream.Capture.DisposeAsync();
+        if (stream.Held is not null)
+            await stream.Held.DisposeAsync();
         logger.LogInformation("Audio stream {StreamId} of client {ClientId} stopped in group {GroupId}", streamId, clientId, groupId);
         return null;
     }

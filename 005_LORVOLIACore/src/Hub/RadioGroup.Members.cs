@@ -467,6 +467,12 @@ public partial class RadioGroup
         return subscription;
     }
 
-    private Task<bool> SendTxAudioAsync(string radioId, string clientId, AudioBuffer buffer, CancellationToken ct) =>
-        Task.FromResult(false);
+    /// <summary>Writes a client's TX frame to the transmit lease its TX stream on the radio holds.</summary>
+    private async Task<bool> SendTxAudioAsync(string radioId, string clientId, AudioBuffer buffer, CancellationToken ct)
+    {
+        if (_audioStreams.TransmitLeaseOf(radioId, clientId) is not { } lease)
+            return false;
+        await lease.WriteAsync(buffer, ct);
+        return true;
+    }
 }

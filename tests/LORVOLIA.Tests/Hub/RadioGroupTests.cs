@@ -1,7 +1,9 @@
+using System.Buffers.Binary;
 using System.Text.Json;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Contracts.Protocol;
 using LORVOLIA.Core.Hub;
+using LORVOLIA.UI;
 using StandInRadio;
 
 namespace LORVOLIA.Tests.Hub;
@@ -143,5 +145,42 @@ public sealed class RadioGroupTests
         await tci.StartAsync();
         await ConnectsAndTakesTheMastersFrequency(NetworkRadio("standin-tci",
             new ConnectionConfiguration { Type = ConnectionTypes.Tci, Host = "127.0.0.1", Port = tci.Port }), store);
+    }
+
+    [Fact]
+    public async Task Control_client_tx_stream_holds_the_transmit_lease_and_its_audio_reaches_the_radio()
+    {
+        var store = new RadioStateStore();
+        await using var tci = new TciRadioServer(store);
+        await tci.StartAsync();
+        var radio = NetworkRadio("standin-tci", new ConnectionConfiguration { Type = ConnectionTypes.Tci, Host = "127.0.0.1", Port = tci.Port });
+        radio.AudioEnabled = true;
+        await using var rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", radio)] });
+        await rig.WaitForRadiosAsync("g1");
+        var port = rig.ConfigManager.GetGroup("g1")!.ControlPort;
+        var first = new RadioSessionClient();
+        await first.ConnectAsync("127.0.0.1", port);
+        using var second = new RadioSessionClient();
+        await second.ConnectAsync("127.0.0.1", port);
+
+        // The master opens a TX stream, keys and sends a second of 48 kHz mono PCM16 in 20 ms frames.
+        var stream = await first.TryCreateOpenContractAsync("r1", "pcm", 48_000, 1);
+        Assert.NotNull(stream);
+        Assert.True((await first.SetPttAsync("r1", true)).Success);
+        var pcm = new byte[960 * 2];
+        for (var i = 0; i < pcm.Length; i += 2)
+            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i), 4000);
+        for (var sequence = 0u; sequence < 50; sequence++)
+            await first.TryCreateAudioAsync(stream.Value.Guid(), 48_000, 1, sequence, pcm);
+        await ServiceRig.Eventually(() => tci.TxAudioSamples == 48_000, "the second of TX audio at the radio");
+        Assert.True((await first.SetPttAsync("r1", false)).Success);
+
+        // While the first client's stream holds the lease, the new master's TX stream is refused; once it leaves, it is not.
+        Assert.True((await second.TakeControlAsync()).Success);
+        Assert.Null(await second.TryCreateOpenContractAsync("r1", "pcm", 48_000, 1));
+        await first.DisconnectAsync();
+        first.Dispose();
+        await Poll.Until(async () => await second.TryCreateOpenContractAsync("r1", "pcm", 48_000, 1) is not null,
+            "a TX stream once the lease is released", ServiceRig.Wait);
     }
 }
