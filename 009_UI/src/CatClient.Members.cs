@@ -125,13 +125,11 @@ public sealed partial class CatClient
 
     public Task StopRadioAsync(string groupId, string radioId) => GroupRequestAsync(ManagementProtocol.Actions.StopRadio, groupId, radioId);
 
-    /// <summary>The management service has no power action; a radio is powered through its group's control connection.</summary>
-    public Task PowerOnRadioAsync(string groupId, string radioId) =>
-        throw new NotSupportedException("Powering a radio on is not a management action; use the radio's control connection.");
+    /// <summary>Powers a radio of a running group on: the group wakes and connects it.</summary>
+    public Task PowerOnRadioAsync(string groupId, string radioId) => GroupRequestAsync(ManagementProtocol.Actions.PowerOnRadio, groupId, radioId);
 
-    /// <inheritdoc cref="PowerOnRadioAsync"/>
-    public Task PowerOffRadioAsync(string groupId, string radioId) =>
-        throw new NotSupportedException("Powering a radio off is not a management action; use the radio's control connection.");
+    /// <summary>Powers a radio of a running group off with the radio's power command.</summary>
+    public Task PowerOffRadioAsync(string groupId, string radioId) => GroupRequestAsync(ManagementProtocol.Actions.PowerOffRadio, groupId, radioId);
 
     private Task<JsonElement> GroupRequestAsync(string action, string groupId, string? radioId = null)
     {

@@ -8,8 +8,8 @@ public enum Vfo
     B = 1,
 }
 
-/// <summary>One consistent view of the stand-in radio's state.</summary>
-public sealed record RadioSnapshot(long FrequencyA, long FrequencyB, Vfo ActiveVfo, string Mode, bool Ptt)
+/// <summary>One consistent view of the stand-in radio's state; Power is false while it is switched off.</summary>
+public sealed record RadioSnapshot(long FrequencyA, long FrequencyB, Vfo ActiveVfo, string Mode, bool Ptt, bool Power = true)
 {
     public long FrequencyOf(Vfo vfo) => vfo == Vfo.A ? FrequencyA : FrequencyB;
 
@@ -17,7 +17,7 @@ public sealed record RadioSnapshot(long FrequencyA, long FrequencyB, Vfo ActiveV
         vfo == Vfo.A ? this with { FrequencyA = hz } : this with { FrequencyB = hz };
 
     public override string ToString() =>
-        $"fa={FrequencyA} fb={FrequencyB} vfo={ActiveVfo} mode={Mode} ptt={(Ptt ? 1 : 0)}";
+        $"fa={FrequencyA} fb={FrequencyB} vfo={ActiveVfo} mode={Mode} ptt={(Ptt ? 1 : 0)} power={(Power ? 1 : 0)}";
 }
 
 /// <summary>Old and new state of one change.</summary>
@@ -28,7 +28,7 @@ public sealed class RadioStateChangedEventArgs(RadioSnapshot oldState, RadioSnap
 }
 
 /// <summary>
-/// Thread-safe state of the one stand-in radio (VFO A/B in Hz, active VFO, mode, PTT), shared by
+/// Thread-safe state of the one stand-in radio (VFO A/B in Hz, active VFO, mode, PTT, power), shared by
 /// every protocol front end. <see cref="Changed"/> is raised outside the lock after each real change.
 /// </summary>
 public sealed class RadioStateStore

@@ -7,7 +7,8 @@ namespace StandInRadio;
 /// <summary>
 /// Serial CAT front end over a Linux pseudo-terminal, speaking a Kenwood-style ASCII dialect where
 /// every command ends with ';': <c>FA</c>/<c>FB</c> (11-digit Hz), <c>MD</c>, <c>TX</c>/<c>RX</c>,
-/// <c>FR</c>, <c>ID</c>; anything else is answered with <c>?;</c>. Clients open <see cref="SlavePath"/>.
+/// <c>FR</c>, <c>ID</c>, <c>PS</c> (power: <c>PS0;</c> off, <c>PS1;</c> on); anything else is answered with
+/// <c>?;</c>. Switched off, it answers nothing but <c>PS</c>. Clients open <see cref="SlavePath"/>.
 /// </summary>
 public sealed class SerialCatRadio : IDisposable, IAsyncDisposable
 {
@@ -85,6 +86,8 @@ public sealed class SerialCatRadio : IDisposable, IAsyncDisposable
         var s = _store.Snapshot;
         var head = command.Length >= 2 ? command[..2].ToUpperInvariant() : command;
         var arg = command.Length > 2 ? command[2..] : string.Empty;
+        if (!s.Power && head != "PS")
+            return null;
         switch (head)
         {
             case "FA" or "FB":
@@ -119,6 +122,13 @@ public sealed class SerialCatRadio : IDisposable, IAsyncDisposable
                 return null;
             case "ID" when arg is "":
                 return "ID019;";
+            case "PS":
+                if (arg.Length == 0)
+                    return $"PS{(s.Power ? 1 : 0)};";
+                if (arg is not ("0" or "1"))
+                    return "?;";
+                _store.Update(x => x with { Power = arg == "1" });
+                return null;
             default:
                 return "?;";
         }

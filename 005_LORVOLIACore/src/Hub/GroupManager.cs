@@ -164,6 +164,17 @@ public class GroupManager : IAsyncDisposable
         GetGroup(groupId) is { } group && group.ContainsRadio(radioId) && await group.StopRadioAsync(radioId, ct);
 
     /// <summary>
+    /// Powers a radio of a running group on (the group wakes and connects it) or off (the radio's power
+    /// command); null when the group does not run or holds no such radio.
+    /// </summary>
+    public async Task<(bool Success, string? Error)?> PowerRadioAsync(string groupId, string radioId, bool on, CancellationToken ct = default)
+    {
+        if (GetGroup(groupId) is not { } group || !group.ContainsRadio(radioId))
+            return null;
+        return on ? await group.PowerOnRadioAsync(radioId, ct) : await group.PowerOffRadioAsync(radioId, ct);
+    }
+
+    /// <summary>
     /// Replaces a radio's handler with a new one built from the current configuration and connects
     /// it; false when the group does not run or the radio is not configured.
     /// </summary>

@@ -298,6 +298,10 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             if (radioConfig != null)
                 ApplyReconnectConfiguration(handler);
 
+            // A radio whose link is up may be switched off: it gets its power-on command first.
+            if (handler.ConnectionState == ConnectionState.Connected)
+                await _TryPowerOnRadioAsync(radioId, ct);
+
             var connected = await handler.ConnectAsync(ct);
             if (!connected)
             {

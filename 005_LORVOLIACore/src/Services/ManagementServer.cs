@@ -574,6 +574,8 @@ public partial class ManagementServer : IAsyncDisposable
             ManagementProtocol.Actions.RemoveRadio => await HandleRemoveRadioAsync(request, ct),
             ManagementProtocol.Actions.ProbeRadio => await HandleProbeRadioAsync(request, ct),
             ManagementProtocol.Actions.RestartRadio => await HandleRestartRadioAsync(request, ct),
+            ManagementProtocol.Actions.PowerOnRadio => await HandlePowerRadioAsync(request, true, ct),
+            ManagementProtocol.Actions.PowerOffRadio => await HandlePowerRadioAsync(request, false, ct),
             ManagementProtocol.Actions.GetAvailableSerialPorts => HandleGetAvailableSerialPorts(request),
             ManagementProtocol.Actions.GetAudioDevices => await HandleGetAudioDevicesAsync(request, ct),
             ManagementProtocol.Actions.AudioCaptureStart => await HandleAudioCaptureStartAsync(request, client, ct),

@@ -109,4 +109,36 @@ public sealed class ClientTests : IAsyncLifetime
         await first.DisconnectAsync();
         Assert.False(first.IsConnected);
     }
+
+    [Fact]
+    public async Task RadioSessionClient_powers_the_radio_off()
+    {
+        using var cat = await ConnectManagementAsync();
+        await StartGroupWithRadioAsync(cat);
+        using var client = new RadioSessionClient();
+        await client.ConnectAsync("127.0.0.1", _controlPort);
+
+        var off = await client.PowerOffAsync("rig1");
+        Assert.True(off.Success, off.ErrorMessage);
+        await Eventually(() => Task.FromResult(!_store.Snapshot.Power), "the radio switched off");
+    }
+
+    [Fact]
+    public async Task CatClient_powers_a_radio_off_and_on_and_the_status_follows()
+    {
+        using var cat = await ConnectManagementAsync();
+        await StartGroupWithRadioAsync(cat);
+        async Task<RadioConnectionStatus> RadioStatusAsync() => (await cat.GetStatusAsync()).Groups.Single().Radios.Single().ConnectionState;
+
+        await cat.PowerOffRadioAsync("main", "rig1");
+        await Eventually(async () => !_store.Snapshot.Power && await RadioStatusAsync() == RadioConnectionStatus.NoResponse, "the radio off and not answering");
+
+        await cat.PowerOnRadioAsync("main", "rig1");
+        Assert.True(_store.Snapshot.Power);
+        await Eventually(async () => await RadioStatusAsync() == RadioConnectionStatus.Connected, "the radio answering again");
+
+        // An unknown radio is answered with the service's error.
+        var error = await Assert.ThrowsAsync<RemoteException>(() => cat.PowerOnRadioAsync("main", "nope"));
+        Assert.Contains("'nope'", error.Message);
+    }
 }

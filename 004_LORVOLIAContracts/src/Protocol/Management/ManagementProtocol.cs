@@ -24,6 +24,8 @@ public static class ManagementProtocol
         public const string RemoveRadio = "removeradio";
         public const string ProbeRadio = "proberadio";
         public const string RestartRadio = "restartradio";
+        public const string PowerOnRadio = "poweronradio";
+        public const string PowerOffRadio = "poweroffradio";
         public const string TestRadio = "testradio";
         public const string GetLogs = "getlogs";
         public const string GetAvailableSerialPorts = "getavailableserialports";
