@@ -39,8 +39,7 @@ public sealed class ControlAudioStreams(
     {
         if (findRadio(radioId) is null)
             return AudioStreamGrant.Refused(ErrorCodes.NotFound, $"Radio '{radioId}' is not in group {groupId}");
-        if (_streams.Values.Any(s => s.ClientId == clientId && s.Direction == direction &&
-                                     string.Equals(s.RadioId, radioId, StringComparison.OrdinalIgnoreCase)))
+        if (FindStream(clientId, radioId, direction) is not null)
             return AudioStreamGrant.Refused(ErrorCodes.AudioStreamAlreadyOpen, $"An {direction} stream for '{radioId}' is already open");
         if (!tryClaim(radioId, direction, clientId))
             return AudioStreamGrant.Refused(ErrorCodes.AudioTransmitInUse, $"Radio '{radioId}' does not take transmit audio from this client now");
@@ -80,8 +79,12 @@ public sealed class ControlAudioStreams(
 
     /// <summary>The transmit lease of the client's TX stream on the radio; null when it has none open.</summary>
     public AudioTransmitLease? TransmitLeaseOf(string radioId, string clientId) =>
-        _streams.Values.FirstOrDefault(s => s.ClientId == clientId && s.Direction == ControlAudioDirection.Tx &&
-                                            string.Equals(s.RadioId, radioId, StringComparison.OrdinalIgnoreCase))?.Held as AudioTransmitLease;
+        FindStream(clientId, radioId, ControlAudioDirection.Tx)?.Held as AudioTransmitLease;
+
+    /// <summary>The client's open stream in that direction on the radio (a client has at most one).</summary>
+    private OpenStream? FindStream(string clientId, string radioId, ControlAudioDirection direction) =>
+        _streams.Values.FirstOrDefault(s => s.ClientId == clientId && s.Direction == direction &&
+                                            string.Equals(s.RadioId, radioId, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Stops one of the client's streams: null when stopped, otherwise why not.</summary>
     public async Task<AuthorizationResult?> StopAsync(string clientId, uint streamId)

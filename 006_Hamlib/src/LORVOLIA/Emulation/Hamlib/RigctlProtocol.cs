@@ -168,8 +168,10 @@ public static partial class RigctlProtocol
         body.Append(string.Format(CultureInfo.InvariantCulture, "targetable_mask=0x{0:X8}\n", tm));
         body.Append("vers=lorvolia emulator 0.1\n");
         body.Append("vfodev=0\n");
-        body.Append(caps.HasVfoB ? "has_set_vfo=0x1\n" : "has_set_vfo=0x0\n");
-        body.Append(caps.HasVfoB ? "has_get_vfo=0x1\n" : "has_get_vfo=0x0\n");
+        // Selecting and reading the VFO is offered where there is a second VFO to select.
+        var hasVfo = caps.HasVfoB ? 1 : 0;
+        body.Append($"has_set_vfo=0x{hasVfo}\n");
+        body.Append($"has_get_vfo=0x{hasVfo}\n");
         // The done line ends the extended block, so any new extended fields must be added before
         // it.
         body.Append("done\n");
