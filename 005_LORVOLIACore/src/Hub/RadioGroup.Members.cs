@@ -301,12 +301,13 @@ public partial class RadioGroup
     };
 
     /// <summary>
-    /// A command that may run while the radio transmits: one that only reads, or one that ends
-    /// the transmission.
+    /// A command that may run while the radio transmits: one that only reads, one that opens or
+    /// closes an audio stream (the client opens TX audio after keying), or one that ends the transmission.
     /// </summary>
     private static bool IsQueryAction(RequestMessage request) => request.Action switch
     {
         ControlActions.GetAllState or ControlActions.GetState or ControlActions.GetOwnership or ControlActions.StopCw => true,
+        ControlActions.StartAudioStream or ControlActions.StopAudioStream => true,
         ControlActions.SetPtt or ControlActions.CwKeyDown => !GetParamOrDefault(request.Params, "enabled", true),
         _ => false,
     };

@@ -163,10 +163,10 @@ public sealed class RadioGroupTests
         using var second = new RadioSessionClient();
         await second.ConnectAsync("127.0.0.1", port);
 
-        // The master opens a TX stream, keys and sends a second of 48 kHz mono PCM16 in 20 ms frames.
+        // As the client does, the master keys, then opens a TX stream and sends a second of 48 kHz mono PCM16 in 20 ms frames.
+        Assert.True((await first.SetPttAsync("r1", true)).Success);
         var stream = await first.TryCreateOpenContractAsync("r1", "pcm", 48_000, 1);
         Assert.NotNull(stream);
-        Assert.True((await first.SetPttAsync("r1", true)).Success);
         var pcm = new byte[960 * 2];
         for (var i = 0; i < pcm.Length; i += 2)
             BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i), 4000);
