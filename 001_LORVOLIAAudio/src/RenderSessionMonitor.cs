@@ -165,8 +165,9 @@ public sealed class RenderSessionMonitor
     /// <summary>Resets the per-start baseline (hasRenderedAudio, renderedBytes, firstRenderedTicks) on every start.</summary>
     public void Reset()
     {
-        // Reset leaves _faulted alone; a fault latched in one session still silences warnings
-        // after restart.
+        // Reset clears _faulted too, so a fault latched in one session does not carry over
+        // into the next start.
+        _faulted = false;
         _hasRenderedAudio = false;
         Interlocked.Exchange(ref _renderedBytes, 0);
         Interlocked.Exchange(ref _firstRenderedTicks, 0);
