@@ -36,6 +36,6 @@ public static class AlsaPcmName
             CultureInfo.InvariantCulture,
             $"<confdir:pcm/lorvolia.conf>" +
             $"pcm.{LocalPcmName}{{ @args [CARD] @args [DEV] type speexrate " +
-            $"slave{{ pcm{{ type lfe slave{{ pcm{{ type plug slave{{ pcm \"hw:{cardIndex},{device}\" }} }} }} }} }} }} }}");
+            $"slave{{ pcm{{ type lfe slave{{ pcm{{ type plug slave{{ pcm \"hw:{cardIndex},{device}\" }} }} }} }} }} }}");
     }
 }
