@@ -36,6 +36,7 @@ public static class LinuxSystemInfo
     public static IReadOnlyList<string> ReadProcessGroupNames(ILinuxFileSystem fileSystem)
     {
         var groupIds = ReadStatusIds(fileSystem, "Gid:");
+        groupIds.AddRange(ReadStatusIds(fileSystem, "Groups:"));
         if (groupIds.Count == 0)
         {
             return Array.Empty<string>();
