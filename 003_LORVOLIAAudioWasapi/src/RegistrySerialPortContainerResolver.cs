@@ -40,8 +40,8 @@ public sealed class RegistrySerialPortContainerResolver : ISerialPortContainerRe
     }
 
     /// <summary>
-    /// Walks three levels below the root and checks each level-three key for a Device Parameters
-    /// subkey. The first match by ParentIdPrefix wins and later instances are never examined.
+    /// Walks two levels below the root and checks each level-two key for a Device Parameters
+    /// subkey. The first match by PortName wins and later instances are never examined.
     /// </summary>
     private static string? ScanKeyForPort(RegistryKey key, string portName)
     {
@@ -55,22 +55,16 @@ public sealed class RegistrySerialPortContainerResolver : ISerialPortContainerRe
                 using var devKey = OpenSubKeyOrNull(sub, child);
                 if (devKey is null) continue;
 
-                foreach (string instance in devKey.GetSubKeyNames())
-                {
-                    using var instanceKey = OpenSubKeyOrNull(devKey, instance);
-                    if (instanceKey is null) continue;
+                using var paramKey = OpenSubKeyOrNull(devKey, "Device Parameters");
+                var configuredPort = paramKey?.GetValue("PortName") as string;
+                // The comparison ignores case, so "com3" matches "COM3". Instances without
+                // Device Parameters or without a string PortName are skipped.
+                if (configuredPort is null || !string.Equals(configuredPort, portName, StringComparison.OrdinalIgnoreCase))
+                    continue;
 
-                    using var paramKey = OpenSubKeyOrNull(instanceKey, "Device Parameters");
-                    var parentId = paramKey?.GetValue("ParentIdPrefix") as string;
-                    // The comparison ignores case, so "com3" matches "COM3". Instances without
-                    // Device Parameters or without a string ParentIdPrefix are skipped.
-                    if (parentId is null || !string.Equals(parentId, portName, StringComparison.OrdinalIgnoreCase))
-                        continue;
-
-                    // Yields null when the matching instance has no string ContainerID value; the
-                    // search does not continue past it.
-                    return instanceKey.GetValue("ContainerID") as string;
-                }
+                // Yields null when the matching instance has no string ContainerID value; the
+                // search does not continue past it.
+                return devKey.GetValue("ContainerID") as string;
             }
         }
 
