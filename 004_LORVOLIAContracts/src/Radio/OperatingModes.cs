@@ -100,7 +100,7 @@ namespace LORVOLIA.Contracts.Radio
             if (string.IsNullOrEmpty(mode))
                 return false;
             var normalized = Normalize(mode);
-            return Array.Exists(AllModes, m => m == normalized) || normalized != Unknown;
+            return Array.Exists(AllModes, m => m == normalized) && normalized != Unknown;
         }
     }
 }
