@@ -364,7 +364,7 @@ namespace LORVOLIA.Core.Adapters
                         port.DiscardOutBuffer();
                         // Close runs on the thread pool so a driver that stalls on close does not
                         // block the caller's context.
-                        await Task.Run(() => port.Close(), ct);
+                        await Task.Run(() => port.Close(), CancellationToken.None);
                     }
                     port.Dispose();
                 }
