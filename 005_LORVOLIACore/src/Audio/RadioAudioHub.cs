@@ -21,6 +21,7 @@ public sealed class RadioAudioHub : IAsyncDisposable
     private readonly IAudioEndpointRecoveryHost? _recoveryHost;
     private readonly SemaphoreSlim _captureGate = new(1, 1);
     private readonly SemaphoreSlim _renderGate = new(1, 1);
+    private readonly CancellationTokenSource _disposeCts = new();
     private readonly Dictionary<int, CaptureSource> _captures = [];
     private volatile bool _captureEndpointResolved;
     private volatile bool _renderEndpointResolved;
@@ -320,10 +321,11 @@ public sealed class RadioAudioHub : IAsyncDisposable
         // ReleaseTransmitAsync and ReleaseFaultedCaptureAsync return early. The check above is not
         // atomic, so two concurrent calls can both get past it.
         _disposed = true;
+        _disposeCts.Cancel();
         CaptureSource[] captures;
-        // The capture gate is held for the whole teardown, so a release or fault cleanup already
-        // in progress finishes first, and any later waiter gets ObjectDisposedException once the
-        // gates are disposed below and returns.
+        // The capture gate is held for the whole teardown, so a release or fault cleanup that
+        // already holds it finishes first. Waiters still queued are cancelled above, and any later
+        // waiter gets an exception once the gates are disposed below and returns.
         await _captureGate.WaitAsync();
         try
         {
@@ -398,9 +400,9 @@ public sealed class RadioAudioHub : IAsyncDisposable
             if (_disposed) return;
             try
             {
-                await _captureGate.WaitAsync();
+                await _captureGate.WaitAsync(_disposeCts.Token);
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
             {
                 return;
             }
@@ -543,9 +545,9 @@ public sealed class RadioAudioHub : IAsyncDisposable
 
         try
         {
-            await _captureGate.WaitAsync();
+            await _captureGate.WaitAsync(_disposeCts.Token);
         }
-        catch (ObjectDisposedException)
+        catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
         {
             return;
         }
@@ -714,9 +716,9 @@ public sealed class RadioAudioHub : IAsyncDisposable
         if (_disposed) return;
         try
         {
-            await _renderGate.WaitAsync();
+            await _renderGate.WaitAsync(_disposeCts.Token);
         }
-        catch (ObjectDisposedException)
+        catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
         {
             return;
         }
