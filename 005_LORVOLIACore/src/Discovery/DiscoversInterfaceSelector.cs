@@ -55,10 +55,10 @@ public static class DiscoveryInterfaceSelector
             return results.Distinct().ToList();
         }
 
-        // A specific bind address still yields every multicast-capable IPv4 candidate, not only
-        // the bound one; the result is empty when none qualify.
+        // A specific bind address yields only the multicast-capable IPv4 candidate matching the
+        // bound address; the result is empty when none qualify.
         return candidates
-            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.IsLoopback && a.SupportsMulticast)
+            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.IsLoopback && a.SupportsMulticast && a.Address.Equals(bind))
             .Select(a => a.Address)
             .Distinct()
             .ToList();

@@ -77,6 +77,10 @@ public class ValidationAndInfrastructureTests
         Assert.False(BindAddresses.AllowsRemoteClient("127.0.0.1", lan));
         Assert.True(BindAddresses.AllowsRemoteClient("0.0.0.0", lan));
         Assert.True(BindAddresses.AllowsRemoteClient("127.0.0.1", IPAddress.Parse("::ffff:127.0.0.1")));
+
+        // Discovery announces a specific bind address alone, not the host's other interfaces.
+        var interfaces = new[] { new LocalInterfaceAddress(IPAddress.Parse("198.51.100.4"), false, true), new LocalInterfaceAddress(lan, false, true) };
+        Assert.Equal([lan], DiscoveryInterfaceSelector.Select("192.0.2.7", interfaces));
     }
 
     [Fact]
