@@ -672,7 +672,6 @@ public partial class ResponseFieldDefinition
         value = ApplySwrScale(value);
         value = ApplyDbmScale(value);
         value = ApplyValueMap(value);
-        value = ParseBcd(value);
 
         return value;
     }
@@ -702,13 +701,10 @@ public partial class ResponseFieldDefinition
     /// Given the reply, reads the field as a number: packed BCD for BCD and FLAGS formats (least
     /// significant byte first unless the format is big endian), decimal text such as
     /// "00014074000" for "ascii" (or no format, when the text is a number), else an unsigned
-    /// binary number, so a one-byte "D2" field 0x25 reads 37. Any other value, such as an already
-    /// parsed result, passes through unchanged.
+    /// binary number, so a one-byte "D2" field 0x25 reads 37.
     /// </summary>
-    private object? ParseBcd(object? value)
+    private object? ParseBcd(byte[] response)
     {
-        if (value is not byte[] response)
-            return value;
         if (FieldBytes(response) is not { } bytes)
             return null;
 
