@@ -605,8 +605,8 @@ namespace LORVOLIA.Core.Handbook
             if (data == null || data.Length == 0)
                 return;
 
-            // Decode as ASCII and split by terminator to process each potential message
-            string raw = Encoding.ASCII.GetString(data);
+            // Decode as Latin-1 (one char per byte) and split by terminator to process each potential message
+            string raw = Encoding.Latin1.GetString(data);
             var results = new Dictionary<string, object?>();
 
             // Splitting removes the terminator and drops empty pieces. The terminator is added
@@ -614,9 +614,8 @@ namespace LORVOLIA.Core.Handbook
             var segments = raw.Split(new[] { Terminator }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string segment in segments)
             {
-                // This goes through ASCII, so it does not apply to hex-encoded frames with
-                // non-ASCII bytes.
-                byte[] segBytes = Encoding.ASCII.GetBytes(segment + Terminator);
+                // This goes through Latin-1, so bytes above 0x7F survive the round-trip.
+                byte[] segBytes = Encoding.Latin1.GetBytes(segment + Terminator);
                 // Only the first command whose pattern matches decodes a segment, so the order of
                 // Commands decides which match wins when patterns overlap.
                 foreach (CommandDefinition cmd in Commands.Values)
