@@ -344,13 +344,17 @@ namespace LORVOLIA.Core.Hub
 
             if (plan.RadioFrequency is long frequency)
             {
-                // The baseline is set before sending and even for no-op plans. When the follower
+                // The baseline is set before sending and even for no-op plans, when the target is
+                // the follower's primary VFO. When the follower
                 // then reports this frequency, NotifyFollowerChanged treats it as an echo and does
                 // not bounce it back to the leader.
                 lock (reverseGate)
                 {
                     // The follower will report this frequency; it is not a reverse change.
-                    lastReverseForwardedFrequencyLocked = frequency;
+                    if (string.Equals(plan.FollowerVfo, PrimaryVfo(follower.CurrentState), StringComparison.Ordinal))
+                    {
+                        lastReverseForwardedFrequencyLocked = frequency;
+                    }
                 }
 
                 if (plan.FrequencyIsNoOp)
