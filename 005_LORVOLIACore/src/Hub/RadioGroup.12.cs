@@ -92,7 +92,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         lock (_masterLock)
         {
             previousMasterId = _currentMasterId;
-            if (previousMasterId != null && _masterClients.TryGetValue(previousMasterId, out var previous))
+            if (previousMasterId != null && _masterClients.ContainsKey(req.ClientId) && _masterClients.TryGetValue(previousMasterId, out var previous))
             {
                 previous.Role = ClientRole.Slave;
             }
