@@ -66,11 +66,11 @@ public partial class RadioGroup
 
         _logger.LogInformation("Radio {RadioId} exists but disconnected, waiting for reconnection in group {GroupName}",
             radioId, GroupId);
-        // The result of the reconnect is not checked, so this path reports true even if the radio
-        // is still disconnected.
+        // The connection state after the reconnect decides the result, so this path reports false
+        // if the radio is still disconnected.
         await existing.ConnectAsync(cancellationToken);
         await BroadcastRadioStatusAsync(default, null);
-        return true;
+        return existing.ConnectionState == ConnectionState.Connected;
     }
 
     /// <summary>
