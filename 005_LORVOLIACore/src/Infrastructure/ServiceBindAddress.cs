@@ -21,7 +21,7 @@ public static class ServiceBindAddress
         {
             logger.LogWarning("Bind address '{Configured}' for {Endpoint} is invalid; using {Loopback}. Valid values are {Wildcard}, {Loopback2} or {Other}.",
                 configured, endpoint, "Loopback",
-                "Wildcard", "an IP address");
+                "Wildcard", "Loopback", "an IP address");
             return IPAddress.Loopback;
         }
 
