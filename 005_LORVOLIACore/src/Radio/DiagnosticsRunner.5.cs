@@ -99,6 +99,7 @@ internal sealed partial class DiagnosticsRunner
 
         var testStopwatch = Stopwatch.StartNew();
         var failReasons = new List<string>();
+        bool anySent = false;
 
         try
         {
@@ -112,6 +113,7 @@ internal sealed partial class DiagnosticsRunner
                     // no result is recorded for this test, though the restore below still runs.
                     ct.ThrowIfCancellationRequested();
 
+                    anySent = true;
                     var setResult = await sendCommand(desiredState, ct);
                     if (!setResult.Success)
                     {
@@ -168,9 +170,9 @@ internal sealed partial class DiagnosticsRunner
         {
             try
             {
-                // Restore is sent only when the control differs from the value read before the
-                // test, so a radio left in its original state gets no extra command.
-                if (readControl() != original)
+                // Restore is sent whenever a command was sent or the control differs from the value
+                // read before the test, since the control may not reflect the radio's state.
+                if (anySent || readControl() != original)
                     await sendCommand(original, CancellationToken.None);
             }
             catch (Exception ex)
