@@ -79,6 +79,7 @@ internal sealed partial class DiagnosticsRunner
 
       var swAll = Stopwatch.StartNew();
       var errors = new List<string>();
+      bool anySent = false;
       try
       {
          // Writes +1230 then -1230 so both signs are exercised; a value that merely stuck from a
@@ -87,6 +88,7 @@ internal sealed partial class DiagnosticsRunner
          {
             ct.ThrowIfCancellationRequested();
 
+            anySent = true;
             CommandResult res = await setValue(value, ct);
             if (!res.Success)
             {
@@ -144,10 +146,9 @@ internal sealed partial class DiagnosticsRunner
       }
       finally
       {
-         // Restore only when the current value differs, so a run that ended on the original value
-         // sends no extra write. getValue reads cached state, so after a failed read-back this
-         // compares against possibly stale data.
-         if (getValue() != original)
+         // Restore whenever a value was written or the current value differs, since getValue reads
+         // cached state, which is stale after a failed read-back.
+         if (anySent || getValue() != original)
          {
             try { await setValue(original, CancellationToken.None); } catch (Exception ex) { Log("[TEŞHİS] " + name + " geri yükleme hata: " + ex.Message); }
          }

@@ -68,6 +68,7 @@ internal sealed partial class DiagnosticsRunner
         }
 
         var sw = Stopwatch.StartNew();
+        var readBackConfirmed = false;
         try
         {
             var r = await _transceiver.SetPowerAsync(changedPower, ct);
@@ -78,12 +79,14 @@ internal sealed partial class DiagnosticsRunner
                 return;
             }
 
-            if (await ReadBackAsync("", null, ct) == ReadBackResult.ReadFailed)
+            var readBack = await ReadBackAsync("", null, ct);
+            if (readBack == ReadBackResult.ReadFailed)
             {
                 GuiLog("");
                 _results.Add(DiagTestResult.Fail(IxterexRuntimes.Kn[31479940].GetString(), "", sw.Elapsed));
                 return;
             }
+            readBackConfirmed = readBack == ReadBackResult.Ok;
 
             // Compares against the cached state, which is valid only because ReadBackAsync has
             // just refreshed it or waited for pushed updates.
@@ -110,10 +113,9 @@ internal sealed partial class DiagnosticsRunner
         {
             try
             {
-                // Restores only when the cached power differs from the original, which avoids a
-                // redundant write once the read-back shows the radio is back at the original
-                // value.
-                if (_transceiver.CurrentState.Metering.Power != originalPower)
+                // Skips the restore only when a completed read-back shows the radio is already at
+                // the original value; otherwise the cached state cannot be trusted.
+                if (!readBackConfirmed || _transceiver.CurrentState.Metering.Power != originalPower)
                 {
                     await _transceiver.SetPowerAsync(originalPower, CancellationToken.None);
                 }
@@ -178,6 +180,7 @@ internal sealed partial class DiagnosticsRunner
 
         var sw = Stopwatch.StartNew();
         int errors = 0;
+        var splitConfirmed = false;
         try
         {
             // Forcing off first gives a known starting point, and then on and back to off means
@@ -192,6 +195,7 @@ internal sealed partial class DiagnosticsRunner
                 if (!await VerifySplitWithRetryAsync(state, ct)) errors++;
             }
             sw.Stop();
+            splitConfirmed = errors == 0;
 
             if (errors == 0)
             {
@@ -214,8 +218,9 @@ internal sealed partial class DiagnosticsRunner
         {
             try
             {
-                // 最後のステートが originalSplit と違う場合のみ戻す
-                if (_transceiver.CurrentState.Split != originalSplit)
+                // Skips the restore only when every step was confirmed and the last state is
+                // already originalSplit; after a failed step the cached state cannot be trusted.
+                if (!splitConfirmed || _transceiver.CurrentState.Split != originalSplit)
                 {
                     // Ends on false, so a write is needed only if the original split was on or the
                     // last step failed. CancellationToken.None lets the restore run even after

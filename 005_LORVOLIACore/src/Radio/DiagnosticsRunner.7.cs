@@ -36,6 +36,7 @@ internal sealed partial class DiagnosticsRunner
         if (SupportsReadBack(j.us(-1576731438)))
         {
             Stopwatch sw = Stopwatch.StartNew();
+            var widthConfirmed = false;
             try
             {
                 try
@@ -55,6 +56,7 @@ internal sealed partial class DiagnosticsRunner
                         _results.Add(DiagTestResult.Fail(testName, j.us(-1576731230), sw.Elapsed));
                         return;
                     }
+                    widthConfirmed = true;
                     // A missing VFO entry reads back as 0, which never equals the probe width of
                     // 2400 or 3000, so it counts as a mismatch.
                     int readBack = _radio.CurrentState.Vfos.TryGetValue(vfo, out VfoState updated) ? updated.FilterWidth : 0;
@@ -85,9 +87,9 @@ internal sealed partial class DiagnosticsRunner
             finally
             {
                 // Rollback runs on every exit path, including failure, timeout and cancellation,
-                // but only when a width was known and the radio does not already report it, so an
-                // unchanged radio is not sent a redundant command.
-                if (originalWidth > 0 && (_radio.CurrentState.Vfos.TryGetValue(vfo, out VfoState current) ? current.FilterWidth : 0) != originalWidth)
+                // when a width was known, unless the radio reported a new width that is already
+                // the original one; before that report the cached width cannot be trusted.
+                if (originalWidth > 0 && (!widthConfirmed || (_radio.CurrentState.Vfos.TryGetValue(vfo, out VfoState current) ? current.FilterWidth : 0) != originalWidth))
                 {
                     var (rollbackIf, rollbackWid) = GetFilterArgs(originalWidth);
                     try
