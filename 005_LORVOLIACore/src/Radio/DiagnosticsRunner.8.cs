@@ -57,8 +57,8 @@ internal sealed partial class DiagnosticsRunner
         // A run counts as cancelled only if the token is set; an ordinary exception yields a
         // report with cancelled false and whatever checks had finished.
         var cancelled = ct.IsCancellationRequested;
-        // The report wraps a read-only view of the list, not a copy.
-        var report = new DiagnosticsReport(_tests.AsReadOnly(), sw.Elapsed, cancelled);
+        // The report wraps a read-only view of a copy of the list.
+        var report = new DiagnosticsReport(_tests.GetRange(0, _tests.Count).AsReadOnly(), sw.Elapsed, cancelled);
 
         var summary = cancelled
             ? $"ОБОРВАНО: {report.Passed} passed, {report.Failed} failed, {report.Unverified} unverified, {report.Skipped} skipped (total={report.Total})"
