@@ -64,7 +64,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
 
     // The state update runs inside the internal send, so RadioState takes the requested mode,
     // frequency and VFO only through that path, never before the checks above pass.
-    return await CommandModeFrequencyInternalAsync("get_mode",
+    return await CommandModeFrequencyInternalAsync("set_mode",
       new Action<RadioState>(state =>
       {
         // The state stores the radio-side mode from MapModeToRadio, the same value sent as "mode",
