@@ -180,10 +180,15 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         }
 
         // Only keys the caller did not supply are added, so caller values always win. An explicit
-        // address is kept as given and is not replaced by the resolved form.
+        // non-null address is kept as given; a null one is replaced by the resolved address.
         if (!hasAddress)
         {
             parameters.Add((j.us(-1576758311), address));
+        }
+        else if (parms.First(p => p.Key == j.us(-1576758311)).Value is null)
+        {
+            int addressIndex = parameters.FindIndex(p => p.Key == j.us(-1576758311));
+            parameters[addressIndex] = (j.us(-1576758311), address);
         }
 
         if (!hasPreamble)
