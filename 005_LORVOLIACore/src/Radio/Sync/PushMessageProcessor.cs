@@ -87,11 +87,9 @@ internal sealed class PushMessageProcessor
             var key = field.StateKey;
             if (vfoSelector is not null && ModeRequiredState(key))
             {
-                // The suffix comes from the current ActiveVfo in state, not from the selector
-                // argument itself; the selector only switches scoping on. Example: "mode" with
-                // ActiveVfo B becomes "mode_B".
-                var vfoState = _host.ReadState(s => s.ActiveVfo);
-                key = $"{key}_{vfoState}";
+                // The suffix comes from the selector argument itself, so the value lands on the
+                // VFO the message names. Example: "mode" with selector B becomes "mode_B".
+                key = $"{key}_{vfoSelector}";
             }
             // A later field with the same state key overwrites an earlier one.
             parsed[key] = value;
