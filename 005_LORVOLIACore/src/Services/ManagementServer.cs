@@ -123,7 +123,16 @@ public partial class ManagementServer : IAsyncDisposable
             HandleWebSocketAsync,
             HandleStaticRequestAsync,
             IsIpAllowed);
-        await _webSocketHost.StartAsync(_cts.Token);
+        try
+        {
+            await _webSocketHost.StartAsync(_cts.Token);
+        }
+        catch
+        {
+            await _webSocketHost.DisposeAsync();
+            _webSocketHost = null;
+            throw;
+        }
         // With port 0 the host picks a free port; that one is what Port reports from here on.
         BindPort(_webSocketHost.Port);
 
@@ -1460,9 +1469,9 @@ public partial class ManagementServer : IAsyncDisposable
         for (int i = 0; i + 1 < span.Length; i += 2)
         {
             // Samples are read as 16-bit little-endian signed PCM, two bytes each; a trailing odd
-            // byte is skipped. Math.Abs on the cast short gives 0..32768, because -32768 becomes
-            // 32768 once widened to int, so the result never overflows.
-            int sample = Math.Abs((short)(span[i] | (span[i + 1] << 8)));
+            // byte is skipped. Math.Abs on the short widened to int gives 0..32768, because -32768
+            // becomes 32768 as an int, so the result never overflows.
+            int sample = Math.Abs((int)(short)(span[i] | (span[i + 1] << 8)));
             if (sample > peak)
             {
                 peak = sample;

@@ -46,6 +46,11 @@ public sealed class AudioLevelMonitorTests
             Assert.Equal(deviceId, level.GetProperty("deviceId").GetString());
             Assert.True(level.GetProperty("active").GetBoolean());
             Assert.Equal(0.25, level.GetProperty("peakLevel").GetDouble());
+
+            // A clipped tone reaches -32768, the one sample whose magnitude does not fit a short.
+            fifo.Write(Enumerable.Range(0, 4800).SelectMany(i => BitConverter.GetBytes(i % 48 < 24 ? short.MaxValue : short.MinValue)).ToArray());
+            fifo.Flush();
+            await client.ReceiveAsync(f => f.GetProperty("type").GetString() == "audioLevel" && f.GetProperty("peakLevel").GetDouble() == 1.0);
         }
 
         var stop = new RequestMessage { Action = "audioCaptureStop" };
