@@ -76,7 +76,7 @@ public sealed partial class AudioInputService : IDisposable
             }
 
             var captureResult = _capture.Open(deviceId);
-            if (captureResult != OpenResult.Opened)
+            if (captureResult != OpenResult.Opened && captureResult != OpenResult.OpenedOnDefault)
             {
                 return captureResult;
             }
