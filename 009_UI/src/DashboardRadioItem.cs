@@ -104,7 +104,7 @@ public sealed partial class RadioSettingsViewModel : ObservableObject
     /// </summary>
     public string FollowsCaption =>
         !IsFollower ? string.Empty
-        : Bidirectional ? "Follows " + LeadingRadioId + " (one-way lock on)" : "Follows " + LeadingRadioId;
+        : Bidirectional ? "Follows " + LeadingRadioId + " (two-way lock on)" : "Follows " + LeadingRadioId;
 
     [ObservableProperty]
     private string connectionType = "TCP";
