@@ -290,8 +290,10 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
             // The group is added locally before saving. If the save fails, the reload replaces
             // Groups with the server's list.
             Groups.Add(newGroup);
-            await PersistAndReloadAsync();
-            StatusMessage = $"Group '{newGroup.Name}' added.";
+            if (await PersistAndReloadAsync())
+            {
+                StatusMessage = $"Group '{newGroup.Name}' added.";
+            }
         }
         catch (Exception ex)
         {
@@ -330,7 +332,11 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
             }
 
             Groups.Remove(SelectedGroup);
-            await PersistAndReloadAsync();
+            if (!await PersistAndReloadAsync())
+            {
+                return;
+            }
+
             StatusMessage = $"Group '{groupName}' removed.";
             _logger?.LogInformation("Group {GroupId} removed.", groupId);
         }
@@ -371,7 +377,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
         }
         catch (TimeoutException timeoutEx)
         {
-            _logger?.LogWarning(timeoutEx, "Group {GroupId} StartGroup response timed out. Waiting for status refresh.", SelectedGroup.Id);
+            _logger?.LogWarning(timeoutEx, "Group {GroupId} StartGroup response timed out. Waiting for status refresh.", groupId);
             await VerifyGroupStateAfterTimeoutAsync("StartGroup", groupId, groupName);
         }
         catch (Exception ex)
@@ -443,7 +449,7 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
         }
         catch (TimeoutException timeoutEx)
         {
-            _logger?.LogWarning(timeoutEx, "Group {GroupId} restart response timed out. Waiting for follow-up status verification.", SelectedGroup.Id);
+            _logger?.LogWarning(timeoutEx, "Group {GroupId} restart response timed out. Waiting for follow-up status verification.", groupId);
             await VerifyGroupStateAfterTimeoutAsync("RestartGroup", groupId, groupName);
         }
         catch (Exception ex)
@@ -493,10 +499,14 @@ public sealed partial class ErrorTextFormatter : ObservableObject, IDisposable
             // SaveConfigurationAsync builds each group only from GroupViewModel.ToConfiguration.
             Radios.Remove(SelectedRadio);
             SelectedGroup.Radios = Radios.Select(static v => v.ToConfiguration()).ToList();
-            await PersistAndReloadAsync();
+            if (!await PersistAndReloadAsync())
+            {
+                return;
+            }
+
             if (SelectedGroup.Status == "Running")
             {
-                await _managementClient.StartGroupAsync(SelectedGroup.Id);
+                await _managementClient.RestartGroupAsync(SelectedGroup.Id);
             }
 
             StatusMessage = $"Radio '{radioName}' removed.";
