@@ -219,6 +219,7 @@ public sealed partial class RadioSettingsPage : Microsoft.UI.Xaml.Controls.Page
             // Keep the existing ViewModel instance alive so selection, command state
             // and the checkbox handler behaviour are not replaced by a UI refresh.
             radio.Name = updated.Name;
+            radio.Handbook = updated.Handbook;
             radio.Enabled = updated.Enabled;
             radio.ExposedAsTcp = updated.ExposedAsTcp;
             radio.ReceiveSignal = updated.ReceiveSignal;
