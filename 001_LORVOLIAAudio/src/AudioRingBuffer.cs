@@ -5,7 +5,7 @@ namespace LORVOLIA.Audio;
 /// callback thread and the plugin's worker-thread pump consumer.
 /// </summary>
 /// <remarks>
-/// Thread-safety contract (design Addendum A2): the runtime adapter's dedicated thread serializes
+/// Thread-safety contract: the runtime adapter's dedicated thread serializes
 /// all writes, and the plugin's worker thread serializes all reads. The monitor lock below makes
 /// the structure safe even under a (mis-)concurrent caller, but the intended deployment is one
 /// writer thread and one reader thread. This deliberately avoids a lock-free true SPSC ring:
@@ -13,7 +13,7 @@ namespace LORVOLIA.Audio;
 /// under backpressure this writer path always drops the OLDEST buffered data rather than
 /// blocking the OS callback, and the consumer drains bounded chunks quickly -- so memory and
 /// correctness stay deterministic without the complexity of a hand-rolled SPSC implementation.
-/// Overflow handling (design 9.3.3): when a write does not fit, the OLDEST buffered bytes are
+/// Overflow handling: when a write does not fit, the OLDEST buffered bytes are
 /// discarded so the newest data always wins.
 /// </remarks>
 public sealed class AudioRingBuffer
@@ -51,7 +51,7 @@ public sealed class AudioRingBuffer
     /// </summary>
     /// <returns>True when an overflow occurred and older data was discarded.</returns>
     /// <remarks>
-    /// Designed for a single-producer caller (design 9.3.3): it never blocks or waits, matching
+    /// Designed for a single-producer caller: it never blocks or waits, matching
     /// the forbidden-behavior rules of the audio callback path. Under a concurrent producer
     /// misuse this documented overflow-discard policy may publish out of order; single-producer
     /// usage -- the intended deployment -- sees put-time FIFO order on <see cref="Read"/>.

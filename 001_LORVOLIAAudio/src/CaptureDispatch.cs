@@ -4,10 +4,10 @@ namespace LORVOLIA.Audio;
 
 /// <summary>
 /// Background dispatch loop that drains a capture <see cref="AudioRingBuffer"/> and delivers
-/// <see cref="AudioBuffer"/> chunks of at most one chunk duration downstream (design 9.3.3).
+/// <see cref="AudioBuffer"/> chunks of at most one chunk duration downstream.
 /// </summary>
 /// <remarks>
-/// Extracted as a shared static helper (design Addendum A7 / 9.1.11) because this dispatch-thread
+/// Extracted as a shared static helper because this dispatch-thread
 /// shape -- capture loop consuming a ring buffer and delivering synthesized
 /// <see cref="AudioBuffer"/> records, waiting only on the cancellation token's wait handle --
 /// is shared by the runtime adapters.
@@ -25,7 +25,7 @@ public static class CaptureDispatch
 
     /// <summary>
     /// Drains <paramref name="ring"/> until <paramref name="ct"/> is cancelled, delivering
-    /// chunks of up to <paramref name="chunkMilliseconds"/> of audio (design 9.3.3).
+    /// chunks of up to <paramref name="chunkMilliseconds"/> of audio.
     /// </summary>
     /// <param name="ring">The capture ring buffer to drain.</param>
     /// <param name="format">Format stamped on every delivered buffer.</param>

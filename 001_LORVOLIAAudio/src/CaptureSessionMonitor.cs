@@ -4,7 +4,7 @@ namespace LORVOLIA.Audio;
 
 /// <summary>
 /// Shared capture-leg health monitor (ring-buffer overflow throttling) extracted across the
-/// input adapters so their semantics stay in lockstep. See design 8.5, 9.3.3, and Addendum A7.
+/// input adapters so their semantics stay in lockstep.
 /// </summary>
 public sealed class CaptureSessionMonitor
 {
@@ -42,7 +42,7 @@ public sealed class CaptureSessionMonitor
         }
         catch
         {
-            // A logging failure must never propagate out of a real-time callback (design 9.3.2).
+            // A logging failure must never propagate out of a real-time callback.
         }
     }
 }

@@ -4,7 +4,7 @@ namespace LORVOLIA.Audio;
 
 /// <summary>
 /// Latch-once, multicast+isolated publication of a native fault shared by the runtime adapters
-/// to keep fault semantics in lockstep (design 9.3.2, Addendum A7).
+/// to keep fault semantics in lockstep.
 /// </summary>
 public sealed class FaultLatch
 {

@@ -3,8 +3,8 @@ using Microsoft.Extensions.Logging;
 namespace LORVOLIA.Audio;
 
 /// <summary>
-/// Single-shot measured device-rate probe shared by the input/output adapters (design 8.3.3,
-/// Addendum A7). Counts frames against a clock start and, once the window elapses, latches a single
+/// Single-shot measured device-rate probe shared by the input/output adapters. Counts frames
+/// against a clock start and, once the window elapses, latches a single
 /// info line (within tolerance) or a single warning (outside tolerance).
 /// </summary>
 public sealed class MeasuredRateProbe
@@ -63,7 +63,7 @@ public sealed class MeasuredRateProbe
     /// <c>requestedSampleRateHz</c>, else a warning).
     /// Never blocks and never throws: the single guard covers the clock work as well as both
     /// logger calls, so a misbehaving logger sink (or a broken probe clock) can never surface
-    /// an error (design 9.3.2).
+    /// an error.
     /// </summary>
     public void AddFrames(int frames)
     {
@@ -127,7 +127,7 @@ public sealed class MeasuredRateProbe
         catch
         {
             // Best-effort only: a logging/clock failure must never propagate out of the audio
-            // callback (design 9.3.2); the plugin must keep running with correct audio.
+            // callback; the plugin must keep running with correct audio.
         }
     }
 }

@@ -5,7 +5,7 @@ namespace LORVOLIA.Audio;
 /// <summary>
 /// Shared render-leg health monitor for the output adapters (silence-starvation and overflow
 /// throttling plus a start/end lifecycle summary), shared so plugin semantics do not
-/// fork across adapters. See design 8.5, 9.3.4, and Addendum A7.
+/// fork across adapters.
 /// </summary>
 public sealed class RenderSessionMonitor
 {
@@ -66,7 +66,7 @@ public sealed class RenderSessionMonitor
 
     /// <summary>
     /// Logs a throttled ring-buffer-overflow warning; the newest samples still win
-    /// (<see cref="AudioRingBuffer.Write"/>'s drop-oldest policy per design 9.3.3).
+    /// (<see cref="AudioRingBuffer.Write"/>'s drop-oldest policy).
     /// </summary>
     /// <param name="logger">Sink for the warning, throttled to one per <see cref="WarningInterval"/>.</param>
     /// <param name="deviceId">Device identifier stamped into the warning.</param>
@@ -86,7 +86,7 @@ public sealed class RenderSessionMonitor
         }
         catch
         {
-            // A logging failure must never propagate out of a real-time callback (design 9.3.2).
+            // A logging failure must never propagate out of a real-time callback.
         }
     }
 
@@ -128,7 +128,7 @@ public sealed class RenderSessionMonitor
         }
         catch
         {
-            // A logging failure must never propagate out of a real-time callback (design 9.3.2).
+            // A logging failure must never propagate out of a real-time callback.
         }
     }
 
@@ -158,7 +158,7 @@ public sealed class RenderSessionMonitor
         }
         catch
         {
-            // A logging failure must never propagate out of a real-time callback (design 9.3.2).
+            // A logging failure must never propagate out of a real-time callback.
         }
     }
 
