@@ -8,22 +8,22 @@ public static class BandPlan
     /// is always above start, and the ranges do not overlap, so a frequency falls in at most one
     /// entry.
     /// </summary>
-    private static readonly (string audioFile, long playbackStartSampleRate, long playbackEndSampleRate)[] FT4_REGION_MAPPINGS =
+    private static readonly (string band, long startHz, long endHz)[] BandRanges =
     [
-        (ConfigCache.FT4_80m_AUDIO, 1_800_000L, 2_000_000L),
-        (ConfigCache.FT4_40m_AUDIO, 3_500_000L, 4_000_000L),
-        (ConfigCache.FT4_60m_AUDIO, 5_060_000L, 5_450_000L),
-        (ConfigCache.FT4_43m_AUDIO, 7_000_000L, 7_300_000L),
-        (ConfigCache.FT4_30m_AUDIO, 10_100_000L, 10_150_000L),
-        (ConfigCache.FT4_20m_AUDIO, 14_000_000L, 14_350_000L),
-        (ConfigCache.FT4_17m_AUDIO, 18_068_000L, 18_168_000L),
-        (ConfigCache.FT4_15m_AUDIO, 21_000_000L, 21_450_000L),
-        (ConfigCache.FT4_12m_AUDIO, 24_890_000L, 24_990_000L),
-        (ConfigCache.FT4_10m_AUDIO, 28_000_000L, 29_700_000L),
-        (ConfigCache.FT4_6m_AUDIO, 50_000_000L, 54_000_000L),
-        (ConfigCache.FT4_2m_AUDIO, 144_000_000L, 148_000_000L),
-        (ConfigCache.FT4_70cm_AUDIO, 420_000_000L, 450_000_000L),
-        (ConfigCache.FT4_23cm_AUDIO, 1_240_000_000L, 1_300_000_000L)
+        (BandKeys.Band160m, 1_800_000L, 2_000_000L),
+        (BandKeys.Band80m, 3_500_000L, 4_000_000L),
+        (BandKeys.Band60m, 5_060_000L, 5_450_000L),
+        (BandKeys.Band40m, 7_000_000L, 7_300_000L),
+        (BandKeys.Band30m, 10_100_000L, 10_150_000L),
+        (BandKeys.Band20m, 14_000_000L, 14_350_000L),
+        (BandKeys.Band17m, 18_068_000L, 18_168_000L),
+        (BandKeys.Band15m, 21_000_000L, 21_450_000L),
+        (BandKeys.Band12m, 24_890_000L, 24_990_000L),
+        (BandKeys.Band10m, 28_000_000L, 29_700_000L),
+        (BandKeys.Band6m, 50_000_000L, 54_000_000L),
+        (BandKeys.Band2m, 144_000_000L, 148_000_000L),
+        (BandKeys.Band70cm, 420_000_000L, 450_000_000L),
+        (BandKeys.Band23cm, 1_240_000_000L, 1_300_000_000L)
     ];
 
     /// <summary>
@@ -31,16 +31,16 @@ public static class BandPlan
     /// </summary>
     public static readonly IReadOnlyList<string> BandNames =
     [
-        ConfigCache.FT4_80m_AUDIO,
-        ConfigCache.FT4_40m_AUDIO,
-        ConfigCache.FT4_60m_AUDIO,
-        ConfigCache.FT4_43m_AUDIO,
-        ConfigCache.FT4_30m_AUDIO,
-        ConfigCache.FT4_20m_AUDIO,
-        ConfigCache.FT4_17m_AUDIO,
-        ConfigCache.FT4_15m_AUDIO,
-        ConfigCache.FT4_12m_AUDIO,
-        ConfigCache.FT4_10m_AUDIO,
-        ConfigCache.FT4_6m_AUDIO
+        BandKeys.Band160m,
+        BandKeys.Band80m,
+        BandKeys.Band60m,
+        BandKeys.Band40m,
+        BandKeys.Band30m,
+        BandKeys.Band20m,
+        BandKeys.Band17m,
+        BandKeys.Band15m,
+        BandKeys.Band12m,
+        BandKeys.Band10m,
+        BandKeys.Band6m
     ];
 }
