@@ -8,7 +8,7 @@ set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 config="$(realpath "${1:-$root/LORVOLIA.json}")"
 dotnet build "$root/stubs/StandInRadio" -v q -nologo >/dev/null
-dotnet build "$root/008_part" -v q -nologo >/dev/null
+dotnet build "$root/LORVOLIA" -v q -nologo >/dev/null
 
 out="$(mktemp)"
 dotnet "$root/stubs/StandInRadio/bin/Debug/net10.0/StandInRadio.dll" serial </dev/null >"$out" &
@@ -21,4 +21,4 @@ echo "Stand-in radio on $pty"
 unshare -m --propagation private bash -c '
   mount -t tmpfs tmpfs /sys/class/tty && mkdir -p /sys/class/tty/tty/device/tty
   mount --bind "$1" /dev/tty
-  cd "$(dirname "$3")" && exec dotnet "$2/008_part/bin/Debug/net10.0/LORVOLIA.dll" "$3"' _ "$pty" "$root" "$config"
+  cd "$(dirname "$3")" && exec dotnet "$2/LORVOLIA/bin/Debug/net10.0/LORVOLIA.dll" "$3"' _ "$pty" "$root" "$config"

@@ -1,6 +1,6 @@
 // Stand-in for a radio device (not a real radio): plays an Icom network radio for tests. It speaks
 // the UDP protocol that LORVOLIA's own IcomUdpStream / IcomNetworkProtocol use (layout documented at
-// the top of 005_LORVOLIACore/src/Adapters/Icom/IcomNetworkProtocol.cs), written separately here
+// the top of LORVOLIA.Core/src/Adapters/Icom/IcomNetworkProtocol.cs), written separately here
 // because it plays the other end. It listens on 127.0.0.1 only, on a control port and a CI-V port
 // (0 = any free port), accepts one login, hands out a token, answers the stream request, and answers
 // CI-V frames from the shared RadioStateStore (frequency of the active VFO, mode, PTT).
