@@ -16,38 +16,29 @@ namespace LORVOLIA.Core.Hub;
 public partial class RadioGroup
 {
     // Logger and console writer.
-    private ILogger<RadioGroup> cue => _logger;
     private ILogger<RadioGroup> logger => _logger;
-    private Action<string, string, ConsoleColor?, ConsoleColor?>? cug => _writeConsoleLogLine;
 
     // Group configuration.
-    private GroupConfiguration cuf => _configuration;
     private GroupConfiguration _config => _configuration;
     private GroupConfiguration _groupConfig => _configuration;
 
     // Radio handlers by radio id.
-    private ConcurrentDictionary<string, IRadioHandler> cuh => _radios;
     private ConcurrentDictionary<string, IRadioHandler> _handlers => _radios;
     private ConcurrentDictionary<string, IRadioHandler> _radioHandlers => _radios;
     private ConcurrentDictionary<string, IRadioHandler> handlers => _radios;
     private ConcurrentDictionary<string, IRadioHandler> RadioHandlers => _radios;
 
     // Control clients (may become master) and observer clients (never master).
-    private ConcurrentDictionary<string, ConnectedClient> cuj => _clients;
     private ConcurrentDictionary<string, ConnectedClient> _connectedClients => _clients;
     private ConcurrentDictionary<string, ConnectedClient> _masterClients => _clients;
-    private ConcurrentDictionary<string, ConnectedClient> cuk => _cwsxClients;
-    private ConcurrentDictionary<string, ConnectedClient> _serviceClients => _cwsxClients;
-    private ConcurrentDictionary<string, ConnectedClient> _anonymousClients => _cwsxClients;
-    private ConcurrentDictionary<string, ConnectedClient> _remoteControlClients => _cwsxClients;
-    private ConcurrentDictionary<string, ConnectedClient> _slaveClients => _cwsxClients;
+    private ConcurrentDictionary<string, ConnectedClient> _serviceClients => _observerClients;
+    private ConcurrentDictionary<string, ConnectedClient> _anonymousClients => _observerClients;
+    private ConcurrentDictionary<string, ConnectedClient> _remoteControlClients => _observerClients;
+    private ConcurrentDictionary<string, ConnectedClient> _slaveClients => _observerClients;
 
     // Exclusive claims, follow links, monitors, audio streams, bridge and host.
-    private RadioClaimRegistry cul => _radioClaims;
     private RadioClaimRegistry _claims => _radioClaims;
     private RadioClaimRegistry _radioControl => _radioClaims;
-    private Dictionary<string, FollowLink> cum { get => _followLinks; set => _followLinks = value; }
-    private Dictionary<string, FollowerReconciler> cun { get => _followReconcilers; set => _followReconcilers = value; }
     private Dictionary<string, FollowerReconciler> _reconcilers { get => _followReconcilers; set => _followReconcilers = value; }
     private ConnectionMonitor _healthMonitor => _connectionMonitor;
     private ConnectionMonitor _audioSwitchProvider => _connectionMonitor;
@@ -57,7 +48,6 @@ public partial class RadioGroup
     private GroupBridgeFactory? _hubHostFactory => _bridgeFactory;
     private KestrelWebSocketHost? _wsHost { get => _webSocketHost; set => _webSocketHost = value; }
     private KestrelWebSocketHost? _wsServer { get => _webSocketHost; set => _webSocketHost = value; }
-    private string cve => _bindAddress.ToString();
 
     // Run state, master and locks.
     private bool _isRunning { get => _running; set => _running = value; }
@@ -76,16 +66,13 @@ public partial class RadioGroup
     private bool _TryGetRadio(string? radioId, out IRadioHandler radio) => TryGetHandler(radioId!, out radio!);
     private bool TryGetRadioHandler(string? radioId, out IRadioHandler radio) => TryGetHandler(radioId!, out radio!);
     private bool TryGetRadioById(string? radioId, out IRadioHandler radio) => TryGetHandler(radioId!, out radio!);
-    private bool cvi(string? radioId, out IRadioHandler? radio) => TryGetHandler(radioId!, out radio);
     private static ResponseMessage CreateRadioNotFoundResponse(RequestMessage request) => RadioNotFoundResponse(request);
     private static ResponseMessage _CreateRadioNotFoundResponse(RequestMessage request) => RadioNotFoundResponse(request);
     private static ResponseMessage RadioNotFound(RequestMessage request) => RadioNotFoundResponse(request);
-    private static ResponseMessage fzd(RequestMessage request) => RadioNotFoundResponse(request);
     private static ResponseMessage CreateCommandResponse(string id, string? radioId, CommandResult result) => FromCommandResult(id, radioId!, result);
     private static ResponseMessage _CreateCommandResponse(string id, string? radioId, CommandResult result) => FromCommandResult(id, radioId!, result);
     private static ResponseMessage ToResponse(string id, string? radioId, CommandResult result) => FromCommandResult(id, radioId!, result);
     private static ResponseMessage ToRadioCommandResponse(string id, string? radioId, CommandResult result) => FromCommandResult(id, radioId!, result);
-    private static ResponseMessage cvi(string id, string? radioId, CommandResult result) => FromCommandResult(id, radioId!, result);
     private static ResponseMessage ErrorResponse(RequestMessage request, string? code, string? message) => MakeErrorResponse(request, code ?? ErrorCodes.InternalError, message ?? string.Empty);
 
     // Request parameters.
@@ -93,12 +80,10 @@ public partial class RadioGroup
     private static ParamResult _TryGetParam<T>(Dictionary<string, object>? parameters, string name, out T value) => GetParam(parameters, name, out value);
     private static ParamResult TryReadParameter<T>(Dictionary<string, object>? parameters, string name, out T value) => GetParam(parameters, name, out value);
     private static ParamResult TryGetRequiredParam<T>(Dictionary<string, object>? parameters, string name, out T value) => GetParam(parameters, name, out value);
-    private static ParamResult cvi<T>(Dictionary<string, object>? parameters, string name, out T value) => GetParam(parameters, name, out value);
     private static ResponseMessage InvalidParam(RequestMessage request, string name, string expected) => ValidationError(request, name, expected);
     private static ResponseMessage InvalidParams(RequestMessage request, string name, string expected) => ValidationError(request, name, expected);
     private static ResponseMessage CreateInvalidParameterResponse(RequestMessage request, string name, string expected) => ValidationError(request, name, expected);
     private static ResponseMessage _CreateInvalidParamResponse(RequestMessage request, string name, string expected) => ValidationError(request, name, expected);
-    private static ResponseMessage cvj(RequestMessage request, string name, string expected) => ValidationError(request, name, expected);
 
     // Serialising and sending.
     private byte[]? SerializeMessage(ConnectedClient client, Message message) => TrySerializeForClient(client, message);
@@ -131,11 +116,6 @@ public partial class RadioGroup
     private bool IsOpenFloorConnectionAllowed(System.Net.IPAddress address) => IsRemoteClientAllowed(address);
 
     // RouteRequest's checks before it picks a handler.
-    private ResponseMessage? cvm(RequestMessage request) => ValidateCommandTiming(request);
-    private ResponseMessage? cvn(RequestMessage request) => ValidateSpecificCommandPermissions(request);
-    private ResponseMessage? cvj(RequestMessage request, CommandCaller caller) => ValidateCommandPermissions(request, caller);
-    private ResponseMessage? cvi(RequestMessage request, out string? claimedRadioId) => CheckTxInterlock(request, out claimedRadioId);
-    private void fzj(string radioId) => ClearPttStartTime(radioId);
 
     // Radio events, followers and console.
     private void OnRadioConnectionStateChanged(object? sender, Adapters.ConnectionStateChangedEventArgs e) => OnHandlerStateChanged(sender, e);

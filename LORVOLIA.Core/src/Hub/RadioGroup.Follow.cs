@@ -34,9 +34,9 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
         foreach (var property in changedProperties)
         {
-            // cva holds the listed properties. A single unlisted property makes the whole change
+            // SignalOnlyProperties holds the listed properties. A single unlisted property makes the whole change
             // fail, and an empty change also returns false.
-            if (!cva.Contains(property))
+            if (!SignalOnlyProperties.Contains(property))
                 return false;
         }
 
@@ -56,8 +56,8 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         try
         {
             // Copied to a local once so the count check and the loop see the same dictionary even
-            // if RebuildFollowers swaps cun meanwhile.
-            var followers = cun; // consistent for this call (reference-swapped on reload)
+            // if RebuildFollowers swaps _followReconcilers meanwhile.
+            var followers = _followReconcilers; // consistent for this call (reference-swapped on reload)
             if (followers.Count == 0)
                 return;
 
@@ -80,7 +80,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         {
             // Exceptions are logged and swallowed so a failing reconciler cannot break the
             // state-change event that raised this call.
-            cue.LogError(ex, "Failed to propagate leader state change for radio {RadioId} in group {GroupId}", e.RadioId, GroupId);
+            _logger.LogError(ex, "Failed to propagate leader state change for radio {RadioId} in group {GroupId}", e.RadioId, GroupId);
         }
     }
 
@@ -112,7 +112,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         try
         {
-            var followers = cun; // consistent for this call (reference-swapped on reload)
+            var followers = _followReconcilers; // consistent for this call (reference-swapped on reload)
             // Only followers configured as bidirectional push back to their leader; one-way
             // followers and radios with no follow link return here.
             if (followers.Count == 0 ||
@@ -127,7 +127,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
         catch (Exception ex)
         {
-            cue.LogError(ex, "Failed to propagate follower state change for radio {RadioId} in group {GroupId}",
+            _logger.LogError(ex, "Failed to propagate follower state change for radio {RadioId} in group {GroupId}",
                 e.RadioId, GroupId);
         }
     }
@@ -152,7 +152,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
     private void OnHandlerStateChanged(object? sender, ConnectionStateChangedEventArgs e)
     {
-        cue.LogInformation("Radio {OldState} -> {NewState}", e.OldState, e.NewState);
+        _logger.LogInformation("Radio {OldState} -> {NewState}", e.OldState, e.NewState);
 
         // Broadcast to all registered clients
         var handler = sender as IRadioHandler;
@@ -165,7 +165,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
         // A (re)connecting Con follower re-asserts the leader's state once it's Connected.
         if (handler != null && e.NewState == ConnectionState.Connected &&
-            cun.TryGetValue(handler.RadioId, out var reconnectedFollower))
+            _followReconcilers.TryGetValue(handler.RadioId, out var reconnectedFollower))
             NotifyFollowerConnected(reconnectedFollower);
     }
 
@@ -177,13 +177,13 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         try
         {
-            if (cuh.TryGetValue(follower.LeadingId, out var leadingHandler) &&
+            if (_radios.TryGetValue(follower.LeadingId, out var leadingHandler) &&
                 leadingHandler.ConnectionState == ConnectionState.Connected)
                 follower.Notify(leadingHandler.CurrentState);
         }
         catch (Exception ex)
         {
-            cue.LogError(ex, "Failed to notify re-connected follower {FollowerId} in group {GroupId}",
+            _logger.LogError(ex, "Failed to notify re-connected follower {FollowerId} in group {GroupId}",
                 follower.FollowerId, GroupId);
         }
     }
@@ -194,13 +194,13 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     {
         // When a console writer is set it takes the message in place of the logger, so the same
         // text is never written by both.
-        if (cug != null)
+        if (_writeConsoleLogLine != null)
         {
-            cug("INFO", message, levelColor, messageColor);
+            _writeConsoleLogLine("INFO", message, levelColor, messageColor);
             return;
         }
 
-        cue.LogInformation("{Message}", message);
+        _logger.LogInformation("{Message}", message);
     }
 
     // ==================== BROADCAST HELPERS ====================
@@ -229,11 +229,11 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
     // ==================== EXCLUSIVE CONTROL HOST ====================
 
-    RadioClaimRegistry IExclusiveControlHost.Claims => cul;
+    RadioClaimRegistry IExclusiveControlHost.Claims => _radioClaims;
 
     IRadioHandler? IExclusiveControlHost.FindRadio(string radioId)
     {
-        if (!cuh.TryGetValue(radioId, out var handler))
+        if (!_radios.TryGetValue(radioId, out var handler))
             return null;
 
         return handler;
@@ -242,7 +242,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     RadioState? IExclusiveControlHost.GetProjectedState(string radioId)
     {
         // A radio that is not connected reports no projected state, the same as an unknown id.
-        if (!cuh.TryGetValue(radioId, out var handler) || handler.ConnectionState != ConnectionState.Connected)
+        if (!_radios.TryGetValue(radioId, out var handler) || handler.ConnectionState != ConnectionState.Connected)
             return null;
 
         return ProjectState(handler.CurrentState);
@@ -262,7 +262,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     private void RebuildFollowers()
     {
         var links = new Dictionary<string, FollowLink>(StringComparer.OrdinalIgnoreCase);
-        foreach (var radio in cuf.Radios)
+        foreach (var radio in _configuration.Radios)
         {
             var follow = radio.Follow;
             // A radio with a blank leader id is treated as having no follow link. Duplicate radio
@@ -271,8 +271,8 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 links[radio.Id] = new FollowLink(follow.LeadingRadioId, follow.FrequencyBasis, follow.Bidirectional);
         }
 
-        var oldLinks = cum;
-        var oldFollowers = cun;
+        var oldLinks = _followLinks;
+        var oldFollowers = _followReconcilers;
         var followers = new Dictionary<string, FollowerReconciler>(StringComparer.OrdinalIgnoreCase);
         foreach (var (followerId, link) in links)
         {
@@ -285,13 +285,13 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 followers[followerId] = CreateFollowerReconciler(followerId, link);
         }
 
-        // cum is assigned before cun, and each is swapped as a whole reference, so a reader that
+        // _followLinks is assigned before _followReconcilers, and each is swapped as a whole reference, so a reader that
         // copies one into a local sees a complete map, never one being filled.
-        cum = links;
-        cun = followers;
+        _followLinks = links;
+        _followReconcilers = followers;
 
         // A reconciler is stopped only after the new dictionaries are published, so handlers
-        // reading cun never pick up one that is already stopping. A reconciler kept across the
+        // reading _followReconcilers never pick up one that is already stopping. A reconciler kept across the
         // rebuild is the same reference in both maps and is left running.
         foreach (var (followerId, oldFollower) in oldFollowers)
         {
@@ -305,10 +305,10 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         return new FollowerReconciler(
             followerId,
             link,
-            () => cuh.TryGetValue(followerId, out var follower) ? follower : null,
+            () => _radios.TryGetValue(followerId, out var follower) ? follower : null,
             GetVfoFrequencyOffset,
-            cue,
-            () => cuh.TryGetValue(link.LeadingRadioId, out var leading) ? leading : null,
+            _logger,
+            () => _radios.TryGetValue(link.LeadingRadioId, out var leading) ? leading : null,
             (frequency, vfo, ct) => SendFollowFrequencyAsync(followerId, link.LeadingRadioId, frequency, vfo, ct),
             null,
             null);
@@ -332,12 +332,12 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
     private bool IsFollower(string radioId)
     {
-        return cum.ContainsKey(radioId);
+        return _followLinks.ContainsKey(radioId);
     }
 
     private IEnumerable<string> GetFollowersOf(string leadingId)
     {
-        return cum
+        return _followLinks
             .Where(pair => pair.Value.LeadingRadioId.Equals(leadingId, StringComparison.OrdinalIgnoreCase))
             .Select(pair => pair.Key);
     }
@@ -387,7 +387,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         if (caller.Kind != CommandCallerKind.WebSocketClient)
             return false;
 
-        // Both client maps are checked, cuj first, then cuk.
-        return cuj.TryGetValue(caller.CallerId, out client) || cuk.TryGetValue(caller.CallerId, out client);
+        // Both client maps are checked, _clients first, then _observerClients.
+        return _clients.TryGetValue(caller.CallerId, out client) || _observerClients.TryGetValue(caller.CallerId, out client);
     }
 }

@@ -17,7 +17,7 @@ namespace LORVOLIA.Core.Hub;
 public partial class RadioGroup
 {
     /// <summary>State properties that carry only the received-signal reading.</summary>
-    private static readonly HashSet<string> cva = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> SignalOnlyProperties = new(StringComparer.Ordinal)
     {
         "sMeter", "SignalDbm", "SignalDbmSub", "SMeterMeter", "SMeterSub", "SMeterMeterSub",
     };
@@ -388,7 +388,7 @@ public partial class RadioGroup
     private Task BroadcastControlArbitrationAsync(CancellationToken ct) => _BroadcastMasterChangedAsync(ct);
 
     private Task BroadcastAsync(Message message, CancellationToken ct, IEnumerable<ConnectedClient>? clients = null) =>
-        BroadcastToClientsAsync(clients ?? _clients.Values.Concat(_cwsxClients.Values), message, ct);
+        BroadcastToClientsAsync(clients ?? _clients.Values.Concat(_observerClients.Values), message, ct);
 
     private Task BroadcastAsync(Message message, IEnumerable<ConnectedClient>? clients) =>
         BroadcastAsync(message, CancellationToken.None, clients);

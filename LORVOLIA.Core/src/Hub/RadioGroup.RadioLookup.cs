@@ -26,7 +26,7 @@ namespace LORVOLIA.Core.Hub
         }
 
         private bool IsRemoteClientAllowed(IPAddress clientAddress) =>
-            BindAddresses.AllowsRemoteClient(cve, clientAddress);
+            BindAddresses.AllowsRemoteClient(_bindAddress.ToString(), clientAddress);
 
         private bool IsUnlocked(IRadioHandler handler) =>
             !IsRadioLocked(handler.RadioId);
@@ -70,10 +70,10 @@ namespace LORVOLIA.Core.Hub
 
             // A radio that follows another reports the follower role, even if other radios follow
             // it too.
-            if (cum.TryGetValue(handler.RadioId, out var myLink))
+            if (_followLinks.TryGetValue(handler.RadioId, out var myLink))
             {
                 var follow = new FollowStatus { Role = FollowRole.Follower, LeadingRadioId = myLink.LeadingId };
-                if (cun.TryGetValue(handler.RadioId, out var reconciler))
+                if (_followReconcilers.TryGetValue(handler.RadioId, out var reconciler))
                     reconciler.PopulateStatus(follow);
                 result.Follow = follow;
             }

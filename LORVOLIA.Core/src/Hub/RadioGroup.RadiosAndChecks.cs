@@ -254,7 +254,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         _healthMonitor.StartMonitoring(handler, this.GetReconnectConfig(handler));
         // A handler that arrives connected sent its connect and first state before the group
         // listened: its follow link takes that state as the reverse baseline and is re-asserted.
-        if (handler.ConnectionState == ConnectionState.Connected && cun.TryGetValue(handler.RadioId, out var follower))
+        if (handler.ConnectionState == ConnectionState.Connected && _followReconcilers.TryGetValue(handler.RadioId, out var follower))
         {
             follower.NotifyFollowerChanged(handler.CurrentState);
             NotifyFollowerConnected(follower);

@@ -13,22 +13,22 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 	private async Task<ResponseMessage> HandleSetXitAsync(RequestMessage request, CancellationToken cancellationToken)
 	{
 		IRadioHandler? radio;
-		if (!cvi(request.RadioId, out radio))
-			return fzd(request);
+		if (!TryGetHandler(request.RadioId!, out radio))
+			return RadioNotFoundResponse(request);
 		// The on/off flag is required, so both a missing and a malformed value return a parameter
 		// error.
-		if (cvi(request.Params, j.us(-1576714342), out bool enabled) != ParamResult.Success)
-			return cvj(request, j.us(-1576714342), j.us(-1576714356));
-		ParamResult offsetResult = cvi(request.Params, j.us(-1576701238), out int offset);
+		if (GetParam(request.Params, j.us(-1576714342), out bool enabled) != ParamResult.Success)
+			return ValidationError(request, j.us(-1576714342), j.us(-1576714356));
+		ParamResult offsetResult = GetParam(request.Params, j.us(-1576701238), out int offset);
 		if (offsetResult == ParamResult.Invalid)
-			return cvj(request, j.us(-1576701238), j.us(-1576721642));
+			return ValidationError(request, j.us(-1576701238), j.us(-1576721642));
 		// A missing offset becomes null, so the radio keeps its current offset and only the on/off
 		// state changes; only a present but malformed offset is rejected.
 		int? offsetValue = offsetResult == ParamResult.Success ? offset : null;
-		cue.LogDebug(j.us(-1576721390), enabled, offsetValue);
+		_logger.LogDebug(j.us(-1576721390), enabled, offsetValue);
 		// The lookup above returned true, so the radio is not null here.
 		CommandResult result = await radio!.SetXitAsync(enabled, offsetValue, cancellationToken);
-		return cvi(request.Id, request.RadioId, result);
+		return FromCommandResult(request.Id, request.RadioId!, result);
 	}
 
 	/// <summary>
@@ -39,12 +39,12 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 		ResponseMessage? response;
 		// Pre-handlers run in this fixed order, and the first non-null response ends routing, so a
 		// later handler never sees a request an earlier one answered.
-		if ((response = cvm(request)) != null) return response;
-		if ((response = cvn(request)) != null) return response;
-		if ((response = cvj(request, caller)) != null) return response;
+		if ((response = ValidateCommandTiming(request)) != null) return response;
+		if ((response = ValidateSpecificCommandPermissions(request)) != null) return response;
+		if ((response = ValidateCommandPermissions(request, caller)) != null) return response;
 		// Only this check can yield a claimed slot index; a non-null value here obliges the
 		// failure release at the end of the method.
-		if ((response = cvi(request, out string? claimedRadioIndex)) != null) return response;
+		if ((response = CheckTxInterlock(request, out string? claimedRadioIndex)) != null) return response;
 
 		string action = request.Action;
 		ResponseMessage result;
@@ -125,7 +125,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 		// A slot claimed for this request is released only when the handler reports failure; on
 		// success it stays held.
 		if (claimedRadioIndex != null && !result.Success)
-			fzj(claimedRadioIndex);
+			ClearPttStartTime(claimedRadioIndex);
 		return result;
 	}
 }

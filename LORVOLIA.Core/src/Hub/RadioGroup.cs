@@ -23,7 +23,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, IRadioHandler> _radios = new();
     private readonly Action<string, string, ConsoleColor?, ConsoleColor?>? _writeConsoleLogLine;
     private readonly ConcurrentDictionary<string, ConnectedClient> _clients = new();
-    private readonly ConcurrentDictionary<string, ConnectedClient> _cwsxClients = new();
+    private readonly ConcurrentDictionary<string, ConnectedClient> _observerClients = new();
     private readonly ConnectionMonitor _connectionMonitor;
     private readonly JsonSerializerOptions _jsonOptions;
     private KestrelWebSocketHost? _webSocketHost;
@@ -440,7 +440,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         {
             if (!IsSignalSuppressed(e.RadioId))
             {
-                foreach (var client in _clients.Values.Concat(_cwsxClients.Values))
+                foreach (var client in _clients.Values.Concat(_observerClients.Values))
                 {
                     if (client.ReceiveSignal)
                     {
