@@ -17,72 +17,72 @@ namespace LORVOLIA.Core.Radio;
 
 public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, IPollHost
 {
-  List<string> graphBuilderKeywordFormattingHeadersList()
+  List<string> keywordFormattingHeadersList()
   {
     // Falls back to a fixed text when the assembly carries no informational version attribute.
-    string graphBuilderInformationalVersionString = typeof(RadioHandler).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "LORVOLIA LIBRARY 0.0.0";
+    string informationalVersionString = typeof(RadioHandler).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "LORVOLIA LIBRARY 0.0.0";
     // Build the connection summary based on connection type.
-    var graphBuilderConnectionConfiguration = this.eeh.Connection;
-    string graphBuilderConnectionString;
+    var connectionConfiguration = this._config.Connection;
+    string connectionString;
     // A serial port takes precedence over the VITA type and over Host; the first branch that
     // matches decides the summary.
-    if (!string.IsNullOrEmpty(graphBuilderConnectionConfiguration.SerialPort) )
+    if (!string.IsNullOrEmpty(connectionConfiguration.SerialPort) )
     {
       // Only the first character of the parity setting is shown, giving e.g. "9600 8N1"; an empty
       // parity string would throw here.
-      string graphBuilderHandshakeParityCharacter = graphBuilderConnectionConfiguration.Parity ?? "N";
-      string graphBuilderAddressSuffixString = !string.IsNullOrEmpty(graphBuilderConnectionConfiguration.CivAddress) ? $" CI-V Address: {graphBuilderConnectionConfiguration.CivAddress}" : string.Empty;
+      string handshakeParityCharacter = connectionConfiguration.Parity ?? "N";
+      string addressSuffixString = !string.IsNullOrEmpty(connectionConfiguration.CivAddress) ? $" CI-V Address: {connectionConfiguration.CivAddress}" : string.Empty;
       // A missing baud rate prints as 0; data bits default to 8 and stop bits to 1.
-      graphBuilderConnectionString = $"Serial {graphBuilderConnectionConfiguration.SerialPort} @ {graphBuilderConnectionConfiguration.BaudRate.GetValueOrDefault()} {graphBuilderConnectionConfiguration.DataBits ?? 8}{graphBuilderHandshakeParityCharacter[0]}{graphBuilderConnectionConfiguration.StopBits ?? 1}{graphBuilderAddressSuffixString}";
+      connectionString = $"Serial {connectionConfiguration.SerialPort} @ {connectionConfiguration.BaudRate.GetValueOrDefault()} {connectionConfiguration.DataBits ?? 8}{handshakeParityCharacter[0]}{connectionConfiguration.StopBits ?? 1}{addressSuffixString}";
     }
-    else if (string.Equals(graphBuilderConnectionConfiguration.Type, "VITA", StringComparison.OrdinalIgnoreCase))
+    else if (string.Equals(connectionConfiguration.Type, "VITA", StringComparison.OrdinalIgnoreCase))
     {
-      string graphBuilderDataPortAddressSuffixString = !string.IsNullOrEmpty(graphBuilderConnectionConfiguration.CivAddress) ? $" CI-V Address: {graphBuilderConnectionConfiguration.CivAddress}" : string.Empty;
+      string dataPortAddressSuffixString = !string.IsNullOrEmpty(connectionConfiguration.CivAddress) ? $" CI-V Address: {connectionConfiguration.CivAddress}" : string.Empty;
       // Missing ports print as 50001 for control and 50002 for data.
-      graphBuilderConnectionString = $"VITA (control {graphBuilderConnectionConfiguration.Host}:{graphBuilderConnectionConfiguration.Port ?? 50001}, data port {graphBuilderConnectionConfiguration.CivDataPort ?? 50002}){graphBuilderDataPortAddressSuffixString}, username {graphBuilderConnectionConfiguration.NetworkUsername}";
+      connectionString = $"VITA (control {connectionConfiguration.Host}:{connectionConfiguration.Port ?? 50001}, data port {connectionConfiguration.CivDataPort ?? 50002}){dataPortAddressSuffixString}, username {connectionConfiguration.NetworkUsername}";
     }
-    else if (!string.IsNullOrEmpty(graphBuilderConnectionConfiguration.Host))
+    else if (!string.IsNullOrEmpty(connectionConfiguration.Host))
     {
-      string graphBuilderTrxSuffixString = graphBuilderConnectionConfiguration.TrxIndex.HasValue ? $" TRX {graphBuilderConnectionConfiguration.TrxIndex.Value}" : string.Empty;
+      string trxSuffixString = connectionConfiguration.TrxIndex.HasValue ? $" TRX {connectionConfiguration.TrxIndex.Value}" : string.Empty;
       // Slice pair "A" is omitted from the summary, as are empty values.
-      string graphBuilderSlicePairSuffixString = !string.IsNullOrEmpty(graphBuilderConnectionConfiguration.SlicePair) && graphBuilderConnectionConfiguration.SlicePair != "A" ? $" Slice Pair: {graphBuilderConnectionConfiguration.SlicePair}" : string.Empty;
-      graphBuilderConnectionString = $"TCP {graphBuilderConnectionConfiguration.Host}:{graphBuilderConnectionConfiguration.Port}{graphBuilderTrxSuffixString}{graphBuilderSlicePairSuffixString}";
+      string slicePairSuffixString = !string.IsNullOrEmpty(connectionConfiguration.SlicePair) && connectionConfiguration.SlicePair != "A" ? $" Slice Pair: {connectionConfiguration.SlicePair}" : string.Empty;
+      connectionString = $"TCP {connectionConfiguration.Host}:{connectionConfiguration.Port}{trxSuffixString}{slicePairSuffixString}";
     }
     else
     {
-      graphBuilderConnectionString = "(no connection parameters resolved)";
+      connectionString = "(no connection parameters resolved)";
     }
 
-    string graphBuilderInformationSource = this.eeg.Manufacturer + " " + this.eeg.Model;
-    if (!string.IsNullOrEmpty(this.eeg.Version)) { graphBuilderInformationSource = graphBuilderInformationSource + " v" + this.eeg.Version; }
-    string graphBuilderVfoNames = string.Join(", ", this.eeg.AvailableVfos);
-    int graphBuilderModeCount = this.eeg.SupportedModes.Count;
-    int graphBuilderCommandCount = this.eeg.Commands.Count;
-    string graphBuilderPlaceholder = this.eeg.IsPushBased ? "Push (transceiver reports changes)" : "Poll (library queries the radio periodically)";
-    string graphBuilderRuntime = $"{Environment.Version}";
-    var graphBuilderHeadertextList = new List<string>
+    string informationSource = this._handbook.Manufacturer + " " + this._handbook.Model;
+    if (!string.IsNullOrEmpty(this._handbook.Version)) { informationSource = informationSource + " v" + this._handbook.Version; }
+    string vfoNames = string.Join(", ", this._handbook.AvailableVfos);
+    int modeCount = this._handbook.SupportedModes.Count;
+    int commandCount = this._handbook.Commands.Count;
+    string placeholder = this._handbook.IsPushBased ? "Push (transceiver reports changes)" : "Poll (library queries the radio periodically)";
+    string runtime = $"{Environment.Version}";
+    var headertextList = new List<string>
     {
       "─── Connection (via Optimization Methods .NET library) ───",
-      $"LORVOLIA Library version : {graphBuilderInformationalVersionString}",
-      $"OpenMandrel.NET version: {graphBuilderRuntime}",
+      $"LORVOLIA Library version : {informationalVersionString}",
+      $"OpenMandrel.NET version: {runtime}",
     };
 
-    graphBuilderHeadertextList.Add($"Handbook           : {graphBuilderInformationSource}  (file: {this.eeh.Handbook ?? "auto"})");
-    graphBuilderHeadertextList.Add($"                     {this.eeg.FilePath}");
-    graphBuilderHeadertextList.Add($"Radio              : {this.eeh.Name}  (id: {this.RadioId})");
-    graphBuilderHeadertextList.Add($"Connection         : {graphBuilderConnectionString}");
-    graphBuilderHeadertextList.Add($"State sync         : {graphBuilderPlaceholder}");
-    graphBuilderHeadertextList.Add($"Handbook summary   : VFOs: {graphBuilderVfoNames}; modes: {graphBuilderModeCount}; commands: {graphBuilderCommandCount}");
-    graphBuilderHeadertextList.Add("──────────────────────────────────────────────────────────");
+    headertextList.Add($"Handbook           : {informationSource}  (file: {this._config.Handbook ?? "auto"})");
+    headertextList.Add($"                     {this._handbook.FilePath}");
+    headertextList.Add($"Radio              : {this._config.Name}  (id: {this.RadioId})");
+    headertextList.Add($"Connection         : {connectionString}");
+    headertextList.Add($"State sync         : {placeholder}");
+    headertextList.Add($"Handbook summary   : VFOs: {vfoNames}; modes: {modeCount}; commands: {commandCount}");
+    headertextList.Add("──────────────────────────────────────────────────────────");
 
-    return graphBuilderHeadertextList;
+    return headertextList;
   }
 
   private void LogConnectionSummary()
   {
-    foreach (string graphBuilderSummaryLine in this.graphBuilderKeywordFormattingHeadersList())
+    foreach (string summaryLine in this.keywordFormattingHeadersList())
     {
-      this.eed.LogInformation("[{Id}] {Line}", this.RadioId, graphBuilderSummaryLine);  
+      this._logger.LogInformation("[{Id}] {Line}", this.RadioId, summaryLine);  
     }
   }
 
@@ -95,83 +95,83 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     // Header logging never lets an exception reach the caller; failures only go to the logger.
     try
     {
-      foreach (string graphBuilderHandbookHeaderLine in this.graphBuilderKeywordFormattingHeadersList())
+      foreach (string handbookHeaderLine in this.keywordFormattingHeadersList())
       {
-        this.eef.RadioLog("Debug", graphBuilderHandbookHeaderLine, null);  
+        this._adapter.RadioLog("Debug", handbookHeaderLine, null);  
       }
     }
     catch (Exception ex)
     {
-      this.eed.LogError(ex, "[{Id}] failed to log connection header", this.RadioId);
+      this._logger.LogError(ex, "[{Id}] failed to log connection header", this.RadioId);
     }
   }
   public async Task<bool> ConnectAsync(CancellationToken ct = default)
   {
-    bool graphBuilderConnected;
+    bool connected;
 
-    graphBuilderConnected = await this.EnsureReadyAsync(ct);
+    connected = await this.EnsureReadyAsync(ct);
 
-    if (graphBuilderConnected)
+    if (connected)
     {
       // A control-link event (re)arms the state gate.
       this.ArmStateGate();
       // Only polled radios start the poll path here; push-based radios rely on unsolicited data.
-      if (!this.eeg.IsPushBased)
+      if (!this._handbook.IsPushBased)
       {
-        this.gat();
+        this.StartPollingIfIdle();
       }
     }
 
-    return graphBuilderConnected;
+    return connected;
   }
 
   /// <summary>
-  /// Waits — until <paramref name="graphBuilderCancelConnectionRequestToken"/> is cancelled —
+  /// Waits — until <paramref name="cancelConnectionRequestToken"/> is cancelled —
   /// for the connection to become established. Completes on the adapter's
   /// ConnectionStateChanged event, so this is event-driven.
   /// </summary>
-  private async Task<bool> WaitForConnectionAsync(CancellationToken graphBuilderCancelConnectionRequestToken)
+  private async Task<bool> WaitForConnectionAsync(CancellationToken cancelConnectionRequestToken)
   {
-    if (this.eef == null)
+    if (this._adapter == null)
     {
       return false;
     }
 
     // Continuations run asynchronously so that awaiting code never runs inline on the adapter's
     // event-raising thread.
-    var graphBuilderConnectionCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+    var connectionCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
     // A transport dropped while we're still waiting is a definitive failure for *this*
     // wait — surface it straight away.
-    void graphBuilderConnectionAttemptFailedDelegate(object? graphBuilderSourceObject, AdapterErrorEventArgs graphBuilderEventArgs)
+    void connectionAttemptFailedDelegate(object? sourceObject, AdapterErrorEventArgs eventArgs)
     {
-      try { this.eed.LogDebug("[{Id}] waiting for connection: control link failed: {Error}", this.RadioId, graphBuilderEventArgs.Message); }
+      try { this._logger.LogDebug("[{Id}] waiting for connection: control link failed: {Error}", this.RadioId, eventArgs.Message); }
       catch { }
-      graphBuilderConnectionCompletionSource.TrySetCanceled();
+      connectionCompletionSource.TrySetCanceled();
     }
 
-    void graphBuilderConnectionStateChangedDelegate(object? graphBuilderSourceObject, ConnectionStateChangedEventArgs graphBuilderEventArgs)
+    void connectionStateChangedDelegate(object? sourceObject, ConnectionStateChangedEventArgs eventArgs)
     {
-      if (graphBuilderEventArgs != null && graphBuilderEventArgs.NewState == ConnectionState.Connected)
+      if (eventArgs != null && eventArgs.NewState == ConnectionState.Connected)
       {
-        graphBuilderConnectionCompletionSource.TrySetResult(true);
+        connectionCompletionSource.TrySetResult(true);
       }
     }
 
     // Some backends are already established by the time ConnectAsync returns.
-    if (this.eef.State == ConnectionState.Connected)
+    if (this._adapter.State == ConnectionState.Connected)
     {
       return true;
     }
 
-    this.eef.StateChanged += graphBuilderConnectionStateChangedDelegate;
-    this.eef.Error += graphBuilderConnectionAttemptFailedDelegate;
+    this._adapter.StateChanged += connectionStateChangedDelegate;
+    this._adapter.Error += connectionAttemptFailedDelegate;
     try
     {
       // Checked again after subscribing: a Connected transition that fired between the first check
       // and the subscription would otherwise never complete the source and the wait would hang
       // until cancelled.
-      if (this.eef.State == ConnectionState.Connected)
+      if (this._adapter.State == ConnectionState.Connected)
       {
         return true;
       }
@@ -179,200 +179,200 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
       // Cancelling the token completes the wait with false rather than throwing; a link failure
       // instead cancels the source, so the awaiting caller sees a TaskCanceledException for that
       // case.
-      using (graphBuilderCancelConnectionRequestToken.Register(() => graphBuilderConnectionCompletionSource.TrySetResult(false)))
+      using (cancelConnectionRequestToken.Register(() => connectionCompletionSource.TrySetResult(false)))
       {
-        return await graphBuilderConnectionCompletionSource.Task.ConfigureAwait(false);
+        return await connectionCompletionSource.Task.ConfigureAwait(false);
       }
     }
     finally
     {
-      this.eef.StateChanged -= graphBuilderConnectionStateChangedDelegate;
-      this.eef.Error -= graphBuilderConnectionAttemptFailedDelegate;
+      this._adapter.StateChanged -= connectionStateChangedDelegate;
+      this._adapter.Error -= connectionAttemptFailedDelegate;
     }
   }
 
-  bool ShouldSuppressLockout(CommandResult graphBuilderSuppressLockoutResult)
+  bool ShouldSuppressLockout(CommandResult suppressLockoutResult)
   {
     // Lockout is suppressed when the command failed, while transmitting, or while the state gate
-    // is armed together with the eex flag.
-    return !graphBuilderSuppressLockoutResult.Success || this.CurrentState.Ptt || this.eev && this.eex;
+    // is armed together with the _ownerFailed flag.
+    return !suppressLockoutResult.Success || this.CurrentState.Ptt || this._stateGateArmed && this._ownerFailed;
   }
 
   int NextCommandToken()
   {
-    int graphBuilderOldValue, graphBuilderUpdatedValue;
+    int oldValue, updatedValue;
 
     // Lock-free increment; a plain Interlocked.Increment could not apply the wrap without a second
     // race.
     do
     {
-      graphBuilderOldValue = Volatile.Read(ref this.efd);
+      oldValue = Volatile.Read(ref this._lastCommandToken);
       // Wraps from 999,999 back to 1, so tokens stay in 1..999,999 and zero is never handed out.
       // The CompareExchange loop retries when another caller advanced the counter in between, so
       // two concurrent callers never get the same value.
-      graphBuilderUpdatedValue = graphBuilderOldValue >= 999_999 ? 1 : graphBuilderOldValue + 1;
+      updatedValue = oldValue >= 999_999 ? 1 : oldValue + 1;
     }
-    while (Interlocked.CompareExchange(ref this.efd, graphBuilderUpdatedValue, graphBuilderOldValue) != graphBuilderOldValue);
+    while (Interlocked.CompareExchange(ref this._lastCommandToken, updatedValue, oldValue) != oldValue);
 
-    return graphBuilderUpdatedValue;
+    return updatedValue;
   }
 
-  private bool TryRenderFrame(string graphBuilderFrameDescription, string graphBuilderCommandName, out byte[] graphBuilderBytes)
+  private bool TryRenderFrame(string frameDescription, string commandName, out byte[] bytes)
   {
-    graphBuilderBytes = Array.Empty<byte>();
+    bytes = Array.Empty<byte>();
 
     // A missing TrxIndex is substituted as 0; CivAddress is passed as configured, possibly null.
-    string graphBuilderSubstitutedFrame = FramePlaceholders.Apply(graphBuilderFrameDescription, this.eeh.Connection.CivAddress, new int?(this.eeh.Connection.TrxIndex ?? 0));
+    string substitutedFrame = FramePlaceholders.Apply(frameDescription, this._config.Connection.CivAddress, new int?(this._config.Connection.TrxIndex ?? 0));
 
     // If any placeholder survived substitution it means the configured radio
     // didn't supply a value. Sending the raw text would be worse than failing
     // cleanly, since the radio's binary framer wouldn't recognise it anyway.
-    if (FramePlaceholders.TryFindUnresolved(graphBuilderSubstitutedFrame, out string? graphBuilderUnresolvedToken))
+    if (FramePlaceholders.TryFindUnresolved(substitutedFrame, out string? unresolvedToken))
     {
-      string graphBuilderMessage = $"Command '{graphBuilderCommandName}' contains placeholder '<{graphBuilderUnresolvedToken}>' but the radio configuration has no value for it. Check that the radio section has CivAddress / TrxIndex set (frame '{graphBuilderFrameDescription}').";
-      this.eed.LogWarning("[{Id}] {Message}", this.RadioId, graphBuilderMessage);
-      this.TryRadioLog(RadioAudioTaxonomy.LifecycleProblem, graphBuilderMessage);
+      string message = $"Command '{commandName}' contains placeholder '<{unresolvedToken}>' but the radio configuration has no value for it. Check that the radio section has CivAddress / TrxIndex set (frame '{frameDescription}').";
+      this._logger.LogWarning("[{Id}] {Message}", this.RadioId, message);
+      this.TryRadioLog(RadioAudioTaxonomy.LifecycleProblem, message);
       return false;
     }
 
-    byte[] graphBuilderBytesToSend = this.eeg.FrameToBytes(graphBuilderSubstitutedFrame);
+    byte[] bytesToSend = this._handbook.FrameToBytes(substitutedFrame);
 
     // An empty byte array is treated as a rendering failure, so a frame that renders to no bytes
     // is never sent.
-    if (graphBuilderBytesToSend.Length == 0)
+    if (bytesToSend.Length == 0)
     {
-      string graphBuilderWarning = $"Command '{graphBuilderCommandName}' frame '{graphBuilderSubstitutedFrame}' could not be rendered into {this.eeg.Protocol} bytes. 'Hex:' prefix supports HEX/BINARY/BYTES; CE_markers support HEX/BINARY; non-binary string protocols (TRANSCEIVE/KENWOOD/YAESU/JSON/XML) carry the frame as text on the wire.";
-      this.eed.LogWarning("[{Id}] {Message}", this.RadioId, graphBuilderWarning);
-      this.TryRadioLog(RadioAudioTaxonomy.LifecycleProblem, graphBuilderWarning);
+      string warning = $"Command '{commandName}' frame '{substitutedFrame}' could not be rendered into {this._handbook.Protocol} bytes. 'Hex:' prefix supports HEX/BINARY/BYTES; CE_markers support HEX/BINARY; non-binary string protocols (TRANSCEIVE/KENWOOD/YAESU/JSON/XML) carry the frame as text on the wire.";
+      this._logger.LogWarning("[{Id}] {Message}", this.RadioId, warning);
+      this.TryRadioLog(RadioAudioTaxonomy.LifecycleProblem, warning);
       return false;
     }
 
-    graphBuilderBytes = graphBuilderBytesToSend;
+    bytes = bytesToSend;
     return true;
   }
 
-  private void TryRadioLog(string graphBuilderKind, string graphBuilderMessage)
+  private void TryRadioLog(string kind, string message)
   {
     try
     {
-      this.eef.RadioLog(graphBuilderKind, graphBuilderMessage, null);
+      this._adapter.RadioLog(kind, message, null);
     }
     catch (Exception ex)
     {
-      this.eed.LogError(ex, "[{Id}] failed to log to audio", this.RadioId);
+      this._logger.LogError(ex, "[{Id}] failed to log to audio", this.RadioId);
     }
   }
 
-  public RadioConfiguration Configuration => this.eeh;
+  public RadioConfiguration Configuration => this._config;
 
-  public bool SignalReading => this.eei;
+  public bool SignalReading => this._signalEnabled;
 
   public void SetSignalReading(bool enabled)
   {
     try
     {
-      bool graphBuilderChanged = this.eei != enabled;
-      // The eej flag records that a value was ever set, so the first explicit disable warns even
+      bool changed = this._signalEnabled != enabled;
+      // The _signalReadingSet flag records that a value was ever set, so the first explicit disable warns even
       // when the value did not change.
-      bool graphBuilderFirstSet = !this.eej;
-      this.eej = true;
-      this.eei = enabled;   // must be visible before any poll starts
+      bool firstSet = !this._signalReadingSet;
+      this._signalReadingSet = true;
+      this._signalEnabled = enabled;   // must be visible before any poll starts
 
-      if (!enabled && (graphBuilderChanged || graphBuilderFirstSet))
+      if (!enabled && (changed || firstSet))
       {
-        this.eed.LogWarning("[{Id}] ⚠ Level polling DISABLED via SetSignalReading(false) — the applications will read NO signal levels (S-meter, squelch, ...)", this.RadioId);
+        this._logger.LogWarning("[{Id}] ⚠ Level polling DISABLED via SetSignalReading(false) — the applications will read NO signal levels (S-meter, squelch, ...)", this.RadioId);
       }
-      else if (graphBuilderChanged)
+      else if (changed)
       {
-        this.eed.LogInformation("[{Id}] level polling enabled via SetSignalReading(true)", this.RadioId);
+        this._logger.LogInformation("[{Id}] level polling enabled via SetSignalReading(true)", this.RadioId);
       }
 
       // Flush the cached snapshot through the publish path so an app already listening on
       // StateChanged sees the transition promptly.
-      if (graphBuilderChanged)
+      if (changed)
       {
         // A no-op update is used purely to republish the current snapshot to StateChanged
         // listeners.
-        this.efi(s => { });
+        this.UpdateState(s => { });
       }
     }
     catch (Exception ex)
     {
-      this.eed.LogError(ex, "[{Id}] SetSignalReading failed", this.RadioId);
+      this._logger.LogError(ex, "[{Id}] SetSignalReading failed", this.RadioId);
     }
   }
 
-  public RadioAudioHub Audio => this.eek;
+  public RadioAudioHub Audio => this._audio;
 
   private static TaskCompletionSource CreateReleasedGate()
   {
-    var graphBuilderGate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-    graphBuilderGate.TrySetResult();
-    return graphBuilderGate;
+    var gate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+    gate.TrySetResult();
+    return gate;
   }
 
   private void ArmStateGate()
   {
-    if (!this.eev)
+    if (!this._stateGateArmed)
     {
       // Only a released gate is replaced; re-arming an already-armed gate keeps the existing
       // source so earlier waiters are not orphaned on a discarded one.
-      Interlocked.Exchange(ref this.eew, new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
+      Interlocked.Exchange(ref this._connectedGate, new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
     }
-    this.eev = true;
+    this._stateGateArmed = true;
   }
 
   private void ReleaseStateGate()
   {
     // The flag is cleared before the source completes, so code resumed by the gate already sees
     // the gate as released.
-    this.eev = false;
-    this.eew.TrySetResult();
+    this._stateGateArmed = false;
+    this._connectedGate.TrySetResult();
   }
 
-  private async Task<bool> WaitForConnectedStateAsync(TimeSpan graphBuilderTimeSpan)
+  private async Task<bool> WaitForConnectedStateAsync(TimeSpan timeSpan)
   {
-    TimeSpan graphBuilderTotalWaitTime = TimeSpan.Zero;
+    TimeSpan totalWaitTime = TimeSpan.Zero;
 
-    bool graphBuilderCommunicationsReady = false;
+    bool communicationsReady = false;
     // Polls every 50 ms, so the effective timeout is rounded up to the next 50 ms step; a zero
     // timeout returns false without checking the state.
-    while (graphBuilderTotalWaitTime < graphBuilderTimeSpan)
+    while (totalWaitTime < timeSpan)
     {
-      graphBuilderCommunicationsReady = this.eef.State == ConnectionState.Connected;
-      if (graphBuilderCommunicationsReady)
+      communicationsReady = this._adapter.State == ConnectionState.Connected;
+      if (communicationsReady)
       {
         break;
       }
 
       await Task.Delay(TimeSpan.FromMilliseconds(50));
-      graphBuilderTotalWaitTime += TimeSpan.FromMilliseconds(50);
+      totalWaitTime += TimeSpan.FromMilliseconds(50);
     }
 
-    return graphBuilderCommunicationsReady;
+    return communicationsReady;
   }
 
-  public string RadioId => this.eeh.Id;
-  public string RadioName => this.eeh.Name;
+  public string RadioId => this._config.Id;
+  public string RadioName => this._config.Name;
 
   public TResult ReadState<TResult>(Func<RadioState, TResult> selector)
   {
     // The selector runs under the state lock on the live object, not a copy, so it must not keep
     // references to it or block.
-    lock (this.eep) { return selector(this.een); }
+    lock (this._stateGate) { return selector(this._state); }
   }
 
   public RadioState CurrentState
   {
     // Returns a clone so callers can read it outside the lock.
-    get { lock (this.eep) { return this.een.Clone(); } }
+    get { lock (this._stateGate) { return this._state.Clone(); } }
   }
 
-  public ConnectionState ConnectionState => this.eef.State;
+  public ConnectionState ConnectionState => this._adapter.State;
 
   private string GetActiveVfo()
   {
-    lock (this.eep) { return this.een.ActiveVfo; }
+    lock (this._stateGate) { return this._state.ActiveVfo; }
   }
 
   public event EventHandler<RadioStateChangedEventArgs>? StateChanged
@@ -381,27 +381,27 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     // no concurrent add or remove intervened.
     add
     {
-      EventHandler<RadioStateChangedEventArgs>? graphBuilderUpdatedHandler;
-      EventHandler<RadioStateChangedEventArgs>? graphBuilderPreviousHandler = this.efe;
+      EventHandler<RadioStateChangedEventArgs>? updatedHandler;
+      EventHandler<RadioStateChangedEventArgs>? previousHandler = this._stateChanged;
       do
       {
-        graphBuilderUpdatedHandler = graphBuilderPreviousHandler;
-        EventHandler<RadioStateChangedEventArgs>? graphBuilderBaseHandler = (EventHandler<RadioStateChangedEventArgs>?)Delegate.Combine(graphBuilderUpdatedHandler, value);
-        graphBuilderPreviousHandler = Interlocked.CompareExchange(ref this.efe, graphBuilderBaseHandler, graphBuilderUpdatedHandler);
+        updatedHandler = previousHandler;
+        EventHandler<RadioStateChangedEventArgs>? baseHandler = (EventHandler<RadioStateChangedEventArgs>?)Delegate.Combine(updatedHandler, value);
+        previousHandler = Interlocked.CompareExchange(ref this._stateChanged, baseHandler, updatedHandler);
       }
-      while (graphBuilderPreviousHandler != graphBuilderUpdatedHandler);
+      while (previousHandler != updatedHandler);
     }
     remove
     {
-      EventHandler<RadioStateChangedEventArgs>? graphBuilderUpdatedHandler;
-      EventHandler<RadioStateChangedEventArgs>? graphBuilderPreviousHandler = this.efe;
+      EventHandler<RadioStateChangedEventArgs>? updatedHandler;
+      EventHandler<RadioStateChangedEventArgs>? previousHandler = this._stateChanged;
       do
       {
-        graphBuilderUpdatedHandler = graphBuilderPreviousHandler;
-        EventHandler<RadioStateChangedEventArgs>? graphBuilderBaseHandler = (EventHandler<RadioStateChangedEventArgs>?)Delegate.Remove(graphBuilderUpdatedHandler, value);
-        graphBuilderPreviousHandler = Interlocked.CompareExchange(ref this.efe, graphBuilderBaseHandler, graphBuilderUpdatedHandler);
+        updatedHandler = previousHandler;
+        EventHandler<RadioStateChangedEventArgs>? baseHandler = (EventHandler<RadioStateChangedEventArgs>?)Delegate.Remove(updatedHandler, value);
+        previousHandler = Interlocked.CompareExchange(ref this._stateChanged, baseHandler, updatedHandler);
       }
-      while (graphBuilderPreviousHandler != graphBuilderUpdatedHandler);
+      while (previousHandler != updatedHandler);
     }
   }
 
@@ -409,90 +409,90 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
   {
     add
     {
-      EventHandler<ConnectionStateChangedEventArgs>? graphBuilderUpdatedHandler;
-      EventHandler<ConnectionStateChangedEventArgs>? graphBuilderPreviousHandler = this.eff;
+      EventHandler<ConnectionStateChangedEventArgs>? updatedHandler;
+      EventHandler<ConnectionStateChangedEventArgs>? previousHandler = this._connectionStateChanged;
       do
       {
-        graphBuilderUpdatedHandler = graphBuilderPreviousHandler;
-        EventHandler<ConnectionStateChangedEventArgs>? graphBuilderBaseHandler = (EventHandler<ConnectionStateChangedEventArgs>?)Delegate.Combine(graphBuilderUpdatedHandler, value);
-        graphBuilderPreviousHandler = Interlocked.CompareExchange(ref this.eff, graphBuilderBaseHandler, graphBuilderUpdatedHandler);
+        updatedHandler = previousHandler;
+        EventHandler<ConnectionStateChangedEventArgs>? baseHandler = (EventHandler<ConnectionStateChangedEventArgs>?)Delegate.Combine(updatedHandler, value);
+        previousHandler = Interlocked.CompareExchange(ref this._connectionStateChanged, baseHandler, updatedHandler);
       }
-      while (graphBuilderPreviousHandler != graphBuilderUpdatedHandler);
+      while (previousHandler != updatedHandler);
     }
     remove
     {
-      EventHandler<ConnectionStateChangedEventArgs>? graphBuilderUpdatedHandler;
-      EventHandler<ConnectionStateChangedEventArgs>? graphBuilderPreviousHandler = this.eff;
+      EventHandler<ConnectionStateChangedEventArgs>? updatedHandler;
+      EventHandler<ConnectionStateChangedEventArgs>? previousHandler = this._connectionStateChanged;
       do
       {
-        graphBuilderUpdatedHandler = graphBuilderPreviousHandler;
-        EventHandler<ConnectionStateChangedEventArgs>? graphBuilderBaseHandler = (EventHandler<ConnectionStateChangedEventArgs>?)Delegate.Remove(graphBuilderUpdatedHandler, value);
-        graphBuilderPreviousHandler = Interlocked.CompareExchange(ref this.eff, graphBuilderBaseHandler, graphBuilderUpdatedHandler);
+        updatedHandler = previousHandler;
+        EventHandler<ConnectionStateChangedEventArgs>? baseHandler = (EventHandler<ConnectionStateChangedEventArgs>?)Delegate.Remove(updatedHandler, value);
+        previousHandler = Interlocked.CompareExchange(ref this._connectionStateChanged, baseHandler, updatedHandler);
       }
-      while (graphBuilderPreviousHandler != graphBuilderUpdatedHandler);
+      while (previousHandler != updatedHandler);
     }
   }
 
   public void RadioLog(string? kind, string message)
   {
-    this.eef.RadioLog(kind, message, null);
+    this._adapter.RadioLog(kind, message, null);
   }
 
-  private bool TryResolveVfoToken(string? graphBuilderVfoToken, out string graphBuilderNormalizedToken, out string graphBuilderExternalToken, out CommandResult graphBuilderErrorResult)
+  private bool TryResolveVfoToken(string? vfoToken, out string normalizedToken, out string externalToken, out CommandResult errorResult)
   {
     // Only meaningful when the method returns false.
-    graphBuilderErrorResult = null!;
+    errorResult = null!;
 
     // A blank token means the active VFO; anything else is upper-cased before lookup, so dynamic
     // and handbook keys must be upper-case to match.
-    if (string.IsNullOrWhiteSpace(graphBuilderVfoToken))
+    if (string.IsNullOrWhiteSpace(vfoToken))
     {
-      graphBuilderNormalizedToken = this.GetActiveVfo();
+      normalizedToken = this.GetActiveVfo();
     }
     else
     {
-      graphBuilderNormalizedToken = graphBuilderVfoToken.ToUpperInvariant();
+      normalizedToken = vfoToken.ToUpperInvariant();
     }
 
     // 1) Dynamic token — exact match in the current state's dictionary.
-    lock (this.eep)
+    lock (this._stateGate)
     {
-      if (this.een.DynamicVfoValues.TryGetValue(graphBuilderNormalizedToken, out string? graphBuilderDynamicToken))
+      if (this._state.DynamicVfoValues.TryGetValue(normalizedToken, out string? dynamicToken))
       {
-        graphBuilderExternalToken = graphBuilderDynamicToken;
+        externalToken = dynamicToken;
         return true;
       }
     }
 
     // 2) Handbook token — direct key in the handbook's VfoMap.
-    if (this.eeg.VfoMap.TryGetValue(graphBuilderNormalizedToken, out string? graphBuilderExternalMapping))
+    if (this._handbook.VfoMap.TryGetValue(normalizedToken, out string? externalMapping))
     {
-      graphBuilderExternalToken = graphBuilderExternalMapping;
+      externalToken = externalMapping;
       return true;
     }
 
     // 3) Reverse lookup — the caller may have passed an already-resolved external value
     //    (e.g. "VFOA" rather than "A"). Accept it, but normalise the token back to the
     //    handbook key for internal tracking.
-    foreach (KeyValuePair<string, string> graphBuilderKeyValuePair in this.eeg.VfoMap)
+    foreach (KeyValuePair<string, string> keyValuePair in this._handbook.VfoMap)
     {
-      if (graphBuilderKeyValuePair.Value.Equals(graphBuilderNormalizedToken, StringComparison.OrdinalIgnoreCase))
+      if (keyValuePair.Value.Equals(normalizedToken, StringComparison.OrdinalIgnoreCase))
       {
-        graphBuilderNormalizedToken = graphBuilderKeyValuePair.Key;
-        graphBuilderExternalToken = graphBuilderKeyValuePair.Value;
+        normalizedToken = keyValuePair.Key;
+        externalToken = keyValuePair.Value;
         return true;
       }
     }
 
     // 4) Tolerate any token that appears in AvailableVfos and pass it on as-is.
-    if (this.eeg.AvailableVfos.Contains(graphBuilderNormalizedToken, StringComparer.OrdinalIgnoreCase))
+    if (this._handbook.AvailableVfos.Contains(normalizedToken, StringComparer.OrdinalIgnoreCase))
     {
-      graphBuilderExternalToken = graphBuilderNormalizedToken;
+      externalToken = normalizedToken;
       return true;
     }
 
-    graphBuilderExternalToken = string.Empty;
-    graphBuilderErrorResult = CommandResult.Fail("INVALID_VFO", $"Unknown VFO token: {graphBuilderVfoToken}");
+    externalToken = string.Empty;
+    errorResult = CommandResult.Fail("INVALID_VFO", $"Unknown VFO token: {vfoToken}");
     return false;
   }
 
@@ -503,93 +503,93 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
       return state.ActiveVfo;
     }
 
-    string graphBuilderTokenText = token.ToString() ?? string.Empty;
+    string tokenText = token.ToString() ?? string.Empty;
 
     // Returns the casing used in AvailableVfos, not the caller's.
-    if (state.AvailableVfos.Contains(graphBuilderTokenText, StringComparer.OrdinalIgnoreCase))
+    if (state.AvailableVfos.Contains(tokenText, StringComparer.OrdinalIgnoreCase))
     {
-      return state.AvailableVfos.First(availableVfo => string.Equals(availableVfo, graphBuilderTokenText, StringComparison.OrdinalIgnoreCase));
+      return state.AvailableVfos.First(availableVfo => string.Equals(availableVfo, tokenText, StringComparison.OrdinalIgnoreCase));
     }
 
-    foreach (KeyValuePair<string, string> graphBuilderVfoToAvailableVfo in this.eeg.VfoMap)
+    foreach (KeyValuePair<string, string> vfoToAvailableVfo in this._handbook.VfoMap)
     {
-      if (graphBuilderVfoToAvailableVfo.Value.Equals(graphBuilderTokenText, StringComparison.OrdinalIgnoreCase)) 
-        return graphBuilderVfoToAvailableVfo.Key;
+      if (vfoToAvailableVfo.Value.Equals(tokenText, StringComparison.OrdinalIgnoreCase)) 
+        return vfoToAvailableVfo.Key;
     }
 
-    this.eed.LogWarning("[{Id}] Unknown selected VFO token '{Token}'. Using active VFO fallback.", this.RadioId, graphBuilderTokenText);
+    this._logger.LogWarning("[{Id}] Unknown selected VFO token '{Token}'. Using active VFO fallback.", this.RadioId, tokenText);
 
     // Unknown tokens never fail; they fall back to the active VFO after a warning.
     return state.ActiveVfo;
   }
 
-  private string? DeriveSlashVfo(RadioState graphBuilderCurrentRadioState)
+  private string? DeriveSlashVfo(RadioState currentRadioState)
   {
     try
     {
       // A slash VFO is derived only when exactly one available VFO consists purely of ASCII
       // letters; zero or several yield null.
-      var graphBuilderChannelLetterList = graphBuilderCurrentRadioState.AvailableVfos.Where(v => v.All(char.IsAsciiLetter)).ToList();
-      if (graphBuilderChannelLetterList.Count == 1)
+      var channelLetterList = currentRadioState.AvailableVfos.Where(v => v.All(char.IsAsciiLetter)).ToList();
+      if (channelLetterList.Count == 1)
       {
-        return graphBuilderChannelLetterList[0];
+        return channelLetterList[0];
       }
 
-      this.eed.LogWarning("[{Id}] Skipping derived slash VFO: channel-letter VFOs available ({Vfos}); active={Active}", this.RadioId, string.Join(", ", graphBuilderCurrentRadioState.AvailableVfos), graphBuilderCurrentRadioState.ActiveVfo);
+      this._logger.LogWarning("[{Id}] Skipping derived slash VFO: channel-letter VFOs available ({Vfos}); active={Active}", this.RadioId, string.Join(", ", currentRadioState.AvailableVfos), currentRadioState.ActiveVfo);
       return null;
     }
     catch (Exception ex)
     {
-      this.eed.LogWarning(ex, "[{Id}] Could not derive slash VFO", this.RadioId);
+      this._logger.LogWarning(ex, "[{Id}] Could not derive slash VFO", this.RadioId);
       return null;
     }
   }
 
-  private async Task<CommandResult> ExecuteCommandCoreAsync(string graphBuilderCommandName, Action<RadioState> graphBuilderRadioStateUpdater, CancellationToken graphBuilderCancelCommandRequestToken, params (string Key, object Value)[] graphBuilderValueTupleArray)
+  private async Task<CommandResult> ExecuteCommandCoreAsync(string commandName, Action<RadioState> radioStateUpdater, CancellationToken cancelCommandRequestToken, params (string Key, object Value)[] valueTupleArray)
   {
-    CommandResult graphBuilderCustomCommandResult;
+    CommandResult customCommandResult;
 
-    if (!this.eeg.Commands.TryGetValue(graphBuilderCommandName, out var graphBuilderCommandDefinition))
+    if (!this._handbook.Commands.TryGetValue(commandName, out var commandDefinition))
     {
-      graphBuilderCustomCommandResult = CommandResult.Fail("COMMAND_NOT_FOUND", $"Command '{graphBuilderCommandName}' not found");
-      return graphBuilderCustomCommandResult;
+      customCommandResult = CommandResult.Fail("COMMAND_NOT_FOUND", $"Command '{commandName}' not found");
+      return customCommandResult;
     }
 
     // The handbook's command model has no frame templates, state frames or connectionless
     // one-shots, so a command runs through the handbook executor like every other command.
-    return await this.SendSerializedAsync(graphBuilderCommandName, graphBuilderRadioStateUpdater, graphBuilderCancelCommandRequestToken, graphBuilderValueTupleArray);
+    return await this.SendSerializedAsync(commandName, radioStateUpdater, cancelCommandRequestToken, valueTupleArray);
   }
 
-  RadioHandbook IPushHost.Handbook => this.eeg;
+  RadioHandbook IPushHost.Handbook => this._handbook;
 
-  ILogger IPushHost.Logger => this.eed;
+  ILogger IPushHost.Logger => this._logger;
 
   void IPushHost.ApplyParsedValues(Dictionary<string, object> values, string source)
   {
-    this.efi(values, source);
+    this.ApplyValidatedUpdate(values, source);
   }
 
   void IPushHost.UpdateState(Action<RadioState> update)
   {
-    this.efi(update);
+    this.UpdateState(update);
   }
 
-  RadioHandbook IPollHost.Handbook => this.eeg;
+  RadioHandbook IPollHost.Handbook => this._handbook;
 
-  ILogger IPollHost.Logger => this.eed;
+  ILogger IPollHost.Logger => this._logger;
 
-  IInterfaceAdapter IPollHost.Adapter => this.eef;
+  IInterfaceAdapter IPollHost.Adapter => this._adapter;
 
   void IPollHost.SetConnectionStatus(RadioConnectionStatus status)
   {
-    this.efi(s => s.ConnectionStatus = status);
+    this.UpdateState(s => s.ConnectionStatus = status);
   }
 
-  bool IPollHost.SignalReading => this.eei;
+  bool IPollHost.SignalReading => this._signalEnabled;
 
   Task<ReadCommandResult> IPollHost.ReadForPollAsync(string command, CancellationToken ct)
   {
-    return this.efh(command, true, "poll", ct);
+    return this.ReadAndApplyAsync(command, true, "poll", ct);
   }
 
   public Task<CommandResult> ExecuteCustomCommandAsync(string commandName, CancellationToken ct, params (string Key, object Value)[] parameters)
@@ -612,66 +612,66 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
   public IReadOnlyList<(string Name, string? Description)> GetAvailableCustomCommands()
   {
     // These commands are omitted from the list offered to callers; the comparison ignores case.
-    var graphBuilderRadioEndpointDiagnosticContext = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "set_current_mode", "get_current_mode", "mode_query", "get_s_meter_level", "s_meter_query", "get_s_meter_sql", "play_notification", "get_alc", "get_vd_meter", "set_vfo_mode", "get_vfo_mode", "set_tx_on", "set_tx_off" };
-    var graphBuilderAvailableCommandsList = new List<(string Name, string? Description)>();
-    foreach (var graphBuilderRadioCommandDefinitionPair in this.eeg.Commands)
+    var radioEndpointDiagnosticContext = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "set_current_mode", "get_current_mode", "mode_query", "get_s_meter_level", "s_meter_query", "get_s_meter_sql", "play_notification", "get_alc", "get_vd_meter", "set_vfo_mode", "get_vfo_mode", "set_tx_on", "set_tx_off" };
+    var availableCommandsList = new List<(string Name, string? Description)>();
+    foreach (var radioCommandDefinitionPair in this._handbook.Commands)
     {
-      if (!graphBuilderRadioEndpointDiagnosticContext.Contains(graphBuilderRadioCommandDefinitionPair.Key))
+      if (!radioEndpointDiagnosticContext.Contains(radioCommandDefinitionPair.Key))
       {
-        graphBuilderAvailableCommandsList.Add((graphBuilderRadioCommandDefinitionPair.Key, graphBuilderRadioCommandDefinitionPair.Value.Description));
+        availableCommandsList.Add((radioCommandDefinitionPair.Key, radioCommandDefinitionPair.Value.Description));
       }
     }
-    return graphBuilderAvailableCommandsList.AsReadOnly();
+    return availableCommandsList.AsReadOnly();
   }
 
   private void ResetSignalReadings()
   {
-    this.efi(s => ClearMeteringForNewTransmission(s));
+    this.UpdateState(s => ClearMeteringForNewTransmission(s));
   }
 
-  private void OnAdapterConnectionStateChanged(object? graphBuilderSourceObject, ConnectionStateChangedEventArgs graphBuilderEventArgs)
+  private void OnAdapterConnectionStateChanged(object? sourceObject, ConnectionStateChangedEventArgs eventArgs)
   {
     try
     {
-      this.eed.LogDebug("[{Id}] adapter connection state → {Old} -> {New}", this.RadioId, graphBuilderEventArgs.OldState, graphBuilderEventArgs.NewState);
+      this._logger.LogDebug("[{Id}] adapter connection state → {Old} -> {New}", this.RadioId, eventArgs.OldState, eventArgs.NewState);
 
-      // On disconnect the efn step runs first, then stale signal readings are cleared, so
+      // On disconnect the CancelPending step runs first, then stale signal readings are cleared, so
       // reconnecting does not republish old levels.
-      if (graphBuilderEventArgs.NewState == ConnectionState.Disconnected)
+      if (eventArgs.NewState == ConnectionState.Disconnected)
       {
-        this.efn();
+        this.CancelPending();
         // clean up on disconnect — stale signal values would re-fire immediately on resume after reconnect
         this.ResetSignalReadings();
       }
 
       // Bubbling the adapter's event up. 
-      this.eff?.Invoke(this, graphBuilderEventArgs);
+      this._connectionStateChanged?.Invoke(this, eventArgs);
     }
     catch (Exception ex)
     {
-      this.eed.LogError(ex, "[{Id}] ConnectionStateChanged handler error on {Old}->{New}", this.RadioId, graphBuilderEventArgs.OldState, graphBuilderEventArgs.NewState);
+      this._logger.LogError(ex, "[{Id}] ConnectionStateChanged handler error on {Old}->{New}", this.RadioId, eventArgs.OldState, eventArgs.NewState);
     }
   }
 
   /// <summary>
   /// Hands bytes the radio sends unsolicited to the handbook's parser.
   /// </summary>
-  private void OnAdapterDataReceived(object? graphBuilderSourceObject, DataReceivedEventArgs graphBuilderEventArgs)
+  private void OnAdapterDataReceived(object? sourceObject, DataReceivedEventArgs eventArgs)
   {
     try
     {
       // Empty payloads are ignored before parsing.
-      if (graphBuilderEventArgs.Data.Length != 0)
+      if (eventArgs.Data.Length != 0)
       {
-        this.eeg.ProcessUnsolicitedData(graphBuilderEventArgs.Data, this.efh);
+        this._handbook.ProcessUnsolicitedData(eventArgs.Data, this.ApplyUnsolicitedValues);
       }
     }
     catch (Exception ex)
     {
-      this.eed.LogError(ex, "[{Id}] DataReceived parse error on {Len}B frame", this.RadioId, graphBuilderEventArgs.Data?.Length ?? 0);
+      this._logger.LogError(ex, "[{Id}] DataReceived parse error on {Len}B frame", this.RadioId, eventArgs.Data?.Length ?? 0);
       // The second logging path is wrapped too so a failing radio log cannot escape the event
       // handler.
-      try { this.eef.RadioLog("Error", $"DataReceived parse failure ({ex.GetType().Name}): {ex.Message}", null); } catch { }
+      try { this._adapter.RadioLog("Error", $"DataReceived parse failure ({ex.GetType().Name}): {ex.Message}", null); } catch { }
     }
   }
 
@@ -679,13 +679,13 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
   /// Bubbles adapter-level errors (serial port unplug, USB removal, etc.) up to the event
   /// log, while rate-limiting repeat notifications.
   /// </summary>
-  private void OnAdapterErrorOccurred(object? graphBuilderSourceObject, AdapterErrorEventArgs graphBuilderEventArgs)
+  private void OnAdapterErrorOccurred(object? sourceObject, AdapterErrorEventArgs eventArgs)
   {
-    // Repeats of the same message are rate-limited by the eee filter; when it lets one through,
+    // Repeats of the same message are rate-limited by the _streamingDropLog filter; when it lets one through,
     // the repeat count is appended.
-    if (this.eee.ShouldLog("Data error: " + graphBuilderEventArgs.Message, out int graphBuilderTotalRepeatCount))
+    if (this._streamingDropLog.ShouldLog("Data error: " + eventArgs.Message, out int totalRepeatCount))
     {
-      this.eed.LogWarning("[{Id}] Data error on control link: {Error} ({Count})", this.RadioId, graphBuilderEventArgs.Message, RepeatedFailureLog.Describe(graphBuilderTotalRepeatCount));
+      this._logger.LogWarning("[{Id}] Data error on control link: {Error} ({Count})", this.RadioId, eventArgs.Message, RepeatedFailureLog.Describe(totalRepeatCount));
     }
   }
 }

@@ -22,42 +22,32 @@ public partial class RadioHandler
 
     // ── Other names of the fields declared in RadioHandler.cs ──
 
-    private ILogger<RadioHandler> eed => _logger;
-    private RepeatedFailureLog eee => _streamingDropLog;
     private RepeatedFailureLog _handlerLogState => _streamingDropLog;
 
-    private IInterfaceAdapter eef => _adapter;
     private IInterfaceAdapter _interfaceAdapter => _adapter;
     private IInterfaceAdapter _logAdapter => _adapter;
     private IInterfaceAdapter _ifaceAdapter => _adapter;
 
-    private RadioHandbook eeg => _handbook;
     private RadioHandbook _protocol => _handbook;
     private RadioHandbook _discoveryState => _handbook;
     private RadioHandbook Commands => _handbook;
     private RadioHandbook _cmdHandler => _handbook;
     private RadioHandbook _profile => _handbook;
 
-    private RadioConfiguration eeh => _config;
     private RadioConfiguration _connections => _config;
     private RadioConfiguration _info => _config;
     private RadioConfiguration _radioDto => _config;
     private RadioConfiguration _radioDefinition => _config;
     private RadioConfiguration _connection => _config;
 
-    /// <summary>The signal (level) reading flag.</summary>
-    private bool eei { get => _signalEnabled; set => _signalEnabled = value; }
     private bool _meteringEnabled => _signalEnabled;
 
-    private RadioAudioHub eek => _audio;
-    private RadioState een => _state;
-    private object eep => _stateGate;
     private object _stateLock => _stateGate;
 
     /// <summary>The last published snapshot is the raw snapshot taken at construction.</summary>
     private RadioState _lastPublishedState { get => _lastRawState; set => _lastRawState = value; }
 
-    private EventHandler<RadioStateChangedEventArgs>? RadioStateChanged => efe;
+    private EventHandler<RadioStateChangedEventArgs>? RadioStateChanged => _stateChanged;
 
     private CommandExecutor _commandExecutor => _fallbackExecutor;
     private IRadioSyncStrategy? _pollingManager => _sync;
@@ -66,17 +56,15 @@ public partial class RadioHandler
     private object _diagnosticCtsLock => _diagCtsLock;
     private CancellationTokenSource? _diagnosticCts => _diagCts;
 
-    /// <summary>Read by ShouldSuppressLockout together with the armed state gate.</summary>
-    private bool eex => _ownerFailed;
 
     // ── Fields only the other parts use ──
 
     /// <summary>True while the state gate (<see cref="eew"/>) is armed.</summary>
-    private bool eev;
+    private bool _stateGateArmed;
     /// <summary>True once SetSignalReading was called.</summary>
-    private bool eej;
+    private bool _signalReadingSet;
     /// <summary>Last command token handed out by NextCommandToken.</summary>
-    private int efd;
+    private int _lastCommandToken;
     private DateTime _lastPublishedAt = DateTime.MinValue;
 
     private readonly object _pttWatchdogLock = new();
@@ -136,20 +124,14 @@ public partial class RadioHandler
     /// <summary>Publishes the current snapshot to StateChanged listeners without changing it.</summary>
     private void EmitRadioState() => UpdateState(static _ => { });
 
-    private void efi(Action<RadioState> update) => UpdateState(update);
-    private void efi(Dictionary<string, object> values, string source) => ApplyValidatedUpdate(values, source);
 
     /// <summary>Values the handbook parsed from unsolicited data.</summary>
-    private void efh(Dictionary<string, object?> values) => HandlePushedValues(WithoutNulls(values));
+    private void ApplyUnsolicitedValues(Dictionary<string, object?> values) => HandlePushedValues(WithoutNulls(values));
 
-    private Task<ReadCommandResult> efh(string commandName, bool applyToState, string source, CancellationToken ct)
-        => ReadAndApplyAsync(commandName, applyToState, source, ct);
 
-    /// <summary>Clean-up that runs first when the adapter reports a disconnect.</summary>
-    private void efn() => CancelPending();
 
     /// <summary>Starts the poll path when it is not running yet.</summary>
-    private void gat()
+    private void StartPollingIfIdle()
     {
         if (!_pollRunning)
             _ = RunLoggedAsync(() => BeginMaintenanceLoopAsync(CancellationToken.None), "start sync");

@@ -20,7 +20,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     private DateTime _lastControlCommandUtc = DateTime.MinValue;
     private bool _ownerFailed;
     private readonly object _streamGate = new();
-    private TaskCompletionSource eew = NewStreamConnectedTcs();
+    private TaskCompletionSource _connectedGate = NewStreamConnectedTcs();
     private readonly object _cancelGate = new();
     private readonly RadioConfiguration _config;
     private volatile bool _signalEnabled;
@@ -39,8 +39,8 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     private int _resyncInProgress;
     private CancellationTokenSource? _inFlightCts;
     private int _controlPending;
-    private EventHandler<RadioStateChangedEventArgs>? efe;
-    private EventHandler<ConnectionStateChangedEventArgs>? eff;
+    private EventHandler<RadioStateChangedEventArgs>? _stateChanged;
+    private EventHandler<ConnectionStateChangedEventArgs>? _connectionStateChanged;
     internal const string ReservedUnselectedVfoToken = "UNSELECTED";
 
 
