@@ -30,40 +30,40 @@ public sealed partial class CatClient
         remove => ErrorOccurred -= value;
     }
 
-    public bool IsConnected() => fpv();
+    public bool IsConnected() => IsOpen();
 
-    private bool fpv() => _isReady && _webSocket?.State == WebSocketState.Open;
+    private bool IsOpen() => _isReady && _webSocket?.State == WebSocketState.Open;
 
-    private static string? dxw(JsonElement root, string name) =>
+    private static string? ReadString(JsonElement root, string name) =>
         root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : null;
 
     /// <summary>Takes the checked welcome; from here on requests may be sent.</summary>
-    private void dxw(JsonElement welcome)
+    private void AcceptWelcome(JsonElement welcome)
     {
         _welcome = welcome.Deserialize<ManagementWelcomeMessage>(JsonOptions);
         _isReady = true;
     }
 
     /// <summary>Subscribes to status pushes; the reply's snapshot is raised like a push.</summary>
-    private async Task dxz()
+    private async Task SubscribeEventsAsync()
     {
         var reply = await SendRequestAsync<JsonElement>(ManagementProtocol.Actions.SubscribeEvents, null);
         if (reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("snapshot", out var snapshot))
             ServiceStatusReceived?.Invoke(this, snapshot.Deserialize<ServiceStatus>(JsonOptions)!);
     }
 
-    private Task dya() => SendRequestAsync<JsonElement>(ManagementProtocol.Actions.UnsubscribeEvents, null);
+    private Task UnsubscribeEventsAsync() => SendRequestAsync<JsonElement>(ManagementProtocol.Actions.UnsubscribeEvents, null);
 
     /// <summary>One frame from the receive loop: a response to a waiting request, or a push.</summary>
-    private void dxz(string json)
+    private void HandleFrame(string json)
     {
         var root = JsonSerializer.Deserialize<JsonElement>(json, JsonOptions);
-        var type = dxw(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
+        var type = ReadString(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
         if (type == new ResponseMessage().Type)
         {
-            if (dxw(root, ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Id))) is { } id && _pendingRequests.TryGetValue(id, out var waiter))
+            if (ReadString(root, ProtocolNames.Of<ResponseMessage>(nameof(ResponseMessage.Id))) is { } id && _pendingRequests.TryGetValue(id, out var waiter))
                 waiter.TrySetResult(root);
         }
         else if (type == new ServiceStatusMessage().Type)
@@ -73,7 +73,7 @@ public sealed partial class CatClient
     }
 
     /// <summary>The receive loop ended: waiting requests fail, and a drop nobody asked for is reported.</summary>
-    private void fqn(CancellationToken cancellationToken)
+    private void OnReceiveLoopEnded(CancellationToken cancellationToken)
     {
         _isReady = false;
         foreach (var waiter in _pendingRequests.Values)

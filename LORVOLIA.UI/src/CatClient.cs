@@ -108,7 +108,7 @@ public sealed partial class CatClient : IDisposable
         Dictionary<string, object>? payload,
         TimeSpan? timeout = null)
     {
-        if (!fpv())
+        if (!IsOpen())
         {
             throw new InvalidOperationException(ResourceStrings.dtm(1061413386));
         }
@@ -332,7 +332,7 @@ public sealed partial class CatClient : IDisposable
             // cancelled.
             _receiveTask = ReceiveLoopAsync(_cts.Token);
 
-            await dxz();
+            await SubscribeEventsAsync();
 
             _logger?.LogInformation(ResourceStrings.dtm(1061419256));
             ConnectionStateChanged?.Invoke(this, true);
@@ -353,7 +353,7 @@ public sealed partial class CatClient : IDisposable
     {
         try
         {
-            await dxz();
+            await SubscribeEventsAsync();
         }
         catch (Exception ex)
         {
@@ -368,13 +368,13 @@ public sealed partial class CatClient : IDisposable
 
         try
         {
-            // The call to dya is made only while the session is ready and open. Its failure is
+            // The call to UnsubscribeEventsAsync is made only while the session is ready and open. Its failure is
             // ignored so that the close step still runs.
             if (_isReady && _webSocket?.State == WebSocketState.Open)
             {
                 try
                 {
-                    await dya();
+                    await UnsubscribeEventsAsync();
                 }
                 catch { }
             }
@@ -404,7 +404,7 @@ public sealed partial class CatClient : IDisposable
     }
 
     /// <summary>
-    /// Reads whole text messages and passes each one to dxz. Frame type is not checked here, so
+    /// Reads whole text messages and passes each one to HandleFrame. Frame type is not checked here, so
     /// binary frames are decoded as UTF-8 text.
     /// </summary>
     private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
@@ -438,7 +438,7 @@ public sealed partial class CatClient : IDisposable
                 while (!result.EndOfMessage);
 
                 var jsonMessage = messageBuilder.ToString();
-                dxz(jsonMessage);
+                HandleFrame(jsonMessage);
             }
         }
         catch (OperationCanceledException)
@@ -456,7 +456,7 @@ public sealed partial class CatClient : IDisposable
         }
         finally
         {
-            fqn(cancellationToken);
+            OnReceiveLoopEnded(cancellationToken);
         }
     }
 
@@ -470,7 +470,7 @@ public sealed partial class CatClient : IDisposable
         var json = await ReceiveMessageAsync(TimeSpan.FromSeconds(5));
         var root = JsonSerializer.Deserialize<JsonElement>(json, JsonOptions);
 
-        var type = dxw(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
+        var type = ReadString(root, ProtocolNames.Of<Message>(nameof(Message.Type)));
         if (type == ProtocolMessageTypes.Error)
         {
             var code = root.TryGetProperty(ProtocolNames.Of<ErrorMessage>(nameof(ErrorMessage.Code)), out var codeProp) ? codeProp.GetString() : null;
@@ -483,8 +483,8 @@ public sealed partial class CatClient : IDisposable
             throw new InvalidOperationException(ResourceStrings.dtm(1061413892) + type + ResourceStrings.dtm(1061407296));
         }
 
-        var protocol = dxw(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.Endpoint)));
-        var version = dxw(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.ProtocolVersion)));
+        var protocol = ReadString(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.Endpoint)));
+        var version = ReadString(root, ProtocolNames.Of<ManagementWelcomeMessage>(nameof(ManagementWelcomeMessage.ProtocolVersion)));
         if (protocol != ProtocolConstants.ManagementEndpoint)
         {
             throw new InvalidOperationException(
@@ -502,6 +502,6 @@ public sealed partial class CatClient : IDisposable
             _logger?.LogWarning(ResourceStrings.dtm(1061414125), version, ResourceStrings.dtm(1061411466));
         }
 
-        dxw(root);
+        AcceptWelcome(root);
     }
 }
