@@ -17,7 +17,7 @@ namespace LORVOLIA.Core.Radio;
 
 public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, IPollHost
 {
-  List<string> keywordFormattingHeadersList()
+  List<string> BuildConnectionSummaryLines()
   {
     // Falls back to a fixed text when the assembly carries no informational version attribute.
     string informationalVersionString = typeof(RadioHandler).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "LORVOLIA LIBRARY 0.0.0";
@@ -58,29 +58,29 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     string vfoNames = string.Join(", ", this._handbook.AvailableVfos);
     int modeCount = this._handbook.SupportedModes.Count;
     int commandCount = this._handbook.Commands.Count;
-    string placeholder = this._handbook.IsPushBased ? "Push (transceiver reports changes)" : "Poll (library queries the radio periodically)";
+    string stateSync = this._handbook.IsPushBased ? "Push (transceiver reports changes)" : "Poll (library queries the radio periodically)";
     string runtime = $"{Environment.Version}";
-    var headertextList = new List<string>
+    var summaryLines = new List<string>
     {
       "─── Connection (via Optimization Methods .NET library) ───",
       $"LORVOLIA Library version : {informationalVersionString}",
-      $"OpenMandrel.NET version: {runtime}",
+      $".NET version: {runtime}",
     };
 
-    headertextList.Add($"Handbook           : {informationSource}  (file: {this._config.Handbook ?? "auto"})");
-    headertextList.Add($"                     {this._handbook.FilePath}");
-    headertextList.Add($"Radio              : {this._config.Name}  (id: {this.RadioId})");
-    headertextList.Add($"Connection         : {connectionString}");
-    headertextList.Add($"State sync         : {placeholder}");
-    headertextList.Add($"Handbook summary   : VFOs: {vfoNames}; modes: {modeCount}; commands: {commandCount}");
-    headertextList.Add("──────────────────────────────────────────────────────────");
+    summaryLines.Add($"Handbook           : {informationSource}  (file: {this._config.Handbook ?? "auto"})");
+    summaryLines.Add($"                     {this._handbook.FilePath}");
+    summaryLines.Add($"Radio              : {this._config.Name}  (id: {this.RadioId})");
+    summaryLines.Add($"Connection         : {connectionString}");
+    summaryLines.Add($"State sync         : {stateSync}");
+    summaryLines.Add($"Handbook summary   : VFOs: {vfoNames}; modes: {modeCount}; commands: {commandCount}");
+    summaryLines.Add("──────────────────────────────────────────────────────────");
 
-    return headertextList;
+    return summaryLines;
   }
 
   private void LogConnectionSummary()
   {
-    foreach (string summaryLine in this.keywordFormattingHeadersList())
+    foreach (string summaryLine in this.BuildConnectionSummaryLines())
     {
       this._logger.LogInformation("[{Id}] {Line}", this.RadioId, summaryLine);  
     }
@@ -95,7 +95,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
     // Header logging never lets an exception reach the caller; failures only go to the logger.
     try
     {
-      foreach (string handbookHeaderLine in this.keywordFormattingHeadersList())
+      foreach (string handbookHeaderLine in this.BuildConnectionSummaryLines())
       {
         this._adapter.RadioLog("Debug", handbookHeaderLine, null);  
       }
