@@ -30,22 +30,13 @@ public partial class RadioGroup
 
     // Control clients (may become master) and observer clients (never master).
     private ConcurrentDictionary<string, ConnectedClient> _connectedClients => _clients;
-    private ConcurrentDictionary<string, ConnectedClient> _masterClients => _clients;
     private ConcurrentDictionary<string, ConnectedClient> _serviceClients => _observerClients;
-    private ConcurrentDictionary<string, ConnectedClient> _anonymousClients => _observerClients;
-    private ConcurrentDictionary<string, ConnectedClient> _remoteControlClients => _observerClients;
-    private ConcurrentDictionary<string, ConnectedClient> _slaveClients => _observerClients;
 
     // Exclusive claims, follow links, monitors, audio streams, bridge and host.
     private RadioClaimRegistry _claims => _radioClaims;
-    private RadioClaimRegistry _radioControl => _radioClaims;
     private Dictionary<string, FollowerReconciler> _reconcilers { get => _followReconcilers; set => _followReconcilers = value; }
     private ConnectionMonitor _healthMonitor => _connectionMonitor;
-    private ConnectionMonitor _audioSwitchProvider => _connectionMonitor;
-    private ConnectionMonitor _exclusiveControlManager => _connectionMonitor;
     private ControlAudioStreams _controlAudioStreams => _audioStreams;
-    private IGroupBridge? _hubHost { get => _groupBridge; set => _groupBridge = value; }
-    private GroupBridgeFactory? _hubHostFactory => _bridgeFactory;
     private KestrelWebSocketHost? _wsHost { get => _webSocketHost; set => _webSocketHost = value; }
     private KestrelWebSocketHost? _wsServer { get => _webSocketHost; set => _webSocketHost = value; }
 
@@ -57,9 +48,7 @@ public partial class RadioGroup
     private string? _currentMasterId { get => _masterClientId; set => _masterClientId = value; }
     private string? MasterId => _masterClientId;
     private object _masterLock => _stateLock;
-    private System.Text.Json.JsonSerializerOptions _lifecycle => _jsonOptions;
     private bool RequiresAuthentication => IsGroupPasswordRequired;
-    private string? _authSettings => GroupPassword;
 
     // Radio lookups and responses.
     private bool TryGetRadio(string? radioId, out IRadioHandler radio) => TryGetHandler(radioId!, out radio!);

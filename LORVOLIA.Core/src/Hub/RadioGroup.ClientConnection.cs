@@ -36,7 +36,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
         try
         {
-            var hello = await WebSocketHandshake.ReadHelloAsync(webSocket, _lifecycle, _logger, ct);
+            var hello = await WebSocketHandshake.ReadHelloAsync(webSocket, _jsonOptions, _logger, ct);
             var helloValidationError = WebSocketHandshake.ValidateHello(
                 hello,
                 _logger,
@@ -50,7 +50,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     helloValidationError.Value.Message);
                 await WebSocketHandshake.SendErrorAndCloseAsync(
                     webSocket,
-                    _lifecycle,
+                    _jsonOptions,
                     _logger,
                     helloValidationError.Value.Code,
                     helloValidationError.Value.Message,
@@ -58,7 +58,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 return;
             }
 
-            var authError = WebSocketHandshake.ValidateAuthentication(hello, _authSettings, true);
+            var authError = WebSocketHandshake.ValidateAuthentication(hello, GroupPassword, true);
             if (authError != null)
             {
                 _logger.LogWarning(
@@ -69,7 +69,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     authError.Value.Message);
                 await WebSocketHandshake.SendErrorAndCloseAsync(
                     webSocket,
-                    _lifecycle,
+                    _jsonOptions,
                     _logger,
                     authError.Value.Code,
                     authError.Value.Message,
@@ -91,7 +91,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 // shutdown is cancelling the request token.
                 await WebSocketHandshake.SendErrorAndCloseAsync(
                     webSocket,
-                    _lifecycle,
+                    _jsonOptions,
                     _logger,
                     "SERVER_SHUTTING_DOWN",
                     "The server is shutting down",

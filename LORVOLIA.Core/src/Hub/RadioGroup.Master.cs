@@ -35,10 +35,10 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
 
             _StartInactivityMonitor(_linkedCts.Token);
 
-            _hubHost = _hubHostFactory?.Invoke(this, _configuration, _bindAddress, _bindAddressPolicy, _logger);
-            if (_hubHost != null)
+            _groupBridge = _bridgeFactory?.Invoke(this, _configuration, _bindAddress, _bindAddressPolicy, _logger);
+            if (_groupBridge != null)
             {
-                await _hubHost.StartAsync();
+                await _groupBridge.StartAsync();
             }
 
             _isRunning = true;
@@ -64,7 +64,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         CancellationToken ct = default,
         IReadOnlyCollection<ConnectedClient>? targets = null)
     {
-        var clients = (targets ?? _masterClients.Values.Concat(_slaveClients.Values)).ToList();
+        var clients = (targets ?? _clients.Values.Concat(_observerClients.Values)).ToList();
         if (clients.Count == 0)
         {
             return;
@@ -79,8 +79,8 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         _logger.LogTrace(
             "Broadcasting state update for {RadioCount} radio(s) to {MasterCount} master(s) and {SlaveCount} slave(s)",
             clients.Count,
-            _masterClients.Count,
-            _slaveClients.Count);
+            _clients.Count,
+            _observerClients.Count);
 
         await Task.WhenAll(clients.Select(client => _SendStateAsync(client, payload, ct)));
     }
@@ -92,12 +92,12 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         lock (_masterLock)
         {
             previousMasterId = _currentMasterId;
-            if (previousMasterId != null && _masterClients.ContainsKey(req.ClientId) && _masterClients.TryGetValue(previousMasterId, out var previous))
+            if (previousMasterId != null && _clients.ContainsKey(req.ClientId) && _clients.TryGetValue(previousMasterId, out var previous))
             {
                 previous.Role = ClientRole.Slave;
             }
 
-            if (_masterClients.TryGetValue(req.ClientId, out var next))
+            if (_clients.TryGetValue(req.ClientId, out var next))
             {
                 _currentMasterId = req.ClientId;
                 next.Role = ClientRole.Master;

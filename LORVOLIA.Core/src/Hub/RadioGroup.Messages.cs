@@ -53,7 +53,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
         
         // Close WebSocket connections for this group
-        foreach (var client in _clients.Values.Concat(_anonymousClients.Values))
+        foreach (var client in _clients.Values.Concat(_observerClients.Values))
         {
             try
             {
@@ -74,7 +74,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
         
         _clients.Clear();
-        _anonymousClients.Clear();
+        _observerClients.Clear();
         
         // Dispose WebSocket server
         if (_wsServer != null)
@@ -146,7 +146,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     public async Task<bool> ReleaseClientRadioAsync(string radioId, string clientId, string reason)
     {
         // Ordinal comparison: client IDs must match exactly, case included.
-        if (!string.Equals(_radioControl.GetOwner(radioId), clientId, StringComparison.Ordinal))
+        if (!string.Equals(_radioClaims.GetOwner(radioId), clientId, StringComparison.Ordinal))
             return false;
 
         try
@@ -160,7 +160,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                 clientId, radioId, GroupId);
         }
 
-        var released = _radioControl.Release(radioId, clientId);
+        var released = _radioClaims.Release(radioId, clientId);
         if (released)
             _ = BroadcastEventAsync(GroupEvents.OwnersChanged(radioId, new List<string> { "none" }), null);
         return released;

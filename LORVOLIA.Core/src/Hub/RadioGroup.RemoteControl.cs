@@ -31,13 +31,13 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             {
                 await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
 
-                if (_clients.IsEmpty && _remoteControlClients.IsEmpty)
+                if (_clients.IsEmpty && _observerClients.IsEmpty)
                     continue;
 
                 var now = DateTime.UtcNow;
                 // Clients present in both maps can appear twice in the list.
                 var staleClients = _clients.Values
-                    .Concat(_remoteControlClients.Values)
+                    .Concat(_observerClients.Values)
                     .Where(_ => now - _.LastSeenAt > TimeSpan.FromSeconds(3))
                     .ToList();
 
@@ -102,7 +102,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
             return true;
         }
 
-        _audioSwitchProvider.StopMonitoring(device_id);
+        _connectionMonitor.StopMonitoring(device_id);
 
         // Unsubscribed before disconnecting so state changes raised during teardown never reach
         // the group.

@@ -164,7 +164,7 @@ public partial class RadioGroup
         // state changes cannot reach the group or be broadcast after it is replaced.
         if (_radioHandlers.TryRemove(radioId, out var radio))
         {
-            _exclusiveControlManager.StopMonitoring(radioId);
+            _connectionMonitor.StopMonitoring(radioId);
             radio.StateChanged -= OnRadioStateChanged;
             radio.ConnectionStateChanged -= OnRadioConnectionStateChanged;
             // A disposal failure is only logged, so a broken old handler never blocks creating its

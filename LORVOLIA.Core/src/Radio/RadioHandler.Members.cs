@@ -29,16 +29,12 @@ public partial class RadioHandler
     private IInterfaceAdapter _ifaceAdapter => _adapter;
 
     private RadioHandbook _protocol => _handbook;
-    private RadioHandbook _discoveryState => _handbook;
     private RadioHandbook Commands => _handbook;
-    private RadioHandbook _cmdHandler => _handbook;
     private RadioHandbook _profile => _handbook;
 
-    private RadioConfiguration _connections => _config;
     private RadioConfiguration _info => _config;
     private RadioConfiguration _radioDto => _config;
     private RadioConfiguration _radioDefinition => _config;
-    private RadioConfiguration _connection => _config;
 
     private bool _meteringEnabled => _signalEnabled;
 

@@ -21,7 +21,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         int opId = NextOperationId();
         using var opCtx = RadioOpContext.Begin(opId, source);
 
-        if (!_cmdHandler.Commands.TryGetValue(commandName, out var cmd))
+        if (!_handbook.Commands.TryGetValue(commandName, out var cmd))
         {
             _adapter.RadioLog(source + ".RadioRead", $"MISS cmd={commandName}", null);
             return new ReadCommandResult(ReadCommandStatus.MissingCommand, new Dictionary<string, object>(), null, 0, null);
@@ -33,7 +33,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         {
             _adapter.RadioLog(source + ".RadioRead.Build", $"BUILD cmd={commandName}", null);
 
-            req = cmd.BuildRequest(_radioDefinition.Connection.CivAddress, _cmdHandler.IsHexEncoding);
+            req = cmd.BuildRequest(_radioDefinition.Connection.CivAddress, _handbook.IsHexEncoding);
             if (req == null || req.Length == 0)
             {
                 _adapter.RadioLog("RadioRead[ERR]", $"BUILD cmd={commandName} ret=0", null);
@@ -80,7 +80,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             }
 
             response = t.Response;
-            var result = _cmdHandler.ParseResponse(commandName, response);
+            var result = _handbook.ParseResponse(commandName, response);
             // A reply that parses to no fields is returned as ParseEmpty, keeping the raw bytes so
             // the caller can inspect what arrived.
             if (result.Count == 0)

@@ -78,7 +78,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       ("frequency", frequency),
       (VfoCommandContextNames.per_vfo_command, requestedVfo),
       ("vfoCommand", vfoCommand),
-      ("trxIndex", _connections.Connection.TrxIndex.GetValueOrDefault()));
+      ("trxIndex", _config.Connection.TrxIndex.GetValueOrDefault()));
   }
 
   /// <summary>
@@ -112,7 +112,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
       ("vfo0Command", writeVfo0),
       ("vfo1Token", vfo1Token),
       ("vfo1Command", writeVfo1),
-      ("trxIndex", _connections.Connection.TrxIndex.GetValueOrDefault()));
+      ("trxIndex", _config.Connection.TrxIndex.GetValueOrDefault()));
   }
 
   /// <summary>
@@ -133,24 +133,24 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
 
     var connectParameters = new ConnectionParameters
     {
-      SerialPortName = _connections.Connection.SerialPort,
+      SerialPortName = _config.Connection.SerialPort,
       // Serial settings the radio configuration leaves out come from the handbook defaults.
-      BaudRate = _connections.Connection.BaudRate ?? _protocol.ConnectionDefaults.BaudRate,
-      DataBits = _connections.Connection.DataBits ?? _protocol.ConnectionDefaults.DataBits,
-      StopBits = _connections.Connection.StopBits ?? _protocol.ConnectionDefaults.StopBits,
-      Parity = _connections.Connection.Parity ?? _protocol.ConnectionDefaults.Parity,
-      Host = _connections.Connection.Host,
-      UdpPort = _connections.Connection.Port ?? 0,
-      CivAddress = _connections.Connection.CivAddress ?? _protocol.ConnectionDefaults.CivAddress,
+      BaudRate = _config.Connection.BaudRate ?? _protocol.ConnectionDefaults.BaudRate,
+      DataBits = _config.Connection.DataBits ?? _protocol.ConnectionDefaults.DataBits,
+      StopBits = _config.Connection.StopBits ?? _protocol.ConnectionDefaults.StopBits,
+      Parity = _config.Connection.Parity ?? _protocol.ConnectionDefaults.Parity,
+      Host = _config.Connection.Host,
+      UdpPort = _config.Connection.Port ?? 0,
+      CivAddress = _config.Connection.CivAddress ?? _protocol.ConnectionDefaults.CivAddress,
       ExtendedProperties = new Dictionary<string, object>
       {
-        [Constants.RTS_ENABLE] = _connections.Connection.RtsEnable ?? true,
-        [Constants.DTR_ENABLE] = _connections.Connection.DtrEnable ?? true,
+        [Constants.RTS_ENABLE] = _config.Connection.RtsEnable ?? true,
+        [Constants.DTR_ENABLE] = _config.Connection.DtrEnable ?? true,
         [Constants.RADIO_PROTOCOL] = _protocol.Protocol,
         [Constants.RADIO_TERMINATOR] = _protocol.Terminator,
-        [Constants.CIV_DATA_PORT] = _connections.Connection.CivDataPort ?? 50002,
-        [Constants.NETWORK_USERNAME] = _connections.Connection.NetworkUsername ?? string.Empty,
-        [Constants.NETWORK_PASSWORD] = _connections.Connection.NetworkPassword ?? string.Empty
+        [Constants.CIV_DATA_PORT] = _config.Connection.CivDataPort ?? 50002,
+        [Constants.NETWORK_USERNAME] = _config.Connection.NetworkUsername ?? string.Empty,
+        [Constants.NETWORK_PASSWORD] = _config.Connection.NetworkPassword ?? string.Empty
       }
     };
 
@@ -235,7 +235,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPollHost, 
         continue;
       }
 
-      if (initCommand.RequiresTelemetry && !_connections.Connection.EnableTelemetry.GetValueOrDefault())
+      if (initCommand.RequiresTelemetry && !_config.Connection.EnableTelemetry.GetValueOrDefault())
       {
         _logger.LogDebug("[{RadioId}] Skipping init command '{Name}' because telemetry is disabled", RadioId, initCommand.Name);
         continue;

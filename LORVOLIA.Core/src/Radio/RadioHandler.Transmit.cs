@@ -34,7 +34,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             ("vfo", vfo),
             ("vfoArg", vfoArg),
             ("targetVfo", vfo),
-            ("trx", _connection.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
 
         // Offset handling runs only after XIT was switched successfully; a null offset leaves the
         // current offset untouched.
@@ -81,7 +81,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
         // audio when keying begins.
         if (transmit && _adapter is IAudioSessionSinkProvider sinkProvider)
         {
-            bool sendAudio = _connection.AudioEnabled && Audio != null && Audio.TransmitAudioExpected;
+            bool sendAudio = _config.AudioEnabled && Audio != null && Audio.TransmitAudioExpected;
             sinkProvider.EnableTransmitOverSession(sendAudio);
             _logger.LogDebug("[{RadioId}] Transmit audio over session {State}", RadioId, sendAudio ? "enabled" : "disabled");
         }
@@ -92,7 +92,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             ("vfo", vfo),
             ("vfoArg", vfoArg),
             ("targetVfo", vfo),
-            ("trx", _connection.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
 
         if (transmit && result.Success)
             OnTransmitStarted();
@@ -162,7 +162,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             ("vfoAArg", firstArg),
             ("vfoB", second),
             ("vfoBArg", secondArg),
-            ("trx", _connection.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
     }
 
     public async Task<CommandResult> SendRawAsync(byte[] data, CancellationToken cancellationToken)
@@ -207,7 +207,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             return CommandResult.Fail("NotSupported", "Tune is not supported by this radio");
 
         CommandResult result = await ExecuteCommandAsync("tune", null, cancellationToken,
-            ("trx", _connection.Connection.TrxIndex.GetValueOrDefault()));
+            ("trx", _config.Connection.TrxIndex.GetValueOrDefault()));
 
         // Monitoring runs detached so this call returns as soon as the tune command is accepted;
         // its task is not awaited here.

@@ -106,7 +106,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
                 $"{j.us(-1576762468)}{value}{j.us(-1576762482)}{MaxCommandValue}{j.us(-1576762474)}");
         }
 
-        if (!_discoveryState.Commands.ContainsKey(commandName))
+        if (!_handbook.Commands.ContainsKey(commandName))
         {
             return CommandResult.Fail(j.us(-1576720937), commandName + j.us(-1576762540));
         }
@@ -154,7 +154,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
             return CommandResult.Fail(j.us(-1576730601), j.us(-1576762647));
         }
 
-        if (!_discoveryState.Commands.TryGetValue(commandName, out CommandDefinition? _))
+        if (!_handbook.Commands.TryGetValue(commandName, out CommandDefinition? _))
         {
             return CommandResult.Fail(j.us(-1576720937), string.Concat(j.us(-1576713217), commandName, j.us(-1576762660)));
         }
@@ -314,7 +314,7 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
                 $"{j.us(-1576759745)}{span}{j.us(-1576759765)}{MaxRangeSpan}{j.us(-1576762474)}");
         }
 
-        if (!_discoveryState.Commands.ContainsKey(j.us(-1576731739)))
+        if (!_handbook.Commands.ContainsKey(j.us(-1576731739)))
         {
             return CommandResult.Fail(j.us(-1576720937), j.us(-1576759312));
         }
