@@ -212,16 +212,9 @@ public sealed class RadioAudioHub : IAsyncDisposable
     private async Task ReopenEndpointAsync(AudioDeviceDirection direction)
     {
         var gate = direction == AudioDeviceDirection.Capture ? _captureGate : _renderGate;
-        try
-        {
-            // The gate serialises this with opens and releases on the same leg. A gate disposed by
-            // DisposeAsync means shutdown, so it returns quietly.
-            await gate.WaitAsync();
-        }
-        catch (ObjectDisposedException)
-        {
-            return;
-        }
+        // The gate serialises this with opens and releases on the same leg; at shutdown this
+        // returns quietly.
+        if (!await EnterGateAsync(gate)) return;
 
         try
         {
@@ -244,6 +237,23 @@ public sealed class RadioAudioHub : IAsyncDisposable
             // Release can race with DisposeAsync disposing the gate.
             try { gate.Release(); }
             catch (ObjectDisposedException) { }
+        }
+    }
+
+    /// <summary>
+    /// Takes <paramref name="gate"/> for a release or background step; false once the hub is being
+    /// disposed, as a queued wait is cancelled then and a later one meets the disposed gate.
+    /// </summary>
+    private async Task<bool> EnterGateAsync(SemaphoreSlim gate)
+    {
+        try
+        {
+            await gate.WaitAsync(_disposeCts.Token);
+            return true;
+        }
+        catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
+        {
+            return false;
         }
     }
 
@@ -397,15 +407,7 @@ public sealed class RadioAudioHub : IAsyncDisposable
         try
         {
             // After dispose, DisposeAsync has already stopped every source it found.
-            if (_disposed) return;
-            try
-            {
-                await _captureGate.WaitAsync(_disposeCts.Token);
-            }
-            catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
-            {
-                return;
-            }
+            if (_disposed || !await EnterGateAsync(_captureGate)) return;
 
             try
             {
@@ -543,14 +545,7 @@ public sealed class RadioAudioHub : IAsyncDisposable
         if (dropped > 0)
             _logger.LogWarning(j.us(-1576681618), _radioId, subscription.SubscriberId, dropped);
 
-        try
-        {
-            await _captureGate.WaitAsync(_disposeCts.Token);
-        }
-        catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
-        {
-            return;
-        }
+        if (!await EnterGateAsync(_captureGate)) return;
         try
         {
             // Checked again under the gate, because a new subscriber may have joined the shared
@@ -713,15 +708,7 @@ public sealed class RadioAudioHub : IAsyncDisposable
 
     internal async ValueTask ReleaseTransmitAsync(AudioTransmitLease lease)
     {
-        if (_disposed) return;
-        try
-        {
-            await _renderGate.WaitAsync(_disposeCts.Token);
-        }
-        catch (Exception e) when (e is ObjectDisposedException or OperationCanceledException)
-        {
-            return;
-        }
+        if (_disposed || !await EnterGateAsync(_renderGate)) return;
         try
         {
             // Only the current holder can clear the lease, so a stale lease released late cannot
