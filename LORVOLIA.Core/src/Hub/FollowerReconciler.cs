@@ -332,7 +332,8 @@ namespace LORVOLIA.Core.Hub
 
             // The plan compares against the follower's state as reported now. A follower already
             // on frequency leads to a no-op rather than a redundant command.
-            ReconcilePlan? plan = BuildPlan(leadingState, follower.CurrentState);
+            RadioState followerState = follower.CurrentState;
+            ReconcilePlan? plan = BuildPlan(leadingState, followerState);
             if (plan == null)
             {
                 return;
@@ -351,7 +352,7 @@ namespace LORVOLIA.Core.Hub
                 lock (reverseGate)
                 {
                     // The follower will report this frequency; it is not a reverse change.
-                    if (string.Equals(plan.FollowerVfo, PrimaryVfo(follower.CurrentState), StringComparison.Ordinal))
+                    if (string.Equals(plan.FollowerVfo, PrimaryVfo(followerState), StringComparison.Ordinal))
                     {
                         lastReverseForwardedFrequencyLocked = frequency;
                     }

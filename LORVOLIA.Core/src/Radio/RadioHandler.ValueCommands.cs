@@ -181,13 +181,13 @@ public partial class RadioHandler : IRadioHandler, IAsyncDisposable, IPushHost, 
 
         // Only keys the caller did not supply are added, so caller values always win. An explicit
         // non-null address is kept as given; a null one is replaced by the resolved address.
-        if (!hasAddress)
+        int addressIndex = parameters.FindIndex(p => p.Key == j.us(-1576758311));
+        if (addressIndex < 0)
         {
             parameters.Add((j.us(-1576758311), address));
         }
-        else if (parms.First(p => p.Key == j.us(-1576758311)).Value is null)
+        else if (parameters[addressIndex].Value is null)
         {
-            int addressIndex = parameters.FindIndex(p => p.Key == j.us(-1576758311));
             parameters[addressIndex] = (j.us(-1576758311), address);
         }
 
