@@ -30,9 +30,7 @@ public sealed partial class CatClient
         remove => ErrorOccurred -= value;
     }
 
-    public bool IsConnected() => IsOpen();
-
-    private bool IsOpen() => _isReady && _webSocket?.State == WebSocketState.Open;
+    public bool IsConnected() => _isReady && _webSocket?.State == WebSocketState.Open;
 
     private static string? ReadString(JsonElement root, string name) =>
         root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String

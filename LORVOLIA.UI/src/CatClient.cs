@@ -108,7 +108,7 @@ public sealed partial class CatClient : IDisposable
         Dictionary<string, object>? payload,
         TimeSpan? timeout = null)
     {
-        if (!IsOpen())
+        if (!IsConnected())
         {
             throw new InvalidOperationException(ResourceStrings.dtm(1061413386));
         }
