@@ -583,9 +583,8 @@ public class TciAdapter : AdapterBase, IPushMessageSource, IAudioSessionSourcePr
             args = System.Array.Empty<string>();
         }
 
-        // DEVICE is checked for transmit state before HandleInitMessage. HandleInitMessage also
-        // stores args[0] as the device name.
-        if (name == "DEVICE")
+        // TRX (receiver, transmitting) carries the radio's transmit state for each receiver.
+        if (name == "TRX")
         {
             HandleTransmitState(args);
         }
@@ -724,7 +723,7 @@ public class TciAdapter : AdapterBase, IPushMessageSource, IAudioSessionSourcePr
                 return;
 
             var transmitReady = string.Equals(args[1], "true", StringComparison.OrdinalIgnoreCase);
-            // DEVICE arrives repeatedly with unchanged state. Only a change of state resets
+            // TRX arrives repeatedly with unchanged state. Only a change of state resets
             // counters or releases audio.
             if (transmitReady == _transmitSessionReady)
                 return;
@@ -754,7 +753,7 @@ public class TciAdapter : AdapterBase, IPushMessageSource, IAudioSessionSourcePr
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "Failed to process DEVICE state for device {DeviceId}", RadioIdentifier ?? AdapterType);
+            _logger.LogDebug(ex, "Failed to process TRX state for device {DeviceId}", RadioIdentifier ?? AdapterType);
         }
     }
 

@@ -175,6 +175,15 @@ public sealed class RadioGroupTests
         await ServiceRig.Eventually(() => tci.TxAudioSamples == 48_000, "the second of TX audio at the radio");
         Assert.True((await first.SetPttAsync("r1", false)).Success);
 
+        // Once the radio has confirmed the key-down, an unkey waits for the audio still queued: the 0.24 s sent
+        // just before it reaches the radio whole.
+        Assert.True((await first.SetPttAsync("r1", true)).Success);
+        await ServiceRig.Eventually(() => store.Ptt, "the key-down at the radio");
+        for (var sequence = 50u; sequence < 62; sequence++)
+            await first.TryCreateAudioAsync(stream.Value.Guid(), 48_000, 1, sequence, pcm);
+        Assert.True((await first.SetPttAsync("r1", false)).Success);
+        await ServiceRig.Eventually(() => tci.TxAudioSamples == 48_000 + 12 * 960, "the audio queued before the unkey at the radio");
+
         // While the first client's stream holds the lease, the new master's TX stream is refused; once it leaves, it is not.
         Assert.True((await second.TakeControlAsync()).Success);
         Assert.Null(await second.TryCreateOpenContractAsync("r1", "pcm", 48_000, 1));
