@@ -52,10 +52,11 @@ public static class ConfigurationChangePolicy
                     continue;
                 }
 
-                // A radio counts as active only when the running group's status lists it. A
-                // changed radio absent from the status, or in a group with no status entry, is
-                // accepted.
-                if (groupStatus?.Radios.Any(r => r.RadioId == newRadio.Id) == true)
+                // A radio counts as active only when the running group's status lists it in an
+                // active state. A changed radio absent from the status, idle in it, or in a group
+                // that has no status entry or does not run, is accepted.
+                if (groupStatus?.IsRunning == true &&
+                    groupStatus.Radios.Any(r => r.RadioId == newRadio.Id && IsRadioRuntimeActive(r.ConnectionState)))
                 {
                     return new ErrorInfo
                     {
@@ -99,8 +100,8 @@ public static class ConfigurationChangePolicy
 
     public static bool RadioConfigurationsEqual(RadioConfiguration left, RadioConfiguration right)
     {
-        // Enabled is part of this equality, so toggling a radio that is currently listed in the
-        // running group's status is itself rejected until that radio is disabled.
+        // Enabled is part of this equality, so toggling a radio that the running group's status
+        // currently lists as active is itself rejected until that radio is disabled.
         return string.Equals(left.Name, right.Name, StringComparison.Ordinal) &&
                string.Equals(left.Handbook, right.Handbook, StringComparison.OrdinalIgnoreCase) &&
                left.Enabled == right.Enabled &&

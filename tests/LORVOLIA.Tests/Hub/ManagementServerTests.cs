@@ -1,7 +1,10 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text.Json;
 using LORVOLIA.Contracts.Configuration;
 using LORVOLIA.Contracts.Protocol;
+using LORVOLIA.Contracts.Radio;
+using StandInRadio;
 
 namespace LORVOLIA.Tests.Hub;
 
@@ -75,6 +78,44 @@ public sealed class ManagementServerTests
         Assert.Equal(ErrorCodes.InvalidConfig, response.GetProperty("error").GetProperty("code").GetString());
         Assert.Equal(savedBefore, File.ReadAllText(rig.ConfigPath));
         Assert.Single(rig.ConfigManager.Configuration.Groups);
+    }
+
+    [Fact]
+    public async Task UpdateConfiguration_of_a_running_group_refuses_a_change_to_a_connected_radio_and_takes_one_to_a_disconnected_one()
+    {
+        await using var flex = new FlexRadioServer(new RadioStateStore());
+        flex.Start();
+        var gone = new FlexRadioServer(new RadioStateStore());
+        gone.Start();
+        RadioConfiguration FlexRadio(string id, int port) => new()
+        {
+            Id = id, Name = id, Handbook = "standin-flex",
+            Connection = new ConnectionConfiguration { Type = ConnectionTypes.Flex, Host = "127.0.0.1", Port = port },
+        };
+        var group = ServiceRig.Group("g1", FlexRadio("r1", flex.Port), FlexRadio("r2", gone.Port));
+        group.AutoReconnect = false;
+        await using var rig = await ServiceRig.StartAsync(new LorvoLiaConfiguration { Groups = [group] });
+        RadioConnectionStatus? State(string radioId) =>
+            rig.Groups.GetAllGroupStatus()["g1"].Radios.SingleOrDefault(r => r.RadioId == radioId)?.ConnectionState;
+        await ServiceRig.Eventually(() => State("r1") == RadioConnectionStatus.Connected && State("r2") == RadioConnectionStatus.Connected, "both radios connected");
+        await gone.DisposeAsync(); // r2's radio goes away, and the group does not reconnect it
+        await ServiceRig.Eventually(() => State("r2") == RadioConnectionStatus.Disconnected, "r2 listed as disconnected");
+        await using var client = await WsClient.ConnectAsync(rig.Management.Port, WsClient.Hello());
+        await client.ReceiveTypeAsync("welcome");
+
+        Task<JsonElement> RenameAsync(string radioId)
+        {
+            var candidate = JsonSerializer.Deserialize<LorvoLiaConfiguration>(JsonSerializer.Serialize(rig.ConfigManager.Configuration))!;
+            candidate.Hub.ManagementPort = rig.Management.Port;
+            candidate.Groups[0].Radios.Single(r => r.Id == radioId).Name = "renamed";
+            return client.RequestAsync("updateConfiguration", new() { ["configuration"] = candidate });
+        }
+
+        var connected = await RenameAsync("r1");
+        Assert.Equal(ErrorCodes.RadioMustBeStoppedForConfigurationChange, connected.GetProperty("error").GetProperty("code").GetString());
+        var disconnected = await RenameAsync("r2");
+        Assert.True(disconnected.GetProperty("success").GetBoolean(), disconnected.ToString());
+        Assert.Equal("renamed", rig.ConfigManager.GetGroup("g1")!.Radios.Single(r => r.Id == "r2").Name);
     }
 
     [Fact]
