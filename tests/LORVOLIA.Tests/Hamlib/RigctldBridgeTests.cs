@@ -134,9 +134,10 @@ public sealed class RigctldBridgeTests : IAsyncLifetime
     {
         var caps = new RigCapabilities(["USB", "CW"], 30_000, 60_000_000, 30_000, 60_000_000, HasVfoB: true, SupportsSplit: false);
         var lines = RigctlProtocol.BuildDumpState(caps).Split('\n');
-        // Protocol 0, model, region; then each range list closes with 7 zero fields.
-        Assert.Equal(["0", "0", "0", "30000 60000000 0xc -1 -1 0x3 0x0", "0 0 0 0 0 0 0"], lines[..5]);
-        Assert.Equal(["0xc 1", "0 0", "0 0"], lines[7..10]);
+        // Protocol 0, model, region; then each range list closes with 7 zero fields. The mode mask is Hamlib's
+        // RIG_MODE_CW (1 << 1) | RIG_MODE_USB (1 << 2).
+        Assert.Equal(["0", "0", "0", "30000 60000000 0x6 -1 -1 0x3 0x0", "0 0 0 0 0 0 0"], lines[..5]);
+        Assert.Equal(["0x6 1", "0 0", "0 0"], lines[7..10]);
 
         var extended = RigctlProtocol.BuildDumpState(caps, includeExtended: true);
         Assert.StartsWith("1\n", extended);

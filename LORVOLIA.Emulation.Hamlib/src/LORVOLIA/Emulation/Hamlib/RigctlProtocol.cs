@@ -23,17 +23,17 @@ public static partial class RigctlProtocol
     private static readonly IReadOnlyDictionary<string, long> HamlibModeBits =
         new Dictionary<string, long>(System.StringComparer.OrdinalIgnoreCase)
         {
-            ["AM"] = 0x00000002L,
-            ["CW"] = 0x00000004L,
-            ["USB"] = 0x00000008L,
-            ["LSB"] = 0x00000010L,
-            ["RTTY"] = 0x00000020L,
-            ["FM"] = 0x00000040L,
-            ["WFM"] = 0x00000100L,
-            ["ECSSUSB"] = 0x00000200L,
-            ["ECSSLSB"] = 0x00000800L,
-            ["CWR"] = 0x00001000L,
-            ["RTTYR"] = 0x00002000L,
+            ["AM"] = 0x00000001L,
+            ["CW"] = 0x00000002L,
+            ["USB"] = 0x00000004L,
+            ["LSB"] = 0x00000008L,
+            ["RTTY"] = 0x00000010L,
+            ["FM"] = 0x00000020L,
+            ["WFM"] = 0x00000040L,
+            ["ECSSUSB"] = 0x00002000L,
+            ["ECSSLSB"] = 0x00004000L,
+            ["CWR"] = 0x00000080L,
+            ["RTTYR"] = 0x00000100L,
         };
 
     /// <summary>Splits a request line into its verb and arguments. A leading extended-mode char (<c>+</c> <c>,</c>
