@@ -176,7 +176,11 @@ public sealed class RadioGroupTests
         Assert.True((await first.SetPttAsync("r1", false)).Success);
 
         // Once the radio has confirmed the key-down, an unkey waits for the audio still queued: the 0.24 s sent
-        // just before it reaches the radio whole.
+        // just before it reaches the radio whole. A change at the radio after the unkey reaches the service after
+        // the radio's confirmation of that unkey, which would otherwise land on the next key-down.
+        await ServiceRig.Eventually(() => !store.Ptt, "the unkey at the radio");
+        store.FrequencyA = 7_074_000;
+        await ServiceRig.Eventually(() => rig.Groups.GetGroupRadioStates("g1").Single().Vfos["A"].Frequency == 7_074_000, "the change after the unkey");
         Assert.True((await first.SetPttAsync("r1", true)).Success);
         await ServiceRig.Eventually(() => store.Ptt, "the key-down at the radio");
         for (var sequence = 50u; sequence < 62; sequence++)
