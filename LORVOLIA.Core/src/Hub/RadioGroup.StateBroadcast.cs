@@ -33,11 +33,11 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
                     return;
                 }
 
-                var radios = GetRadioStates().ToList();
-                // The pending signal is cleared before the snapshot is serialized, so a change
-                // raised after this point sets the signal again and triggers another flush instead
-                // of being lost.
+                // The pending signal is cleared before the snapshot is taken, so a change raised
+                // after this point sets the signal again and triggers another flush instead of
+                // being lost.
                 client.ClearPendingSignal();
+                var radios = GetRadioStates().ToList();
                 var stateMessage = new StateUpdateMessage
                 {
                     MasterId = MasterId,
