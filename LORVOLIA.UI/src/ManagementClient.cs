@@ -78,11 +78,11 @@ public sealed partial class ManagementClient
                 if (!string.IsNullOrWhiteSpace(cfg.StationCallsign))
                     clientCfg.StationCallsign = NormalizeCallsign(cfg.StationCallsign);
 
-                SetBootstrapping(false);
-
                 clientCfg.StationInfoInitialized = true;
                 JsonConfig.SaveClient(clientCfg);
             }
+
+            SetBootstrapping(false);
 
             var callsign = NormalizeCallsign(clientCfg.StationCallsign);
             var country = clientCfg.StationCountry.Trim();
