@@ -782,7 +782,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
     private long ApplyInboundFrequencyOffset(string radioId, string vfo, long frequencyHz)
     {
         var offset = GetVfoFrequencyOffsetConfig(radioId, vfo);
-        return FrequencyOffsetBoundary.ToClientFrequency(frequencyHz, offset);
+        return FrequencyOffsetBoundary.ToServerFrequency(frequencyHz, offset);
     }
 
     private FrequencyOffsetConfiguration? GetRadioFrequencyOffsetConfig(string radioId)
