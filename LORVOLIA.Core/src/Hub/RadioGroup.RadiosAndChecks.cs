@@ -261,7 +261,7 @@ public partial class RadioGroup : IAsyncDisposable, IExclusiveControlHost
         }
         _logger.LogInformation("Radio {radioId} added to group {groupId}", handler.RadioId, GroupId);
         
-        var power = "power";
+        var power = $"{handler.RadioId.ToLower()}Power";
         BroadcastEventAsync(EventMessage.RadioState(power), null);
     }
 

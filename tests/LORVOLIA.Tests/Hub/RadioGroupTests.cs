@@ -58,6 +58,24 @@ public sealed class RadioGroupTests
     }
 
     [Fact]
+    public async Task Radio_restarted_from_the_management_is_announced_to_the_control_clients_by_its_id()
+    {
+        await using var rig = await ServiceRig.StartAsync(
+            new LorvoLiaConfiguration { Groups = [ServiceRig.Group("g1", ServiceRig.SerialRadio("r1"))] },
+            new() { ["r1"] = new RadioStateStore() });
+        await rig.WaitForRadiosAsync("g1");
+        var (client, _) = await JoinAsync(rig, "g1");
+        await using var __ = client;
+        await using var management = await WsClient.ConnectAsync(rig.Management.Port, WsClient.Hello());
+        await management.ReceiveTypeAsync("welcome");
+
+        var restarted = await management.RequestAsync("restartRadio", new() { ["groupId"] = "g1", ["radioId"] = "r1" });
+
+        Assert.True(restarted.GetProperty("result").GetProperty("connected").GetBoolean(), restarted.ToString());
+        await client.ReceiveAsync(f => f.GetProperty("type").GetString() == "ptt.v1.event" && f.GetProperty("event").GetString() == "r1Power").WaitAsync(ServiceRig.Wait);
+    }
+
+    [Fact]
     public async Task Follower_takes_the_frequency_the_master_sets_on_the_leader()
     {
         var (leader, follower) = (new RadioStateStore(14_074_000), new RadioStateStore(7_074_000));

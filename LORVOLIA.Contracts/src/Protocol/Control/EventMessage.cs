@@ -21,7 +21,7 @@ public class EventMessage : Message
 
     public override string Type => "ptt.v1.event";
 
-    /// <summary>An event that names a radio-state change, such as "power".</summary>
+    /// <summary>An event that names a radio-state change, such as "rig1Power" (radio rig1 was powered up).</summary>
     public static EventMessage RadioState(string change) => new() { Event = change };
 
     [JsonPropertyName("event")]
